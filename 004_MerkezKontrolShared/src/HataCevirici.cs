@@ -14,7 +14,7 @@ public static class HataCevirici
     /// Bilinen sarıcı hataların (DbUpdateException, AggregateException…) altındaki
     /// iç hatayı alıp çevirir.
     /// </summary>
-    public static string Turkce(System.Exception ex)
+    public static string Turkce(this System.Exception ex)
     {
         // A null exception gets the same fallback text as an empty message, so callers never
         // receive null.

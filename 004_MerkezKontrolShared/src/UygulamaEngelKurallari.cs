@@ -200,8 +200,8 @@ public static class UygulamaEngelKurallari
 
     /// <summary>Sunucudan gelen listeyi (satır ya da virgülle, # yorum) ayıklar.</summary>
     public static IEnumerable<string> Bol(string? metin)
-        => (metin ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        => (metin ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim())
             .Where(s => !s.StartsWith('#'))
-            .SelectMany(s => s.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            .SelectMany(s => s.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()))
             .Where(s => s.Length > 0);
 }

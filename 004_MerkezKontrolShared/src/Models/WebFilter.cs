@@ -123,7 +123,11 @@ public sealed class WebFilterPattern
         WebFilterPatternKind.Domain => qname == Host || qname.EndsWith("." + Host, StringComparison.Ordinal),
         WebFilterPatternKind.HostWildcard => (_hostRegex ??= new Regex(
             "^" + Regex.Escape(Host).Replace(@"\*", ".*") + "$",
-            RegexOptions.CultureInvariant | RegexOptions.NonBacktracking)).IsMatch(qname),
+            RegexOptions.CultureInvariant
+#if NET7_0_OR_GREATER
+            | RegexOptions.NonBacktracking
+#endif
+            )).IsMatch(qname),
         _ => false,
     };
 

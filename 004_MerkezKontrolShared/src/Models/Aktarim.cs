@@ -1,0 +1,106 @@
+namespace MerkezKontrol.Shared.Models;
+
+/// <summary>Ajanın uzaktan (WMI/SMB) kurulum isteği.</summary>
+public sealed class DeploymentRequest
+{
+    public string TargetHost { get; set; } = "";
+    public string Domain { get; set; } = "";
+    public string? Username { get; set; }
+    public string? Password { get; set; }
+    public string ServerUrl { get; set; } = "";
+    public string AgentInstallerPath { get; set; } = "";
+}
+
+public sealed class DeploymentResult
+{
+    public string? TargetHost { get; set; }
+    public bool Success { get; set; }
+    public string? Message { get; set; }
+}
+
+/// <summary>Dosya yöneticisinde bir dosya ya da klasör.</summary>
+public sealed class FileSystemEntry
+{
+    public string Name { get; set; } = "";
+    public string FullPath { get; set; } = "";
+    public bool IsDirectory { get; set; }
+    public long Size { get; set; }
+    public string Extension { get; set; } = "";
+    public DateTimeOffset LastModified { get; set; }
+    public DateTimeOffset? Created { get; set; }
+    public bool IsReadOnly { get; set; }
+}
+
+/// <summary>Dosya aktarımında bir parça (panel ↔ ajan).</summary>
+public sealed class FileChunkPayload
+{
+    public string TransferId { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public string RemotePath { get; set; } = "";
+    public long TotalSize { get; set; }
+    public int ChunkIndex { get; set; }
+    public int TotalChunks { get; set; }
+    public byte[] Data { get; set; } = [];
+    public bool IsLastChunk { get; set; }
+    public FileTransferDirection Direction { get; set; }
+}
+
+/// <summary>Ekran akışında bir kare: Data düz JPEG, Paket <see cref="KarePaketi"/> biçimi (boş olabilir).</summary>
+public sealed class ScreenFrame
+{
+    public string? AgentId { get; set; }
+    public byte[] Data { get; set; } = [];
+    public byte[] Paket { get; set; } = [];
+}
+
+/// <summary>
+/// Ekran karesi paketi (küçük uçlu): bayt 0 tür (1 tam kare, 2 karolar), uint16 genişlik, uint16 yükseklik,
+/// uint16 karo sayısı; her karo: uint16 x, y, genişlik, yükseklik, int32 JPEG uzunluğu, JPEG baytları.
+/// Tam kare, ekranı kaplayan tek karodur.
+/// </summary>
+public static class KarePaketi
+{
+    public const byte TurTamKare = 1, TurKarolar = 2;
+
+    public static byte[] TamKare(byte[] jpeg, int genislik, int yukseklik)
+        => Yaz(TurTamKare, new List<(int x, int y, int g, int h, byte[] jpeg)> { (0, 0, genislik, yukseklik, jpeg) }, genislik, yukseklik);
+
+    public static byte[] Karolar(List<(int x, int y, int g, int h, byte[] jpeg)> karolar, int genislik, int yukseklik)
+        => Yaz(TurKarolar, karolar, genislik, yukseklik);
+
+    /// <summary>Paketi çözer; biçim bozuksa null.</summary>
+    public static (byte Tur, int Genislik, int Yukseklik, List<(int x, int y, int g, int h, byte[] jpeg)> Karolar)? Coz(byte[]? paket)
+    {
+        try
+        {
+            using var r = new BinaryReader(new MemoryStream(paket ?? []));
+            var tur = r.ReadByte();
+            int gen = r.ReadUInt16(), yuk = r.ReadUInt16(), adet = r.ReadUInt16();
+            var liste = new List<(int, int, int, int, byte[])>(adet);
+            for (int i = 0; i < adet; i++)
+            {
+                int x = r.ReadUInt16(), y = r.ReadUInt16(), g = r.ReadUInt16(), h = r.ReadUInt16(), n = r.ReadInt32();
+                var jpeg = r.ReadBytes(n);
+                if (jpeg.Length != n) return null;
+                liste.Add((x, y, g, h, jpeg));
+            }
+            return (tur, gen, yuk, liste);
+        }
+        catch (EndOfStreamException) { return null; }
+    }
+
+    private static byte[] Yaz(byte tur, List<(int x, int y, int g, int h, byte[] jpeg)> karolar, int genislik, int yukseklik)
+    {
+        var ms = new MemoryStream(9 + karolar.Sum(k => 12 + k.jpeg.Length));
+        using (var w = new BinaryWriter(ms))
+        {
+            w.Write(tur); w.Write((ushort)genislik); w.Write((ushort)yukseklik); w.Write((ushort)karolar.Count);
+            foreach (var (x, y, g, h, jpeg) in karolar)
+            {
+                w.Write((ushort)x); w.Write((ushort)y); w.Write((ushort)g); w.Write((ushort)h);
+                w.Write(jpeg.Length); w.Write(jpeg);
+            }
+        }
+        return ms.ToArray();
+    }
+}
