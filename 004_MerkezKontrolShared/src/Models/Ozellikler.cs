@@ -306,13 +306,85 @@ public sealed class YaziciKomutu
     [System.Text.Json.Serialization.JsonIgnore]
     public bool Bos => string.IsNullOrWhiteSpace(Uret());
 
-    public string Uret() => throw new NotImplementedException();
-    public string OnizlemeMetni() => throw new NotImplementedException();
-    public string Ozet() => throw new NotImplementedException();
+    /// <summary>Yazıcıya ham gidecek komut metni; doldurulmayan ayar için komut üretilmez, hiçbiri yoksa "".</summary>
+    public string Uret()
+    {
+        if (Dil == "ham") return Ek ?? "";
+        var s = new List<string>();
+        int Nokta(double mm) => (int)Math.Round(mm * (Dpi > 0 ? Dpi : 203) / 25.4);
+        string Mm(double mm) => mm.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        switch (Dil)
+        {
+            case "zpl":
+                if (Koyuluk is int k) s.Add($"~SD{Math.Clamp(k, 0, 30):00}");
+                if (Hiz is int h) s.Add($"^PR{Math.Clamp(h, 1, 14)}");
+                if (Sensor != null) s.Add(Sensor switch { "karaisaret" => "^MNM", "surekli" => "^MNN", _ => "^MNY" });
+                if (EtiketBoyuMm is double b) s.Add($"^LL{Nokta(b)}");
+                if (s.Count > 0) { if (Kalici) s.Add("^JUS"); s.Insert(0, "^XA"); s.Add("^XZ"); }
+                if (Kalibrasyon) s.Add("~JC");
+                break;
+            case "tspl":
+                if (Koyuluk is int tk) s.Add($"DENSITY {Math.Clamp(tk, 0, 15)}");
+                if (Hiz is int th) s.Add($"SPEED {Math.Clamp(th, 1, 14)}");
+                if (Sensor == "surekli") s.Add("GAP 0,0");
+                else if (Sensor != null || AralikMm != null)
+                    s.Add($"{(Sensor == "karaisaret" ? "BLINE" : "GAP")} {Mm(AralikMm ?? (Sensor == "karaisaret" ? 3 : 2))} mm,0 mm");
+                if (Kalibrasyon) s.Add(Sensor == "karaisaret" ? "BLINEDETECT" : "GAPDETECT");
+                break;
+            case "epl":
+                if (Koyuluk is int ek) s.Add($"D{Math.Clamp(ek, 0, 15)}");
+                if (Hiz is int eh) s.Add($"S{Math.Clamp(eh, 1, 6)}");
+                if (EtiketBoyuMm is double eb)
+                    s.Add($"Q{Nokta(eb)},{(Sensor == "surekli" ? "0" : (Sensor == "karaisaret" ? "B" : "") + Nokta(AralikMm ?? 3))}");
+                if (Kalibrasyon) s.Add("xa");
+                break;
+            case "ppla":
+                if (Sensor != null) s.Add(Sensor switch
+                {
+                    "karaisaret" => "\u0002r",
+                    "surekli" => EtiketBoyuMm is double pb ? $"\u0002c{Math.Round(pb / 0.254):0000}" : "",
+                    _ => "\u0002e",
+                });
+                if (Koyuluk != null || Hiz != null)
+                {
+                    s.Add("\u0002L");
+                    if (Koyuluk is int pk) s.Add($"H{Math.Clamp(pk, 0, 30):00}");
+                    // Hız harfi: A=1, C=2, E=3 ... K=6 inç/sn.
+                    if (Hiz is int ph) s.Add("P" + (char)('A' + (Math.Clamp(ph, 1, 6) - 1) * 2));
+                    s.Add("X");
+                }
+                break;
+            default:
+                return "";
+        }
+        if (!string.IsNullOrWhiteSpace(Ek)) s.Add(Ek!.Trim());
+        return string.Join("\r\n", s.Where(x => x.Length > 0)) is { Length: > 0 } m ? m + "\r\n" : "";
+    }
+
+    /// <summary>Panelde gösterilecek hâli: denetim karakterleri görünür (&lt;STX&gt;), satır sonları tek satırbaşı.</summary>
+    public string OnizlemeMetni() => Uret().Replace("\r\n", "\n").Replace("\u0002", "<STX>").TrimEnd('\n');
+
+    /// <summary>Liste satırı için kısa özet, ör. "koyuluk 15, hız 4, sensör boşluk, etiket 50 mm".</summary>
+    public string Ozet()
+    {
+        if (Dil == "ham") return $"ham komut ({(Ek ?? "").Length} karakter)";
+        string Mm(double mm) => mm.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+        var p = new List<string>();
+        if (Koyuluk != null) p.Add($"koyuluk {Koyuluk}");
+        if (Hiz != null) p.Add($"hız {Hiz}");
+        if (Sensor != null) p.Add("sensör " + Sensor switch { "karaisaret" => "kara işaret", "surekli" => "sürekli", _ => "boşluk" });
+        if (EtiketBoyuMm is double b) p.Add($"etiket {Mm(b)} mm");
+        if (AralikMm is double a) p.Add($"aralık {Mm(a)} mm");
+        if (p.Count > 0) p.Add($"{Dpi} dpi");
+        if (Kalibrasyon && Diller.KalibrasyonDestekli(Dil)) p.Add("kalibrasyon");
+        if (Kalici && p.Count > 0 && Diller.KaliciDestekli(Dil)) p.Add("kalıcı");
+        if (!string.IsNullOrWhiteSpace(Ek)) p.Add("ek komut");
+        return string.Join(", ", p);
+    }
 
     public static class Diller
     {
-        public static bool KaliciDestekli(string? dil) => dil is "zpl" or "epl";
+        public static bool KaliciDestekli(string? dil) => dil is "zpl";
         public static bool KalibrasyonDestekli(string? dil) => dil is "zpl" or "tspl" or "epl";
     }
 }
