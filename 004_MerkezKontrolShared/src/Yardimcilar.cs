@@ -32,7 +32,7 @@ public static class GarantiSorguAdresleri
             if (marka.Length == 0 || !(u == marka || u.Split(' ', ',', '.').Contains(marka) || u.StartsWith(marka))) continue;
             var adres = satir[(esit + 1)..].Trim();
             if (adres.Length == 0) return ("", "");
-            var ad = char.ToUpperInvariant(marka[0]) + marka[1..];
+            var ad = marka.Length <= 3 ? marka.ToUpperInvariant() : char.ToUpperInvariant(marka[0]) + marka[1..];
             return (ad + " garanti sorgusu", adres.Replace("{seri}", Uri.EscapeDataString((seriNo ?? "").Trim())));
         }
         return ("", "");
