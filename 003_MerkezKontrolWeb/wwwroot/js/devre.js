@@ -26,7 +26,7 @@ window.mkDevre = (function () {
     document.addEventListener('visibilitychange', function () { if (!document.hidden && zamanlayici) dene(); });
     return {
         isleyici: {
-            onConnectionDown: function () { deneme = 0; goster('components-reconnect-show'); zamanlayici = setTimeout(dene, 500); },
+            onConnectionDown: function () { durdur(); deneme = 0; goster('components-reconnect-show'); zamanlayici = setTimeout(dene, 500); },
             onConnectionUp: function () { durdur(); deneme = 0; goster(null); }
         }
     };
