@@ -1,8 +1,8 @@
 // Uzak ekran: /ekran-akisi WebSocket'inden gelen kareleri <canvas>'a cizer, denetim kipinde fare/klavye/dokunma
 // olaylarini .NET'e (JSInvokable Girdi(string json)) iletir. Akis kapaninca AkisKapandi() cagrilir.
 // Kare: ya duz JPEG (FF D8 ile baslar) ya da KarePaketi (kucuk sonlu):
-//   byte tur (1 tam kare, 2 karolar), int32 genislik, int32 yukseklik, int32 adet,
-//   adet x { int32 x, int32 y, int32 g, int32 h, int32 uzunluk, uzunluk bayt JPEG }.
+//   byte tur (1 tam kare, 2 karolar), uint16 genislik, uint16 yukseklik, uint16 adet,
+//   adet x { uint16 x, uint16 y, uint16 g, uint16 h, int32 uzunluk, uzunluk bayt JPEG }.
 window.remoteControl = (function () {
     var bayt = function (v) {
         if (v instanceof ArrayBuffer) return new Uint8Array(v);
@@ -14,12 +14,12 @@ window.remoteControl = (function () {
     var jpeg = function (b) { return createImageBitmap(new Blob([b], { type: 'image/jpeg' })); };
     var boyutla = function (c, w, h) { if (c.width !== w || c.height !== h) { c.width = w; c.height = h; } };
     var karolar = function (c, b) {
-        var v = new DataView(b.buffer, b.byteOffset, b.byteLength), w = v.getInt32(1, true), h = v.getInt32(5, true);
-        var n = v.getInt32(9, true), o = 13, parcalar = [];
+        var v = new DataView(b.buffer, b.byteOffset, b.byteLength), w = v.getUint16(1, true), h = v.getUint16(3, true);
+        var n = v.getUint16(5, true), o = 7, parcalar = [];
         for (var i = 0; i < n; i++) {
-            var x = v.getInt32(o, true), y = v.getInt32(o + 4, true), u = v.getInt32(o + 16, true);
-            parcalar.push({ x: x, y: y, veri: b.subarray(o + 20, o + 20 + u) });
-            o += 20 + u;
+            var x = v.getUint16(o, true), y = v.getUint16(o + 2, true), u = v.getInt32(o + 8, true);
+            parcalar.push({ x: x, y: y, veri: b.subarray(o + 12, o + 12 + u) });
+            o += 12 + u;
         }
         return Promise.all(parcalar.map(function (p) { return jpeg(p.veri); })).then(function (resimler) {
             boyutla(c, w, h);
@@ -33,7 +33,7 @@ window.remoteControl = (function () {
         var isle = function (b) {
             if (b.length > 1 && b[0] === 0xFF && b[1] === 0xD8)
                 return jpeg(b).then(function (r) { boyutla(c, r.width, r.height); c.getContext('2d').drawImage(r, 0, 0); r.close(); });
-            return b.length >= 13 ? karolar(c, b) : Promise.resolve();
+            return b.length >= 7 ? karolar(c, b) : Promise.resolve();
         };
         d.kuyruk = (d.kuyruk || Promise.resolve()).then(function () { return isle(b); }).catch(function (e) { console.warn('Kare çizilemedi', e); });
         return d.kuyruk;
