@@ -173,7 +173,7 @@ internal partial class Program
             options.OnRejected = async (ctx, ct) =>
             {
                 ctx.HttpContext.Response.ContentType = "application/json";
-                await ctx.HttpContext.Response.WriteAsJsonAsync(new HataYaniti<string>("Cok fazla istek gonderildi. Lutfen bir dakika sonra tekrar deneyin."), ct);
+                await ctx.HttpContext.Response.WriteAsJsonAsync(new ApiResponse<string>("Cok fazla istek gonderildi. Lutfen bir dakika sonra tekrar deneyin."), ct);
             };
             options.AddPolicy("login", httpContext =>
                 RateLimitPartition.GetFixedWindowLimiter(

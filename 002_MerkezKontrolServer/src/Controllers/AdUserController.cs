@@ -122,22 +122,22 @@ public sealed class AdUserController : ControllerBase
             // Any unrecognised status value leaves the query unfiltered rather than failing.
             query = status.ToLower() switch
             {
-                "active" => query.Where(u => !u.IsLocked),
-                "blocked" => query.Where(u => u.IsLocked),
-                "disabled" => query.Where(u => u.UserAccountControl != null && (u.UserAccountControl & 0x2) != 0),
-                "enabled" => query.Where(u => u.UserAccountControl != null && (u.UserAccountControl & 0x2) == 0),
+                "active" => query.Where(u => u.IsEnabled),
+                "blocked" => query.Where(u => !u.IsEnabled),
+                "disabled" => query.Where(u => !u.IsEnabled),
+                "enabled" => query.Where(u => u.IsEnabled),
                 _ => query
             };
         }
 
         if (!string.IsNullOrWhiteSpace(pwdFilter) && pwdFilter != "all")
         {
-            // Any value containing "never" (in any case) selects accounts whose password never
-            // expires. Every other value except "all" selects the opposite set.
+            // Any value containing "never" (in any case) selects accounts with no password-set time
+            // in the cache. Every other value except "all" selects the opposite set.
             bool mustNotExpire = pwdFilter.Contains("never", StringComparison.OrdinalIgnoreCase);
             query = mustNotExpire
-                ? query.Where(u => u.PasswordNeverExpires)
-                : query.Where(u => !u.PasswordNeverExpires);
+                ? query.Where(u => u.PasswordLastSet == null)
+                : query.Where(u => u.PasswordLastSet != null);
         }
 
         if (!string.IsNullOrWhiteSpace(loginFilter) && loginFilter != "all")
@@ -157,19 +157,16 @@ public sealed class AdUserController : ControllerBase
             if (maxDays >= 0)
             {
                 // For "Bir Yıldan Fazla" the threshold is DateTimeOffset.MinValue, so the
-                // timestamp clause can never match. Only never-expiring or PwdLastSetRaw == 0 rows
-                // remain for that label.
+                // timestamp clause can never match. Only rows without a password-set time remain
+                // for that label.
                 var expiryThreshold = loginFilter == "Bir Yıldan Fazla"
                     ? DateTimeOffset.MinValue
                     : DateTimeOffset.UtcNow.AddDays(-maxDays);
-                // The filter works on the password-set time, not on LastLoginTimestamp. A row
-                // passes if its password never expires, if PwdLastSetRaw is 0, or if it has a
-                // timestamp older than the threshold. For "Haftalık", a password set 12 days ago
-                // passes and one set 5 days ago does not.
+                // The filter works on the password-set time, not on LastLogon. A row passes if it
+                // has no password-set time or one older than the threshold. For "Haftalık", a
+                // password set 12 days ago passes and one set 5 days ago does not.
                 query = query.Where(u =>
-                    u.PasswordNeverExpires ||
-                    u.PwdLastSetRaw == 0 ||
-                    (u.PwdLastSetTimestamp.HasValue && u.PwdLastSetTimestamp < expiryThreshold));
+                    u.PasswordLastSet == null || u.PasswordLastSet < expiryThreshold);
             }
         }
 
@@ -189,9 +186,9 @@ public sealed class AdUserController : ControllerBase
                 email = u.Email,
                 department = u.Department,
                 title = u.Title,
-                pwdLastSet = u.PwdLastSetTimestamp,
-                lastLogin = u.LastLoginTimestamp,
-                isLocked = u.IsLocked,
+                pwdLastSet = u.PasswordLastSet,
+                lastLogin = u.LastLogon,
+                isLocked = !u.IsEnabled,
                 lastSyncedAt = u.LastSyncedAt
             })
             .ToListAsync();

@@ -30,8 +30,8 @@ public sealed class AgHaritaController(MerkezKontrol.Server.Data.MerkezKontrolDb
     private string? Kullanici => User.Identity?.Name;
     private CancellationToken Ct => HttpContext.RequestAborted;
 
-    private IActionResult Red(string mesaj) => StatusCode(StatusCodes.Status403Forbidden, new AcKutusu<string?>(mesaj));
-    private IActionResult Hata(string mesaj) => BadRequest(new AcKutusu<string?>(mesaj));
+    private IActionResult Red(string mesaj) => StatusCode(StatusCodes.Status403Forbidden, new ApiResponse<string?>(mesaj));
+    private IActionResult Hata(string mesaj) => BadRequest(new ApiResponse<string?>(mesaj));
 
     /// <summary>Tek bir ağ aygıtının paneli.</summary>
     [HttpGet("panel")]
@@ -44,7 +44,7 @@ public sealed class AgHaritaController(MerkezKontrol.Server.Data.MerkezKontrolDb
         // A missing ip is treated as an empty string, which gives 404 rather than a null argument.
         var panel = servis.Panel(veri, ip ?? "", servis.Cozucu(veri, ajanlar));
         return panel is null
-            ? NotFound(new AcKutusu<string?>("Switch bulunamadı ya da erişim kapsamınızda değil."))
+            ? NotFound(new ApiResponse<string?>("Switch bulunamadı ya da erişim kapsamınızda değil."))
             : Ok(panel);
     }
 
@@ -222,7 +222,7 @@ public sealed class AgHaritaController(MerkezKontrol.Server.Data.MerkezKontrolDb
         var satirlar = await db.AgHaritaKonumlari.Where(k => silinecek.Contains(k.Anahtar)).ToListAsync(Ct);
         db.AgHaritaKonumlari.RemoveRange(satirlar);
         await db.SaveChangesAsync(Ct);
-        return Ok(new SilmeSonucu<int>(satirlar.Count));
+        return Ok(new ApiResponse<int>(satirlar.Count));
     }
 
     /// <summary>Bir ağ cihazına harita grubu ata (boş bırakınca grup

@@ -35,7 +35,7 @@ public sealed class AgYedekController : ControllerBase
     /// </summary>
     private string Kim => User.Identity?.Name ?? "";
     private CancellationToken Ct => HttpContext.RequestAborted;
-    private IActionResult Yasak() => StatusCode(403, new ApiCevap<string>("Bu cihaz erişim kapsamınızda değil."));
+    private IActionResult Yasak() => StatusCode(403, new ApiResponse<string>("Bu cihaz erişim kapsamınızda değil."));
 
     /// <summary>Ağ-cihazı IP'si kullanıcının kapsamındaysa (ya da kullanıcı tesis kısıtı taşımıyorsa) true.</summary>
     private async Task<(bool Izinli, string Ad)> KapsamdaMiAsync(string ip)
@@ -71,7 +71,7 @@ public sealed class AgYedekController : ControllerBase
             .Select(y => new SurumDto(y.Id, y.Zaman, y.Alan, y.Boyut, y.Satir, y.Eklenen, y.Silinen, y.Komut))
             .ToListAsync(Ct);
 
-        var komutlar = AgYapilandirmaOkuyucu.Adaylar.Select(k => new { k.Aciklama, k.Komut });
+        var komutlar = AgYapilandirmaOkuyucu.Adaylar.Select(k => new { Aciklama = k.cihaz, Komut = k.deyim });
         return Ok(new
         {
             ip, ad,
@@ -114,21 +114,21 @@ public sealed class AgYedekController : ControllerBase
 
         var kullanici = (i.Kullanici ?? "").Trim();
         if (kullanici.Length > 128 || kullanici.Length == 0 || kullanici.Any(char.IsControl))
-            return BadRequest(new ApiCevap<string>("SSH kullanıcı adını yazın."));
+            return BadRequest(new ApiResponse<string>("SSH kullanıcı adını yazın."));
         if (i.Port is < 1 or > 65535)
-            return BadRequest(new ApiCevap<string>("Port 1-65535 arasında olmalı."));
+            return BadRequest(new ApiResponse<string>("Port 1-65535 arasında olmalı."));
         var komut = (i.Komut ?? "").Trim();
         // An empty command is allowed. Anything else must exactly match, after trimming, one of
         // the commands in Adaylar, so free-form commands cannot be saved.
-        if (komut.Length > 0 && !AgYapilandirmaOkuyucu.Adaylar.Any(k => k.Komut == komut))
-            return BadRequest(new ApiCevap<string>("Komut listedeki seçeneklerden biri olmalı."));
+        if (komut.Length > 0 && !AgYapilandirmaOkuyucu.Adaylar.Any(k => k.deyim == komut))
+            return BadRequest(new ApiResponse<string>("Komut listedeki seçeneklerden biri olmalı."));
 
         var e = await _db.AgYedekAyarlari.FirstOrDefaultAsync(x => x.DeviceIp == ip, Ct);
         if (e == null)
         {
             // A new record must come with a password. For an existing record, an empty password
             // keeps the stored encrypted one.
-            if (string.IsNullOrEmpty(i.Sifre)) return BadRequest(new ApiCevap<string>("SSH parolasını yazın."));
+            if (string.IsNullOrEmpty(i.Sifre)) return BadRequest(new ApiResponse<string>("SSH parolasını yazın."));
             e = new AgYedekAyariEntity { DeviceIp = ip };
             _db.AgYedekAyarlari.Add(e);
         }
@@ -141,7 +141,7 @@ public sealed class AgYedekController : ControllerBase
         {
             // The 200-character limit applies to the plain text before Protect, not to the stored
             // form.
-            if (i.Sifre.Length > 200) return BadRequest(new ApiCevap<string>("Parola çok uzun."));
+            if (i.Sifre.Length > 200) return BadRequest(new ApiResponse<string>("Parola çok uzun."));
             e.Sifre = _sir.Protect(i.Sifre);
         }
         e.Port = i.Port;
@@ -183,7 +183,7 @@ public sealed class AgYedekController : ControllerBase
         // The id is looked up before the scope check, and scope is judged by the IP stored on the
         // backup, not by anything in the request. An unknown id gives 404 before any scope check.
         var hedef = await _db.AgYapilandirmaYedekleri.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, Ct);
-        if (hedef == null) return NotFound(new ApiCevap<string>("Yedek bulunamadı."));
+        if (hedef == null) return NotFound(new ApiResponse<string>("Yedek bulunamadı."));
         var (izinli, ad) = await KapsamdaMiAsync(hedef.DeviceIp);
         if (!izinli) return Yasak();
 
@@ -225,7 +225,7 @@ public sealed class AgYedekController : ControllerBase
     {
         // As in Icerik, scope comes from the stored DeviceIp of the backup.
         var e = await _db.AgYapilandirmaYedekleri.FirstOrDefaultAsync(x => x.Id == id, Ct);
-        if (e == null) return NotFound(new ApiCevap<string>("Yedek bulunamadı."));
+        if (e == null) return NotFound(new ApiResponse<string>("Yedek bulunamadı."));
         var (izinli, ad) = await KapsamdaMiAsync(e.DeviceIp);
         if (!izinli) return Yasak();
         _db.AgYapilandirmaYedekleri.Remove(e);

@@ -72,7 +72,7 @@ public sealed partial class AgentsController : ControllerBase
         if (izinli == null) return true;
         // A restricted caller with no MAC given is always out of scope.
         if (string.IsNullOrWhiteSpace(macAddress)) return false;
-        var aranan = MacNorm(macAddress);
+        var aranan = MacNormalize(macAddress);
         // Every agent with a non-empty MAC is loaded and compared in memory, because MacNorm runs
         // in C# and cannot be translated into SQL.
         var ag = await _db.Agents.AsNoTracking()
@@ -80,7 +80,7 @@ public sealed partial class AgentsController : ControllerBase
             .Select(a => new { a.AgentId, a.MacAddress })
             .ToListAsync(HttpContext.RequestAborted);
         // Only the first agent whose normalized MAC matches is checked against the allowed list.
-        var agentId = ag.FirstOrDefault(a => MacNorm(a.MacAddress) == aranan)?.AgentId;
+        var agentId = ag.FirstOrDefault(a => MacNormalize(a.MacAddress) == aranan)?.AgentId;
         return agentId != null && izinli.Contains(agentId);
     }
 }

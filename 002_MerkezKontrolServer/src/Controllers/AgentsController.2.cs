@@ -39,7 +39,7 @@ public sealed partial class AgentsController : ControllerBase
 
         if (!SunucuAdresiGecerliMi(effectiveUrl))
         {
-            return BadRequest(new ApiResult<string>("Gecersiz sunucu adresi."));
+            return BadRequest(new ApiResponse<string>("Gecersiz sunucu adresi."));
         }
 
         // The shared key is fetched even when a facility is given. It is the fallback and must
@@ -47,7 +47,7 @@ public sealed partial class AgentsController : ControllerBase
         var ortakAnahtar = await AuthSeedService.GetAgentSecretAsync(_db);
         if (string.IsNullOrWhiteSpace(ortakAnahtar))
         {
-            return StatusCode(500, new ApiResult<string>("Ajan anahtari olusturulamadi. Sunucu logunu kontrol edin."));
+            return StatusCode(500, new ApiResponse<string>("Ajan anahtari olusturulamadi. Sunucu logunu kontrol edin."));
         }
 
         // Pakete gömülecek anahtar: tesisin kendi kayıt anahtarı, yoksa ortak ajan anahtarı
@@ -55,7 +55,7 @@ public sealed partial class AgentsController : ControllerBase
         // A refusal for a scoped user is answered with 403 and no package.
         if (izinHatasi is not null)
         {
-            return StatusCode(403, new ApiResult<string>(izinHatasi));
+            return StatusCode(403, new ApiResponse<string>(izinHatasi));
         }
         // From here on the variable holds the key chosen for this package: the facility's own
         // enrolment key or the shared one. The appsettings Secret below takes it.

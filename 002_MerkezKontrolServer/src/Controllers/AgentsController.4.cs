@@ -153,7 +153,7 @@ public sealed partial class AgentsController : ControllerBase
     {
         // The scope check runs before any MAC parsing, so an out-of-scope address gets 403 even
         // when it is malformed.
-        if (!await MacKapsamdaMiAsync(kapsam, request.MacAddress))
+        if (!await KapsamdaMi(kapsam, request.MacAddress))
             return StatusCode(403, new { message = "Bu bilgisayar erişim kapsamınızda değil." });
 
         try
@@ -182,7 +182,7 @@ public sealed partial class AgentsController : ControllerBase
         int kapsamDisi = 0;
         foreach (var mac in request.MacAddresses)
         {
-            if (await MacKapsamdaMiAsync(kapsam, mac)) izinliMacler.Add(mac);
+            if (await KapsamdaMi(kapsam, mac)) izinliMacler.Add(mac);
             else kapsamDisi++;
         }
 

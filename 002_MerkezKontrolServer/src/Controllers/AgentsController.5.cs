@@ -67,31 +67,13 @@ public sealed partial class AgentsController : ControllerBase
 
         // The target name falls back to agentId when no machine name was recorded.
         await islemLog.YazAsync(
-            islem: "bilgisayar.sil",
-            hedefTip: "Bilgisayar",
+            eylem: "bilgisayar.sil",
+            kume: "Bilgisayar",
             hedefAd: machineName ?? agentId,
-            detay: $"Bilgisayar kaydı ve geçmişi silindi (ajan {agentId})",
-            sonucKod: "ok",
+            ayrinti: $"Bilgisayar kaydı ve geçmişi silindi (ajan {agentId})",
+            sonuc: "ok",
             ct: HttpContext.RequestAborted);
 
         return Ok(new { message = $"{silindiMi} başarıyla silindi." });
-    }
-
-    /// <summary>Tüm agent'ların listesi.</summary>
-    [HttpGet]
-    public async Task<IActionResult> GetAgents(
-        [FromServices] KapsamServisi kapsam)
-    {
-        var izinli = await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
-
-        var agentsQuery = _db.Agents.AsQueryable();
-        // Same scope rule as the delete endpoint: with a non-null allow-list, agents without a
-        // FacilityId are never listed.
-        if (izinli != null) agentsQuery = agentsQuery.Where(a => a.FacilityId != null && izinli.Contains(a.FacilityId.Value));
-
-        var agents = await agentsQuery
-            .Select(a => new { a.AgentId, a.MachineName, a.IpAddress })
-            .ToListAsync(HttpContext.RequestAborted);
-        return Ok(agents);
     }
 }

@@ -2,6 +2,7 @@ using MerkezKontrol.Server.Data;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Caching.Memory;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 

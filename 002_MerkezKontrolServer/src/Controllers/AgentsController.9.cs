@@ -80,15 +80,15 @@ public sealed partial class AgentsController : ControllerBase
         var q = _db.AgentUpdateLogs.AsQueryable();
         // Multi-tenant: agents tablosundan target tesis geldiği için join gerek
         if (tesisler is not null)
-            q = q.Where(l => _db.AgentInventoryLatest.Any(a => a.AgentId == l.AgentId && a.FacilityId != null && tesisler.Contains(a.FacilityId.Value)));
+            q = q.Where(l => _db.Agents.Any(a => a.AgentId == l.AgentId && a.FacilityId != null && tesisler.Contains(a.FacilityId.Value)));
         // The agent filter narrows within the site scope. It never widens it.
         if (!string.IsNullOrEmpty(agentId)) q = q.Where(l => l.AgentId == agentId);
         if (!string.IsNullOrEmpty(search))
         {
             q = q.Where(l =>
                 l.AgentId.Contains(search) ||
-                l.Appname.Contains(search) ||
-                l.Facility.Contains(search) ||
+                l.MachineName.Contains(search) ||
+                l.Message.Contains(search) ||
                 l.OldVersion.Contains(search) ||
                 l.NewVersion.Contains(search));
         }
@@ -99,8 +99,8 @@ public sealed partial class AgentsController : ControllerBase
             // "success" / "failed" kısayolları
             q = status switch
             {
-                "success" => q.Where(l => l.Success),
-                "failed"  => q.Where(l => !l.Success),
+                "success" => q.Where(l => l.Status == "Success"),
+                "failed"  => q.Where(l => l.Status == "Failed"),
                 _         => q,
             };
         }
@@ -110,7 +110,7 @@ public sealed partial class AgentsController : ControllerBase
         var total = await q.CountAsync();
         // Page 3 with size 50 skips 100 rows, newest first.
         var rows = await q
-            .OrderByDescending(l => l.PerformedAt)
+            .OrderByDescending(l => l.CreatedAt)
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
             .Select(l => new
@@ -119,12 +119,12 @@ public sealed partial class AgentsController : ControllerBase
                 agentId = l.AgentId,
                 // DB'deki snake/camel karışık kolon adlarını UI'ın bilfiili
                 // beklediği camelCase'e kanalla.
-                applicationName = l.Appname,
-                status = l.Success ? "success" : "failed",
-                errorMessage = l.ErrorMessage,
+                applicationName = l.MachineName,
+                status = l.Status,
+                errorMessage = l.Message,
                 oldVersion = l.OldVersion,
                 newVersion = l.NewVersion,
-                performedAt = l.PerformedAt,
+                performedAt = l.CreatedAt,
             })
             .ToListAsync();
         // Page and pageSize are echoed as received.

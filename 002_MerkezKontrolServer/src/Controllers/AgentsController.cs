@@ -2,11 +2,11 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Security;
 using MerkezKontrol.Server.Services;
-using MerkezKontrol.Server.Helpers;
 using MerkezKontrol.Shared.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
 using System.DirectoryServices.AccountManagement;
 
 namespace MerkezKontrol.Server.Controllers;
@@ -26,29 +26,6 @@ public sealed partial class AgentsController : ControllerBase
         _db = db;
         _config = config;
         _adUserSync = adUserSync;
-    }
-
-    [HttpGet]
-    public async Task<IActionResult> GetAll(
-        [FromServices] AgentSessionManager sessions,
-        [FromServices] KapsamServisi kapsam)
-    {
-        var scopedQuery = kapsam.ApplyToAgentQuery(_db.Agents);
-        var agents = await scopedQuery.ToListAsync();
-        foreach (var a in agents)
-            a.IsReallyOnline = sessions.IsOnline(a.AgentId);
-        return Ok(agents);
-    }
-
-    /// <summary>
-    /// Kritik bilgisayar izleme durumu — bilgisayar başına.
-    /// </summary>
-    [HttpGet("{agentId}/kritik-izleme")]
-    public async Task<IActionResult> KritikIzlemeDurumu(string agentId)
-    {
-        var agent = await _db.Agents.FirstOrDefaultAsync(x => x.AgentId == agentId, HttpContext.RequestAborted);
-        if (agent == null) return NotFound(new { message = "Bilgisayar bulunamadı." });
-        return Ok(new { acik = agent.KritikIzleme });
     }
 
     /// <summary>
@@ -110,28 +87,13 @@ public sealed partial class AgentsController : ControllerBase
         return agent is not null ? Ok(agent) : NotFound();
     }
 
-    [HttpGet("deployment-logs")]
-    public async Task<IActionResult> GetDeploymentLogs([FromQuery] int count = 100, [FromServices] KapsamServisi kapsam = null)
-    {
-        var agentIds = kapsam is null ? null : await kapsam.AllowedAgentIdsAsync();
-        var agentIdsSet = agentIds is not null ? new HashSet<string>(agentIds, StringComparer.OrdinalIgnoreCase) : null;
-
-        var query = _db.DeploymentLogs.OrderByDescending(l => l.Timestamp);
-        var logs = await query.ToListAsync();
-
-        if (agentIdsSet is not null)
-            logs = logs.Where(l => agentIdsSet.Contains(l.AgentId)).ToList();
-
-        return Ok(logs.Take(count).ToList());
-    }
-
     /// <summary>
     /// Uzak masaüstü oturumları — kim, hangi bilgisayara ne zaman bağlandı.
     /// </summary>
     [HttpGet("remote-sessions")]
     public async Task<IActionResult> GetRemoteSessions([FromQuery] int count = 100, [FromServices] KapsamServisi kapsam = null)
     {
-        var agentIds = kapsam is null ? null : await kapsam.AllowedAgentIdsAsync();
+        var agentIds = kapsam is null ? null : await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
         var agentIdsSet = agentIds is not null ? new HashSet<string>(agentIds, StringComparer.OrdinalIgnoreCase) : null;
 
         var query = _db.RemoteSessions.OrderByDescending(s => s.StartedAt);
@@ -149,7 +111,8 @@ public sealed partial class AgentsController : ControllerBase
     [HttpGet("kunye-map")]
     public async Task<IActionResult> GetKunyeMap([FromServices] KapsamServisi kapsam)
     {
-        var scoped = kapsam.ApplyToAgentQuery(_db.Agents);
+        var izinli = await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        var scoped = izinli is null ? _db.Agents : _db.Agents.Where(a => izinli.Contains(a.AgentId));
         var agents = await scoped
             .Select(a => new
             {
@@ -159,7 +122,7 @@ public sealed partial class AgentsController : ControllerBase
                 a.MacAddress,
                 a.AgentVersion,
                 a.DomainName,
-                a.IsOnline,
+                IsOnline = a.Status != (int)AgentStatus.Offline,
                 a.LastSeen,
                 a.IsMaintenance,
                 a.KunyeNo,
@@ -177,7 +140,8 @@ public sealed partial class AgentsController : ControllerBase
     [HttpGet("adres-defteri")]
     public async Task<IActionResult> GetAdresDefteri([FromServices] KapsamServisi kapsam)
     {
-        var scoped = kapsam.ApplyToAgentQuery(_db.Agents);
+        var izinli = await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        var scoped = izinli is null ? _db.Agents : _db.Agents.Where(a => izinli.Contains(a.AgentId));
         var bilgisayarlar = await scoped
             .Select(a => new
             {
@@ -187,7 +151,7 @@ public sealed partial class AgentsController : ControllerBase
                 a.MacAddress,
                 a.AgentVersion,
                 a.DomainName,
-                a.IsOnline,
+                IsOnline = a.Status != (int)AgentStatus.Offline,
                 a.LastSeen,
                 a.IsMaintenance
             })
@@ -275,18 +239,11 @@ public sealed partial class AgentsController : ControllerBase
     [HttpGet("inventory-users")]
     public async Task<IActionResult> GetInventoryUsers([FromServices] KapsamServisi kapsam)
     {
-        var scoped = kapsam.ApplyToInventoryQuery(_db.HardwareInventories);
-        var envanter = await scoped
-            .Join(_db.AdUsers.Where(u => !u.IsDisabled), h => h.Username, u => u.Username, (h, u) => h)
-            .GroupBy(x => new { x.Username, x.FullName })
-            .Select(g => new
-            {
-                username = g.Key.Username,
-                fullName = g.Key.FullName,
-                count = g.Count()
-            })
-            .OrderByDescending(x => x.count)
-            .ToListAsync();
+        var izinli = await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        var scoped = izinli is null ? _db.Agents : _db.Agents.Where(a => izinli.Contains(a.AgentId));
+        // Ajan kimliği → oturum açmış kullanıcı (envanterde kullanıcı boşsa panel bununla doldurur).
+        var envanter = await scoped.Where(a => a.ActiveUser != "")
+            .ToDictionaryAsync(a => a.AgentId, a => a.ActiveUser, HttpContext.RequestAborted);
         return Ok(envanter);
     }
 
@@ -296,8 +253,9 @@ public sealed partial class AgentsController : ControllerBase
         [FromServices] Microsoft.Extensions.Caching.Memory.IMemoryCache cache,
         [FromServices] KapsamServisi kapsam)
     {
-        var activeIds = await IstemciKimlikHelper.AktifAgentIdleriAsync(_db, kapsam, HttpContext.RequestAborted);
-        var query = _db.Agents.Where(a => activeIds.Contains(a.AgentId));
+        var activeIds = await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        var query = _db.Agents.Where(a => a.IsActive);
+        if (activeIds is not null) query = query.Where(a => activeIds.Contains(a.AgentId));
         var activeAgents = await query.Select(a => a.AgentId).ToListAsync();
 
         if (activeAgents.Count == 0) return Ok(new Dictionary<string, object>());
@@ -355,10 +313,14 @@ public sealed partial class AgentsController : ControllerBase
         [FromQuery] string? ara = null,
         [FromQuery] int limit = 300)
     {
-        var login = gun == 30
-            ? "last-30-days"
-            : $"last-{Math.Max(1, gun)}-days";
-        return await YazilimGovde.YazilimDegisiklikleriGovdesi(_db, kapsam, HttpContext.RequestAborted, login, ara, limit);
+        var sinir = DateTimeOffset.UtcNow.AddDays(-Math.Max(1, gun));
+        var izinli = await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        var q = _db.YazilimDegisiklikleri.AsNoTracking().Where(d => d.CreatedAt >= sinir);
+        if (izinli is not null) q = q.Where(d => d.FacilityId != null && izinli.Contains(d.FacilityId.Value));
+        if (!string.IsNullOrWhiteSpace(ara)) q = q.Where(d => d.YazilimAdi.Contains(ara) || d.MachineName.Contains(ara));
+        return Ok(await q.OrderByDescending(d => d.CreatedAt).Take(Math.Clamp(limit, 1, 5000))
+            .Select(d => new { d.AgentId, d.MachineName, d.YazilimAdi, d.Surum, d.Islem, d.CreatedAt })
+            .ToListAsync(HttpContext.RequestAborted));
     }
 
     [HttpGet("{agentId}/installed-software-details")]
@@ -367,33 +329,18 @@ public sealed partial class AgentsController : ControllerBase
         var inv = await _db.HardwareInventories
             .FirstOrDefaultAsync(h => h.AgentId == agentId);
 
-        if (inv == null) return Ok(new List<InstalledSoftware>());
+        if (inv == null) return Ok(new List<InstalledSoftwareInfo>());
 
         try
         {
             var options = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             var data = System.Text.Json.JsonSerializer.Deserialize<MerkezKontrol.Shared.Models.HardwareInventory>(inv.InventoryJson, options);
-            return Ok(data?.InstalledSoftware ?? new List<InstalledSoftware>());
+            return Ok(data?.InstalledSoftware ?? new List<InstalledSoftwareInfo>());
         }
         catch
         {
-            return Ok(new List<InstalledSoftware>());
+            return Ok(new List<InstalledSoftwareInfo>());
         }
-    }
-
-    [HttpGet("{agentId}/installed-software")]
-    public async Task<IActionResult> GetInstalledSoftware(string agentId)
-    {
-        var inv = await _db.HardwareInventories
-            .FirstOrDefaultAsync(h => h.AgentId == agentId);
-        if (inv == null) return Ok(Array.Empty<string>());
-
-        try
-        {
-            var fromJson = System.Text.Json.JsonSerializer.Deserialize<HardwareInventory>(inv.InventoryJson);
-            return Ok(fromJson?.InstalledSoftware.Select(s => s.SoftwareName).ToList() ?? []);
-        }
-        catch { return Ok(Array.Empty<string>()); }
     }
 
     /// <summary>Bilgisayardaki kullanıcı oturumları</summary>
@@ -495,7 +442,7 @@ public sealed partial class AgentsController : ControllerBase
     {
         var query = _db.AgentUpdateLogs.AsQueryable();
 
-        var agentIds = kapsam is null ? null : await kapsam.AllowedAgentIdsAsync();
+        var agentIds = kapsam is null ? null : await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
         if (agentIds is not null)
             query = query.Where(l => agentIds.Contains(l.AgentId));
 
@@ -508,7 +455,7 @@ public sealed partial class AgentsController : ControllerBase
 
         var total = await query.CountAsync();
         var items = await query
-            .OrderByDescending(l => l.Timestamp)
+            .OrderByDescending(l => l.CreatedAt)
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
             .ToListAsync();

@@ -139,7 +139,7 @@ public sealed class AktifBaglantiController : ControllerBase
         // Bu bağlantının kimin olduğu: uzak ekran izleyicisi ya da dosya yöneticisi kaydından.
         var ben = User.Identity?.Name ?? "";
         var izleyici = _oturumlar.TumIzleyiciler()
-            .FirstOrDefault(x => x.AgentId == istek.AgentId && x.ConnectionId == istek.BaglantiId).Info;
+            .FirstOrDefault(x => x.AgentId == istek.AgentId && x.Viewer.ConnectionId == istek.BaglantiId).Viewer;
         var dosya = MeshBridgeHub.AktifDosyaErisimleri()
             .FirstOrDefault(d => d.AgentId == istek.AgentId && d.BaglantiId == istek.BaglantiId);
         // The user is taken from the viewer entry, then the file-manager record, then the hub's

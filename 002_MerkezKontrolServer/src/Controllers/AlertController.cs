@@ -165,13 +165,13 @@ public sealed class AlertController : ControllerBase
 
         if (!string.IsNullOrEmpty(metric))
             filtreli = metric is "critical" or "warning"
-                ? filtreli.Where(l => l.Severity == metric)
+                ? filtreli.Where(l => l.Metric == metric)
                 : metric == "action"
                     ? filtreli.Where(l => EF.Functions.Like(l.Message, "[Komut:%"))
                     : filtreli.Where(l => l.Metric == metric || l.Metric.StartsWith(metric + ":"));
 
         if (!string.IsNullOrEmpty(search))
-            filtreli = filtreli.Where(l => l.Message.Contains(search) || l.Title.Contains(search));
+            filtreli = filtreli.Where(l => l.Message.Contains(search) || l.MachineName.Contains(search));
 
         // The total counts every filtered row before paging, so the client can work out the page
         // count.

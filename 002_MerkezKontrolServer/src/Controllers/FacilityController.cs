@@ -324,7 +324,7 @@ public sealed class FacilityController : ControllerBase
         // Online means the agent has a live session in any status other than Offline. Agent IDs
         // are matched case-insensitively.
         HashSet<string> canli = _oturumlar.GetAll()
-            .Where(a => a.Status != ConnectionStatus.Offline)
+            .Where(a => a.Status != AgentStatus.Offline)
             .Select(a => a.AgentId).ToHashSet(StringComparer.OrdinalIgnoreCase);
         DateTimeOffset simdi = DateTimeOffset.UtcNow;
         // Açık talep sayıları tek sorguda tesise göre gruplanır.

@@ -226,10 +226,10 @@ public sealed class GuvenlikController : ControllerBase
         // count in the detail matches what the caller receives; a failure here ends the request
         // before any key is sent.
         await _islemLog.YazAsync(
-            aksiyon: "bitlocker.anahtar.goruntule",
-            hedefTur: "Bilgisayar", hedefId: agentId,
+            eylem: "bitlocker.anahtar.goruntule",
+            kume: "Bilgisayar", hedefAjanId: agentId,
             hedefAd: ajan.MachineName,
-            detay: $"{anahtarlar.Count} kurtarma anahtarı görüntülendi",
+            ayrinti: $"{anahtarlar.Count} kurtarma anahtarı görüntülendi",
             sonuc: "ok", ct: HttpContext.RequestAborted);
 
         // This is written as a warning so that key views are also visible in the application log,

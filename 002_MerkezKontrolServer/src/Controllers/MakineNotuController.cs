@@ -59,16 +59,16 @@ public sealed class MakineNotuController : ControllerBase
     [HttpPost("{agentId}")]
     public async Task<IActionResult> Ekle(string agentId, [FromBody] NotIstek istek)
     {
-        if (!await YazabilirMiAsync()) return StatusCode(403, new ApiYanit<string>("Not eklemek için makine üzerinde işlem yetkisi gerekir."));
+        if (!await YazabilirMiAsync()) return StatusCode(403, new ApiResponse<string>("Not eklemek için makine üzerinde işlem yetkisi gerekir."));
         // Trimming comes before the length checks, so whitespace-only text counts as empty and
         // surrounding spaces do not count toward the 4000 limit.
         var metin = (istek.NotMetni ?? "").Trim();
-        if (metin.Length == 0) return BadRequest(new ApiYanit<string>("Not boş olamaz."));
-        if (metin.Length > 4000) return BadRequest(new ApiYanit<string>("Not çok uzun (en fazla 4000 karakter)."));
+        if (metin.Length == 0) return BadRequest(new ApiResponse<string>("Not boş olamaz."));
+        if (metin.Length > 4000) return BadRequest(new ApiResponse<string>("Not çok uzun (en fazla 4000 karakter)."));
         // The agent's existence is checked before insert, so a note is never stored for an unknown
         // machine.
         if (!await _db.Agents.AnyAsync(a => a.AgentId == agentId, HttpContext.RequestAborted))
-            return NotFound(new ApiYanit<string>("Bilgisayar bulunamadı."));
+            return NotFound(new ApiResponse<string>("Bilgisayar bulunamadı."));
         var kayit = new MakineNotuEntity { AgentId = agentId, NotMetni = metin, HerkeseAcik = istek.HerkeseAcik, CreatedBy = Kullanici, CreatedAt = Saat.Simdi };
         _db.MakineNotlari.Add(kayit);
         await _db.SaveChangesAsync(HttpContext.RequestAborted);
@@ -88,7 +88,7 @@ public sealed class MakineNotuController : ControllerBase
         // comparison ignores case.
         if (!string.Equals(kayit.CreatedBy, Kullanici, StringComparison.OrdinalIgnoreCase)
             && !await _yetki.HasPermissionAsync(Kullanici, "agents.manage"))
-            return StatusCode(403, new ApiYanit<string>("Yalnızca kendi notunuzu silebilirsiniz."));
+            return StatusCode(403, new ApiResponse<string>("Yalnızca kendi notunuzu silebilirsiniz."));
         _db.MakineNotlari.Remove(kayit);
         await _db.SaveChangesAsync(HttpContext.RequestAborted);
         return Ok();

@@ -104,7 +104,7 @@ public sealed class MasaustuController : ControllerBase
         if (sablon is null || string.IsNullOrWhiteSpace(sablon.ArkaPlanDosya)) return NotFound();
 
         var yol = GuvenliYol(sablon.ArkaPlanDosya);
-        if (yol is null || !File.Exists(yol)) return NotFound();
+        if (yol is null || !System.IO.File.Exists(yol)) return NotFound();
 
         // Any extension other than .png or .bmp is served as JPEG, which covers both .jpg and
         // .jpeg.
@@ -246,7 +246,7 @@ public sealed class MasaustuController : ControllerBase
             var yol = GuvenliYol(dosya);
             // A failed delete is ignored. A leftover file does no harm, and the database change
             // has already been saved.
-            if (yol is not null) { try { File.Delete(yol); } catch { } }
+            if (yol is not null) { try { System.IO.File.Delete(yol); } catch { } }
         }
 
         await _politika.HaberVerAsync();
@@ -305,7 +305,7 @@ public sealed class MasaustuController : ControllerBase
         if (!string.IsNullOrWhiteSpace(eski) && eski != ad)
         {
             var eskiYol = GuvenliYol(eski);
-            if (eskiYol is not null) { try { File.Delete(eskiYol); } catch { } }
+            if (eskiYol is not null) { try { System.IO.File.Delete(eskiYol); } catch { } }
         }
 
         await _politika.HaberVerAsync();
@@ -325,7 +325,7 @@ public sealed class MasaustuController : ControllerBase
         if (izinli is not null && s.FacilityId is { } fid && !izinli.Contains(fid)) return Forbid();
 
         var yol = GuvenliYol(s.ArkaPlanDosya);
-        if (yol is null || !File.Exists(yol)) return NotFound();
+        if (yol is null || !System.IO.File.Exists(yol)) return NotFound();
 
         var tur = Path.GetExtension(yol).ToLowerInvariant() switch
         {

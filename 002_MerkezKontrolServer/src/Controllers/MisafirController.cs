@@ -63,7 +63,7 @@ public sealed partial class MisafirController : ControllerBase
         var ajan = await _db.Agents.AsNoTracking()
             .FirstOrDefaultAsync(a => a.AgentId == istek.AgentId, Ct);
         if (ajan is null)
-            return NotFound(new ApiHata<string>("Bilgisayar bulunamadı."));
+            return NotFound(new ApiResponse<string>("Bilgisayar bulunamadı."));
 
         // Kapsam kontrolü — izinli tesis dışındaki bilgisayar için bağlantı yok.
         var izinliTesisler = await _kapsam.IzinliTesislerAsync(User.Identity?.Name, Ct);
@@ -74,7 +74,7 @@ public sealed partial class MisafirController : ControllerBase
         {
             if (!ajan.FacilityId.HasValue || !izinliTesisler.Contains(ajan.FacilityId.Value))
                 return StatusCode(StatusCodes.Status403Forbidden,
-                    new ApiHata<string>("Bu bilgisayar erişim kapsamınızda değil."));
+                    new ApiResponse<string>("Bu bilgisayar erişim kapsamınızda değil."));
         }
 
         var sonuc = await _misafir.OlusturAsync(
@@ -82,7 +82,7 @@ public sealed partial class MisafirController : ControllerBase
             istek.SureDakika, istek.TekKullanim,
             User.Identity?.Name ?? "", Ip, Ct);
         if (!sonuc.Ok || sonuc.Kayit is null)
-            return BadRequest(new ApiHata<string>(sonuc.Hata));
+            return BadRequest(new ApiResponse<string>(sonuc.Hata));
 
         var kayit = sonuc.Kayit;
         await _log.YazAsync("misafir.olustur", "Misafir Bağlantısı", kayit.AgentId, kayit.MakineAdi,
@@ -125,7 +125,7 @@ public sealed partial class MisafirController : ControllerBase
     {
         var kayit = await _db.MisafirBaglantilari.AsNoTracking()
             .FirstOrDefaultAsync(m => m.Id == id, Ct);
-        if (kayit is null) return NotFound(new ApiHata<string>("Bağlantı bulunamadı."));
+        if (kayit is null) return NotFound(new ApiResponse<string>("Bağlantı bulunamadı."));
 
         var ajan = await _db.Agents.AsNoTracking()
             .FirstOrDefaultAsync(a => a.AgentId == kayit.AgentId, Ct);
@@ -135,7 +135,7 @@ public sealed partial class MisafirController : ControllerBase
         if (izinliTesisler is not null &&
             (!(ajan?.FacilityId.HasValue ?? false) || !izinliTesisler.Contains(ajan!.FacilityId!.Value)))
             return StatusCode(StatusCodes.Status403Forbidden,
-                new ApiHata<string>("Bu bilgisayar erişim kapsamınızda değil."));
+                new ApiResponse<string>("Bu bilgisayar erişim kapsamınızda değil."));
 
         var oldu = await _misafir.IptalAsync(id, User.Identity?.Name ?? "", Ct);
         // The log is written only when the service reports a change, so revoking an already
@@ -143,7 +143,7 @@ public sealed partial class MisafirController : ControllerBase
         if (oldu)
             await _log.YazAsync("misafir.iptal", "Misafir Bağlantısı", kayit.AgentId, kayit.MakineAdi,
                 $"Misafir bağlantısı iptal edildi ({kayit.MisafirAdi})", ct: Ct);
-        return Ok(new ApiSonuc<bool>(oldu));
+        return Ok(new ApiResponse<bool>(oldu));
     }
 
     /// <summary>Misafir token'ı doğrula — bilgi amaçlı (oturum açmaz).</summary>
@@ -171,7 +171,7 @@ public sealed partial class MisafirController : ControllerBase
     {
         var (kayit, hata) = await _misafir.DogrulaAsync(token, Ct);
         if (kayit is null)
-            return BadRequest(new ApiHata<string>(hata));
+            return BadRequest(new ApiResponse<string>(hata));
 
         var yetkiler = MisafirServisi.Yetkiler(kayit.Izinler);
 
@@ -239,7 +239,7 @@ public sealed partial class MisafirController : ControllerBase
     {
         var kullanici = User.Identity?.IsAuthenticated == true ? User.Identity.Name : null;
         if (MisafirServisi.KayitNo(kullanici) is not int id)
-            return Ok(new ApiSonuc<bool>(false));
+            return Ok(new ApiResponse<bool>(false));
 
         // The record is read before closing so the log entry can still name the guest and machine;
         // a missing record skips the log but still signs out.
@@ -258,7 +258,7 @@ public sealed partial class MisafirController : ControllerBase
                 " · " + (kayit.TekKullanim ? "bağlantı geçersiz" : "bağlantı yeniden kullanılabilir"),
                 ct: Ct, kullanici: MisafirServisi.KullaniciAdi(id), ip: Ip);
 
-        return Ok(new ApiSonuc<bool>(kapandi));
+        return Ok(new ApiResponse<bool>(kapandi));
     }
 
     private static MisafirDurumu Durum(MisafirBaglantiEntity k) =>

@@ -104,7 +104,7 @@ public sealed class ScheduledTaskController(IDbContextFactory<MerkezKontrolDbCon
         db.ScheduledTasks.Add(entity);
         await db.SaveChangesAsync();
         await islemLog.YazAsync("zamanlanmis-gorev.ekle", "Sistem", null, entity.Name, $"{entity.CommandType}: {entity.Command} ({entity.ScheduleType})",
-            null, "Hedef=" + entity.TargetAgents + " Komut=" + entity.Command, cancellationToken: HttpContext.RequestAborted);
+            null, "Hedef=" + entity.TargetAgents + " Komut=" + entity.Command, ct: HttpContext.RequestAborted);
         return Ok(entity);
     }
 
@@ -129,7 +129,7 @@ public sealed class ScheduledTaskController(IDbContextFactory<MerkezKontrolDbCon
         }
         await db.SaveChangesAsync();
         await islemLog.YazAsync("zamanlanmis-gorev.ac-kapa", "Sistem", null, task.Name, task.IsEnabled ? "Görev açıldı" : "Görev kapatıldı",
-            (!task.IsEnabled).ToString(), task.IsEnabled.ToString(), cancellationToken: HttpContext.RequestAborted);
+            (!task.IsEnabled).ToString(), task.IsEnabled.ToString(), ct: HttpContext.RequestAborted);
         return Ok(task);
     }
 
@@ -146,7 +146,7 @@ public sealed class ScheduledTaskController(IDbContextFactory<MerkezKontrolDbCon
         db.ScheduledTasks.Remove(task);
         await db.SaveChangesAsync();
         await islemLog.YazAsync("zamanlanmis-gorev.sil", "Sistem", null, task.Name, "Zamanlanmış görev silindi",
-            $"{task.CommandType}: {task.Command} ({task.ScheduleType})", null, cancellationToken: HttpContext.RequestAborted);
+            $"{task.CommandType}: {task.Command} ({task.ScheduleType})", null, ct: HttpContext.RequestAborted);
         return Ok();
     }
 

@@ -105,7 +105,7 @@ public sealed class SessionLogController : ControllerBase
         // Any site restriction blocks this action, because the cleanup below touches every site
         // and must not reach sites the operator cannot see.
         if (izinliTesisler != null)
-            return StatusCode(403, new ApiResult<string>("Bu işlem yalnızca sınırsız yetkili bir yönetici tarafından yapılabilir."));
+            return StatusCode(403, new ApiResponse<string>("Bu işlem yalnızca sınırsız yetkili bir yönetici tarafından yapılabilir."));
 
         await using var db = await _dbFactory.CreateDbContextAsync();
 

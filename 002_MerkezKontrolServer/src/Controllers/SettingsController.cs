@@ -619,7 +619,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> GetDhcpAlerts([FromQuery] int page = 1, [FromQuery] int pageSize = 20, [FromQuery] string? search = null)
     {
         var query = _db.Set<DhcpAlertEntity>()
-            .OrderByDescending(a => a.CreatedAt)
+            .OrderByDescending(a => a.DetectedAt)
             .AsQueryable();
         // The total is counted before paging so the client can work out the page count; the search
         // parameter is not applied to the query.
@@ -627,7 +627,7 @@ public sealed class SettingsController : ControllerBase
         var items = await query
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
-            .Select(a => new { a.Id, a.Kind, a.DhcpServerIp, a.CreatedAt, a.PcapValidated, a.Details, a.KanitlanmamisSebep, a.AdapterDescription })
+            .Select(a => new { a.Id, a.DetectedAt, a.ServerIp, a.MacAddress, a.SwitchName, a.SwitchPort, a.Message, a.SmsSent })
             .ToListAsync();
         return Ok(new { Total = total, Items = items });
     }

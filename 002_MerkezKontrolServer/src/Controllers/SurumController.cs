@@ -49,7 +49,7 @@ public sealed class SurumController : ControllerBase
         // are skipped, so a later downloadable release can still be picked.
         var not = _surum.Simdiki.Yeniler.FirstOrDefault(s => s.Indir != null);
         // Covers both an empty release list and a list where no entry has a download.
-        if (not?.Indir == null) return BadRequest(new ApiHata<string>("İndirilebilecek yeni bir sürüm yok."));
+        if (not?.Indir == null) return BadRequest(new ApiResponse<string>("İndirilebilecek yeni bir sürüm yok."));
         // The download runs in the background, so this returns the starting state at once;
         // progress is read from indir-durum.
         return Ok(_indirme.Baslat(not.Surum, not.Indir));
@@ -67,7 +67,7 @@ public sealed class SurumController : ControllerBase
         // Both checks are needed: the stage must read "hazir" and the file must still exist on
         // disk, since a ready stage alone does not prove the file is there.
         if (d.Asama != "hazir" || !System.IO.File.Exists(d.Yol))
-            return NotFound(new ApiHata<string>("Kurulum programı henüz hazır değil."));
+            return NotFound(new ApiResponse<string>("Kurulum programı henüz hazır değil."));
 
         // The audit entry is written before the file is sent, so an aborted transfer is still
         // logged as a download.

@@ -27,7 +27,7 @@ namespace MerkezKontrol.Server.Controllers
                 // and blank or null means no mail.
                 if (adres.Length == 0 || !adres.Contains('@')) return;
 
-                var ayar = await fcm.AppSettings.FindAsync(["TalepSahibiBildirim"], HttpContext.RequestAborted);
+                var ayar = await _db.AppSettings.FindAsync(["TalepSahibiBildirim"], HttpContext.RequestAborted);
                 // Any value other than "true", ignoring case, turns requester mail off, and so
                 // does a missing setting row.
                 if (ayar == null || !ayar.Value.Equals("true", StringComparison.OrdinalIgnoreCase)) return;
@@ -36,7 +36,7 @@ namespace MerkezKontrol.Server.Controllers
                 {
                     var tesisId = talep.FacilityId.Value;
                     // null (hiç ayarlanmamış) açık sayılır; yalnız false (açıkça kapatılmış) engeller.
-                    var yayindaMi = await fcm.Facilities.AsNoTracking()
+                    var yayindaMi = await _db.Facilities.AsNoTracking()
                         .Where(f => f.Id == tesisId)
                         .Select(f => f.TalepGeriBildirim)
                         .FirstOrDefaultAsync(HttpContext.RequestAborted);
@@ -72,11 +72,11 @@ namespace MerkezKontrol.Server.Controllers
                 else
                     return;
 
-                await fcq.SendAsync(new List<string> { adres }, konu, govde, "Talep", html: true);
+                await _eposta.SendAsync(new List<string> { adres }, konu, govde, "Talep");
             }
             catch (Exception ex)
             {
-                fct.LogWarning(ex, "[TALEP] Talep sahibine bildirim gönderilemedi: {No}", talep.No);
+                _log.LogWarning(ex, "[TALEP] Talep sahibine bildirim gönderilemedi: {No}", talep.No);
             }
         }
 
@@ -87,12 +87,12 @@ namespace MerkezKontrol.Server.Controllers
             // SMS also skips all e-mail.
             try
             {
-                var ayar = await fcm.AppSettings.FindAsync(["TalepBildirimAcik"], HttpContext.RequestAborted);
+                var ayar = await _db.AppSettings.FindAsync(["TalepBildirimAcik"], HttpContext.RequestAborted);
                 // Only the exact lowercase string "true" enables staff notifications; "True" or "
                 // true" disables them, unlike the requester setting, which ignores case.
                 if (ayar?.Value != "true") return;
 
-                var nobetciler = await fcr.SuAnNobettekilerAsync(talep.FacilityId, HttpContext.RequestAborted);
+                var nobetciler = await _nobet.SuAnNobettekilerAsync(talep.FacilityId, HttpContext.RequestAborted);
 
                 // Acil ve Yüksek öncelikte nöbetçilere anında SMS gider.
                 bool anindaBildirimVar = talep.Priority is "Acil" or "Yüksek";
@@ -102,20 +102,20 @@ namespace MerkezKontrol.Server.Controllers
                 {
                     var nobetciTelleri = NobetServisi.Telefonlar(nobetciler);
                     if (nobetciTelleri.Count > 0)
-                        await fcs.GonderAsync(
+                        await _sms.GonderAsync(
                             nobetciTelleri,
                             $"Merkez Kontrol {talep.Priority} talep {talep.No}: {talep.Title} ({talep.MachineName})",
                             "talep",
                             HttpContext.RequestAborted);
                 }
 
-                var mail = await fcq.GetMailSettingsAsync();
+                var mail = await _eposta.GetMailSettingsAsync();
                 // Without a mail host nothing more is sent, but any SMS above has already gone
                 // out.
                 if (string.IsNullOrEmpty(mail.Host)) return;
 
                 // E-posta hedefleri: tesisin alıcıları + üstlenen kullanıcı + nöbetçiler
-                var hedef = await fcp.AlicilarAsync(
+                var hedef = await _tesisBildirim.AlicilarAsync(
                     string.IsNullOrWhiteSpace(talep.AgentId) ? null : talep.AgentId,
                     HttpContext.RequestAborted);
                 var adresler = hedef.Adresler.ToList();
@@ -123,7 +123,7 @@ namespace MerkezKontrol.Server.Controllers
                 // Talebin üstlendiği kullanıcının kendi e-postası da eklenir (varsa)
                 if (!string.IsNullOrWhiteSpace(talep.AssignedTo))
                 {
-                    var kendiEmail = await fcm.AppUsers.AsNoTracking()
+                    var kendiEmail = await _db.AppUsers.AsNoTracking()
                         .Where(u => u.Username == talep.AssignedTo && u.Email != "")
                         .Select(u => u.Email)
                         .FirstOrDefaultAsync(HttpContext.RequestAborted);
@@ -159,11 +159,11 @@ namespace MerkezKontrol.Server.Controllers
   <p style='white-space:pre-wrap; font-size:13px; color:#374151;'>{WebUtility.HtmlEncode(talep.Description)}</p>
   {(string.IsNullOrWhiteSpace(talep.Resolution) ? "" : "<p style='font-size:13px;'><b>Çözüm:</b> " + WebUtility.HtmlEncode(talep.Resolution) + "</p>")}
 </div>";
-                await fcq.SendAsync(adresler, TesisBildirimServisi.Konu(tesis, $"{olay}: {talep.No} — {talep.Title}"), govde, "Talep", html: true);
+                await _eposta.SendAsync(adresler, TesisBildirimServisi.Konu(tesis, $"{olay}: {talep.No} — {talep.Title}"), govde, "Talep");
             }
             catch (Exception ex)
             {
-                fct.LogWarning(ex, "[TALEP] Bildirim gönderilemedi: {No}", talep.No);
+                _log.LogWarning(ex, "[TALEP] Bildirim gönderilemedi: {No}", talep.No);
             }
         }
 
@@ -193,7 +193,7 @@ namespace MerkezKontrol.Server.Controllers
         {
             // All SLA settings are fetched in one query rather than one per priority.
             var anahtarlar = SlaAyarlari.Values.Select(v => v.Key).ToList();
-            var kayitli = await fcm.AppSettings.AsNoTracking()
+            var kayitli = await _db.AppSettings.AsNoTracking()
                 .Where(s => anahtarlar.Contains(s.Key))
                 .ToDictionaryAsync(s => s.Key, s => s.Value, HttpContext.RequestAborted);
 

@@ -6,12 +6,6 @@ public sealed partial class TalepController : ControllerBase
 {
     public partial record GuncelleIstek
     {
-        public string? Resolution { get; init; }
-        public int? FacilityId { get; init; }
-        public string? Requester { get; init; }
-        public string? RequesterPhone { get; init; }
-        public string? RequesterEmail { get; init; }
-
         /// <summary>
         /// Callers deconstruct by position, and almost every slot is string?, so reordering or
         /// inserting a parameter would silently move values between fields without a compile error.
@@ -21,7 +15,7 @@ public sealed partial class TalepController : ControllerBase
             out string? Resolution, out int? FacilityId, out string? Requester,
             out string? RequesterPhone, out string? RequesterEmail)
         {
-            // Title through AssignedTo are declared in another part of this partial record.
+            // All eleven properties are declared in another part of this partial record.
             Title = this.Title;
             Description = this.Description;
             Category = this.Category;

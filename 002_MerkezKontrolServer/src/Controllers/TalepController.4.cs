@@ -12,7 +12,7 @@ public sealed partial class TalepController : ControllerBase
     {
         // Sorting before Take keeps the newest hundred rather than an arbitrary hundred, and the
         // projection reads only the listed columns.
-        var liste = await db.Talepler.AsNoTracking()
+        var liste = await _db.Talepler.AsNoTracking()
             .Where(t => t.AgentId == agentId)
             .OrderByDescending(t => t.CreatedAt).Take(100)
             .Select(t => new { t.Id, t.No, t.Title, t.Category, t.Priority, t.Status, t.AssignedTo, t.CreatedAt, t.ClosedAt, t.Resolution })
@@ -26,7 +26,7 @@ public sealed partial class TalepController : ControllerBase
     [HttpGet("kapaliMi/{agentId}")]
     public async Task<IActionResult> KapaliMi(string agentId)
     {
-        var musteri = await db.Agents.AsNoTracking()
+        var musteri = await _db.Agents.AsNoTracking()
             .Where(a => a.AgentId == agentId)
             .Select(a => new { a.FacilityId })
             .FirstOrDefaultAsync(HttpContext.RequestAborted);

@@ -2,13 +2,9 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using MerkezKontrol.Server.Agents;
-using MerkezKontrol.Shared.Agents;
 using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
-using MerkezKontrol.Server.Notifications;
 using MerkezKontrol.Server.Security;
-using MerkezKontrol.Shared.Tickets;
 
 namespace MerkezKontrol.Server.Controllers;
 
@@ -18,7 +14,7 @@ public sealed partial class TalepController : ControllerBase
     [HttpPost("ajandan")]
     [AllowAnonymous]
     [RequirePermission]
-    [RequireSecret(HeaderName = AgentDegerler.EnrollHeader, Ayar = AyarAnahtarlari.AjanKayitAnahtari)]
+    [RequireAgentSecret]
     public async Task<IActionResult> AjandanAsync([FromBody] AjanTalepIstek istek)
     {
         if (string.IsNullOrWhiteSpace(istek.AgentId))
@@ -28,7 +24,7 @@ public sealed partial class TalepController : ControllerBase
 
         // Machine name and facility come from the registered record, not from the request body, so
         // a ticket cannot claim another computer's identity.
-        var ajan = await fcm.Agents.AsNoTracking()
+        var ajan = await _db.Agents.AsNoTracking()
             .Where(a => a.AgentId == istek.AgentId)
             .Select(a => new { a.MachineName, a.FacilityId })
             .FirstOrDefaultAsync(HttpContext.RequestAborted);
@@ -47,7 +43,7 @@ public sealed partial class TalepController : ControllerBase
         var sinir = DateTimeOffset.UtcNow.AddMinutes(-10);
         // Counts tickets already saved from this computer since the cutoff; a request rejected by
         // any earlier check is never saved and so never counts toward the limit.
-        var sonSayi = await fcm.Talepler.CountAsync(t => t.AgentId == istek.AgentId && t.CreatedAt >= sinir,
+        var sonSayi = await _db.Talepler.CountAsync(t => t.AgentId == istek.AgentId && t.CreatedAt >= sinir,
             HttpContext.RequestAborted);
         // With three saved in the last ten minutes the fourth is refused with 429; once the oldest
         // is more than ten minutes old another is allowed.
@@ -72,11 +68,11 @@ public sealed partial class TalepController : ControllerBase
         // The number is assigned before the ticket is added and saved, so it is part of the
         // inserted row and the log and notification below can show it.
         t.No = await YeniNoAsync();
-        fcm.Talepler.Add(t);
-        await fcm.SaveChangesAsync(HttpContext.RequestAborted);
+        _db.Talepler.Add(t);
+        await _db.SaveChangesAsync(HttpContext.RequestAborted);
         // Logging and notifying run only after the save succeeds, so a failed save leaves no log
         // entry or notice.
-        await fco.YazAsync("talep.ac", "Talep", t.AgentId, $"{t.No} - {t.Title}",
+        await _islemLog.YazAsync("talep.ac", "Talep", t.AgentId, $"{t.No} - {t.Title}",
             $"Kullanıcı bilgisayarından açıldı ({t.Requester})", null, null, "ok", "(kullanıcı)", null,
             HttpContext.RequestAborted);
         await BildirAsync(t, "Yeni talep (kullanıcıdan)");

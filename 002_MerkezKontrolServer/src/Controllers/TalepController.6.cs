@@ -47,7 +47,7 @@ public sealed partial class TalepController : ControllerBase
         // hedef alınır. Talep eden çalışan fiziksel olarak o ajanın bulunduğu makinede.
         if (!string.IsNullOrWhiteSpace(talep.AgentId))
         {
-            var ajanInfo = await fcm.Agents.AsNoTracking()
+            var ajanInfo = await _db.Agents.AsNoTracking()
                 .Where(a => a.AgentId == talep.AgentId)
                 .Select(a => new { a.MachineName, a.FacilityId })
                 .FirstOrDefaultAsync(HttpContext.RequestAborted);
@@ -61,7 +61,7 @@ public sealed partial class TalepController : ControllerBase
         }
         // A null list means no facility restriction for this user; otherwise the ticket must land
         // in one of the listed facilities.
-        var izinli = await fcn.IzinliTesislerAsync(Kullanici, HttpContext.RequestAborted);
+        var izinli = await _kapsam.IzinliTesislerAsync(Kullanici, HttpContext.RequestAborted);
         if (izinli != null)
         {
             // A user limited to exactly one facility gets it filled in automatically; with two or
@@ -73,10 +73,10 @@ public sealed partial class TalepController : ControllerBase
         // The number is assigned only after every check passes, so rejected requests never consume
         // one.
         talep.No = await YeniNoAsync();
-        fcm.Talepler.Add(talep);
-        await fcm.SaveChangesAsync(HttpContext.RequestAborted);
+        _db.Talepler.Add(talep);
+        await _db.SaveChangesAsync(HttpContext.RequestAborted);
         // The audit entry and notifications run after the save, so they see the stored Id and No.
-        await fco.YazAsync("talep.ac", "Talep", string.IsNullOrWhiteSpace(talep.AgentId) ? null : talep.AgentId,
+        await _islemLog.YazAsync("talep.ac", "Talep", string.IsNullOrWhiteSpace(talep.AgentId) ? null : talep.AgentId,
             $"{talep.No} - {talep.Title}", $"{talep.Category} / {talep.Priority}"
             + (string.IsNullOrWhiteSpace(talep.Requester) ? "" : $" / talep eden: {talep.Requester}"),
             null, null, "ok", null, null, HttpContext.RequestAborted);

@@ -12,9 +12,9 @@ public sealed partial class TalepController : ControllerBase
         gun = Math.Clamp(gun, 1, 365 * 3);
         var donemBasi = DateTimeOffset.UtcNow.AddDays(-gun);
 
-        var izinli = await DataScopeService.IzinliTesislerAsync(Kullanici, HttpContext.RequestAborted);
+        var izinli = await _kapsam.IzinliTesislerAsync(Kullanici, HttpContext.RequestAborted);
 
-        var q = Db.Talepler.AsNoTracking()
+        var q = _db.Talepler.AsNoTracking()
             .Where(t => izinli == null || (t.FacilityId != null && izinli.Contains(t.FacilityId.Value)));
         if (tesisId.HasValue) q = q.Where(t => t.FacilityId == tesisId.Value);
 
@@ -41,7 +41,7 @@ public sealed partial class TalepController : ControllerBase
 
         // All facility names are loaded, not only the permitted ones, because the lookup only
         // labels facilities that are already filtered.
-        var tesisAdlari = await Db.Facilities.AsNoTracking()
+        var tesisAdlari = await _db.Facilities.AsNoTracking()
             .ToDictionaryAsync(f => f.Id, f => f.Name, HttpContext.RequestAborted);
 
         var slaHedef = await SlaSaatleriAsync();

@@ -39,7 +39,7 @@ public sealed partial class MeshBridgeHub : Hub
     private static readonly SemaphoreSlim _heartbeatDbSemaphore = new(10, 10);
 
     private static readonly ConcurrentDictionary<string, string> _adresUyarisi = new();
-    private static readonly ConcurrentDictionary<string, (string, string)> _sonIyiAdres = new();
+    private static readonly ConcurrentDictionary<string, (string Adres, string Mac)> _sonIyiAdres = new();
     private static readonly ConcurrentDictionary<string, (byte[] bytes, long mah)> _sonRelayKare = new();
     private static readonly ConcurrentDictionary<string, long> _sonKareAni = new();
     private static int _maxFps = 25;

@@ -3,11 +3,8 @@ using System.Security.Claims;
 using System.Text.Json;
 using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
-using MerkezKontrol.Server.Mesh;
 using MerkezKontrol.Server.Services;
-using MerkezKontrol.Shared.Contracts;
 using MerkezKontrol.Shared.Models;
-using MerkezKontrol.Shared.Protocol;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
@@ -15,7 +12,6 @@ using Microsoft.Extensions.Logging;
 
 namespace MerkezKontrol.Server.Hubs;
 
-[AllowAnonymous]
 public sealed partial class MeshBridgeHub : Hub
 {
     /// <summary>

@@ -58,7 +58,7 @@ namespace MerkezKontrol.Server.Security;
             // when both apply.
             if (_lisans.KayitGerekli)
             {
-                ctx.Result = new ObjectResult(new Api<string>(
+                ctx.Result = new ObjectResult(new ApiResponse<string>(
                     "Ürün kaydı yapılmadı. Panel, kayıt tamamlanana kadar kullanılamaz: " +
                     "kayıt ekranındaki formu doldurup e-postanıza gelen kodu girin."))
                 { StatusCode = StatusCodes.Status403Forbidden };
@@ -73,7 +73,7 @@ namespace MerkezKontrol.Server.Security;
 
             // Setting ctx.Result without calling next short-circuits the action, so the handler
             // never runs.
-            ctx.Result = new ObjectResult(new Api<string>(
+            ctx.Result = new ObjectResult(new ApiResponse<string>(
                 $"DEMO sürümünün {30} günlük kullanım hakkı doldu. " +
                 $"Panel salt okunur durumda: veriler görülebilir ama işlem yapılamaz. " +
                 $"Lisans yüklediğinizde her şey aynen geri açılır (Ayarlar → Ürün Lisansı)."))

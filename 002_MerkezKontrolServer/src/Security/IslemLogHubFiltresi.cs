@@ -177,17 +177,17 @@ namespace MerkezKontrol.Server.Security;
         {
             // Tek hedefli komut, hedefin kendisiyle anılsın.
             if (ajanlar.Count == 1)
-                await _log.YazAsync(kayit.Item1, kayit.Item2, ajanId: ajanlar[0], hedef: null,
-                    ayrinti: ayrinti, grupId: null, grupAd: null, sonuc: sonuc,
+                await _log.YazAsync(kayit.Item1, kayit.Item2, hedefAjanId: ajanlar[0], hedefAd: null,
+                    ayrinti: ayrinti, sonuc: sonuc,
                     kullanici: kullanici, ip: ip);
             else if (ajanlar.Count > 1)
-                await _log.YazAsync(kayit.Item1, kayit.Item2, ajanId: null,
-                    hedef: $"{ajanlar.Count} bilgisayar",
-                    ayrinti: ayrinti, grupId: null, grupAd: null, sonuc: sonuc,
+                await _log.YazAsync(kayit.Item1, kayit.Item2, hedefAjanId: null,
+                    hedefAd: $"{ajanlar.Count} bilgisayar",
+                    ayrinti: ayrinti, sonuc: sonuc,
                     kullanici: kullanici, ip: ip);
             else
-                await _log.YazAsync(kayit.Item1, kayit.Item2, ajanId: null, hedef: null,
-                    ayrinti: ayrinti, grupId: null, grupAd: null, sonuc: sonuc,
+                await _log.YazAsync(kayit.Item1, kayit.Item2, hedefAjanId: null, hedefAd: null,
+                    ayrinti: ayrinti, sonuc: sonuc,
                     kullanici: kullanici, ip: ip);
         }
 

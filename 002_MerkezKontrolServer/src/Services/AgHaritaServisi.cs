@@ -37,7 +37,7 @@ public sealed class AgHaritaServisi(MerkezKontrol.Server.Data.MerkezKontrolDbCon
     /// Harita verisini kullanıcının izinli tesisleriyle ve isteğe bağlı tek bir tesisle
     /// süzerek yükler. <c>null</c> izin listesi = sınır yok.
     /// </summary>
-    public async Task<Veri> YukleAsync(string kullanici, int? tesisId, CancellationToken ct)
+    public async Task<Veri> YukleAsync(string kullanici, int? tesisId = null, CancellationToken ct = default)
     {
         var izinli = await kapsam.IzinliTesislerAsync(kullanici, ct);
 

@@ -294,7 +294,7 @@ public sealed class AgentSessionManager
     {
         // Offline is never overwritten. Only live agents switch between Online and UzaktanKontrol.
         if (h.Status == MerkezKontrol.Shared.Models.AgentStatus.Offline) return h;
-        h.Status = UzaktanIzleniyorMu(h.AgentId) ? MerkezKontrol.Shared.Models.AgentStatus.UzaktanKontrol : MerkezKontrol.Shared.Models.AgentStatus.Online;
+        h.Status = UzaktanIzleniyorMu(h.AgentId) ? MerkezKontrol.Shared.Models.AgentStatus.InSession : MerkezKontrol.Shared.Models.AgentStatus.Online;
         return h;
     }
 

@@ -693,7 +693,7 @@ public sealed class BackgroundScanService
             try
             {
                 if (ct.IsCancellationRequested) return;
-                bool cevap = await snmpScan.SnmpYanitVeriyorMu(ip, community, timeoutMs: 2000, cancellationToken: ct);
+                bool cevap = await snmpScan.SnmpYanitVeriyorMu(ip, community, zamanAsimiMs: 2000, ct: ct);
                 // The probe tasks run concurrently. The responder list, the counter and the job
                 // fields are updated under one lock, so no increment is lost and ScannedCount
                 // never goes backwards.

@@ -152,7 +152,7 @@ public sealed class CevrimdisiUyariServisi : BackgroundService
                 $"<tr style='background:#f3f4f6;'><th align='left'>Bilgisayar</th><th align='left'>IP</th>\n" +
                 $"<th align='left'>Son görülme</th><th align='left'>Süre</th></tr>\n{satirlar}\n</table>\n" +
                 $"<p style='font-size:12px; color:#6b7280;'>Bakım modundaki bilgisayarlar bu listeye girmez.\n" +
-                $"Kullanımdan kalkan makineleri panelden silerseniz listede görünmezler.</p></div>", "cevrimdisi", html: true);
+                $"Kullanımdan kalkan makineleri panelden silerseniz listede görünmezler.</p></div>", "cevrimdisi");
         }
 
         _logger.LogWarning("[CEVRIMDISI] {Sayi} makine {Gun} gündür bağlanmıyor, bildirildi", makineler.Count, gun);

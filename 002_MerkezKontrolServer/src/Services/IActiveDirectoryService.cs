@@ -15,9 +15,9 @@ public interface IActiveDirectoryService
     /// <summary>
     /// The outcome comes back as an ok flag plus a message, not a bare bool.
     /// </summary>
-    Task<(bool ok, string msg)> ResetPasswordAsync(string username, string newPassword);
-    Task<(bool ok, string msg)> UpdateUserAsync(string username, string? displayName, string? email, string? department, string? title, string? phone);
-    Task<(bool ok, string msg)> EnableDisableUserAsync(string username, bool enable);
+    Task<(bool success, string message)> ResetPasswordAsync(string username, string newPassword);
+    Task<(bool success, string message)> UpdateUserAsync(string username, string? displayName, string? email, string? department, string? title, string? phone);
+    Task<(bool success, string message)> EnableDisableUserAsync(string username, bool enable);
     Task<List<string>> GetAllGroupsAsync();
     Task<List<string>> GetAllOUsAsync();
 }

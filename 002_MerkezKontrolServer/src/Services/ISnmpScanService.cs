@@ -20,7 +20,7 @@ public interface ISnmpScanService
     /// <summary>
     /// Hedef MAC'in switch üzerindeki portunu ve uygun olup olmadığını döner; bulunamazsa null.
     /// </summary>
-    Task<(string BulunanPort, bool Feasible)?> FindMacPortRawAsync(string switchIp, string community, string targetMac, CancellationToken ct = default);
+    Task<(string PortName, bool IsUplink)?> FindMacPortRawAsync(string switchIp, string community, string targetMac, CancellationToken ct = default);
 
     /// <summary>
     /// Verilen IP'de verilen base OID altında SNMP walk yapar ve sonuçları dictionary olarak döner.

@@ -83,7 +83,7 @@ public sealed class KritikIzlemeServisi : BackgroundService
         {
             var h = _oturumlar.Get(a.AgentId);
             // 2 dk'dan eski her yanıt "aktif değil" kabul edilir.
-            bool cevrimici = h != null && h.Status != AgentStatus.Cevrimdisi
+            bool cevrimici = h != null && h.Status != AgentStatus.Offline
                 && simdi - h.LastSeen < TimeSpan.FromMinutes(2);
 
             if (cevrimici)

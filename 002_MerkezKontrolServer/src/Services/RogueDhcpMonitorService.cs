@@ -521,7 +521,7 @@ public sealed class RogueDhcpMonitorService : BackgroundService
                 var mailSubject = "DHCP Alarm - Yetkisiz Sunucu Tespit Edildi";
                 // The alert text is HTML-encoded because it is placed inside the HTML body.
                 var mailBody = $"<div style='font-family:Segoe UI; padding:20px;'>\n                    <h2 style='color:#dc3545;'>⚠ DHCP Alarm</h2>\n                    <p>{WebUtility.HtmlEncode(message)}</p>\n                    <p style='color:#666; font-size:12px;'>Tarih: {DateTimeOffset.Now:dd.MM.yyyy HH:mm:ss}</p>\n                </div>";
-                var (emailOk, emailError) = await emailService.SendAsync(mailAddresses, mailSubject, mailBody, "DhcpAlert", isHtml: true);
+                var (emailOk, emailError) = await emailService.SendAsync(mailAddresses, mailSubject, mailBody, "DhcpAlert");
                 mailSent = emailOk;
             }
             catch (Exception ex)

@@ -107,7 +107,7 @@ public sealed class SnmpScanService : ISnmpScanService
     }
 
     /// <summary>Tek MAC için switch portunu canlı bulur: bilinen port + uplink değerlendirmesi.</summary>
-    public async Task<(string port, bool uplink)?> FindMacPortRawAsync(string switchIp, string community, string targetMac, CancellationToken ct = default)
+    public async Task<(string PortName, bool IsUplink)?> FindMacPortRawAsync(string switchIp, string community, string targetMac, CancellationToken ct = default)
     {
         try
         {

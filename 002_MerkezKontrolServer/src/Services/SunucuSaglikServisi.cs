@@ -274,7 +274,7 @@ public sealed class SunucuSaglikServisi : BackgroundService
         if (_sonUyari.TryGetValue(anahtar, out var o) && o == bugun) return;
         _sonUyari[anahtar] = bugun;
         _logger.LogWarning("[SAGLIK] {Konu}", konu);
-        try { if (_sonAlicilar.Count > 0) await _mail.SendAsync(_sonAlicilar, "[Merkez Kontrol] " + konu, govde, emailTuru: "saglik", ulasmamaDene: true); }
+        try { if (_sonAlicilar.Count > 0) await _mail.SendAsync(_sonAlicilar, "[Merkez Kontrol] " + konu, govde, mailType: "saglik"); }
         catch (Exception ex) { _logger.LogWarning(ex, "[SAGLIK] Posta gönderilemedi"); }
         try { if (smsGonder && smsMetni is not null && _sonTelefonlar.Count > 0) await _sms.GonderAsync(_sonTelefonlar, smsMetni, "saglik", ct); }
         catch (Exception ex) { _logger.LogWarning(ex, "[SAGLIK] SMS gönderilemedi"); }

@@ -118,7 +118,7 @@ public sealed class TesisRaporServisi : BackgroundService
 
         // Online means having a non-offline live session, not a recent LastSeen.
         var canli = _sessions.GetAll()
-            .Where(a => a.Status != AgentPresenceStatus.Offline)
+            .Where(a => a.Status != Shared.Models.AgentStatus.Offline)
             .Select(a => a.AgentId).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         var acikTalepler = await db.Talepler.AsNoTracking()
@@ -163,7 +163,7 @@ public sealed class TesisRaporServisi : BackgroundService
             if (alicilar.Count == 0) continue;
             await _emailService.SendAsync(alicilar,
                 $"[{tesis.Name}] Haftalık bilgisayar durumu — {simdi:dd.MM.yyyy}",
-                TesisGovdesi(satir, org, simdi), "TesisRaporu", isHtml: true);
+                TesisGovdesi(satir, org, simdi), "TesisRaporu");
         }
 
         // IT ekibine özet
@@ -172,7 +172,7 @@ public sealed class TesisRaporServisi : BackgroundService
         if (itAlicilar.Count > 0)
             await _emailService.SendAsync(itAlicilar,
                 $"[{org}] Tesis durum özeti — {simdi:dd.MM.yyyy}",
-                MerkezGovdesi(satirlar, org, simdi), "TesisRaporu", isHtml: true);
+                MerkezGovdesi(satirlar, org, simdi), "TesisRaporu");
 
         _logger.LogInformation("[TESIS RAPOR] {Sayi} tesis raporu gonderildi", satirlar.Count);
     }

@@ -193,8 +193,7 @@ public sealed class YazilimDegisiklikServisi
                 $"<p><b>{WebUtility.HtmlEncode(makineAdi)}</b> bilgisayarına izleme listesindeki yazılım(lar) kuruldu:</p>" +
                 $"<ul>{string.Join("", eslesenler.Select(a => $"<li>{WebUtility.HtmlEncode(a)}</li>"))}</ul>" +
                 "<p>Ayrıntı: Yazılım Envanteri → Son Değişiklikler.</p>",
-                "yazilimfark",
-                zorla: true);
+                "yazilimfark");
             _logger.LogWarning("[YAZILIMFARK] İzlenen yazılım kuruldu: {Makine} — {Liste}",
                 makineAdi, string.Join(", ", eslesenler));
         }

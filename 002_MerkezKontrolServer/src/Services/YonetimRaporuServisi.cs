@@ -122,7 +122,7 @@ public sealed class YonetimRaporuServisi : BackgroundService
 
         var html = await RaporUretAsync(db, ct);
         var konu = $"[Merkez Kontrol] Aylık yönetim raporu — {simdi:MMMM yyyy}";
-        var (ok, mesaj) = await _mail.SendAsync(adresler, konu, html, "yonetimraporu", htmlMu: true);
+        var (ok, mesaj) = await _mail.SendAsync(adresler, konu, html, "yonetimraporu");
         _logger.LogInformation("[YONETIMRAPORU] Gönderim: {Durum} ({Mesaj})", ok ? "ok" : "hata", mesaj);
 
         // The stamp is written whether the send succeeded or failed, so a failed mail is not
@@ -151,7 +151,7 @@ public sealed class YonetimRaporuServisi : BackgroundService
         var html = await RaporUretAsync(db, ct);
         var iste = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Istanbul);
         return await _mail.SendAsync(adresler,
-            $"[Merkez Kontrol] Yönetim raporu (örnek) — {iste:dd.MM.yyyy}", html, "yonetimraporu", htmlMu: true);
+            $"[Merkez Kontrol] Yönetim raporu (örnek) — {iste:dd.MM.yyyy}", html, "yonetimraporu");
     }
 
     // -----------------------------------------------------------------
@@ -166,7 +166,7 @@ public sealed class YonetimRaporuServisi : BackgroundService
 
         // Bilgisayar özeti
         var toplam = await db.Agents.CountAsync(ct);
-        var cevrimici = await db.Agents.CountAsync(a => a.Status != AgentDurum.Cevrimdisi, ct);
+        var cevrimici = await db.Agents.CountAsync(a => a.Status != (int)Shared.Models.AgentStatus.Offline, ct);
         var iletisimsiz = await db.Agents.CountAsync(a => a.LastSeen < simdi.AddDays(-15), ct);
 
         // Talepler

@@ -142,7 +142,7 @@ public sealed class GarantiSorguServisi : BackgroundService
 
     // ─── Ajandan gelen envanterden üretici + seri okur ───
 
-    internal static (string uretici, string seri) KimlikCoz(string? json)
+    internal static (string Uretici, string SeriNo) KimlikCoz(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return ("", "");
         try
