@@ -88,7 +88,7 @@ public sealed class AgentRepository : IAgentRepository
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTime> _anahtarUyarilari = new();
 
     /// <summary>Birleştirmede eski ajan kimliğinden yenisine taşınan tablolar ve kolonları.</summary>
-    private static readonly (string Tablo, string Kolon)[] KimlikTasinanTablolar =
+    internal static readonly (string Tablo, string Kolon)[] KimlikTasinanTablolar =
     {
         ("hardware_inventory", "agent_id"),
         ("component_kunye", "agent_id"),

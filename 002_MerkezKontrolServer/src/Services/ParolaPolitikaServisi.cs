@@ -130,6 +130,7 @@ public sealed class ParolaPolitikaServisi
     public async Task<bool> SuresiDolduMuAsync(AppUserEntity kullanici, CancellationToken ct = default)
     {
         if (kullanici.IsAdUser) return false; // AD parolasi burada degismiyor, sayac anlamsiz
+        if (kullanici.ParolaDegisme == AuthSeedService.IlkParolaIsareti) return true; // kurulumdaki ilk parola
         var p = await PolitikaAsync(ct);
         return Shared.ParolaKurali.SuresiDoldu(kullanici.ParolaDegisme, p, Saat.Simdi);
     }

@@ -1,0 +1,80 @@
+using System.Security.Cryptography.X509Certificates;
+using MerkezKontrol.Server.Data;
+using MerkezKontrol.Server.Security;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Cors.Infrastructure;
+using Microsoft.AspNetCore.Server.HttpSys;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.EntityFrameworkCore;
+
+namespace MerkezKontrol.Server.Services;
+
+/// <summary>Program.Main'in başlangıç durumu ve servis seçenekleri.</summary>
+internal sealed class BaslangicDurumu
+{
+    public WebApplicationBuilder builder = null!;
+    public YayinAyari yayinAyari = null!;
+    public bool httpsEnabled;
+    public string? connectionString;
+    public ServerVersion serverVersion = null!;
+
+    public void VeritabaniSecenekleri(IServiceProvider sp, DbContextOptionsBuilder o)
+        => o.UseMySql(connectionString, serverVersion);
+
+    /// <summary>Oturum çerezi: HTTP yayınında da gönderilir (SameAsRequest); API, giriş sayfasına yönlendirmek yerine 401/403 döner.</summary>
+    public void CerezSecenekleri(CookieAuthenticationOptions o)
+    {
+        o.Cookie.HttpOnly = true;
+        o.Cookie.SameSite = SameSiteMode.Lax;
+        o.Cookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
+        o.ExpireTimeSpan = TimeSpan.FromHours(8);
+        o.Events.OnRedirectToLogin = c => { c.Response.StatusCode = StatusCodes.Status401Unauthorized; return Task.CompletedTask; };
+        o.Events.OnRedirectToAccessDenied = c => { c.Response.StatusCode = StatusCodes.Status403Forbidden; return Task.CompletedTask; };
+    }
+
+    public void HubSecenekleri(HubOptions o)
+    {
+        // Ekran kareleri ve 64 KB'lık dosya parçaları varsayılan 32 KB sınırını aşar.
+        o.MaximumReceiveMessageSize = 16 * 1024 * 1024;
+        o.AddFilter<TurkceHataHubFiltresi>();
+        o.AddFilter<KapsamHubFiltresi>();
+        o.AddFilter<IslemLogHubFiltresi>();
+        o.AddFilter<DemoHubFiltresi>();
+    }
+
+    public RequestDelegate GuvenlikBasliklari(RequestDelegate next) => ctx =>
+    {
+        var h = ctx.Response.Headers;
+        h["X-Content-Type-Options"] = "nosniff";
+        h["X-Frame-Options"] = "DENY";
+        h["Referrer-Policy"] = "no-referrer";
+        return next(ctx);
+    };
+
+    /// <summary>Kategorinin günlük seviyesini sabitler; appsettings'te o kategori için seviye yazılmışsa ona dokunmaz.</summary>
+    public void SeviyeSabitle(string kategori, LogLevel seviye)
+    {
+        if (builder.Configuration[$"Logging:LogLevel:{kategori}"] is null)
+            builder.Logging.AddFilter(kategori, seviye);
+    }
+
+    /// <summary>Panelin (Blazor) tarayıcıdan doğrudan çağrıları: yalnız ayarlardaki panel adresi.</summary>
+    public void CorsSecenekleri(CorsOptions o) => o.AddPolicy("BlazorClient", p => p
+        .WithOrigins(new[] { builder.Configuration["Panel:Url"], builder.Configuration["Deployment:PanelUrl"] }
+            .Where(a => !string.IsNullOrWhiteSpace(a)).Select(a => a!.TrimEnd('/')).ToArray())
+        .AllowAnyHeader().AllowAnyMethod().AllowCredentials());
+}
+
+/// <summary>HTTP.sys yayınının seçenekleri (yalnız Windows).</summary>
+internal sealed class HttpSysDurumu
+{
+    public BaslangicDurumu kurulum = null!;
+    public X509Certificate2? httpSysSertifika;
+
+    public void SecenekleriUygula(HttpSysOptions o)
+    {
+        o.MaxRequestBodySize = null; // sınır eylem düzeyinde (RequestSizeLimit)
+        foreach (var onek in kurulum.yayinAyari.UrlOnekleri(httpSysSertifika != null))
+            o.UrlPrefixes.Add(onek);
+    }
+}
