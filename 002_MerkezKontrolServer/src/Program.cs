@@ -32,13 +32,14 @@ internal partial class Program
         pre.SeviyeSabitle("Microsoft.AspNetCore.SignalR", Microsoft.Extensions.Logging.LogLevel.Warning);
         pre.SeviyeSabitle("Microsoft.AspNetCore.Http.Connections", Microsoft.Extensions.Logging.LogLevel.Warning);
 
-        // DataProtection: anahtarlar diskte kalici, DPAPI (makine kapsami) ile korunur, uygulama adi sabit.
+        // DataProtection: anahtarlar diskte kalici, Windows'ta DPAPI (makine kapsami) ile korunur, uygulama adi sabit.
         var dataProtectionDir = Path.Combine(pre.builder.Environment.ContentRootPath, "DataProtection-Keys");
         Directory.CreateDirectory(dataProtectionDir);
-        pre.builder.Services.AddDataProtection()
+        var dataProtection = pre.builder.Services.AddDataProtection()
             .PersistKeysToFileSystem(new DirectoryInfo(dataProtectionDir))
-            .ProtectKeysWithDpapi(protectToLocalMachine: true)
             .SetApplicationName("MerkezKontrol");
+        // DPAPI yalnız Windows'ta var; diğer sistemlerde anahtarlar klasör izinleriyle korunur.
+        if (OperatingSystem.IsWindows()) dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
 
         // ── Yayin ayari: HTTP.sys veya Kestrel ──
         pre.yayinAyari = YayinAyari.Oku(pre.builder.Configuration);
@@ -775,14 +776,14 @@ internal partial class Program
                     INDEX `IX_group_credentials_CredentialId` (`credential_id`)
                 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4",
                 ["032b_mig_appsettings_to_ipgroups"] = @"
-                INSERT INTO `ip_groups` (`name`, `subnets`, `description`, `group_type`, `is_active`, `scan_interval_hours`, `created_at`)
-                SELECT s1.`setting_value`, s1.`setting_value`, CONCAT('AD Domain: ', s1.`setting_value`), 'domain', 1, 24, UTC_TIMESTAMP()
+                INSERT INTO `ip_groups` (`name`, `subnets`, `description`, `group_type`, `is_active`, `scan_interval_hours`, `created_at`, `color`, `location`)
+                SELECT s1.`setting_value`, s1.`setting_value`, CONCAT('AD Domain: ', s1.`setting_value`), 'domain', 1, 24, UTC_TIMESTAMP(), '#3b82f6', ''
                 FROM `app_settings` s1
                 WHERE s1.`setting_key` = 'ad_domain' AND s1.`setting_value` != ''
                 AND NOT EXISTS (SELECT 1 FROM `ip_groups` WHERE `group_type` = 'domain' AND `subnets` = s1.`setting_value`)",
                 ["033b_mig_appsettings_to_credentials"] = @"
-                INSERT INTO `scan_credentials` (`label`, `credential_type`, `username`, `password_encrypted`, `domain`, `is_active`, `created_at`)
-                SELECT CONCAT('AD - ', s1.`setting_value`), 'AD', s2.`setting_value`, COALESCE(s3.`setting_value`, ''), s1.`setting_value`, 1, UTC_TIMESTAMP()
+                INSERT INTO `scan_credentials` (`label`, `credential_type`, `username`, `password_encrypted`, `domain`, `is_active`, `created_at`, `snmp_community`)
+                SELECT CONCAT('AD - ', s1.`setting_value`), 'AD', s2.`setting_value`, COALESCE(s3.`setting_value`, ''), s1.`setting_value`, 1, UTC_TIMESTAMP(), ''
                 FROM `app_settings` s1
                 JOIN `app_settings` s2 ON s2.`setting_key` = 'ad_username'
                 JOIN `app_settings` s3 ON s3.`setting_key` = 'ad_password'
