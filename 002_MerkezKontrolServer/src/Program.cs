@@ -113,6 +113,9 @@ internal partial class Program
             }
         }
 
+        // Bir arka plan servisinin hatası (ör. bu sistemde olmayan bir Windows özelliği) sunucuyu durdurmaz; hata loglanır.
+        pre.builder.Services.Configure<HostOptions>(o => o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore);
+
         // Memory cache (for ad-caching in controllers)
         pre.builder.Services.AddMemoryCache();
 
