@@ -138,7 +138,7 @@ public sealed class SshScanService
         var sifre = _sir.Unprotect(password);
         var kb = new KeyboardInteractiveAuthenticationMethod(user);
         kb.AuthenticationPrompt += (_, e) => { foreach (var s in e.Prompts) s.Response = sifre; };
-        return new SshClient(new ConnectionInfo(ip.Trim(), port is > 0 and < 65536 ? port : 22, user,
+        return new SshClient(new Renci.SshNet.ConnectionInfo(ip.Trim(), port is > 0 and < 65536 ? port : 22, user,
             new PasswordAuthenticationMethod(user, sifre), kb) { Timeout = Zaman });
     }
 
