@@ -15,7 +15,7 @@ using MerkezKontrol.Server.Services;
 using MerkezKontrol.Server.Services.Garanti;
 using MerkezKontrol.Shared.Models;
 
-internal partial class Program
+public partial class Program
 {
     static async Task Main(string[] args)
     {
@@ -158,7 +158,7 @@ internal partial class Program
         // IDbContextFactory: havuzdan bagimsiz DbContext ornekleri verir.
         pre.builder.Services.AddDbContextFactory<MerkezKontrolDbContext>(
             pre.VeritabaniSecenekleri,
-            ServiceLifetime.Scoped);
+            ServiceLifetime.Singleton);
 
         // Authentication (cookie)
         pre.builder.Services.AddAuthentication("Cookies").AddCookie(pre.CerezSecenekleri);

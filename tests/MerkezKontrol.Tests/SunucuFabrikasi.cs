@@ -1,0 +1,63 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Json;
+using MerkezKontrol.Server.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
+using MySqlConnector;
+using Xunit;
+
+namespace MerkezKontrol.Tests;
+
+/// <summary>
+/// Program.cs'in kurduğu sunucu, MariaDB test veritabanı üzerinde (ConnectionStrings__DefaultConnection,
+/// yoksa merkezkontrol_test). Adında "test" geçen veritabanı süreç başına bir kez boşaltılır; şema ve
+/// varsayılan admin sunucunun kendi başlangıcıyla kurulur. Testler <c>[Collection(SunucuKoleksiyonu.Ad)]</c> ile paylaşır.
+/// </summary>
+public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
+{
+    public const string TestVeritabani = "Server=127.0.0.1;Port=3306;Database=merkezkontrol_test;User=mk;Password=mk;";
+    private static readonly Lazy<string> _baglanti = new(Hazirla);
+    private readonly ConcurrentDictionary<string, string> _cerezler = new();
+
+    public SunucuFabrikasi() => _ = _baglanti.Value;
+
+    public string BaglantiDizesi => _baglanti.Value;
+
+    private static string Hazirla()
+    {
+        var baglanti = Environment.GetEnvironmentVariable("ConnectionStrings__DefaultConnection");
+        if (string.IsNullOrWhiteSpace(baglanti))
+            Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", baglanti = TestVeritabani);
+        var vt = new MySqlConnectionStringBuilder(baglanti).Database;
+        if (vt.Contains("test", StringComparison.OrdinalIgnoreCase))
+        {
+            using var b = new MySqlConnection(baglanti);
+            b.Open();
+            using var k = b.CreateCommand();
+            k.CommandText = $"DROP DATABASE `{vt}`; CREATE DATABASE `{vt}` CHARACTER SET utf8mb4;";
+            k.ExecuteNonQuery();
+        }
+        return baglanti;
+    }
+
+    /// <summary>Giriş yapmış istemci; oturum çerezi kullanıcı başına bir kez alınır (giriş hız sınırına takılmamak için).</summary>
+    public async Task<HttpClient> GirisYapmisIstemciAsync(string kullanici = "admin", string? parola = null)
+    {
+        if (!_cerezler.TryGetValue(kullanici, out var cerez))
+        {
+            using var giris = CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+            var yanit = await giris.PostAsJsonAsync("api/Auth/login", new { username = kullanici, password = parola ?? AuthSeedService.IlkParola });
+            yanit.EnsureSuccessStatusCode();
+            cerez = string.Join("; ", yanit.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
+            _cerezler[kullanici] = cerez;
+        }
+        var istemci = CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        istemci.DefaultRequestHeaders.Add("Cookie", cerez);
+        return istemci;
+    }
+}
+
+[CollectionDefinition(Ad)]
+public sealed class SunucuKoleksiyonu : ICollectionFixture<SunucuFabrikasi>
+{
+    public const string Ad = "Sunucu";
+}
