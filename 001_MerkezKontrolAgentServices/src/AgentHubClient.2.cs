@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MerkezKontrol.Agent;
-using MerkezKontrol.Agent.Ipc;
 using MerkezKontrol.Shared.Contracts;
 
 
@@ -107,7 +106,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
                 }
             }
 
-            await using (var fs = new System.IO.FileStream(tempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+            using (var fs = new System.IO.FileStream(tempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
             {
                 await response.Content.CopyToAsync(fs);
                 _logger.LogInformation("Self-update: Dosya yazıldı: {Path}, {Size} bytes", tempPath, fs.Length);

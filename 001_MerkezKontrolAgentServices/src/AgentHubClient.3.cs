@@ -139,7 +139,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         {
             if (_hub is not { State: HubConnectionState.Connected }) return;
 
-            List<UptimeService.PowerEvent> events = UptimeService.GetPowerEvents(daysBack: 90);
+            List<UptimeService.PowerEvent> events = UptimeService.GetPowerEvents(days: 90);
             if (events.Count == 0) return;
 
             // JSON serialize edilip tek payload olarak gönderilir.

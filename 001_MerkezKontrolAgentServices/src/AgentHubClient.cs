@@ -105,7 +105,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
             {
                 // Each frame is sent through the hub with the stream's token, so cancelling also
                 // aborts a send that is still in flight.
-                await _screenCapture.StreamAsync(data => _hub.InvokeAsync("SendScreenFrame", data, ct), quality, ct);
+                await _screenCapture.StreamAsync(data => _hub.InvokeAsync("StreamScreen", data, clientId, ct), quality, ct);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
@@ -143,7 +143,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         // like a hung agent to the watchdog.
         CanliligiYaz();
         var heartbeat = BuildHeartbeat();
-        await _hub.InvokeAsync("Heartbeat", heartbeat);
+        await _hub.InvokeAsync("AgentHeartbeat", heartbeat);
         // Power events are sent after the heartbeat, and their own failure is only logged.
         await SyncPowerEventsAsync();
     }
@@ -169,7 +169,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
     {
         try
         {
-            var boot = ComputerInventoryCollector.Collect();
+            var boot = _envanter.Collect();
             await _hub.InvokeAsync("ReportInventory", boot);
             _logger.LogInformation("Envanter (BootInventory) sunucuya iletildi");
         }
@@ -821,29 +821,6 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         }
     }
 
-    private async Task ReportUpdateToServer(string oldVersion, string newVersion, string status, string message)
-    {
-        try
-        {
-            var request = new AgentUpdateReport
-            {
-                MachineId = _agentId,
-                MachineName = Environment.MachineName,
-                OldVersion = oldVersion,
-                NewVersion = newVersion,
-                Status = status,
-                Message = message,
-                Timestamp = DateTime.Now
-            };
-            await _hub.InvokeAsync("ReportUpdateStatus", request);
-            _logger.LogInformation("Update status reported: {Status} - {Message}", status, message);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Failed to report update status");
-        }
-    }
-
     private async Task ExecuteSelfUpdateAsync(string downloadUrl)
     {
         // Aynı anda iki kez başlatma: metot void olarak fire-and-forget çağrılıyo, concurrent download/extract/rename savaşı engellenmeli
@@ -854,7 +831,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         }
         try
         {
-            await ExecuteSelfUpdateCoreAsync(downloadUrl);
+            await HandleSelfUpdate(downloadUrl);
         }
         finally
         {

@@ -116,12 +116,19 @@ public static class AgentTlsPolicy
         if (callback is null) return;
 
         // SignalR WebSocket baglantisi RemoteCertificateValidationCallback kullanır
+#if NETCOREAPP
         options.WebSocketConfiguration = ws =>
         {
             ws.RemoteCertificateValidationCallback =
                 (_, cert, chain, errors) =>
                     callback(null, cert as X509Certificate2 ?? (cert is not null ? new X509Certificate2(cert) : null), chain, errors);
         };
+#else
+        // .NET Framework'te WebSocket bu ayarı yalnız süreç geneli ServicePointManager'dan alır.
+        System.Net.ServicePointManager.ServerCertificateValidationCallback =
+            (_, cert, chain, errors) =>
+                callback(null, cert as X509Certificate2 ?? (cert is not null ? new X509Certificate2(cert) : null), chain, errors);
+#endif
     }
 
     static public HttpMessageHandler Apply(System.Net.Http.HttpMessageHandler handler)

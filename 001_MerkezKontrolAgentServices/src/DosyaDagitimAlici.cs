@@ -54,8 +54,8 @@ public sealed class DosyaDagitimAlici
             // Önce geçici ada indir; yarım kalan bir dosya hedefteki orijinalin üzerine binmesin.
             var gecici = tamDosya + ".mkpart";
             using ( var http = AgentTlsPolicy.CreateClient( TimeSpan.FromMinutes( 10 ) ) )
-            await using ( var akis = await http.GetStreamAsync( indirmeAdresi, ct ) )
-            await using ( var cikis = new FileStream( gecici, FileMode.Create, FileAccess.Write, FileShare.None ) )
+            using ( var akis = await http.GetStreamAsync( indirmeAdresi, ct ) )
+            using ( var cikis = new FileStream( gecici, FileMode.Create, FileAccess.Write, FileShare.None ) )
             {
                 await akis.CopyToAsync( cikis, ct );
             }

@@ -138,8 +138,8 @@ public sealed class GrupIlkesiYenileyici
 
     private sealed class Ayar
     {
-        public bool Acik { get; set; }
-        public bool Zorla { get; set; }
-        public int Saat { get; set; } = 12;
+        [System.Text.Json.Serialization.JsonPropertyName("enabled")] public bool Acik { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("forceRun")] public bool Zorla { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("intervalHours")] public int Saat { get; set; } = 12;
     }
 }

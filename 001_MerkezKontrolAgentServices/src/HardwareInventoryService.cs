@@ -1176,7 +1176,7 @@ public sealed class HardwareInventoryService
             // IgnoreInaccessible skips folders the service account cannot open instead of
             // throwing, so the total covers only readable files.
             var dirInfo = new DirectoryInfo(path);
-            var files = dirInfo.EnumerateFiles("*", new EnumerationOptions
+            var files = dirInfo.EnumerateFiles("*", new System.IO.EnumerationOptions
             {
                 RecurseSubdirectories = true,
                 IgnoreInaccessible = true

@@ -243,8 +243,7 @@ public sealed class MessageNotificationForm : Form
         Load += (_, _) =>
         {
             // ★ SYSTEM kontext'ten açılınca Activate bile focus'u almıyor — P/Invoke kullan
-            ForceForeground();
-            FlashWindow();
+            try { ForceForeground(); FlashWindow(); } catch { /* user32 yoksa (Mono) pencere yine açılır */ }
         };
     }
 

@@ -156,8 +156,8 @@ public sealed class SoftwareInstallerService
 
             var beklenen = response.Content.Headers.ContentLength ?? 0L;
             var yazilan = 0L;
-            await using (var kaynak = await response.Content.ReadAsStreamAsync())
-            await using (var fs = File.Create(filePath))
+            using (var kaynak = await response.Content.ReadAsStreamAsync())
+            using (var fs = File.Create(filePath))
             {
                 // Hareketsiz indirme (sunucu/ağ sessizce takıldı) için ilerleme izlenir
                 var sonBildirim = DateTime.UtcNow;

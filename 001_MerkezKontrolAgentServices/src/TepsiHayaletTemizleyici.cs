@@ -174,7 +174,7 @@ internal static class TepsiHayaletTemizleyici
             // The loop never goes past 200 buttons, whatever TB_BUTTONCOUNT returns.
             for (int i = 0; i < toplam && i < 200; i++)
             {
-                if (SendMessageW(arac, 0x0417 /* TB_GETBUTTON */, i, kendi) == IntPtr.Zero) continue;
+                if (SendMessageW(arac, 0x0417 /* TB_GETBUTTON */, (IntPtr)i, kendi) == IntPtr.Zero) continue;
                 if (!ReadProcessMemory(surec, kendi, tampon, toplamBayt, out _)) continue;
                 // dwData is an address in the tray process. The data there is read as an hWnd
                 // followed by a 32-bit uID.

@@ -245,8 +245,7 @@ public sealed class UserConsentService
             // Runs on Load, when Handle already exists for the Win32 calls.
             Load += (_, _) =>
             {
-                ForceForeground();
-                FlashWindow();
+                try { ForceForeground(); FlashWindow(); } catch { /* user32 yoksa (Mono) pencere yine açılır */ }
             };
         }
 

@@ -30,7 +30,7 @@ public static class IzlemeDegerlendirici
     }
 
     /// <summary>TCP portu kuralı: dinleyen küme durum kümesinden biriyle karşılaştırılır.</summary>
-    public static IzlemeOlayi? Port(IzlemeKurali k, IReadOnlySet<int> dinleyen,
+    public static IzlemeOlayi? Port(IzlemeKurali k, ISet<int> dinleyen,
                                     Dictionary<string, string> durum)
     {
         // A non-numeric port value produces no event and leaves no state for this rule.

@@ -165,7 +165,7 @@ public static class MasaustuCizici
         }
         if (!string.IsNullOrWhiteSpace(p.EkMetin))
             satirlar.AddRange(p.EkMetin.Replace("\r\n", "\n")
-                .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0));
         return satirlar;
     }
 

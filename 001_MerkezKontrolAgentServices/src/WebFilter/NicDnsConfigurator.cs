@@ -370,7 +370,7 @@ public sealed class NicDnsConfigurator
             var raw = key?.GetValue(valueName) as string ?? "";
             // Comma, space and semicolon separators are all accepted. Only IPv4 entries are kept,
             // so IPv6 servers are dropped.
-            return raw.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            return raw.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim())
                 .Where(s => IPAddress.TryParse(s, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork)
                 .ToList();
         }

@@ -31,7 +31,7 @@ public sealed class Worker : BackgroundService
         _logger.LogInformation("MerkezKontrol Agent başlatılıyor...");
 
         // WMI servisi (Winmgmt) otomatik başlatma — uzak boot/shutdown/process/service/format komutları WMI bağımlı
-        EnsureWmiServiceRunning();
+        try { EnsureWmiServiceRunning(); } catch (Exception ex) { _logger.LogWarning(ex, "WMI servisi kontrol/başlatma başarısız"); } // Mono: StartType yok, JIT hatası metodun dışında atılır
 
         // Ctrl+Alt+Delete: CAD düğmesine basılmasını yazılımsal olarak etkinleştir
         // (uzaktan yönetimde fiziksel kullanıcı-bekleme ekranında gerekli).
@@ -287,6 +287,6 @@ public sealed class Worker : BackgroundService
     {
         public string Version { get; set; } = "";
         public string? DownloadUrl { get; set; }
-        public int AutoUpdateIntervalHours { get; set; } = 24;
+        [System.Text.Json.Serialization.JsonPropertyName("updateIntervalHours")] public int AutoUpdateIntervalHours { get; set; } = 24;
     }
 }
