@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MerkezKontrol.Agent;
-using MerkezKontrol.Shared.Contracts;
 
 
 namespace MerkezKontrol.Agent.Services;

@@ -28,6 +28,8 @@ public sealed class EkranYakalayici : IDisposable
             Name = s.DeviceName,
             Width = s.Bounds.Width,
             Height = s.Bounds.Height,
+            X = s.Bounds.X,
+            Y = s.Bounds.Y,
             IsPrimary = s.Primary
         }).ToList();
 
@@ -40,7 +42,7 @@ public sealed class EkranYakalayici : IDisposable
         {
             var basla = DateTime.UtcNow;
             var paket = Yakala(Math.Max(10, Math.Min(quality, 95)));
-            await send(new ScreenFrame { AgentId = _agentId, Paket = paket, Width = _alan.Width, Height = _alan.Height });
+            await send(new ScreenFrame { AgentId = _agentId, Paket = paket });
             var kalan = aralik - (DateTime.UtcNow - basla);
             if (kalan > TimeSpan.Zero) await Task.Delay(kalan, ct);
         }
