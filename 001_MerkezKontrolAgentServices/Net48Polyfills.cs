@@ -67,6 +67,16 @@ namespace MerkezKontrol.Agent
 {
     internal static class Net48Uzantilari
     {
+        extension(Environment)
+        {
+            public static int ProcessId => System.Diagnostics.Process.GetCurrentProcess().Id;
+
+            // Mono'da ana modül mono'nun kendisidir: ajanın yolu giriş derlemesidir.
+            public static string? ProcessPath => Type.GetType("Mono.Runtime") is not null
+                ? System.Reflection.Assembly.GetEntryAssembly()?.Location
+                : System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+        }
+
         extension(nint)
         {
             public static nint Zero => IntPtr.Zero;
