@@ -49,7 +49,7 @@ public sealed partial class MeshBridgeHub : Hub
     private static readonly ConcurrentDictionary<string, string> _akisBaglantilari = new();
     public static readonly ConcurrentDictionary<string, TaskCompletionSource<string>> CommandCallbacks = new();
 
-    private sealed class PowerEventDto
+    public sealed class PowerEventDto
     {
         public DateTimeOffset Timestamp { get; set; }
         public string Type { get; set; } = "";

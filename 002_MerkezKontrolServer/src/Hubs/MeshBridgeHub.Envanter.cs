@@ -1,0 +1,78 @@
+using System.Text.Json;
+using MerkezKontrol.Server.Data.Entities;
+using MerkezKontrol.Shared.Models;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.EntityFrameworkCore;
+
+namespace MerkezKontrol.Server.Hubs;
+
+/// <summary>Ajanın envanter, güç olayı ve komut sonucu bildirimleri.</summary>
+public sealed partial class MeshBridgeHub : Hub
+{
+    /// <summary>Bağlantının heartbeat'le iddia ettiği ajan kimliği (yoksa oturum kaydındaki).</summary>
+    private string? BaglantininAjani() =>
+        _agentConnections.TryGetValue(Context.ConnectionId, out var id) && !string.IsNullOrEmpty(id)
+            ? id : _sessions.GetAgentByConnectionId(Context.ConnectionId);
+
+    /// <summary>Donanım/yazılım envanteri: yazılım farkı kaydedilir, envanter hardware_inventory'ye yazılır.</summary>
+    public async Task ReportInventory(HardwareInventory envanter)
+    {
+        RequireAgent(string.IsNullOrEmpty(envanter.AgentId) ? null : envanter.AgentId);
+        var agentId = string.IsNullOrEmpty(envanter.AgentId) ? BaglantininAjani() : envanter.AgentId;
+        if (string.IsNullOrEmpty(agentId)) throw new HubException("Ajan kimliği henüz bildirilmedi (önce heartbeat).");
+        envanter.AgentId = agentId;
+        await using (var db = await _dbFactory.CreateDbContextAsync())
+            await _yazilimFark.KarsilastirAsync(db, envanter, Context.ConnectionAborted);
+        await _repository.UpsertHardwareInventoryAsync(agentId, JsonSerializer.Serialize(envanter));
+        _logger.LogInformation("[ENVANTER] {AgentId} envanteri alındı", agentId);
+    }
+
+    /// <summary>Heartbeat sonrası biriken güç olayları (boot/wake/sleep/shutdown/crash).</summary>
+    public async Task ReportPowerEvents(List<PowerEventDto> olaylar)
+    {
+        RequireAgent(null);
+        var agentId = BaglantininAjani();
+        if (string.IsNullOrEmpty(agentId) || olaylar is null || olaylar.Count == 0) return;
+        await GucOlaylariniYazAsync(agentId, olaylar);
+    }
+
+    /// <summary>Ajanın olay günlüğünden okuduğu geçmiş güç olayları (JSON); kayıtlı olanlar atlanır.</summary>
+    public async Task SyncPowerEvents(string agentId, string olaylarJson)
+    {
+        RequireAgent(agentId);
+        var olaylar = JsonSerializer.Deserialize<List<PowerEventDto>>(olaylarJson ?? "[]",
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new();
+        if (olaylar.Count > 0) await GucOlaylariniYazAsync(agentId, olaylar);
+    }
+
+    /// <summary>Güç olaylarını durum geçmişine (agent_status_log) yazar; aynı an ve türdeki kayıt tekrar yazılmaz.</summary>
+    private async Task GucOlaylariniYazAsync(string agentId, List<PowerEventDto> olaylar)
+    {
+        await using var db = await _dbFactory.CreateDbContextAsync();
+        var enEski = olaylar.Min(o => o.Timestamp).AddMinutes(-1);
+        var kayitli = await db.AgentStatusLogs.AsNoTracking()
+            .Where(l => l.AgentId == agentId && l.Timestamp >= enEski)
+            .Select(l => new { l.Timestamp, l.Reason }).ToListAsync();
+        foreach (var o in olaylar.Where(o => o.Type is "boot" or "wake" or "sleep" or "shutdown" or "crash"))
+        {
+            if (kayitli.Any(k => k.Reason == o.Type && Math.Abs((k.Timestamp - o.Timestamp).TotalSeconds) < 60)) continue;
+            db.AgentStatusLogs.Add(new AgentStatusLogEntity
+            {
+                AgentId = agentId,
+                IsOnline = o.Type is "boot" or "wake",
+                Reason = o.Type,
+                Timestamp = o.Timestamp
+            });
+        }
+        await db.SaveChangesAsync();
+    }
+
+    /// <summary>RemoteCommand'in geri çağrı kimliğiyle dönen sonucu bekleyen işi (zamanlanmış görev vb.) tamamlar.</summary>
+    public Task RemoteCommandResult(string agentId, string callbackId, string sonuc)
+    {
+        RequireAgent(agentId);
+        if (!string.IsNullOrEmpty(callbackId) && CommandCallbacks.TryGetValue(callbackId, out var bekleyen))
+            bekleyen.TrySetResult(sonuc ?? "");
+        return Task.CompletedTask;
+    }
+}
