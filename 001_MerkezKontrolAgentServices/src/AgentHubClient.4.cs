@@ -108,7 +108,9 @@ public sealed partial class AgentHubClient : IAsyncDisposable
             {
                 if (_hub.State == HubConnectionState.Disconnected) await _hub.StartAsync(ct);
                 _logger.LogInformation("Hub'a bağlanıldı: {Url} (AgentId={AgentId})", SunucuUrl, _agentId);
-                await HeartbeatGonder();
+                // Reddedilen heartbeat (lisans sınırı, silinmiş kayıt) bağlantıyı düşürmez; Worker döngüsü yeniden dener.
+                try { await HeartbeatGonder(); }
+                catch (Exception ex) { _logger.LogWarning("İlk heartbeat reddedildi: {Hata}", ex.Message); }
                 ArkaPlanGorevleriniBaslat(ct);
                 return;
             }
