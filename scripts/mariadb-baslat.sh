@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# MariaDB'yi (kurulu değilse kurar) başlatır; merkezkontrol ve merkezkontrol_test veritabanlarını ve mk kullanıcısını hazırlar.
+# MariaDB'yi (kurulu değilse kurar) başlatır; merkezkontrol, merkezkontrol_test ve merkezkontrol_ajan_test veritabanlarını ve mk kullanıcısını hazırlar.
 set -e
 if ! command -v mysqld >/dev/null 2>&1 && [ ! -x /usr/sbin/mariadbd ]; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q mariadb-server
@@ -12,11 +12,14 @@ fi
 mysql -uroot <<'SQL'
 CREATE DATABASE IF NOT EXISTS merkezkontrol CHARACTER SET utf8mb4;
 CREATE DATABASE IF NOT EXISTS merkezkontrol_test CHARACTER SET utf8mb4;
+CREATE DATABASE IF NOT EXISTS merkezkontrol_ajan_test CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS 'mk'@'localhost' IDENTIFIED BY 'mk';
 CREATE USER IF NOT EXISTS 'mk'@'127.0.0.1' IDENTIFIED BY 'mk';
 GRANT ALL ON merkezkontrol.* TO 'mk'@'localhost';
 GRANT ALL ON merkezkontrol_test.* TO 'mk'@'localhost';
+GRANT ALL ON merkezkontrol_ajan_test.* TO 'mk'@'localhost';
 GRANT ALL ON merkezkontrol.* TO 'mk'@'127.0.0.1';
 GRANT ALL ON merkezkontrol_test.* TO 'mk'@'127.0.0.1';
+GRANT ALL ON merkezkontrol_ajan_test.* TO 'mk'@'127.0.0.1';
 FLUSH PRIVILEGES;
 SQL
