@@ -110,7 +110,7 @@ public sealed class AgYedekServisi : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await OtomatikleriAlAsync(stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { _logger.LogWarning(ex, "[AG-YEDEK] Otomatik yedek turu başarısız"); }
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { _logger.LogWarning(ex, "[AG-YEDEK] Otomatik yedek turu başarısız"); }
 
             try { await Task.Delay(TimeSpan.FromHours(1), stoppingToken); }
             catch (OperationCanceledException) { break; }

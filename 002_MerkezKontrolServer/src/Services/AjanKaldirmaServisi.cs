@@ -92,7 +92,7 @@ public sealed class AjanKaldirmaIzleyici : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await TaraAsync(stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { _logger.LogWarning(ex, "[KALDIRMA] İzleme turu başarısız"); }
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { _logger.LogWarning(ex, "[KALDIRMA] İzleme turu başarısız"); }
 
             try { await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken); }
             catch (OperationCanceledException) { break; }

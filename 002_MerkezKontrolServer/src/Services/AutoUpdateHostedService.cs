@@ -41,7 +41,7 @@ public sealed class AutoUpdateHostedService : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await ZamaniGeldiyseAsync(stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { _logger.LogWarning(ex, "[AUTO-UPDATE] Kontrol başarısız"); }
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { _logger.LogWarning(ex, "[AUTO-UPDATE] Kontrol başarısız"); }
 
             try { await Task.Delay(TimeSpan.FromHours(1), stoppingToken); }
             catch (OperationCanceledException) { break; }

@@ -33,7 +33,7 @@ public sealed class MessageScheduleService : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await ZamaniGelenleriGonderAsync(DateTime.Now, stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { _logger.LogError(ex, "[MESAJ-PLAN] Kontrol başarısız"); }
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { _logger.LogError(ex, "[MESAJ-PLAN] Kontrol başarısız"); }
 
             try { await Task.Delay(TimeSpan.FromSeconds(30), stoppingToken); }
             catch (OperationCanceledException) { break; }
