@@ -375,6 +375,7 @@ public sealed class DosyaDagitimController : ControllerBase
     /// <summary>
     /// Dağıtım sonucunu hedef satırına yaz ve durum geçişini sayaçlara yansıt.
     /// </summary>
+    [NonAction]
     public async Task SonucYazAsync(string agentId, int dagitimId, bool basarili, string mesaj,
         CancellationToken ct)
     {
