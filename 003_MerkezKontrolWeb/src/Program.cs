@@ -231,7 +231,7 @@ internal class Program
             // Dosya aktarım bitince silinir (FileOptions.DeleteOnClose).
             var akisi = new FileStream(kayit.Value.Yol, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Delete, 64 * 1024, FileOptions.DeleteOnClose | FileOptions.SequentialScan);
-            return Results.File(akisi, "application/octet-stream", kayit.Value.Ad);
+            return Results.File(akisi, "application/octet-stream", kayit.Value.DosyaAdi);
         });
 
         app.MapGet("/kok-sertifika.cer", (KokSertifikaServisi kok) =>

@@ -72,7 +72,7 @@ public class KritikIzlemeDugmesi : ComponentBase
         {
             // The new value is sent before local state flips; if the request throws, _acik keeps
             // its old value and the button stays consistent with the server.
-            await ApiYanit.Dogrula(ApiClient.Create().PutAsJsonAsync($"api/Agents/{Uri.EscapeDataString(AgentId)}/kritik-izleme", new ak<bool>(!_acik)));
+            await ApiYanit.Dogrula(ApiClient.Create().PutAsJsonAsync($"api/Agents/{Uri.EscapeDataString(AgentId)}/kritik-izleme", new { acik = !_acik }));
             _acik = !_acik;
             Bildirim.Basari(_acik ? $"Kritik izleme açıldı: bilgisayar {_dakika} dakikadan uzun çevrimdışı kalırsa bildirim gider." : "Kritik izleme kapatıldı.");
         }

@@ -99,7 +99,7 @@ public static class TopolojiYerlesim
                 .Select(c => dugum[c]).OrderBy(d => d.Tur).ThenBy(d => d.Ad, StringComparer.CurrentCultureIgnoreCase).ToList();
             if (yaprakCocuk[a].Count > 0)
                 s.YaprakListesi[a] = yaprakCocuk[a];
-            foreach (var y in yaprakCocuk[a]) s.YaprakSahibi[y.Id] = a;
+            foreach (var yc in yaprakCocuk[a]) s.YaprakSahibi[yc.Id] = a;
         }
 
         // GRUPLAMA: birden fazla üyesi olan grubun cihazları aynı kutuda toplanır.

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using MerkezKontrol.Shared;
 using MerkezKontrol.Shared.Models;
-using MerkezKontrol.Shared.Protocol;
 using MerkezKontrol.Web;
 using MerkezKontrol.Web.Services;
 using System.Net.Http.Json;

@@ -345,7 +345,7 @@ public partial class AgentDetail
         try
         {
             var sonuc = await KvkkOnay.OnayAlAsync(AgentId, Auth.CurrentUser?.DisplayName ?? "IT Admin",
-                onBeklemeBasladi: () => InvokeAsync(() => { _onayMetni = $"{ad} ekranında onay bekleniyor..."; StateHasChanged(); }));
+                bekleniyorBildir: () => InvokeAsync(() => { _onayMetni = $"{ad} ekranında onay bekleniyor..."; StateHasChanged(); }));
             if (!sonuc.Ok)
             {
                 Bildirim.Hata(sonuc.Mesaj);

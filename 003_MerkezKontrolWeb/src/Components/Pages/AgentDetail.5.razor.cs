@@ -5,7 +5,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using MerkezKontrol.Web.Services;
-using MerkezKontrol.Web.Services.Paneller;
 using MerkezKontrol.Shared.Models;
 
 namespace MerkezKontrol.Web.Components.Pages;
@@ -489,7 +488,7 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
         var onay = await SilmeOnayi.SorAsync(
             JS,
             "Not silinsin mi?",
-            onayButonMetni: "Evet, sil");
+            onayYazisi: "Evet, sil");
         if (!onay) return;
         try
         {

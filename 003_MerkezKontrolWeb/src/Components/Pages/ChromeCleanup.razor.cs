@@ -8,7 +8,6 @@ using MerkezKontrol.Web.Services;
 namespace MerkezKontrol.Web.Components.Pages;
 
 [Route("/chrome-cleanup")]
-[RenderModeInteractiveServer]
 public class ChromeCleanup : ComponentBase, IDisposable
 {
     [Inject] private IJSRuntime JS { get; set; } = default!;

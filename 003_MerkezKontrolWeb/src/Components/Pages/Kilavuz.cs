@@ -41,7 +41,7 @@ namespace MerkezKontrol.Web.Components.Pages
             __builder.AddAttribute(15, "class", "me-page-title");
             __builder.AddAttribute(16, "b-r30cbgdvxn");
             __builder.AddMarkupContent(17, "<svg width=\"22\" height=\"22\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"2\" b-r30cbgdvxn><path d=\"M2 3h6a4 4 0 0 1 4 4v14a3 3 0 0 0-3-3H2z\" b-r30cbgdvxn></path><path d=\"M22 3h-6a4 4 0 0 0-4 4v14a3 3 0 0 1 3-3h7z\" b-r30cbgdvxn></path></svg>\n                Kullanım Kılavuzu\n                ");
-            __builder.OpenComponent<global::MerkezKontrol.Web.Components.Pages.SayfaNotu>(18);
+            __builder.OpenComponent<global::MerkezKontrol.Web.Components.Shared.SayfaNotu>(18);
             __builder.AddAttribute(19, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.AddMarkupContent(20, "\n                    Panelin ekranlarının ne işe yaradığını ve günlük işlerin adım adım nasıl yapıldığını anlatır.<br b-r30cbgdvxn>\n                    Üstteki kutuya bir kelime yazarak ilgili konuları süzebilirsiniz (ör. ");
                 __builder2.AddMarkupContent(21, "<b b-r30cbgdvxn>pano</b>, ");

@@ -387,7 +387,7 @@ public class ManualDeploy : ComponentBase
             // result stays silent here.
             if (basladi) ShowToast("Kurulum paketi indiriliyor...");
         }
-        catch (Exception ex) { ShowToast("Hata: " + Shared.HataCevirici.Turkce(ex)); }
+        catch (Exception ex) { ShowToast("Hata: " + MerkezKontrol.Shared.HataCevirici.Turkce(ex)); }
         finally { _downloading = false; StateHasChanged(); }
     }
 
@@ -557,7 +557,7 @@ Start-Service -Name $SvcName";
             var basladi = await Services.DosyaIndirme.AdresAsync(JS, "kur-agent.ps1", url);
             if (basladi) ShowToast("Kurulum scripti indiriliyor...");
         }
-        catch (Exception ex) { ShowToast("Hata: " + Shared.HataCevirici.Turkce(ex)); }
+        catch (Exception ex) { ShowToast("Hata: " + MerkezKontrol.Shared.HataCevirici.Turkce(ex)); }
         finally { _downloading = false; StateHasChanged(); }
     }
 
@@ -567,6 +567,6 @@ Start-Service -Name $SvcName";
     /// </summary>
     private void ShowToast(string msg)
     {
-        if (Pages.AkisMesaji.Tahmin(msg) == "hata") Bildirim.Hata(msg); else Bildirim.Basari(msg);
+        if (AkisMesaji.Tahmin(msg) == "hata") Bildirim.Hata(msg); else Bildirim.Basari(msg);
     }
 }

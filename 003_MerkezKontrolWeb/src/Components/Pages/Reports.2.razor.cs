@@ -9,13 +9,6 @@ namespace MerkezKontrol.Web.Components.Pages;
 
 public partial class Reports
 {
-    private bool _sessionsLoaded;
-    private bool _loading;
-    private DrillGroup? _drillGroup;
-    private GarantiOzeti? _garantiOzet;
-    private bool _garantiYuklendi;
-    private DateTime? _elleBaslangic;
-    private DateTime? _elleBitis;
 
     private void TesisUygula()
     {

@@ -12,8 +12,6 @@ namespace MerkezKontrol.Web.Components.Pages;
 
 public partial class Reports : ComponentBase
 {
-    private DrillGroup? _drillGroup;
-    private List<InventoryData>? _queryResults;
 
     private async Task GuvenlikCsv()
     {
@@ -46,6 +44,15 @@ public partial class Reports : ComponentBase
     /// </summary>
     private static string Uc(bool? deger) =>
         deger is null ? "?" : (deger.Value ? "evet" : "hayir");
+
+    /// <summary>CSV (;) hücresi: ayırıcı, tırnak ya da satır sonu içeren değer tırnağa alınır.</summary>
+    private static string CsvDeger(string? deger)
+    {
+        var d = deger ?? "";
+        return d.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? d : "\"" + d.Replace("\"", "\"\"") + "\"";
+    }
+
+    private static string CsvAlani(string? deger) => CsvDeger(deger);
 
     private async Task CsvGonder(List<string> satirlar, string adOnek)
     {

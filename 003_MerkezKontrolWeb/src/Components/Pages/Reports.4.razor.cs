@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
+using MerkezKontrol.Shared;
 using MerkezKontrol.Shared.Models;
 using MerkezKontrol.Web.Services;
 
@@ -28,10 +29,6 @@ public partial class Reports
     private string _sortField = "machine";
     private bool _sortAsc = true;
 
-    // Oturum tarih aralığı
-    private DateTime? _sessionStart;
-    private DateTime? _sessionEnd;
-
     // Drill-down state
     private string _drillSearch = "";
     private string _drillNetFilter = "";
@@ -41,12 +38,10 @@ public partial class Reports
 
     // Query Builder
     private List<QueryCondition> _queryConditions = new();
-    private List<InventoryData>? _queryResults;
 
     // Künye
     private bool _kunyeEnabled = true;
     private string _kunyePopupNo = "";
-    private bool _showKunyePopup = false;
 
     private string _tpmFilter = "all";
 

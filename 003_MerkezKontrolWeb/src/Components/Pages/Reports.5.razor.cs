@@ -40,9 +40,6 @@ public partial class Reports
 		public List<InventoryData> Machines { get; set; } = new();
 	}
 
-	DateTime? _sessionStart, _sessionEnd;
-	bool _showKunyePopup;
-	DateTime? _elleBaslangic, _elleBitis;
 
 	// Drill-down filters
 	sealed record DrillGroup(string Label, List<InventoryData> Machines, bool ShowNetFilter = false);

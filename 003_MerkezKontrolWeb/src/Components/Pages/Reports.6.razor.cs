@@ -7,7 +7,6 @@ using Microsoft.JSInterop;
 
 namespace MerkezKontrol.Web.Components.Pages
 {
-    [Route("/reports")]
     [InteractiveServerRenderMode]
     public partial class Reports : ComponentBase
     {

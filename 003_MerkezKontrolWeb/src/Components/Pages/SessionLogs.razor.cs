@@ -1,7 +1,6 @@
 namespace MerkezKontrol.Web.Components.Pages;
 
 using System.Text.Json;
-using MerkezKontrol.Shared.Services;
 using MerkezKontrol.Web.Components.Shared;
 using MerkezKontrol.Web.Services;
 using Microsoft.AspNetCore.Components;

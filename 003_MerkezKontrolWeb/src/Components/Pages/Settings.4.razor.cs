@@ -6,7 +6,6 @@ using System.Net.Http.Json;
 
 namespace MerkezKontrol.Web.Components.Pages;
 
-[Route("/settings")]
 public partial class Settings
 {
     private static readonly SettingItem[] _settingItems = new SettingItem[]
@@ -142,7 +141,7 @@ public partial class Settings
         new("yedek", "Yedekleme", "Veri", new[] { "dbbackup", "webdav", "tatbikat", "keybackup" }, "veritabani yedek webdav nextcloud tatbikat anahtar yedekleme"),
         new("gunluk", "Günlükler", "Veri", new[] { "logretention", "syslog" }, "log saklama temizlik siem syslog merkezi log aktarimi"),
         new("ag", "Ağ ve Cihazlar", "Ağ", new[] { "snmptrap", "gpupdate" }, "snmp trap grup ilkesi gpupdate"),
-        new("dhcp", "DHCP İzleme", "Ağ", Array.Empty<string>(), "dhcp monitor npcap sahte dhcp", ekiSekme: true),
+        new("dhcp", "DHCP İzleme", "Ağ", Array.Empty<string>(), "dhcp monitor npcap sahte dhcp"),
     };
 
     /// Ayar anahtarından sekmeye.

@@ -26,8 +26,6 @@ namespace MerkezKontrol.Web.Components.Pages
             public string Phone { get; set; } = "";
         }
 
-        private record DhcpNotifyEntry(string Username, string Type);
-
         private sealed class NpcapStatusDto
         {
             public bool Installed { get; set; }

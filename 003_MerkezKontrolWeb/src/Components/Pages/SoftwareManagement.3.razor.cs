@@ -599,11 +599,11 @@ namespace MerkezKontrol.Web.Components.Pages
             {
                 // Rules are tried in list order and the first keyword found in the base name wins,
                 // which makes order matter for overlapping keywords.
-                if (baseName.Contains(rule.keyword, StringComparison.OrdinalIgnoreCase))
+                if (baseName.Contains(rule.Prefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    _netPkg.Name = rule.name;
+                    _netPkg.Name = rule.Name;
                     _netPkg.DetectionValue = rule.Item3;
-                    _netPkg.SilentInstallArgs = rule.silentArgs;
+                    _netPkg.SilentInstallArgs = rule.Args;
 
                     // Extract numeric version
                     var numMatch = Regex.Match(baseName, @"(\d+\.\d+(?:\.\d+)*)");

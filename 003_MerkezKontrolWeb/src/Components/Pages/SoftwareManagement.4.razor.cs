@@ -11,7 +11,6 @@ namespace MerkezKontrol.Web.Components.Pages;
 /// <summary>
 /// Yazılım Yönetimi — paket deposu, ajan ata dağıt modali, dağıtım takibi.
 /// </summary>
-[Route("/software")]
 public partial class SoftwareManagement : IAsyncDisposable
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;
@@ -461,18 +460,6 @@ public partial class SoftwareManagement : IAsyncDisposable
         public string Mesaj { get; set; } = "";
     }
 
-    private sealed class BilesenSatiri
-    {
-        public string Ad { get; set; } = "";
-        public string Ust { get; set; } = "";
-        public string Baslik { get; set; } = "";
-        public string Aciklama { get; set; } = "";
-        public bool VarsayilanKurulu { get; set; }
-        public int Derinlik { get; set; }
-        public bool Gorunur { get; set; }
-        public bool Secili { get; set; } = true;
-    }
-
     private sealed class BilesenYaniti
     {
         public bool Destekli { get; set; }
@@ -566,6 +553,31 @@ public partial class SoftwareManagement : IAsyncDisposable
         public string InstallerType { get; set; } = "EXE";
         public string SilentInstallArgs { get; set; } = "/S";
         public bool RequiresRestart { get; set; }
+    }
+
+    private sealed class NetBrowserEntry
+    {
+        public string Name { get; set; } = "";
+        public string FullPath { get; set; } = "";
+        public bool IsDirectory { get; set; }
+        public long Size { get; set; }
+    }
+
+    private sealed class AgentDto
+    {
+        public string AgentId { get; set; } = "";
+        public string MachineName { get; set; } = "";
+        public string IpAddress { get; set; } = "";
+        public string AgentVersion { get; set; } = "";
+        public string? TesisAdi { get; set; }
+    }
+
+    private sealed partial class DeploymentDto
+    {
+        public string MachineName { get; set; } = "";
+        public string DeployedBy { get; set; } = "";
+        public string Status { get; set; } = "";
+        public string ResultMessage { get; set; } = "";
     }
 
     private sealed partial class DeploymentDto

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Forms;
 
 namespace MerkezKontrol.Web.Components.Pages;
 
-[Route("/software")]
 public partial class SoftwareManagement : ComponentBase, IAsyncDisposable
 {
     private bool _guncellemeYukleniyor;
