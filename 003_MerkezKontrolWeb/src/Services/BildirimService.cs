@@ -12,6 +12,7 @@ public sealed class BildirimService
     private readonly object _kilit = new();
     private readonly Queue<Kayit> _kuyruk = new();
     private long _sonSira;
+    private bool _duyuruyor, _tekrar;
 
     public event Action? Degisti;
 
@@ -34,7 +35,7 @@ public sealed class BildirimService
             _kuyruk.Dequeue();
             kalan = _kuyruk.Count > 0;
         }
-        if (kalan) Degisti?.Invoke();
+        if (kalan) Duyur();
     }
 
     private void Ekle(string tur, string? mesaj)
@@ -42,6 +43,36 @@ public sealed class BildirimService
         if (string.IsNullOrWhiteSpace(mesaj)) return;
         lock (_kilit) _kuyruk.Enqueue(new Kayit(++_sonSira, tur, mesaj));
         // Gösterici yokken biriken kayıtlar, sonraki duyuruda sırayla gösterilir.
-        Degisti?.Invoke();
+        Duyur();
+    }
+
+    /// <summary>
+    /// Gösterici, işlediği kaydı göstermeden önce Kapat'ı çağırır; o sırada gelen duyuru istekleri
+    /// işleyici dönünce sırayla yapılır, böylece mesajlar kuyruk sırasıyla gösterilir.
+    /// </summary>
+    private void Duyur()
+    {
+        lock (_kilit)
+        {
+            if (_duyuruyor) { _tekrar = true; return; }
+            _duyuruyor = true;
+        }
+        try
+        {
+            while (true)
+            {
+                Degisti?.Invoke();
+                lock (_kilit)
+                {
+                    if (!_tekrar || _kuyruk.Count == 0) { _tekrar = false; _duyuruyor = false; return; }
+                    _tekrar = false;
+                }
+            }
+        }
+        catch
+        {
+            lock (_kilit) { _tekrar = false; _duyuruyor = false; }
+            throw;
+        }
     }
 }
