@@ -1,4 +1,4 @@
-using System.Net;
+using System.Reflection;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Bunit;
@@ -6,6 +6,7 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Web.Components;
+using MerkezKontrol.Web.Components.Layout;
 using MerkezKontrol.Web.Components.Pages;
 using MerkezKontrol.Web.Services;
 using Microsoft.AspNetCore.Components;
@@ -65,7 +66,7 @@ public class PanelTests(SunucuFabrikasi sunucu)
             Assert.Contains(adlar, a => a.Contains("MUHASEBE-" + ek));
         }, Bekleme);
 
-        cut.Find("input.liste-arama").Input("zuleyha-" + ek);
+        await cut.InvokeAsync(() => cut.Find("input.liste-arama").Input("zuleyha-" + ek));
         cut.WaitForAssertion(() =>
         {
             var kart = Assert.Single(cut.FindAll(".agent-card"));
@@ -85,6 +86,22 @@ public class PanelTests(SunucuFabrikasi sunucu)
         cut.Find("input.liste-arama").Input("Ctrl+B");
         Assert.Contains("Menüyü kullanmak", cut.Markup);
         Assert.DoesNotContain("Misafir bağlantısı oluştur", cut.Markup);
+    }
+
+    [Fact]
+    public async Task Kabuk_GirisYoksaGirisSayfasina_LisansYoksaKayitEkrani()
+    {
+        await using var ctx = PanelBaglami.Olustur(sunucu);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        RenderFragment govde = b => b.AddContent(0, "SAYFA-ICERIGI");
+        ctx.Render<MainLayout>(p => p.Add(l => l.Body, govde));
+        Assert.Equal("http://localhost/login", nav.Uri);
+
+        await using var ctx2 = PanelBaglami.Olustur(sunucu);
+        await PanelBaglami.AdminAsync(ctx2, sunucu);
+        var cut = ctx2.Render<MainLayout>(p => p.Add(l => l.Body, govde));
+        cut.WaitForAssertion(() => cut.Find(".urun-kayit"), Bekleme);
+        Assert.DoesNotContain("SAYFA-ICERIGI", cut.Markup);
     }
 
     [Fact]
@@ -123,5 +140,29 @@ public class PanelTests(SunucuFabrikasi sunucu)
             .Select(i => i.Identifier + ":" + i.Arguments[0]).ToList();
         Assert.Equal(new[] { "mkMesaj.hata:önce", "mkMesaj.basari:sonra", "mkMesaj.uyari:en son" }, cagrilar);
         Assert.Null(servis.Mesaj);
+    }
+}
+
+[Collection(SunucuKoleksiyonu.Ad)]
+public class PanelRotaTests(SunucuFabrikasi sunucu)
+{
+    private static readonly Dictionary<string, Type> Sayfalar = typeof(UrunAdi).Assembly.GetTypes()
+        .SelectMany(t => t.GetCustomAttributes<RouteAttribute>().Select(r => (r.Template, Tur: t)))
+        .Where(x => !x.Template.Contains('{') && x.Template is not ("/login" or "/Error"))
+        .ToDictionary(x => x.Template, x => x.Tur);
+
+    public static IEnumerable<object[]> Rotalar() => Sayfalar.Keys.Select(r => new object[] { r });
+
+    /// <summary>Lisans denetiminin arkasında (sayfa doğrudan): her menü rotası hatasız açılır.</summary>
+    [Theory]
+    [MemberData(nameof(Rotalar))]
+    public async Task MenuRotasi_HatasizAcilir(string rota)
+    {
+        await using var ctx = PanelBaglami.Olustur(sunucu);
+        await PanelBaglami.AdminAsync(ctx, sunucu);
+        ctx.Render(b => { b.OpenComponent(0, Sayfalar[rota]); b.CloseComponent(); });
+        await Task.Delay(500);
+        var hata = ctx.Renderer.UnhandledException;
+        Assert.False(hata.IsCompleted, hata.IsCompleted ? hata.Result.ToString() : "");
     }
 }
