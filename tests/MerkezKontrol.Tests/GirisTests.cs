@@ -27,6 +27,7 @@ public class GirisTests(SunucuFabrikasi sunucu)
 
         var ben = await c.GetFromJsonAsync<JsonElement>("api/Auth/me");
         Assert.Equal("admin", ben.GetProperty("username").GetString());
+        Assert.True(ben.GetProperty("parolaDegistirmeli").GetBoolean());
         Assert.Contains("Admin", ben.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
         Assert.Contains("*", ben.GetProperty("permissions").EnumerateArray().Select(p => p.GetString()));
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("api/Agents")).StatusCode);

@@ -62,7 +62,7 @@ public sealed partial class AgentsController : ControllerBase
         // A missing, empty or non-numeric setting gives 5 minutes; a parsed value is clamped to
         // 2..240, so 1 becomes 2 and 500 becomes 240.
         var dakika = int.TryParse(ayar, out var d) ? Math.Clamp(d, 2, 240) : 5;
-        return Ok(new { agent.KritikIzleme, agent.KritikDusmeBildirimi, dakika });
+        return Ok(new { acik = agent.KritikIzleme, agent.KritikDusmeBildirimi, dakika });
     }
 
     // Hedefin cagiranin kapsaminda oldugunu dogrula (IzinliAjanlar null => tum ajanlar izinli).

@@ -281,7 +281,8 @@ public sealed class AuthController : ControllerBase
             DisplayName = appUser.DisplayName,
             Email = appUser.Email,
             Roles = appUser.UserRoles.Select(ur => ur.Role.Name).ToList(),
-            Permissions = [.. permissions]
+            Permissions = [.. permissions],
+            ParolaDegistirmeli = await _parolaPolitika.SuresiDolduMuAsync(appUser, HttpContext.RequestAborted)
         });
     }
 

@@ -233,11 +233,11 @@ public sealed class UrunLisansController : ControllerBase
         return Ok(new
         {
             makineKimligi = _lisans.MakineKimligi,
-            kayitAdresi = url,
-            karekodBase64,
+            webAdresi = url,
+            qrPng = karekodBase64,
             aydinlatmaAdresi = _lisans.AydinlatmaAdresi,
             demoGun = 30,
-            demoMaxKullanici = 10,
+            demoTerminal = 10,
             yuklemeHatasi = _lisans.YuklemeHatasi,
         });
     }

@@ -479,7 +479,7 @@ public class UrunKayit : ComponentBase
         try
         {
             using var http = ApiClient.Create();
-            var yanit = await http.PostAsJsonAsync("api/UrunLisans/demo-etkinlestir", new { KayitKodu = _kod });
+            var yanit = await http.PostAsJsonAsync("api/UrunLisans/demo-etkinlestir", new { Kod = _kod });
             var s = await Govde(yanit);
             if (!yanit.IsSuccessStatusCode)
             {

@@ -116,8 +116,6 @@ public sealed class AuthStateService
             if (!yanit.IsSuccessStatusCode) return false;
             var k = await yanit.Content.ReadFromJsonAsync<Kullanici>();
             if (k is null) return false;
-            // me parola süresini bildirmez; girişte öğrenilen durum korunur.
-            k.ParolaDegistirmeli = ParolaDegistirmeli;
             Uygula(k);
             return true;
         }

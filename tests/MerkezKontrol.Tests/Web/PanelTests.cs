@@ -75,6 +75,22 @@ public class PanelTests(SunucuFabrikasi sunucu)
     }
 
     [Fact]
+    public async Task J116_KritikIzlemeDugmesi_SunucudakiDurumuGosterir()
+    {
+        var id = "j116-" + Guid.NewGuid().ToString("N")[..6];
+        using (var kapsam = sunucu.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            db.Agents.Add(new AgentEntity { AgentId = id, MachineName = "SUNUCU-" + id, KritikIzleme = true });
+            await db.SaveChangesAsync();
+        }
+        await using var ctx = PanelBaglami.Olustur(sunucu);
+        await PanelBaglami.AdminAsync(ctx, sunucu);
+        var cut = ctx.Render<KritikIzlemeDugmesi>(p => p.Add(d => d.AgentId, id));
+        cut.WaitForAssertion(() => Assert.Equal("★ Kritik izleme açık", cut.Find("button").TextContent), Bekleme);
+    }
+
+    [Fact]
     public async Task J139_Kilavuz_AcilirVeAramaBolumBulur()
     {
         await using var ctx = PanelBaglami.Olustur(sunucu);
@@ -98,8 +114,11 @@ public class PanelTests(SunucuFabrikasi sunucu)
         Assert.Equal("http://localhost/login", nav.Uri);
 
         await using var ctx2 = PanelBaglami.Olustur(sunucu);
-        await PanelBaglami.AdminAsync(ctx2, sunucu);
+        var auth = await PanelBaglami.AdminAsync(ctx2, sunucu);
         var cut = ctx2.Render<MainLayout>(p => p.Add(l => l.Body, govde));
+        // İlk parolanın süresi dolmuş: önce parola ekranı, değişince kayıt ekranı.
+        cut.WaitForAssertion(() => Assert.Contains("Parolanızın süresi doldu", cut.Markup), Bekleme);
+        await cut.InvokeAsync(auth.ParolaDegisti);
         cut.WaitForAssertion(() => cut.Find(".urun-kayit"), Bekleme);
         Assert.DoesNotContain("SAYFA-ICERIGI", cut.Markup);
     }

@@ -37,7 +37,7 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
                 successMsg = "Kaldırma komutu makineye gönderildi. Makine bağlantıyı kesince kaydı kendiliğinden silinecek (en çok birkaç dakika). Kaldırılamazsa kayıt korunur ve makine listede kalır.";
             } else {
                 // The id is escaped so characters like '/' stay inside one path segment.
-                response = await http.DeleteAsync("api/Agents/" + Uri.EscapeDataString(AgentId));
+                response = await http.DeleteAsync("api/Agents/" + Uri.EscapeDataString(AgentId) + "/record");
                 successMsg = "";
             }
 

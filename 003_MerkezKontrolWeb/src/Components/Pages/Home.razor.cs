@@ -1884,7 +1884,7 @@ public class Home : ComponentBase, IAsyncDisposable
         try
         {
             var client = ApiClient.Create();
-            await ApiYanit.Dogrula(client.PutAsJsonAsync($"api/Agents/{_kunyeEditAgentId}/kunye", new { kunye = _kunyeEditValue?.Trim() }));
+            await ApiYanit.Dogrula(client.PutAsJsonAsync($"api/Agents/{_kunyeEditAgentId}/kunye", new { kunyeNo = _kunyeEditValue?.Trim() }));
             if (!string.IsNullOrWhiteSpace(_kunyeEditValue))
                 _kunyeMap[_kunyeEditAgentId] = _kunyeEditValue.Trim();
             else
@@ -2260,9 +2260,9 @@ public class Home : ComponentBase, IAsyncDisposable
                 title = _msgTitle,
                 body = _msgBody,
                 priority = _msgPriority,
-                senderName = "IT Yönetimi",
+                sender = "IT Yönetimi",
                 agentIds,
-                agentNameMap = nameMap
+                machineNames = nameMap
             });
 
             if (response.IsSuccessStatusCode)
@@ -2560,7 +2560,7 @@ public class Home : ComponentBase, IAsyncDisposable
         try
         {
             var client = ApiClient.Create();
-            var response = await client.PostAsJsonAsync("api/Agents/remote-restart-service", new { hosts = machineNames });
+            var response = await client.PostAsJsonAsync("api/Agents/remote-restart-service", new { hostNames = machineNames });
             if (response.IsSuccessStatusCode)
             {
                 var results = await response.Content.ReadFromJsonAsync<List<RemoteRestartResult>>();
@@ -2605,7 +2605,7 @@ public class Home : ComponentBase, IAsyncDisposable
             {
                 try
                 {
-                    var response = await client.DeleteAsync($"api/Agents/{id}");
+                    var response = await client.DeleteAsync($"api/Agents/{id}/record");
                     if (response.IsSuccessStatusCode)
                     {
                         _agents.RemoveAll(a => a.AgentId == id);

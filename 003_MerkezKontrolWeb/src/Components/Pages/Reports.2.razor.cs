@@ -116,7 +116,7 @@ public partial class Reports
         {
             using var http = ApiClient.Create();
             var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            _tumVeri = await http.GetFromJsonAsync<List<InventoryData>>("api/Agents/all-inventories", opts) ?? new();
+            _tumVeri = (await http.GetFromJsonAsync<Dictionary<string, InventoryData>>("api/Agents/all-inventories", opts))?.Values.ToList() ?? new();
             TesisUygula();
 
             // Envanterdeki kullanıcı boşsa oturum açmış kullanıcıyla doldur.

@@ -1267,7 +1267,7 @@ public class UserManagement : ComponentBase
                 Email = _formEmail,
                 Phone = _formPhone,
                 IsActive = _formIsActive,
-                Password = _formPassword,
+                NewPassword = _formPassword,
                 RoleIds = _formRoleIds.ToList()
             });
         }
