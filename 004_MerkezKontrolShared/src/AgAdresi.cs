@@ -57,8 +57,7 @@ public static class AgAdresi
 /// <summary>IP grubu ağ adresi listesinin denetimi.</summary>
 public static class AgAraligi
 {
-    /// <summary>En fazla bu kadar adres içeren bir kalem taranır (/16).</summary>
-    public const int EnFazlaAdres = 65536;
+    private const int EnFazlaAdres = 65536;
 
     /// <summary>
     /// Virgül, noktalı virgül ya da satırla ayrılmış kalemleri (192.168.1.0/24, 10.0.0.1-10.0.0.50, 10.0.0.5) denetler.

@@ -18,10 +18,9 @@ public static class AramaMetni
             {
                 'ç' or 'Ç' => 'c', 'ğ' or 'Ğ' => 'g', 'ı' or 'I' or 'İ' or 'î' or 'Î' => 'i',
                 'ö' or 'Ö' => 'o', 'ş' or 'Ş' => 's', 'ü' or 'Ü' or 'û' or 'Û' => 'u', 'â' or 'Â' => 'a',
-                '\u0307' => '\0',
                 _ => char.IsWhiteSpace(c) ? ' ' : char.ToLowerInvariant(c),
             };
-            if (k == '\0' || (k == ' ' && (sb.Length == 0 || sb[sb.Length - 1] == ' '))) continue;
+            if (k == ' ' && (sb.Length == 0 || sb[sb.Length - 1] == ' ')) continue;
             sb.Append(k);
         }
         return sb.ToString().TrimEnd();

@@ -12,8 +12,6 @@ public static class GarantiSorguAdresleri
         "acer=https://www.acer.com/tr-tr/support/warranty\n" +
         "casper=https://www.casper.com.tr/destek";
 
-    private static readonly (string Anahtar, string Marka)[] Esler = [("hewlett", "hp"), ("hpe", "hp")];
-
     /// <summary>
     /// Üreticiye uyan sorgu sayfası (ad, adres). <paramref name="ozel"/> ayarı (her satır marka=adres) boş değilse
     /// yerleşik listenin yerine geçer; boş adres o markanın düğmesini kaldırır. Uyan yoksa ("", "").
@@ -22,14 +20,14 @@ public static class GarantiSorguAdresleri
     {
         var u = AramaMetni.Normalle(uretici);
         if (u.Length == 0) return ("", "");
-        foreach (var (anahtar, marka) in Esler) if (u.Contains(anahtar)) u = marka;
+        if (u.Contains("hewlett")) u = "hp";
         var liste = string.IsNullOrWhiteSpace(ozel) ? Varsayilan : ozel!;
         foreach (var satir in liste.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
         {
             var esit = satir.IndexOf('=');
             if (esit <= 0) continue;
             var marka = AramaMetni.Normalle(satir[..esit]);
-            if (marka.Length == 0 || !(u == marka || u.Split(' ', ',', '.').Contains(marka) || u.StartsWith(marka))) continue;
+            if (marka.Length == 0 || !(u.StartsWith(marka) || u.Split(' ', ',', '.').Contains(marka))) continue;
             var adres = satir[(esit + 1)..].Trim();
             if (adres.Length == 0) return ("", "");
             var ad = marka.Length <= 3 ? marka.ToUpperInvariant() : char.ToUpperInvariant(marka[0]) + marka[1..];
@@ -48,8 +46,6 @@ public static class GuvenlikBasliklari
         yield return ("X-Content-Type-Options", "nosniff");
         yield return ("X-Frame-Options", panel ? "SAMEORIGIN" : "DENY");
         yield return ("Referrer-Policy", "same-origin");
-        yield return ("Permissions-Policy", "camera=(), microphone=(), geolocation=(), payment=()");
-        yield return ("Content-Security-Policy", panel ? "frame-ancestors 'self'; object-src 'none'; base-uri 'self'" : "frame-ancestors 'none'");
         if (https) yield return ("Strict-Transport-Security", "max-age=31536000");
     }
 }

@@ -60,7 +60,7 @@ public sealed class ScreenFrame
 /// </summary>
 public static class KarePaketi
 {
-    public const byte TurTamKare = 1, TurKarolar = 2;
+    private const byte TurTamKare = 1, TurKarolar = 2;
 
     public static byte[] TamKare(byte[] jpeg, int genislik, int yukseklik)
         => Yaz(TurTamKare, new List<(int x, int y, int g, int h, byte[] jpeg)> { (0, 0, genislik, yukseklik, jpeg) }, genislik, yukseklik);
@@ -68,30 +68,9 @@ public static class KarePaketi
     public static byte[] Karolar(List<(int x, int y, int g, int h, byte[] jpeg)> karolar, int genislik, int yukseklik)
         => Yaz(TurKarolar, karolar, genislik, yukseklik);
 
-    /// <summary>Paketi çözer; biçim bozuksa null.</summary>
-    public static (byte Tur, int Genislik, int Yukseklik, List<(int x, int y, int g, int h, byte[] jpeg)> Karolar)? Coz(byte[]? paket)
-    {
-        try
-        {
-            using var r = new BinaryReader(new MemoryStream(paket ?? []));
-            var tur = r.ReadByte();
-            int gen = r.ReadUInt16(), yuk = r.ReadUInt16(), adet = r.ReadUInt16();
-            var liste = new List<(int, int, int, int, byte[])>(adet);
-            for (int i = 0; i < adet; i++)
-            {
-                int x = r.ReadUInt16(), y = r.ReadUInt16(), g = r.ReadUInt16(), h = r.ReadUInt16(), n = r.ReadInt32();
-                var jpeg = r.ReadBytes(n);
-                if (jpeg.Length != n) return null;
-                liste.Add((x, y, g, h, jpeg));
-            }
-            return (tur, gen, yuk, liste);
-        }
-        catch (EndOfStreamException) { return null; }
-    }
-
     private static byte[] Yaz(byte tur, List<(int x, int y, int g, int h, byte[] jpeg)> karolar, int genislik, int yukseklik)
     {
-        var ms = new MemoryStream(9 + karolar.Sum(k => 12 + k.jpeg.Length));
+        var ms = new MemoryStream(7 + karolar.Sum(k => 12 + k.jpeg.Length));
         using (var w = new BinaryWriter(ms))
         {
             w.Write(tur); w.Write((ushort)genislik); w.Write((ushort)yukseklik); w.Write((ushort)karolar.Count);
