@@ -38,7 +38,6 @@ public partial class Program
         var dataProtection = pre.builder.Services.AddDataProtection()
             .PersistKeysToFileSystem(new DirectoryInfo(dataProtectionDir))
             .SetApplicationName("MerkezKontrol");
-        // DPAPI yalnız Windows'ta var; diğer sistemlerde anahtarlar klasör izinleriyle korunur.
         if (OperatingSystem.IsWindows()) dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
 
         // ── Yayin ayari: HTTP.sys veya Kestrel ──

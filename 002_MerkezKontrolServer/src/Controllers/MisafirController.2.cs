@@ -1,6 +1,7 @@
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared;
+using MerkezKontrol.Shared.Models;
 using Microsoft.AspNetCore.Mvc;
 
 namespace MerkezKontrol.Server.Controllers;
@@ -8,13 +9,13 @@ namespace MerkezKontrol.Server.Controllers;
 public sealed partial class MisafirController : ControllerBase
 {
     /// <summary>Misafir bağlantısının panele dönen görünümü.</summary>
-    private static object Cevir(MisafirBaglantiEntity m)
+    private static MisafirBaglanti Cevir(MisafirBaglantiEntity m)
     {
         var harcanmis = MisafirServisi.HarcanmisMi(m);
-        return new
+        return new MisafirBaglanti
         {
-            m.Id, m.Token, m.AgentId, m.MakineAdi, m.MisafirAdi, m.Izinler, m.Olusturma, m.Olusturan, m.Bitis,
-            m.Iptal, m.TekKullanim, m.KullanimSayisi, m.IlkKullanim, m.SonKullanim, m.Kapanma, m.KapanmaSebebi,
+            Id = m.Id, Token = m.Token, MisafirAdi = m.MisafirAdi, Izinler = m.Izinler, Bitis = m.Bitis,
+            TekKullanim = m.TekKullanim, Iptal = m.Iptal, KullanimSayisi = m.KullanimSayisi, Kapanma = m.Kapanma,
             Harcanmis = harcanmis,
             Aktif = !m.Iptal && !harcanmis && m.Bitis > Saat.Simdi,
         };

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using MerkezKontrol.Server.Data;
-using MerkezKontrol.Server.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -23,8 +22,7 @@ public sealed class UserActivityMiddleware
     {
         var kullanici = context.User.Identity?.IsAuthenticated == true ? context.User.Identity.Name : null;
         var simdi = DateTimeOffset.UtcNow;
-        if (!string.IsNullOrEmpty(kullanici) && !MisafirServisi.MisafirMi(kullanici)
-            && (!_lastWrite.TryGetValue(kullanici, out var son) || simdi - son > ThrottleWindow))
+        if (!string.IsNullOrEmpty(kullanici) && (!_lastWrite.TryGetValue(kullanici, out var son) || simdi - son > ThrottleWindow))
         {
             _lastWrite[kullanici] = simdi;
             try

@@ -14,7 +14,7 @@ public static class AuthSeedService
     public const string IlkParola = "Ilk-Giris-2026";
     /// <summary>Parolası hiç değiştirilmemiş ilk hesabın işareti (parola_degisme); parola politikası bunu süresi dolmuş sayar.</summary>
     public static readonly DateTime IlkParolaIsareti = DateTime.UnixEpoch;
-    public const string AjanAnahtariAyari = "AgentSecret";
+    private const string AjanAnahtariAyari = "AgentSecret";
 
     private const string Onek = "pbkdf2-sha256";
     private const int Tur = 100_000;

@@ -21,13 +21,9 @@ internal sealed class BaslangicDurumu
     public void VeritabaniSecenekleri(IServiceProvider sp, DbContextOptionsBuilder o)
         => o.UseMySql(connectionString, serverVersion);
 
-    /// <summary>Oturum çerezi: HTTP yayınında da gönderilir (SameAsRequest); API, giriş sayfasına yönlendirmek yerine 401/403 döner.</summary>
+    /// <summary>Oturum çerezi (varsayılanlar HTTP'de de çalışır); API, giriş sayfasına yönlendirmek yerine 401/403 döner.</summary>
     public void CerezSecenekleri(CookieAuthenticationOptions o)
     {
-        o.Cookie.HttpOnly = true;
-        o.Cookie.SameSite = SameSiteMode.Lax;
-        o.Cookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
-        o.ExpireTimeSpan = TimeSpan.FromHours(8);
         o.Events.OnRedirectToLogin = c => { c.Response.StatusCode = StatusCodes.Status401Unauthorized; return Task.CompletedTask; };
         o.Events.OnRedirectToAccessDenied = c => { c.Response.StatusCode = StatusCodes.Status403Forbidden; return Task.CompletedTask; };
     }
@@ -51,12 +47,7 @@ internal sealed class BaslangicDurumu
         return next(ctx);
     };
 
-    /// <summary>Kategorinin günlük seviyesini sabitler; appsettings'te o kategori için seviye yazılmışsa ona dokunmaz.</summary>
-    public void SeviyeSabitle(string kategori, LogLevel seviye)
-    {
-        if (builder.Configuration[$"Logging:LogLevel:{kategori}"] is null)
-            builder.Logging.AddFilter(kategori, seviye);
-    }
+    public void SeviyeSabitle(string kategori, LogLevel seviye) => builder.Logging.AddFilter(kategori, seviye);
 
     /// <summary>Panelin (Blazor) tarayıcıdan doğrudan çağrıları: yalnız ayarlardaki panel adresi.</summary>
     public void CorsSecenekleri(CorsOptions o) => o.AddPolicy("BlazorClient", p => p
@@ -73,7 +64,6 @@ internal sealed class HttpSysDurumu
 
     public void SecenekleriUygula(HttpSysOptions o)
     {
-        o.MaxRequestBodySize = null; // sınır eylem düzeyinde (RequestSizeLimit)
         foreach (var onek in kurulum.yayinAyari.UrlOnekleri(httpSysSertifika != null))
             o.UrlPrefixes.Add(onek);
     }

@@ -11,11 +11,7 @@ public static class HazirlikIisSertifika
         if (!OperatingSystem.IsWindows()) return null;
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo("netsh", "http show sslcert") { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
-            using var p = System.Diagnostics.Process.Start(psi)!;
-            var cikti = p.StandardOutput.ReadToEnd();
-            p.WaitForExit(10000);
-            var ozetler = Regex.Matches(cikti, @"[0-9a-fA-F]{40}").Select(m => m.Value.ToUpperInvariant()).ToHashSet();
+            var ozetler = Regex.Matches(HttpSysSertifika.Netsh("http show sslcert").cikti, @"[0-9a-fA-F]{40}").Select(m => m.Value.ToUpperInvariant()).ToHashSet();
             if (ozetler.Count == 0) return null;
             var sertifikalar = new List<X509Certificate2>();
             foreach (var depo in new[] { "My", "WebHosting" })

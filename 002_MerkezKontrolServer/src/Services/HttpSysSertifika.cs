@@ -78,7 +78,7 @@ public static class HttpSysSertifika
         }
     }
 
-    private static (int cikis, string cikti) Netsh(string arg)
+    internal static (int cikis, string cikti) Netsh(string arg)
     {
         var psi = new ProcessStartInfo("netsh", arg)
         {
