@@ -35,10 +35,10 @@ public partial class Program
         // DataProtection: anahtarlar diskte kalici, Windows'ta DPAPI (makine kapsami) ile korunur, uygulama adi sabit.
         var dataProtectionDir = Path.Combine(pre.builder.Environment.ContentRootPath, "DataProtection-Keys");
         Directory.CreateDirectory(dataProtectionDir);
-        var dataProtection = pre.builder.Services.AddDataProtection()
+        pre.builder.Services.AddDataProtection()
             .PersistKeysToFileSystem(new DirectoryInfo(dataProtectionDir))
             .SetApplicationName("MerkezKontrol");
-        if (OperatingSystem.IsWindows()) dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
+        if (OperatingSystem.IsWindows()) pre.builder.Services.AddDataProtection().ProtectKeysWithDpapi(protectToLocalMachine: true);
 
         // ── Yayin ayari: HTTP.sys veya Kestrel ──
         pre.yayinAyari = YayinAyari.Oku(pre.builder.Configuration);
