@@ -379,8 +379,17 @@ public partial class SoftwareManagement : IAsyncDisposable
                 query = query.Where(p =>
                     AramaMetni.Icerir(p.Name, _packageSearch)
                     || AramaMetni.Icerir(p.Description, _packageSearch));
+            if (!string.IsNullOrEmpty(_typeFilter))
+                query = query.Where(p => p.InstallerType == _typeFilter);
             return query.ToList();
         }
+    }
+
+    private void ClearFilters()
+    {
+        _packageSearch = "";
+        _categoryFilter = "";
+        _typeFilter = "";
     }
 
     protected override async Task OnInitializedAsync()
@@ -460,6 +469,7 @@ public partial class SoftwareManagement : IAsyncDisposable
         {
             _loadError = "Paketler yüklenemedi: " + HataCevirici.Turkce(ex);
         }
+        _loaded = true;
     }
 
     private async Task LoadDeployments()

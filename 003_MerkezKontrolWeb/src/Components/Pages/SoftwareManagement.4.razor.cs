@@ -32,6 +32,8 @@ public partial class SoftwareManagement : IAsyncDisposable
     // Filtre
     private string _categoryFilter = "";
     private string _packageSearch = "";
+    private string _typeFilter = "";
+    private bool _loaded;
     private string _katalogArama = "";
     private string _katalogHata = "";
     private List<KatalogAday> _katalogSonuclar = new();
