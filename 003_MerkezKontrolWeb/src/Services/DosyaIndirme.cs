@@ -1,4 +1,3 @@
-using System.Text;
 using Microsoft.JSInterop;
 
 namespace MerkezKontrol.Web.Services;
