@@ -26,7 +26,6 @@
     };
     window.mkIndir = function (ad, veri, tur) { return blobIndir(ad, veri, tur, false); };
     window.mkMetinIndir = function (ad, metin, tur) { return blobIndir(ad, metin, tur || 'text/plain;charset=utf-8', true); };
-    window.downloadJson = function (ad, metin) { return blobIndir(ad, metin, 'application/octet-stream', true); };
 
     // Pano: guvenli baglam yoksa (http://ip) eski execCommand yolu denenir.
     window.clipboardHelper = {

@@ -1,21 +1,18 @@
 // Onay/soru pencereleri ve bildirimler (SweetAlert2). C#: mkMesaj.onay/sor/hata/basari/bilgiToast/uyari.
 window.mkMesaj = (function () {
     var toast = function (icon, text) {
-        if (!window.Swal) { console.log(icon + ': ' + text); return; }
         Swal.fire({ toast: true, position: 'top-end', icon: icon, text: text, showConfirmButton: false,
             timer: icon === 'error' ? 6000 : 3500, timerProgressBar: true });
     };
     return {
         // (baslik, html, onayYazisi?, tehlikeli?, vazgecYazisi?) -> bool
         onay: function (title, html, okText, danger, cancelText) {
-            if (!window.Swal) return Promise.resolve(window.confirm(title + '\n\n' + (html || '').replace(/<[^>]*>/g, '')));
             return Swal.fire({ title: title, html: html || '', icon: danger ? 'warning' : 'question', showCancelButton: true,
                 confirmButtonText: okText || 'Tamam', cancelButtonText: cancelText || 'İptal', reverseButtons: true, focusCancel: !!danger,
                 confirmButtonColor: danger ? '#dc2626' : '#3b82f6' }).then(function (r) { return !!r.isConfirmed; });
         },
         // (baslik, etiket, varsayilan, onayYazisi) -> string | null
         sor: function (title, label, value, okText) {
-            if (!window.Swal) { var v = window.prompt(label || title, value || ''); return Promise.resolve(v && v.trim() ? v.trim() : null); }
             return Swal.fire({ title: title, input: 'text', inputLabel: label || '', inputValue: value || '', showCancelButton: true,
                 confirmButtonText: okText || 'Tamam', cancelButtonText: 'İptal',
                 inputValidator: function (v) { return v && v.trim() ? null : 'Boş bırakılamaz'; } })

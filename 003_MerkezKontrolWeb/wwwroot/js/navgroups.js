@@ -1,9 +1,9 @@
 // Yan menu gruplari: .nav-grup-baslik tiklaninca .nav-grup kapanir/acilir (data-kapali).
-// Kapali gruplar localStorage 'mk-nav-kapali' icinde (grubun data-grup degeri ya da baslik metni) tutulur.
+// Kapali gruplarin data-grup degerleri localStorage 'mk-nav-kapali' icinde tutulur.
 (function () {
     var ANAHTAR = 'mk-nav-kapali';
     var oku = function () { try { return JSON.parse(localStorage.getItem(ANAHTAR) || '[]'); } catch (e) { return []; } };
-    var ad = function (g) { var b = g.querySelector('.nav-grup-baslik'); return g.getAttribute('data-grup') || (b ? b.textContent.trim() : ''); };
+    var ad = function (g) { return g.getAttribute('data-grup'); };
     var uygula = function () {
         var kapali = oku();
         document.querySelectorAll('.nav-grup').forEach(function (g) {
@@ -22,7 +22,6 @@
         if (!g.hasAttribute('data-kapali')) kapali.push(ad(g));
         try { localStorage.setItem(ANAHTAR, JSON.stringify(kapali)); } catch (x) { }
         g.toggleAttribute('data-kapali');
-        b.setAttribute('aria-expanded', String(!g.hasAttribute('data-kapali')));
     });
     var bekleyen = false;
     new MutationObserver(function () {

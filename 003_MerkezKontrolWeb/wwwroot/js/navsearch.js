@@ -6,12 +6,9 @@
     };
     var suz = function (giris) {
         var menu = giris.closest('.sidebar') || document, q = duz(giris.value.trim());
-        menu.querySelectorAll('.nav-link').forEach(function (a) {
-            (a.closest('.nav-item') || a).hidden = q !== '' && duz(a.textContent).indexOf(q) < 0;
-        });
+        menu.querySelectorAll('.nav-link').forEach(function (a) { a.hidden = q !== '' && duz(a.textContent).indexOf(q) < 0; });
         menu.querySelectorAll('.nav-grup').forEach(function (g) {
-            var var_ = Array.prototype.some.call(g.querySelectorAll('.nav-link'), function (a) { return !(a.closest('.nav-item') || a).hidden; });
-            g.hidden = q !== '' && !var_;
+            g.hidden = q !== '' && !g.querySelector('.nav-link:not([hidden])');
             if (q !== '') g.setAttribute('data-arama-acik', ''); else g.removeAttribute('data-arama-acik');
         });
     };

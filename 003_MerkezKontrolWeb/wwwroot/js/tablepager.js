@@ -1,6 +1,6 @@
 // table.data-table icin kendiliginden arama ve sayfalama.
 // Sayfalama: 50 satirdan uzun tablolarda, data-sayfalama="kapali" degilse (tfoot.mk-sayfalayici).
-// Arama: data-arama="acik" ise, ya da "kapali" degilse ve sayfada .liste-arama yokken 20 satiri asan tablolarda (caption.mk-tablo-arama).
+// Arama: data-arama="kapali" degilse, sayfada .liste-arama yokken 20 satiri asan tablolarda (caption.mk-tablo-arama).
 (function () {
     var BOYUT = 50, ARAMA_ESIGI = 20;
     var duz = function (s) { return (s || '').toLocaleLowerCase('tr'); };
@@ -15,8 +15,7 @@
     var isle = function (t) {
         var satirlar = [];
         Array.prototype.forEach.call(t.tBodies, function (b) { satirlar.push.apply(satirlar, b.rows); });
-        var aramaVar = t.dataset.arama === 'acik' ||
-            (t.dataset.arama !== 'kapali' && satirlar.length > ARAMA_ESIGI && !document.querySelector('.liste-arama'));
+        var aramaVar = t.dataset.arama !== 'kapali' && satirlar.length > ARAMA_ESIGI && !document.querySelector('.liste-arama');
         var cap = t.querySelector(':scope > caption.mk-tablo-arama');
         if (aramaVar && !cap) {
             cap = t.createCaption();
