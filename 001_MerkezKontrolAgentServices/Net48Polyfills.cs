@@ -1,6 +1,5 @@
 // net48 (Mono) hedefi için: .NET 5+ API'lerinden ajanın kullandığı ve PolySharp/Polyfill'in vermediği parçalar.
 #if NETFRAMEWORK
-global using System.Net.Http;
 using System.IO.Compression;
 using System.Text;
 
@@ -97,17 +96,8 @@ namespace MerkezKontrol.Agent
         {
             public static void ExtractToDirectory(string kaynak, string hedef, bool overwriteFiles)
             {
-                if (!overwriteFiles) { ZipFile.ExtractToDirectory(kaynak, hedef); return; }
                 using var zip = ZipFile.OpenRead(kaynak);
-                var kok = Path.GetFullPath(hedef);
-                foreach (var girdi in zip.Entries)
-                {
-                    var yol = Path.GetFullPath(Path.Combine(kok, girdi.FullName));
-                    if (!yol.StartsWith(kok, StringComparison.OrdinalIgnoreCase)) throw new IOException("Zip girdisi hedef dışında: " + girdi.FullName);
-                    if (girdi.Name.Length == 0) { Directory.CreateDirectory(yol); continue; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(yol)!);
-                    girdi.ExtractToFile(yol, true);
-                }
+                zip.ExtractToDirectory(hedef, overwriteFiles); // Polyfill'in ZipArchive uzantısı
             }
         }
 

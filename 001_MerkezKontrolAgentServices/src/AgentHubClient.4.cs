@@ -34,7 +34,6 @@ public sealed partial class AgentHubClient : IAsyncDisposable
     private readonly DefenderService _defender;
     private readonly DosyaDagitimAlici _dosyaDagitim;
     private readonly WindowsUpdateService _windowsUpdate;
-    private readonly ServiceManagerService _servisler = new();
     private readonly InstalledSoftwareListService _kuruluYazilim = new();
     private readonly SoftwareInstallerService _kurucu = new();
     private readonly UserConsentService _onay = new();
@@ -78,7 +77,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
                 AgentTlsPolicy.HubTls(options);
             })
             .AddMessagePackProtocol()
-            .WithAutomaticReconnect(new SonsuzYenidenBaglanma())
+            .WithAutomaticReconnect()
             .Build();
 
         IsleyicileriKaydet(_hub);
@@ -143,12 +142,6 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         Calistir("Web filtresi", () => new WebFilterService(log, SunucuUrl, _agentId, Anahtar).RunAsync(ct));
         Calistir("Masaüstü", () => new MasaustuServisi(log, SunucuUrl, _agentId, Anahtar, MasaustuDegerleri.Bul).RunAsync(ct));
         Calistir("Grup ilkesi", () => new GrupIlkesiYenileyici(log, SunucuUrl, Anahtar).RunAsync(ct));
-    }
-
-    private sealed class SonsuzYenidenBaglanma : IRetryPolicy
-    {
-        public TimeSpan? NextRetryDelay(RetryContext ctx) =>
-            TimeSpan.FromSeconds(Math.Min(60, 2 + ctx.PreviousRetryCount * 5));
     }
 
     /// <summary>Windows servisi olarak çalışıyorsa servis adı, konsol/Mono'da null.</summary>

@@ -185,8 +185,7 @@ public sealed partial class AgentHubClient
     {
         try
         {
-            var windows = OperatingSystem.IsWindows();
-            var psi = new ProcessStartInfo(windows ? "cmd.exe" : "/bin/sh", windows ? "/c " + komut : "-c \"" + komut.Replace("\"", "\\\"") + "\"")
+            var psi = new ProcessStartInfo("cmd.exe", "/c " + komut)
             {
                 RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true
             };

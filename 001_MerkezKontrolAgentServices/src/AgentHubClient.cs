@@ -242,7 +242,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         };
     }
 
-    private static string GetOsCaption()
+    internal static string GetOsCaption()
     {
         try
         {
@@ -303,7 +303,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
         }
     }
 
-    private static string GetActiveConsoleUser()
+    internal static string GetActiveConsoleUser()
     {
         try
         {

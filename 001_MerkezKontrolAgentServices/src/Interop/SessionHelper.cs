@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 
 namespace MerkezKontrol.Agent.Interop;
 
@@ -9,15 +8,11 @@ public static class SessionHelper
 {
     public static bool IsSession0()
     {
-        try { return ProcessIdToSessionId((uint)Environment.ProcessId, out var s) && s == 0; }
+        try { return Process.GetCurrentProcess().SessionId == 0; }
         catch { return false; }
     }
 
-    public static bool IsRunningAsSystem()
-    {
-        try { return OperatingSystem.IsWindows() && WindowsIdentity.GetCurrent().IsSystem; }
-        catch { return false; }
-    }
+    public static bool IsRunningAsSystem() => Services.Masaustu.OturumKullanicisi.SistemHesabi;
 
     /// <summary>Ajanın exe'sini verilen oturumun kullanıcısı adına başlatır; süreç kimliği, başarısızsa 0 döner.</summary>
     public static int SpawnInSession(uint sessionId, string[] args)
@@ -27,7 +22,7 @@ public static class SessionHelper
         {
             if (!WTSQueryUserToken(sessionId, out kullanici)) return 0;
             if (!DuplicateTokenEx(kullanici, 0x02000000 /* MAXIMUM_ALLOWED */, IntPtr.Zero, 2 /* Impersonation */, 1 /* Primary */, out birincil)) return 0;
-            var exe = Process.GetCurrentProcess().MainModule!.FileName;
+            var exe = Environment.ProcessPath!;
             var komut = "\"" + exe + "\" " + string.Join(" ", args);
             var si = new STARTUPINFO { cb = Marshal.SizeOf<STARTUPINFO>(), lpDesktop = @"winsta0\default" };
             if (!CreateProcessAsUser(birincil, null, komut, IntPtr.Zero, IntPtr.Zero, false, 0x08000000 /* CREATE_NO_WINDOW */,
@@ -55,7 +50,6 @@ public static class SessionHelper
     [StructLayout(LayoutKind.Sequential)]
     private struct PROCESS_INFORMATION { public IntPtr hProcess, hThread; public int dwProcessId, dwThreadId; }
 
-    [DllImport("kernel32.dll")] private static extern bool ProcessIdToSessionId(uint pid, out uint sessionId);
     [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr h);
     [DllImport("wtsapi32.dll", SetLastError = true)] private static extern bool WTSQueryUserToken(uint sessionId, out IntPtr token);
     [DllImport("advapi32.dll", SetLastError = true)]

@@ -14,10 +14,10 @@ public static class MasaustuDegerleri
         switch ((alan ?? "").ToLowerInvariant())
         {
             case "bilgisayar": return Environment.MachineName;
-            case "kullanici": return AktifKullanici() ?? Environment.UserName;
+            case "kullanici": var u = AgentHubClient.GetActiveConsoleUser(); return u.Substring(u.LastIndexOf('\\') + 1);
             case "ip": return AgKartiSecici.Ip();
             case "mac": return AgKartiSecici.Mac();
-            case "os": return Wmi("Win32_OperatingSystem", "Caption") ?? Environment.OSVersion.VersionString;
+            case "os": return AgentHubClient.GetOsCaption();
             case "seri": return Wmi("Win32_BIOS", "SerialNumber") ?? "";
             case "model": return Wmi("Win32_ComputerSystem", "Model") ?? "";
             case "ajan":
@@ -26,12 +26,6 @@ public static class MasaustuDegerleri
             case "tarih": return DateTime.Now.ToString("dd.MM.yyyy HH:mm");
             default: return ""; // künye/tesis sunucunun kaydındadır; ajan bilmez
         }
-    }
-
-    private static string? AktifKullanici()
-    {
-        var u = Wmi("Win32_ComputerSystem", "UserName");
-        return string.IsNullOrEmpty(u) ? null : u!.Substring(u.LastIndexOf('\\') + 1);
     }
 
     private static string? Wmi(string sinif, string alan)

@@ -9,16 +9,11 @@ namespace MerkezKontrol.Server.Hubs;
 /// <summary>Ajanın envanter, güç olayı ve komut sonucu bildirimleri.</summary>
 public sealed partial class MeshBridgeHub : Hub
 {
-    /// <summary>Bağlantının heartbeat'le iddia ettiği ajan kimliği (yoksa oturum kaydındaki).</summary>
-    private string? BaglantininAjani() =>
-        _agentConnections.TryGetValue(Context.ConnectionId, out var id) && !string.IsNullOrEmpty(id)
-            ? id : _sessions.GetAgentByConnectionId(Context.ConnectionId);
-
     /// <summary>Donanım/yazılım envanteri: yazılım farkı kaydedilir, envanter hardware_inventory'ye yazılır.</summary>
     public async Task ReportInventory(HardwareInventory envanter)
     {
-        RequireAgent(string.IsNullOrEmpty(envanter.AgentId) ? null : envanter.AgentId);
-        var agentId = string.IsNullOrEmpty(envanter.AgentId) ? BaglantininAjani() : envanter.AgentId;
+        RequireAgent(envanter.AgentId);
+        var agentId = string.IsNullOrEmpty(envanter.AgentId) ? _sessions.GetAgentByConnectionId(Context.ConnectionId) : envanter.AgentId;
         if (string.IsNullOrEmpty(agentId)) throw new HubException("Ajan kimliği henüz bildirilmedi (önce heartbeat).");
         envanter.AgentId = agentId;
         await using (var db = await _dbFactory.CreateDbContextAsync())
@@ -30,8 +25,8 @@ public sealed partial class MeshBridgeHub : Hub
     /// <summary>Heartbeat sonrası biriken güç olayları (boot/wake/sleep/shutdown/crash).</summary>
     public async Task ReportPowerEvents(List<PowerEventDto> olaylar)
     {
-        RequireAgent(null);
-        var agentId = BaglantininAjani();
+        RequireAgent(null); // ajan kimligi baglanti ID'si uzerinden cozulur
+        var agentId = _sessions.GetAgentByConnectionId(Context.ConnectionId);
         if (string.IsNullOrEmpty(agentId) || olaylar is null || olaylar.Count == 0) return;
         await GucOlaylariniYazAsync(agentId, olaylar);
     }
@@ -40,8 +35,7 @@ public sealed partial class MeshBridgeHub : Hub
     public async Task SyncPowerEvents(string agentId, string olaylarJson)
     {
         RequireAgent(agentId);
-        var olaylar = JsonSerializer.Deserialize<List<PowerEventDto>>(olaylarJson ?? "[]",
-            new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new();
+        var olaylar = JsonSerializer.Deserialize<List<PowerEventDto>>(olaylarJson ?? "[]") ?? new();
         if (olaylar.Count > 0) await GucOlaylariniYazAsync(agentId, olaylar);
     }
 
