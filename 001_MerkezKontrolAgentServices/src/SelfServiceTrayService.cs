@@ -87,13 +87,10 @@ public sealed class SelfServiceTrayService
         return "MerkezKontrol";
     }
 
-    /// <summary>Sunucudan gelen özel simge, yoksa uygulama simgesi; boyut 0 ise varsayılan boyut.</summary>
+    /// <summary>Sunucudan gelen özel simge, yoksa uygulama simgesi (çağıranlar hep varsayılan boyutu ister).</summary>
     public static Icon? LoadAppIcon(int boyut)
     {
-        try
-        {
-            if (File.Exists(IkonDosyasi)) return boyut > 0 ? new Icon(IkonDosyasi, boyut, boyut) : new Icon(IkonDosyasi);
-        }
+        try { if (File.Exists(IkonDosyasi)) return new Icon(IkonDosyasi); }
         catch { }
         try { return Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetEntryAssembly()!.Location) ?? SystemIcons.Application; }
         catch { return SystemIcons.Application; }
