@@ -40,10 +40,8 @@ internal sealed class BaslangicDurumu
 
     public RequestDelegate GuvenlikBasliklari(RequestDelegate next) => ctx =>
     {
-        var h = ctx.Response.Headers;
-        h["X-Content-Type-Options"] = "nosniff";
-        h["X-Frame-Options"] = "DENY";
-        h["Referrer-Policy"] = "no-referrer";
+        foreach (var (baslik, deger) in MerkezKontrol.Shared.GuvenlikBasliklari.Hepsi(httpsEnabled, false))
+            ctx.Response.Headers[baslik] = deger;
         return next(ctx);
     };
 
