@@ -169,9 +169,9 @@ public sealed class NetworkScanController : ControllerBase
     {
         var hedefler = istek?.Switches?.Select(s => (Ip: (s.Ip ?? s.IpAddress ?? "").Trim(), s.Community)).ToList()
             ?? (await _ag.GetSwitchConfigsAsync()).Select(s => (Ip: s.IpAddress, Community: (string?)s.SnmpCommunity)).ToList();
-        var isler = hedefler.Where(h => IPAddress.TryParse(h.Ip, out _))
-            .Select(h => _arkaPlan.StartSnmpScan(h.Ip, string.IsNullOrWhiteSpace(h.Community) ? "public" : h.Community)).ToList();
-        return Ok(new { jobIds = isler, count = isler.Count });
+        var liste = hedefler.Where(h => IPAddress.TryParse(h.Ip, out _))
+            .Select(h => (h.Ip, string.IsNullOrWhiteSpace(h.Community) ? "public" : h.Community)).ToList();
+        return Ok(new { jobId = _arkaPlan.StartSnmpBulkScan(liste), count = liste.Count });
     }
 
     [HttpPost("snmp/test")]

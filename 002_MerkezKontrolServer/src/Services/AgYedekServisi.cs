@@ -16,7 +16,7 @@ public sealed record AgYedekSonucu(bool Basarili, string Mesaj, bool Degisti = f
 /// </summary>
 public sealed class AgYedekServisi : BackgroundService
 {
-    public const int SurumSiniri = 30;
+    private const int SurumSiniri = 30;
     private static readonly TimeSpan OtomatikAralik = TimeSpan.FromHours(24);
 
     private readonly IDbContextFactory<MerkezKontrolDbContext> _dbFactory;

@@ -1,4 +1,5 @@
 using System.Management;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using MerkezKontrol.Server.Data;
@@ -17,7 +18,7 @@ namespace MerkezKontrol.Server.Services;
 /// </summary>
 public sealed class AgentDeploymentService : IAgentDeploymentService
 {
-    public const string ServisAdi = "MerkezKontrol Agent";
+    private const string ServisAdi = "MerkezKontrol Agent";
     private const string KurulumKlasoru = @"C:\MerkezKontrol";
 
     private readonly IDbContextFactory<MerkezKontrolDbContext> _dbFactory;
@@ -113,13 +114,12 @@ public sealed class AgentDeploymentService : IAgentDeploymentService
 
         ilerleme?.Invoke("Ajan dosyaları kopyalanıyor...");
         var paylasim = $@"\\{host}\C$";
-        using (SmbBaglantisi.Ac(paylasim, hesap, sifre))
-        {
-            var hedef = Path.Combine(paylasim, "MerkezKontrol");
-            Directory.CreateDirectory(hedef);
-            File.Copy(kurulum, Path.Combine(hedef, "MerkezKontrol.Agent.exe"), true);
-            File.WriteAllText(Path.Combine(hedef, "appsettings.json"), ayar);
-        }
+        if (hesap.Length > 0)
+            NativeMethods.ConnectToNetworkResource(new NativeNetworkResource { RemoteName = paylasim }, new NetworkCredential(hesap, sifre));
+        var hedef = Path.Combine(paylasim, "MerkezKontrol");
+        Directory.CreateDirectory(hedef);
+        File.Copy(kurulum, Path.Combine(hedef, "MerkezKontrol.Agent.exe"), true);
+        File.WriteAllText(Path.Combine(hedef, "appsettings.json"), ayar);
 
         ilerleme?.Invoke("Servis kuruluyor ve başlatılıyor...");
         var exe = $@"{KurulumKlasoru}\MerkezKontrol.Agent.exe";
@@ -149,37 +149,5 @@ public sealed class AgentDeploymentService : IAgentDeploymentService
     {
         using var arama = new ManagementObjectSearcher(kapsam, new ObjectQuery($"SELECT Name, State FROM Win32_Service WHERE Name = '{ServisAdi}'"));
         return arama.Get().OfType<ManagementObject>().FirstOrDefault();
-    }
-
-    /// <summary>Yönetici paylaşımına verilen hesapla bağlanır (mpr.dll); Dispose bağlantıyı kapatır.</summary>
-    private sealed class SmbBaglantisi : IDisposable
-    {
-        private readonly string _yol;
-        private SmbBaglantisi(string yol) => _yol = yol;
-
-        public static SmbBaglantisi Ac(string yol, string hesap, string sifre)
-        {
-            var kaynak = new NetKaynak { Tur = 1, UzakAd = yol };
-            int kod = WNetAddConnection2(ref kaynak, hesap.Length > 0 ? sifre : null, hesap.Length > 0 ? hesap : null, 0);
-            // 1219: aynı sunucuya başka kimlikle açık bağlantı var; o bağlantı kullanılır.
-            if (kod != 0 && kod != 1219)
-                throw new System.ComponentModel.Win32Exception(kod, $"{yol} paylaşımına bağlanılamadı (hata {kod}).");
-            return new SmbBaglantisi(yol);
-        }
-
-        public void Dispose() => WNetCancelConnection2(_yol, 0, true);
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct NetKaynak
-        {
-            public int Kapsam, Tur, Gorunum, Kullanim;
-            public string? YerelAd, UzakAd, Aciklama, Saglayici;
-        }
-
-        [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-        private static extern int WNetAddConnection2(ref NetKaynak kaynak, string? sifre, string? kullanici, int bayrak);
-
-        [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-        private static extern int WNetCancelConnection2(string ad, int bayrak, bool zorla);
     }
 }

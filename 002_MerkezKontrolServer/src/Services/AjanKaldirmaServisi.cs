@@ -99,7 +99,7 @@ public sealed class AjanKaldirmaIzleyici : BackgroundService
         }
     }
 
-    internal async Task TaraAsync(CancellationToken ct)
+    private async Task TaraAsync(CancellationToken ct)
     {
         foreach (var (agentId, zaman) in _kaldirma.Isaretliler())
         {

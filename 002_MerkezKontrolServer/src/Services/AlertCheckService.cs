@@ -18,7 +18,7 @@ namespace MerkezKontrol.Server.Services;
 public sealed class AlertCheckService
 {
     /// <summary>Aynı kural aynı makinede bu süre içinde yeniden kaydedilmez.</summary>
-    internal static readonly TimeSpan Bastirma = TimeSpan.FromHours(1);
+    private static readonly TimeSpan Bastirma = TimeSpan.FromHours(1);
     private static readonly TimeSpan KomutAraligi = TimeSpan.FromHours(6);
     private const int SaatlikKomutSiniri = 20;
     private static readonly TimeSpan OnbellekOmru = TimeSpan.FromMinutes(5);
@@ -55,7 +55,7 @@ public sealed class AlertCheckService
     public void InvalidateCache() => _kurallar = null;
 
     /// <summary>Kalp atışındaki ölçümü metrik koduna göre yüzde olarak verir; bilinmeyen/ölçülemeyen için null.</summary>
-    internal static double? Olcum(AgentHeartbeat hb, string metrik) => metrik.ToLowerInvariant() switch
+    private static double? Olcum(AgentHeartbeat hb, string metrik) => metrik.ToLowerInvariant() switch
     {
         "cpuusage" or "cpu" => hb.CpuUsage,
         "ramusage" or "ram" => hb.TotalMemoryMb > 0 ? hb.MemoryUsageMb / hb.TotalMemoryMb * 100 : null,

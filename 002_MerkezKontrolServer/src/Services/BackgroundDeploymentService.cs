@@ -73,7 +73,7 @@ public sealed class BackgroundDeploymentService : BackgroundService
     public string Enqueue(DeployBatchJob job)
     {
         var id = Guid.NewGuid().ToString("N")[..12];
-        var hedefler = job.Targets ?? new List<DeployTarget>();
+        var hedefler = job.Targets;
         var kayit = new Is
         {
             Tanim = job,
@@ -161,7 +161,7 @@ public sealed class BackgroundDeploymentService : BackgroundService
         var d = i.Durum;
         lock (d) { d.State = "Running"; d.StartedAt = DateTimeOffset.UtcNow; }
 
-        foreach (var hedef in i.Tanim.Targets ?? new List<DeployTarget>())
+        foreach (var hedef in i.Tanim.Targets)
         {
             if (i.Iptal.IsCancellationRequested || stoppingToken.IsCancellationRequested) break;
             await YayinlaAsync(i, hedef.Hostname, "Installing", "Kurulum başladı");
@@ -174,10 +174,10 @@ public sealed class BackgroundDeploymentService : BackgroundService
                 var istek = new DeploymentRequest
                 {
                     TargetHost = hedef.Hostname,
-                    Domain = hedef.Domain ?? "",
+                    Domain = hedef.Domain,
                     Username = hedef.Username,
                     Password = hedef.Password,
-                    ServerUrl = i.Tanim.ServerUrl ?? "",
+                    ServerUrl = i.Tanim.ServerUrl,
                 };
                 var gorev = dagitici.DeployAsync(istek, m => _ = YayinlaAsync(i, hedef.Hostname, "Installing", m), i.Baslatan);
                 var bitti = await Task.WhenAny(gorev, Task.Delay(HedefZamanAsimi, stoppingToken));

@@ -40,7 +40,7 @@ public sealed class MessageScheduleService : BackgroundService
         }
     }
 
-    internal async Task ZamaniGelenleriGonderAsync(DateTime simdi, CancellationToken ct)
+    private async Task ZamaniGelenleriGonderAsync(DateTime simdi, CancellationToken ct)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var planlar = await db.AdminMessageSchedules
@@ -54,7 +54,7 @@ public sealed class MessageScheduleService : BackgroundService
 
             plan.LastRunAt = simdi;
             plan.RunCount++;
-            plan.NextRunAt = plan.ScheduleType == "once" ? null : MessageScheduleCalculator.GetNextRun(plan, nominal, simdi);
+            plan.NextRunAt = MessageScheduleCalculator.GetNextRun(plan, nominal, simdi);
             // Sonraki çalışması kalmayan plan (tek seferlik ya da bitiş tarihi geçmiş) kapanır.
             if (plan.NextRunAt == null) plan.IsEnabled = false;
             await db.SaveChangesAsync(ct);

@@ -166,7 +166,7 @@ public sealed class NetworkScanService : INetworkScanService
     }
 
     /// <summary>İşletim sisteminin ARP tablosu (IP → MAC, "AA:BB:.." biçiminde).</summary>
-    internal static Dictionary<string, string> ArpTablosu()
+    private static Dictionary<string, string> ArpTablosu()
     {
         var sonuc = new Dictionary<string, string>();
         try

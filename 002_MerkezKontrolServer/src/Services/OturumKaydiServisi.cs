@@ -9,9 +9,9 @@ using Microsoft.EntityFrameworkCore;
 namespace MerkezKontrol.Server.Services;
 
 /// <summary>
-/// Uzak oturum ekran kaydı. "OturumKaydiAcik" açıkken uzaktan izlenen her makine için kayıt açar,
-/// akıştan "OturumKaydiSaniye" saniyede bir kareyi App_Data/OturumKayitlari/&lt;klasör&gt; altına
-/// JPEG olarak yazar; oturum bitince kaydı kapatır ve klasörü (tanımlıysa) "OturumKaydiArsivYolu"na
+/// Uzak oturum ekran kaydı. "OturumKaydiAcik" açıkken, tesisinde kayda izin verilen ve uzaktan izlenen
+/// her makine için kayıt açar, akıştan "OturumKaydiSaniye" saniyede bir kareyi
+/// App_Data/OturumKayitlari/&lt;klasör&gt; altına JPEG olarak yazar; oturum bitince kaydı kapatır ve klasörü (tanımlıysa) "OturumKaydiArsivYolu"na
 /// taşır. Arşive ulaşılamazsa kayıt yerelde kalır. "OturumKaydiSaklamaGun"den eski kayıtlar silinir.
 /// </summary>
 public sealed class OturumKaydiServisi : IDisposable
@@ -85,8 +85,10 @@ public sealed class OturumKaydiServisi : IDisposable
         await AyarlariOkuAsync(ct, zorla: true);
         if (!_acik) return (false, "Ekran kaydı ayarlardan kapalı (Ayarlar → Uzak Bağlantı).");
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        if (!await db.Agents.AsNoTracking().AnyAsync(a => a.AgentId == agentId, ct))
-            return (false, "Bilgisayar bulunamadı.");
+        var ajan = await db.Agents.AsNoTracking().Where(a => a.AgentId == agentId).Select(a => new { a.FacilityId }).FirstOrDefaultAsync(ct);
+        if (ajan == null) return (false, "Bilgisayar bulunamadı.");
+        if (!await TesisIzinliAsync(db, ajan.FacilityId, ct))
+            return (false, "Bu bilgisayarın tesisinde ekran kaydına izin verilmemiş (Tesisler → Ekran kaydına izin ver).");
         return (true, _bildir
             ? "Uzak bağlantı kaydedilir; kullanıcıya kayıt bildirimi gösterilir."
             : "Uzak bağlantı kaydedilir.");
@@ -204,6 +206,7 @@ public sealed class OturumKaydiServisi : IDisposable
         var izleyici = oturum?.Viewers.FirstOrDefault();
         await using var db = await _dbFactory.CreateDbContextAsync();
         var tesis = await db.Agents.AsNoTracking().Where(a => a.AgentId == agentId).Select(a => a.FacilityId).FirstOrDefaultAsync();
+        if (!await TesisIzinliAsync(db, tesis, CancellationToken.None)) return;
         var kayit = new OturumKaydiEntity
         {
             AgentId = agentId,
@@ -273,6 +276,9 @@ public sealed class OturumKaydiServisi : IDisposable
         _arsiv = a.GetValueOrDefault("OturumKaydiArsivYolu")?.Trim() ?? "";
         _ayarZamani = DateTime.UtcNow;
     }
+
+    private static async Task<bool> TesisIzinliAsync(MerkezKontrolDbContext db, int? tesisId, CancellationToken ct)
+        => tesisId is { } t && await db.Facilities.AsNoTracking().AnyAsync(f => f.Id == t && f.RecordingEnabled, ct);
 
     private static void Kopyala(string kaynak, string hedef)
     {

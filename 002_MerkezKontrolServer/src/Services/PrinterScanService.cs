@@ -37,11 +37,13 @@ public sealed class PrinterScanService : IPrinterScanService
           "Konica Minolta", "Sharp", "Toshiba", "OKI", "Dell", "Develop", "Pantum", "Utax", "Olivetti" };
 
     private readonly IDbContextFactory<MerkezKontrolDbContext> _dbFactory;
+    private readonly ISnmpScanService _snmp;
     private readonly ILogger<PrinterScanService> _logger;
 
-    public PrinterScanService(IDbContextFactory<MerkezKontrolDbContext> dbFactory, ILogger<PrinterScanService> logger)
+    public PrinterScanService(IDbContextFactory<MerkezKontrolDbContext> dbFactory, ISnmpScanService snmp, ILogger<PrinterScanService> logger)
     {
         _dbFactory = dbFactory;
+        _snmp = snmp;
         _logger = logger;
     }
 
@@ -59,7 +61,7 @@ public sealed class PrinterScanService : IPrinterScanService
         await Parallel.ForEachAsync(ipler, new ParallelOptions { MaxDegreeOfParallelism = 32, CancellationToken = ct }, async (ip, c) =>
         {
             // Önce kısa bir SNMP yoklaması: yanıtsız adreslere uzun zaman aşımı harcanmasın.
-            if (await GetAsync(ip, community, OidSysObjectId, 800) == null)
+            if (!await _snmp.SnmpYanitVeriyorMu(ip, community, 800, c))
             {
                 await CevrimdisiIsaretleAsync(ip, c);
                 return;
@@ -99,24 +101,24 @@ public sealed class PrinterScanService : IPrinterScanService
         ip = (ip ?? "").Trim();
         if (!IPAddress.TryParse(ip, out _)) throw new FormatException("Geçersiz IP adresi: " + ip);
 
-        var sysObjectId = await GetAsync(ip, community, OidSysObjectId, 2000);
-        if (sysObjectId == null)
+        if (!await _snmp.SnmpYanitVeriyorMu(ip, community, 2000, ct))
         {
             await CevrimdisiIsaretleAsync(ip, ct);
             return null;
         }
 
-        var hrTur = await GetAsync(ip, community, OidHrDeviceType) ?? "";
-        var sayfa = await GetAsync(ip, community, OidSayfa) ?? "";
+        var sysObjectId = await GetAsync(ip, community, OidSysObjectId);
+        var hrTur = await GetAsync(ip, community, OidHrDeviceType);
+        var sayfa = await GetAsync(ip, community, OidSayfa);
         var sarflar = await SarflarAsync(ip, community);
         bool yazici = hrTur == HrDevicePrinter || sayfa.Length > 0 || sarflar.Count > 0;
         if (!yazici && !zorla) return null;
 
-        var sysDescr = await GetAsync(ip, community, OidSysDescr) ?? "";
-        var sysName = await GetAsync(ip, community, OidSysName) ?? "";
-        var konum = await GetAsync(ip, community, OidSysLocation) ?? "";
-        var model = await GetAsync(ip, community, OidHrDeviceDescr) ?? "";
-        var seri = await GetAsync(ip, community, OidSeriNo) ?? "";
+        var sysDescr = await GetAsync(ip, community, OidSysDescr);
+        var sysName = await GetAsync(ip, community, OidSysName);
+        var konum = await GetAsync(ip, community, OidSysLocation);
+        var model = await GetAsync(ip, community, OidHrDeviceDescr);
+        var seri = await GetAsync(ip, community, OidSeriNo);
         var durum = Durum(await GetAsync(ip, community, OidHrPrinterStatus), await GetAsync(ip, community, OidHrDeviceStatus));
         var mac = await MacAsync(ip, community);
         if (model.Length == 0) model = sysDescr.Split(';', ',')[0].Trim();
@@ -142,18 +144,15 @@ public sealed class PrinterScanService : IPrinterScanService
         if (long.TryParse(sayfa, out var toplam) && toplam > 0) p.TotalPages = toplam;
         p.TonerInfoJson = SarfJson(sarflar);
 
+        var duzMac = AgTopolojisi.MacSade(mac);
+        var esleme = await db.SwitchPortMappings.AsNoTracking()
+            .Where(m => m.ConnectedIp == ip || (duzMac.Length > 0 && m.MacAddress == duzMac))
+            .OrderByDescending(m => m.Id).FirstOrDefaultAsync(ct);
+        if (esleme != null)
         {
-            // Port eşlemesindeki MAC ayraçsız 12 onaltılıktır.
-            var duzMac = mac.Replace(":", "");
-            var esleme = await db.SwitchPortMappings.AsNoTracking()
-                .Where(m => m.ConnectedIp == ip || (duzMac.Length > 0 && m.MacAddress == duzMac))
-                .OrderByDescending(m => m.Id).FirstOrDefaultAsync(ct);
-            if (esleme != null)
-            {
-                p.ConnectedSwitchIp = Kes(esleme.SwitchIp, 45);
-                p.ConnectedSwitchPort = Kes(esleme.PortName, 64);
-                p.ConnectedSwitchName = Kes(esleme.SwitchName, 64);
-            }
+            p.ConnectedSwitchIp = Kes(esleme.SwitchIp, 45);
+            p.ConnectedSwitchPort = Kes(esleme.PortName, 64);
+            p.ConnectedSwitchName = Kes(esleme.SwitchName, 64);
         }
         await db.SaveChangesAsync(ct);
 
@@ -179,7 +178,7 @@ public sealed class PrinterScanService : IPrinterScanService
         await db.SaveChangesAsync(ct);
     }
 
-    internal sealed record Sarf(string Index, string Name, string Type, int MaxLevel, int CurrentLevel, int Percentage);
+    private sealed record Sarf(string Index, string Name, string Type, int MaxLevel, int CurrentLevel, int Percentage);
 
     private async Task<List<Sarf>> SarflarAsync(string ip, string community)
     {
@@ -199,7 +198,7 @@ public sealed class PrinterScanService : IPrinterScanService
     }
 
     /// <summary>Sütun 512 karakter: sığmayan son sarflar düşer.</summary>
-    internal static string SarfJson(List<Sarf> sarflar)
+    private static string SarfJson(List<Sarf> sarflar)
     {
         var liste = sarflar.Select(s => s with { Name = Kes(s.Name, 40) }).ToList();
         while (true)
@@ -217,7 +216,7 @@ public sealed class PrinterScanService : IPrinterScanService
         _ => "other",
     };
 
-    internal static string Durum(string? yaziciDurumu, string? cihazDurumu)
+    private static string Durum(string? yaziciDurumu, string? cihazDurumu)
     {
         if (cihazDurumu == "5") return "Error";
         return yaziciDurumu switch
@@ -235,49 +234,29 @@ public sealed class PrinterScanService : IPrinterScanService
         return "";
     }
 
-    private async Task<string> MacAsync(string ip, string community)
+    private static async Task<string> MacAsync(string ip, string community)
     {
-        foreach (var deger in (await WalkHamAsync(ip, community, OidIfPhysAddress)).Values)
-            if (deger.Length == 6 && deger.Any(b => b != 0))
-                return BitConverter.ToString(deger).Replace("-", ":");
-        return "";
-    }
-
-    // ---- SNMP -----------------------------------------------------------------
-
-    private static bool Gecersiz(ISnmpData d) => d.ToString() is "NoSuchObject" or "NoSuchInstance" or "EndOfMibView" or "Null";
-
-    private static async Task<string?> GetAsync(string ip, string community, string oid, int zamanAsimi = 3000)
-    {
-        try
-        {
-            var r = await Task.Run(() => Messenger.Get(VersionCode.V2, new IPEndPoint(IPAddress.Parse(ip), 161), new OctetString(community),
-                new List<Variable> { new(new ObjectIdentifier(oid)) }, zamanAsimi));
-            // Yanıt var ama nesne yok: "" ; yanıt yok: null.
-            return r.Count == 0 ? null : Gecersiz(r[0].Data) ? "" : r[0].Data.ToString()?.Trim('\0', ' ') ?? "";
-        }
-        catch { return null; }
-    }
-
-    private static async Task<Dictionary<string, string>> WalkAsync(string ip, string community, string oid)
-        => (await WalkHamAsync(ip, community, oid, metin: true)).ToDictionary(kv => kv.Key, kv => System.Text.Encoding.UTF8.GetString(kv.Value));
-
-    private static async Task<Dictionary<string, byte[]>> WalkHamAsync(string ip, string community, string oid, bool metin = false)
-    {
-        var sonuc = new Dictionary<string, byte[]>();
         try
         {
             var liste = new List<Variable>();
             await Task.Run(() => Messenger.Walk(VersionCode.V2, new IPEndPoint(IPAddress.Parse(ip), 161), new OctetString(community),
-                new ObjectIdentifier(oid), liste, 5000, WalkMode.WithinSubtree));
+                new ObjectIdentifier(OidIfPhysAddress), liste, 5000, WalkMode.WithinSubtree));
             foreach (var v in liste)
-                sonuc[v.Id.ToString()[(oid.Length + 1)..]] = v.Data is OctetString os && !metin
-                    ? os.GetRaw()
-                    : System.Text.Encoding.UTF8.GetBytes((v.Data.ToString() ?? "").Trim('\0', ' '));
+                if (v.Data is OctetString os && os.GetRaw() is { Length: 6 } b && b.Any(x => x != 0))
+                    return BitConverter.ToString(b).Replace("-", ":");
         }
         catch { }
-        return sonuc;
+        return "";
     }
+
+    private async Task<string> GetAsync(string ip, string community, string oid)
+        => Temiz(await _snmp.SnmpGetAsync(ip, community, oid));
+
+    private async Task<Dictionary<string, string>> WalkAsync(string ip, string community, string oid)
+        => (await _snmp.SnmpWalkAsync(ip, community, oid)).ToDictionary(kv => kv.Key, kv => Temiz(kv.Value));
+
+    // Cihazda olmayan nesne boş sayılır.
+    private static string Temiz(string? s) => s is null or "NoSuchObject" or "NoSuchInstance" or "EndOfMibView" or "Null" ? "" : s.Trim('\0', ' ');
 
     private static string Kes(string s, int n) => s.Length <= n ? s : s[..n];
 }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,9 +15,8 @@ namespace MerkezKontrol.Server.Services;
 /// </summary>
 public sealed class SnmpTrapServisi : BackgroundService
 {
-    public const string AnahtarAcik = "SnmpTrapEnabled";
-    public const string AnahtarPort = "SnmpTrapPort";
-    private const int DakikalikSinir = 60;
+    private const string AnahtarAcik = "SnmpTrapEnabled";
+    private const string AnahtarPort = "SnmpTrapPort";
 
     private static readonly Dictionary<string, string> BilinenTraplar = new()
     {
@@ -31,7 +29,6 @@ public sealed class SnmpTrapServisi : BackgroundService
 
     private readonly IDbContextFactory<MerkezKontrolDbContext> _dbFactory;
     private readonly ILogger<SnmpTrapServisi> _logger;
-    private readonly ConcurrentDictionary<string, (DateTime Dakika, int Sayi)> _kaynakSayaci = new();
 
     public SnmpTrapServisi(IDbContextFactory<MerkezKontrolDbContext> dbFactory, ILogger<SnmpTrapServisi> logger)
     {
@@ -110,17 +107,11 @@ public sealed class SnmpTrapServisi : BackgroundService
         return (acik, port);
     }
 
-    internal sealed record Trap(string Community, string TrapOid, List<(string Oid, string Deger)> Degiskenler);
+    private sealed record Trap(string TrapOid, List<(string Oid, string Deger)> Degiskenler);
 
     private async Task KaydetAsync(IPAddress kaynak, Trap trap, CancellationToken ct)
     {
         var ip = (kaynak.IsIPv4MappedToIPv6 ? kaynak.MapToIPv4() : kaynak).ToString();
-        // Trap fırtınasında veritabanını boğmamak için kaynak başına dakikada en çok 60 kayıt.
-        var simdi = DateTime.UtcNow;
-        var dk = new DateTime(simdi.Ticks - simdi.Ticks % TimeSpan.TicksPerMinute);
-        var sayac = _kaynakSayaci.AddOrUpdate(ip, (dk, 1), (_, e) => e.Dakika == dk ? (dk, e.Sayi + 1) : (dk, 1));
-        if (sayac.Sayi > DakikalikSinir) return;
-
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var cihaz = await db.NetworkDevices.AsNoTracking().Where(d => d.IpAddress == ip)
             .Select(d => d.Name).FirstOrDefaultAsync(ct);
@@ -136,7 +127,7 @@ public sealed class SnmpTrapServisi : BackgroundService
         _logger.LogInformation("[SNMP-TRAP] {Ip}: {Mesaj}", ip, mesaj);
     }
 
-    internal static string Ozet(Trap trap)
+    private static string Ozet(Trap trap)
     {
         var ad = BilinenTraplar.GetValueOrDefault(trap.TrapOid, trap.TrapOid);
         var ayrinti = trap.Degiskenler
@@ -146,7 +137,7 @@ public sealed class SnmpTrapServisi : BackgroundService
     }
 
     /// <summary>SNMPv1 Trap-PDU ve v2c SNMPv2-Trap çözümü; başka paket için null.</summary>
-    internal static Trap? Coz(byte[] veri)
+    private static Trap? Coz(byte[] veri)
     {
         try
         {
@@ -155,7 +146,7 @@ public sealed class SnmpTrapServisi : BackgroundService
             if (t != 0x30) return null;
             i = 0;
             Oku(mesaj, ref i);
-            var community = Encoding.UTF8.GetString(Oku(mesaj, ref i).Icerik);
+            Oku(mesaj, ref i);
             var (pduTuru, pdu) = Oku(mesaj, ref i);
             i = 0;
             string trapOid;
@@ -188,7 +179,7 @@ public sealed class SnmpTrapServisi : BackgroundService
                 if (oid == "1.3.6.1.6.3.1.1.4.1.0") trapOid = deger;
                 degiskenler.Add((oid, deger));
             }
-            return new Trap(community, trapOid, degiskenler);
+            return new Trap(trapOid, degiskenler);
         }
         catch (FormatException) { return null; }
     }
