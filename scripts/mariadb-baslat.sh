@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# MariaDB'yi (kurulu değilse kurar) başlatır; merkezkontrol, merkezkontrol_test ve merkezkontrol_ajan_test veritabanlarını ve mk kullanıcısını hazırlar.
+# MariaDB'yi (kurulu değilse kurar) başlatır; merkezkontrol, merkezkontrol_test ve merkezkontrol_ajan_test veritabanlarını ve mk kullanıcısını hazırlar (mk, merkezkontrol_* test veritabanlarını kendisi açar).
 set -e
 if ! command -v mysqld >/dev/null 2>&1 && [ ! -x /usr/sbin/mariadbd ]; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q mariadb-server
@@ -21,5 +21,7 @@ GRANT ALL ON merkezkontrol_ajan_test.* TO 'mk'@'localhost';
 GRANT ALL ON merkezkontrol.* TO 'mk'@'127.0.0.1';
 GRANT ALL ON merkezkontrol_test.* TO 'mk'@'127.0.0.1';
 GRANT ALL ON merkezkontrol_ajan_test.* TO 'mk'@'127.0.0.1';
+GRANT ALL ON `merkezkontrol\_%`.* TO 'mk'@'localhost';
+GRANT ALL ON `merkezkontrol\_%`.* TO 'mk'@'127.0.0.1';
 FLUSH PRIVILEGES;
 SQL

@@ -69,6 +69,14 @@ public sealed class AjanSunucuTests : IClassFixture<SunucuFixture>
             e.GetProperty("reason").GetString() == neden &&
             Math.Abs((e.GetProperty("timestamp").GetDateTimeOffset() - zaman).TotalSeconds) < 60);
     }
+}
+
+/// <summary>Lisans yüklü değilken (denetim yürürlükte) DEMO terminal sınırı.</summary>
+public sealed class AjanLisansDenetimiTests : IClassFixture<LisanssizSunucuFixture>
+{
+    private readonly SunucuFixture _f;
+
+    public AjanLisansDenetimiTests(LisanssizSunucuFixture f) => _f = f;
 
     [Fact]
     public async Task TerminalSiniriDoluykenYeniMakineReddedilir()
@@ -77,7 +85,7 @@ public sealed class AjanSunucuTests : IClassFixture<SunucuFixture>
         try
         {
             // DEMO: en fazla 10 terminal. Kalan yerleri sahte ajanlarla doldur.
-            var kayitli = int.Parse(SunucuFixture.Mysql($"SELECT COUNT(*) FROM {SunucuFixture.Veritabani}.agents;"));
+            var kayitli = int.Parse(SunucuFixture.Mysql($"SELECT COUNT(*) FROM {_f.Veritabani}.agents;"));
             for (int i = kayitli; i < 10; i++)
             {
                 var h = new HubConnectionBuilder()
@@ -87,7 +95,7 @@ public sealed class AjanSunucuTests : IClassFixture<SunucuFixture>
                 sahteler.Add(h);
                 await h.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = $"mk-test-{i}", MachineName = $"SAHTE{i}", OsVersion = "test" });
             }
-            await _f.Bekle(async () => SunucuFixture.Mysql($"SELECT COUNT(*) FROM {SunucuFixture.Veritabani}.agents;"), s => int.Parse(s) >= 10);
+            await _f.Bekle(async () => SunucuFixture.Mysql($"SELECT COUNT(*) FROM {_f.Veritabani}.agents;"), s => int.Parse(s) >= 10);
 
             // Yeni kimlikli ikinci ajan: bağlantı kurulur, heartbeat lisans sınırıyla reddedilir.
             var idDosyasi = Path.Combine(AppContext.BaseDirectory, ".agent-id");
@@ -99,15 +107,14 @@ public sealed class AjanSunucuTests : IClassFixture<SunucuFixture>
             await yeni.ConnectAsync(cts.Token).WithTimeout(TimeSpan.FromSeconds(60));
             var hata = await Assert.ThrowsAsync<HubException>(() => yeni.SendHeartbeatAsync());
             Assert.Contains("en fazla 10 terminal", hata.Message);
-            var liste = await Ajanlar();
-            Assert.DoesNotContain(liste!, a => a.AgentId == yeni.AgentId);
+            Assert.DoesNotContain(yeni.AgentId, await _f.Panel.GetStringAsync("api/Agents"));
             cts.Cancel();
             await yeni.DisposeAsync();
         }
         finally
         {
             foreach (var h in sahteler) await h.DisposeAsync();
-            SunucuFixture.Mysql($"DELETE FROM {SunucuFixture.Veritabani}.agents WHERE agent_id LIKE 'mk-test-%';");
+            SunucuFixture.Mysql($"DELETE FROM {_f.Veritabani}.agents WHERE agent_id LIKE 'mk-test-%';");
         }
     }
 }

@@ -9,17 +9,22 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
+// İki sunucu fikstürü aynı .agent-id dosyasını paylaşır: sınıflar sırayla koşar.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>
-/// Derlenmiş sunucuyu test veritabanına karşı bir loopback portunda başlatır, yöneticiyle giriş yapar,
-/// kurulum betiğinden ajan anahtarını alır ve ajanın kendi AgentHubClient'ını bağlar.
+/// Derlenmiş sunucuyu (TestSunucusu) test veritabanına karşı bir loopback portunda, lisans denetiminin arkasında
+/// başlatır, yöneticiyle giriş yapar, kurulum betiğinden ajan anahtarını alır ve ajanın kendi AgentHubClient'ını bağlar.
 /// </summary>
-public sealed class SunucuFixture : IAsyncLifetime
+public class SunucuFixture : IAsyncLifetime
 {
-    public const string Veritabani = "merkezkontrol_ajan_test";
-    public static string BaglantiDizesi =>
-        Environment.GetEnvironmentVariable("MK_TEST_DB") ?? $"Server=127.0.0.1;Port=3306;Database={Veritabani};User=mk;Password=mk";
+    private static readonly string VeritabaniKoku = Environment.GetEnvironmentVariable("MK_AJAN_TEST_DB") ?? "merkezkontrol_ajan_test";
+    /// <summary>Lisans yüklü mü (değilse denetim yürürlükte: DEMO sınırları).</summary>
+    protected virtual bool Lisansli => true;
+    public string Veritabani => Lisansli ? VeritabaniKoku : VeritabaniKoku + "_demo";
+    public string BaglantiDizesi => $"Server=127.0.0.1;Port=3306;Database={Veritabani};User=mk;Password=mk";
 
     private Process? _sunucu;
     private readonly StringBuilder _sunucuCiktisi = new();
@@ -41,6 +46,7 @@ public sealed class SunucuFixture : IAsyncLifetime
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
         psi.EnvironmentVariables["ConnectionStrings__DefaultConnection"] = BaglantiDizesi;
+        psi.EnvironmentVariables["MK_TEST_LISANS"] = Lisansli ? "1" : "0";
         _sunucu = Process.Start(psi)!;
         _sunucu.OutputDataReceived += (_, e) => { lock (_sunucuCiktisi) _sunucuCiktisi.AppendLine(e.Data); };
         _sunucu.ErrorDataReceived += (_, e) => { lock (_sunucuCiktisi) _sunucuCiktisi.AppendLine(e.Data); };
@@ -57,6 +63,7 @@ public sealed class SunucuFixture : IAsyncLifetime
         Anahtar = Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value;
         Assert.False(string.IsNullOrEmpty(Anahtar), "Kurulum betiğinde ajan anahtarı yok");
 
+        if (!Lisansli) return; // güç olayları süreçte bir kez bildirilir: fikstür ajanı yalnız lisanslı sunucuya bağlanır
         try { File.Delete(Path.Combine(AppContext.BaseDirectory, "son_acilis.txt")); } catch { }
         Ajan = AjanOlustur();
         await Ajan.ConnectAsync(_durdur.Token).WithTimeout(TimeSpan.FromSeconds(60));
@@ -124,12 +131,12 @@ public sealed class SunucuFixture : IAsyncLifetime
     private static string SunucuDll()
     {
         var dizin = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dizin is not null && !Directory.Exists(Path.Combine(dizin.FullName, "002_MerkezKontrolServer"))) dizin = dizin.Parent;
-        if (dizin is null) throw new DirectoryNotFoundException("002_MerkezKontrolServer bulunamadı");
+        while (dizin is not null && !Directory.Exists(Path.Combine(dizin.FullName, "tests", "MerkezKontrol.TestSunucusu"))) dizin = dizin.Parent;
+        if (dizin is null) throw new DirectoryNotFoundException("tests/MerkezKontrol.TestSunucusu bulunamadı");
         return new[] { "Debug", "Release" }
-            .Select(c => Path.Combine(dizin.FullName, "002_MerkezKontrolServer", "bin", c, "net10.0", "MerkezKontrol.Server.dll"))
+            .Select(c => Path.Combine(dizin.FullName, "tests", "MerkezKontrol.TestSunucusu", "bin", c, "net10.0", "MerkezKontrol.TestSunucusu.dll"))
             .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault()
-            ?? throw new FileNotFoundException("Sunucu derlenmemiş (MerkezKontrol.Server.dll)");
+            ?? throw new FileNotFoundException("Test sunucusu derlenmemiş (MerkezKontrol.TestSunucusu.dll)");
     }
 
     private static int BosPort()
@@ -147,6 +154,12 @@ public sealed class SunucuFixture : IAsyncLifetime
         try { if (Ajan is not null) await Ajan.DisposeAsync(); } catch { }
         try { if (_sunucu is { HasExited: false }) { _sunucu.Kill(); _sunucu.WaitForExit(10000); } } catch { }
     }
+}
+
+/// <summary>Lisans yüklü olmayan sunucu (DEMO sınırları yürürlükte), kendi veritabanında.</summary>
+public sealed class LisanssizSunucuFixture : SunucuFixture
+{
+    protected override bool Lisansli => false;
 }
 
 internal static class GorevUzantilari

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using MerkezKontrol.Server.Services;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc.Testing;
 using MySqlConnector;
 using Xunit;
@@ -16,7 +18,8 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
 {
     public const string TestVeritabani = "Server=127.0.0.1;Port=3306;Database=merkezkontrol_test;User=mk;Password=mk;";
     private static readonly Lazy<string> _baglanti = new(Hazirla);
-    private readonly ConcurrentDictionary<string, string> _cerezler = new();
+    private static readonly ConcurrentDictionary<string, string> _cerezler = new();
+    private WebApplicationFactory<Program>? _lisansli;
 
     public SunucuFabrikasi() => _ = _baglanti.Value;
 
@@ -39,18 +42,45 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
         return baglanti;
     }
 
+    /// <summary>
+    /// Aynı veritabanında ikinci sunucu, lisans denetiminin arkasında: LisansServisi'ne lisans durumunu yalnız bu
+    /// testin kendi kurulumu verir (ürün kodu vermez). Demo filtreleri ve terminal sınırı buna bakar.
+    /// </summary>
+    public WebApplicationFactory<Program> Lisansli
+    {
+        get
+        {
+            lock (_cerezler)
+            {
+                if (_lisansli is not null) return _lisansli;
+                var f = WithWebHostBuilder(b => b.UseSetting("Lisans:DogrulamaAdresi", ""));
+                typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
+                    new LisansServisi.LisansPayload
+                    {
+                        LisansKodu = "TEST", UrunAdi = "MerkezKontrol", FirmaAdi = "Test", LisansTipi = "Suresiz",
+                        MaxKullanici = 50, MaxTerminal = 500, OlusturmaTarihi = DateTime.Now.AddDays(-1).ToString("s"),
+                    });
+                return _lisansli = f;
+            }
+        }
+    }
+
     /// <summary>Giriş yapmış istemci; oturum çerezi kullanıcı başına bir kez alınır (giriş hız sınırına takılmamak için).</summary>
-    public async Task<HttpClient> GirisYapmisIstemciAsync(string kullanici = "admin", string? parola = null)
+    public Task<HttpClient> GirisYapmisIstemciAsync(string kullanici = "admin", string? parola = null)
+        => GirisYapmisIstemciAsync(this, kullanici, parola);
+
+    /// <summary>Verilen sunucuya (bu ya da <see cref="Lisansli"/>) giriş yapmış istemci.</summary>
+    public static async Task<HttpClient> GirisYapmisIstemciAsync(WebApplicationFactory<Program> sunucu, string kullanici = "admin", string? parola = null)
     {
         if (!_cerezler.TryGetValue(kullanici, out var cerez))
         {
-            using var giris = CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+            using var giris = sunucu.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
             var yanit = await giris.PostAsJsonAsync("api/Auth/login", new { username = kullanici, password = parola ?? AuthSeedService.IlkParola });
             yanit.EnsureSuccessStatusCode();
             cerez = string.Join("; ", yanit.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
             _cerezler[kullanici] = cerez;
         }
-        var istemci = CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var istemci = sunucu.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
         istemci.DefaultRequestHeaders.Add("Cookie", cerez);
         return istemci;
     }

@@ -1,5 +1,6 @@
 using Bunit;
 using MerkezKontrol.Web.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -12,7 +13,7 @@ namespace MerkezKontrol.Tests.Web;
 /// </summary>
 internal static class PanelBaglami
 {
-    public static BunitContext Olustur(SunucuFabrikasi sunucu)
+    public static BunitContext Olustur(WebApplicationFactory<Program> sunucu)
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -47,9 +48,9 @@ internal static class PanelBaglami
     }
 
     /// <summary>Admin oturumu (sunucunun verdiği çerezle, panelin kendi geri yükleme yolundan).</summary>
-    public static async Task<AuthStateService> AdminAsync(BunitContext ctx, SunucuFabrikasi sunucu)
+    public static async Task<AuthStateService> AdminAsync(BunitContext ctx, WebApplicationFactory<Program> sunucu)
     {
-        using var istemci = await sunucu.GirisYapmisIstemciAsync();
+        using var istemci = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu);
         var auth = ctx.Services.GetRequiredService<AuthStateService>();
         auth.SetCookie(istemci.DefaultRequestHeaders.GetValues("Cookie").Single());
         Assert.True(await auth.TryRestoreSessionAsync());
