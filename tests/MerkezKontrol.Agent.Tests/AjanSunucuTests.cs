@@ -9,7 +9,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Ajanın kendi AgentHubClient'ı, ayrı süreçte çalışan sunucuya karşı.</summary>
-public sealed class AjanSunucuTests : IClassFixture<SunucuFixture>
+[Collection(AjanKoleksiyonu.Ad)]
+public sealed class AjanSunucuTests
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
     private readonly SunucuFixture _f;

@@ -29,6 +29,8 @@ public class SunucuFixture : IAsyncLifetime
     private Process? _sunucu;
     private readonly StringBuilder _sunucuCiktisi = new();
     public string Url { get; private set; } = "";
+    /// <summary>Sunucu sürecinin klasörü (AppContext.BaseDirectory: AgentInstaller/ burada aranır).</summary>
+    public string SunucuDizini { get; private set; } = "";
     public string Anahtar { get; private set; } = "";
     public HttpClient Panel { get; private set; } = null!;
     public AgentHubClient Ajan { get; private set; } = null!;
@@ -38,6 +40,7 @@ public class SunucuFixture : IAsyncLifetime
     {
         Mysql($"DROP DATABASE IF EXISTS {Veritabani}; CREATE DATABASE {Veritabani} CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;");
         var dll = SunucuDll();
+        SunucuDizini = Path.GetDirectoryName(dll)!;
         var port = BosPort();
         Url = $"http://127.0.0.1:{port}";
         var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}")
@@ -154,6 +157,16 @@ public class SunucuFixture : IAsyncLifetime
         try { if (Ajan is not null) await Ajan.DisposeAsync(); } catch { }
         try { if (_sunucu is { HasExited: false }) { _sunucu.Kill(); _sunucu.WaitForExit(10000); } } catch { }
     }
+}
+
+/// <summary>
+/// Lisanslı sunucu ve ajanı bütün test sınıfları paylaşır: <c>[Collection(AjanKoleksiyonu.Ad)]</c>
+/// (güç olayları gibi süreçte bir kez bildirilenler ilk bağlanan ajana gider).
+/// </summary>
+[CollectionDefinition(Ad)]
+public sealed class AjanKoleksiyonu : ICollectionFixture<SunucuFixture>
+{
+    public const string Ad = "Ajan";
 }
 
 /// <summary>Lisans yüklü olmayan sunucu (DEMO sınırları yürürlükte), kendi veritabanında.</summary>

@@ -43,8 +43,17 @@ public sealed class AdDiscoveryController : ControllerBase
     [RequirePermission("discovery.execute")]
     public async Task<IActionResult> SyncAndPersist([FromBody] AdDiscoveryRequest request)
     {
+        if (string.IsNullOrEmpty(request.Password))
+        {
+            // Panel parolayı bilmez (GET domains boş verir): sync-all gibi etki alanının kayıtlı kimlik bilgisi kullanılır.
+            using var scope = _scopeFactory.CreateScope();
+            var cred = await scope.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().GroupCredentials
+                .Where(gc => gc.Group!.GroupType == "domain" && gc.Group.Subnets == request.Domain && gc.Credential!.IsActive)
+                .OrderBy(gc => gc.Priority).Select(gc => gc.Credential!).FirstOrDefaultAsync();
+            if (cred is not null) (request.Username, request.Password) = (cred.Username, cred.PasswordEncrypted);
+        }
         var computers = await _discovery.DiscoverComputersAsync(
-            request.Domain, request.Username, request.Password);
+            request.Domain, request.Username, request.Password ?? "");
 
         await _discovery.PersistDiscoveredComputersAsync(request.Domain, computers);
         return Ok(new { count = computers.Count, domain = request.Domain });

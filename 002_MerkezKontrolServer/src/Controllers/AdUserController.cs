@@ -319,7 +319,7 @@ public sealed class AdDiscoveryRequest
     public string? SearchTerm { get; set; }
     public string Domain { get; set; } = string.Empty;
     public string Username { get; set; } = string.Empty;
-    public string Password { get; set; } = string.Empty;
+    public string? Password { get; set; } = string.Empty;
 }
 
 public sealed class ResetPasswordRequest

@@ -255,7 +255,7 @@ public sealed partial class AgentsController : ControllerBase
             // starting with '-' or '/' is still rejected by nothing but the regex's character set.
             if (!IsValidHostName(hostName))
             {
-                results.Add(new { host = hostName, ok = false, message = "Geçersiz bilgisayar adı." });
+                results.Add(new { host = hostName, success = false, message = "Geçersiz bilgisayar adı." });
                 continue;
             }
             try
@@ -269,11 +269,11 @@ public sealed partial class AgentsController : ControllerBase
                 var (codeStart, outStart) = RunProcess("sc.exe", "\\\\" + hostName, "start", "MerkezKontrol Agent");
                 // Only the start exit code decides success; a failed stop is ignored, because a
                 // service that was already stopped can still be started.
-                results.Add(new { host = hostName, ok = codeStart == 0, message = codeStart == 0 ? "Servis yeniden başlatıldı" : "Başlatma hatası: " + outStart });
+                results.Add(new { host = hostName, success = codeStart == 0, message = codeStart == 0 ? "Servis yeniden başlatıldı" : "Başlatma hatası: " + outStart });
             }
             catch (Exception ex)
             {
-                results.Add(new { host = hostName, ok = false, message = HataCevirici.Turkce(ex) });
+                results.Add(new { host = hostName, success = false, message = HataCevirici.Turkce(ex) });
             }
         }
         return Ok(results);

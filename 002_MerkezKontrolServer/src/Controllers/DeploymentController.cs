@@ -518,7 +518,7 @@ public sealed class DeploymentController : ControllerBase
         {
             JobId = jobId,
             SignalRCount = signalRSent.Count,
-            WmiCount = targets.Count,
+            QueuedCount = targets.Count,
             SkippedCount = skipped.Count,
             SignalRAgents = signalRSent,
             Skipped = skipped,

@@ -731,7 +731,7 @@ namespace MerkezKontrol.Web.Components.Pages
                     {
                         var yanit = await http.PostAsJsonAsync("api/AdDiscovery/sync", new
                         {
-                            domainName = d.Name,
+                            domain = d.Name,
                             username = d.Username,
                             password = d.Password
                         });

@@ -215,6 +215,8 @@ public partial class DeployJobs : IDisposable
                 _ = Task.Run(async () => { await Task.Delay(4000); _toast = ""; await InvokeAsync(StateHasChanged); });
                 await LoadJobs();
             }
+            else
+                _toast = "Hata: " + (await ApiYanit.HataMesaji(res) ?? $"HTTP {(int)res.StatusCode}");
         }
         catch (Exception ex)
         {
