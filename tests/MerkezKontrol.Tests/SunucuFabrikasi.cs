@@ -72,13 +72,14 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
     /// <summary>Verilen sunucuya (bu ya da <see cref="Lisansli"/>) giriş yapmış istemci.</summary>
     public static async Task<HttpClient> GirisYapmisIstemciAsync(WebApplicationFactory<Program> sunucu, string kullanici = "admin", string? parola = null)
     {
-        if (!_cerezler.TryGetValue(kullanici, out var cerez))
+        var anahtar = $"{System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(sunucu)}:{kullanici}"; // çerez, veren sunucuya özgü
+        if (!_cerezler.TryGetValue(anahtar, out var cerez))
         {
             using var giris = sunucu.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
             var yanit = await giris.PostAsJsonAsync("api/Auth/login", new { username = kullanici, password = parola ?? AuthSeedService.IlkParola });
             yanit.EnsureSuccessStatusCode();
             cerez = string.Join("; ", yanit.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
-            _cerezler[kullanici] = cerez;
+            _cerezler[anahtar] = cerez;
         }
         var istemci = sunucu.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
         istemci.DefaultRequestHeaders.Add("Cookie", cerez);
