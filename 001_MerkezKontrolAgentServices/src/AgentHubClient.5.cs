@@ -20,6 +20,7 @@ public sealed partial class AgentHubClient
     private void IsleyicileriKaydet(HubConnection hub)
     {
         hub.On<string, string, string>("RemoteCommand", (tur, yuk, geriCagri) => Arka(() => UzakKomutAsync(tur, yuk ?? "", geriCagri ?? "")));
+        MakineIsleyicileriniKaydet(hub);
         hub.On<string>("SystemCommand", komut => Arka(() => { SistemKomutu(komut ?? ""); return Task.CompletedTask; }));
         hub.On<string>("SelfUpdate", url => TriggerSelfUpdate(url));
         hub.On("RefreshIcon", () => SelfServiceTrayService.Yenile());

@@ -92,7 +92,7 @@ public sealed class AutoShutdownController : ControllerBase
             liste = await kapsam.SuzAsync(User.Identity?.Name, liste, a => a.AgentId, HttpContext.RequestAborted);
         // Returns a null agent rather than 404 when the ID is unknown or outside scope.
         var item = liste.FirstOrDefault(x => string.Equals(x.AgentId, agentId, StringComparison.OrdinalIgnoreCase));
-        return Ok(new { featureEnabled = cfg.FeatureEnabled, agent = item });
+        return Ok(new { featureEnabled = cfg.FeatureEnabled, state = item });
     }
 
     [HttpPost("set-mode")]

@@ -47,7 +47,7 @@ public sealed class MakineNotuController : ControllerBase
         var yazabilir = await YazabilirMiAsync();
         return Ok(new
         {
-            yazabilir,
+            yazabilirMi = yazabilir,
             notlar = notlar.Select(n => new NotDto(n.Id, n.NotMetni ?? "", n.HerkeseAcik, n.CreatedBy, n.CreatedAt,
                 Benim: string.Equals(n.CreatedBy, kisi, StringComparison.OrdinalIgnoreCase)))
         });

@@ -20,6 +20,7 @@ public sealed partial class MeshBridgeHub : Hub
             await _yazilimFark.KarsilastirAsync(db, envanter, Context.ConnectionAborted);
         await _repository.UpsertHardwareInventoryAsync(agentId, JsonSerializer.Serialize(envanter));
         _logger.LogInformation("[ENVANTER] {AgentId} envanteri alındı", agentId);
+        await EnvanteriIsteyenlereGonder(agentId, envanter);
     }
 
     /// <summary>Heartbeat sonrası biriken güç olayları (boot/wake/sleep/shutdown/crash).</summary>
@@ -61,12 +62,13 @@ public sealed partial class MeshBridgeHub : Hub
         await db.SaveChangesAsync();
     }
 
-    /// <summary>RemoteCommand'in geri çağrı kimliğiyle dönen sonucu bekleyen işi (zamanlanmış görev vb.) tamamlar.</summary>
+    /// <summary>RemoteCommand'in geri çağrı kimliğiyle dönen sonucu bekleyen işi (zamanlanmış görev vb.) tamamlar; bekleyen yoksa isteyen panele iletir.</summary>
     public Task RemoteCommandResult(string agentId, string callbackId, string sonuc)
     {
         RequireAgent(agentId);
         if (!string.IsNullOrEmpty(callbackId) && CommandCallbacks.TryGetValue(callbackId, out var bekleyen))
             bekleyen.TrySetResult(sonuc ?? "");
+        else if (!string.IsNullOrEmpty(callbackId)) return KomutSonucunuIlet(agentId, callbackId, sonuc ?? "");
         return Task.CompletedTask;
     }
 }

@@ -53,7 +53,7 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
     private async Task TalepSekmesiniAc()
     {
         _activeTab = "talepler";
-        try { _talepler = await ApiClient.Create().GetFromJsonAsync<List<TalepSatiri>>($"api/Talep/agent/{AgentId}") ?? new(); }
+        try { _talepler = await ApiClient.Create().GetFromJsonAsync<List<TalepSatiri>>($"api/Talep/list?agentId={Uri.EscapeDataString(AgentId)}") ?? new(); }
         catch { _talepler = new(); }
     }
 
@@ -75,10 +75,10 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
                 new
                 {
                     kunyeNo = _kunyeNo,
-                    alimTarihi = _alimTarihi,
-                    garantiBitis = _garantiBitis,
-                    tedarikci = _tedarikci,
-                    manuel = !_alimTarihi.HasValue && !_garantiBitis.HasValue && string.IsNullOrWhiteSpace(_tedarikci)
+                    purchaseDate = _alimTarihi,
+                    warrantyEnd = _garantiBitis,
+                    supplier = _tedarikci,
+                    temizle = !_alimTarihi.HasValue && !_garantiBitis.HasValue && string.IsNullOrWhiteSpace(_tedarikci)
                 }));
             _garantiDuzenle = false;
         }

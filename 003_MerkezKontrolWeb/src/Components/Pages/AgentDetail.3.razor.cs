@@ -156,6 +156,7 @@ public partial class AgentDetail
             _alimTarihi = agent?.PurchaseDate;
             _garantiBitis = agent?.WarrantyEnd;
             _tedarikci = agent?.Supplier ?? "";
+            _bakimda = agent?.IsMaintenance ?? false;
             // The facility name is looked up from the full facility list; if the list call fails
             // or has no matching Id, the name is left empty instead of failing the whole header
             // load.

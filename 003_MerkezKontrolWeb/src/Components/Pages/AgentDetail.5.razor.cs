@@ -391,9 +391,9 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
             var root = doc.RootElement;
             // The response is read by hand and each property is required. If one key is missing,
             // GetProperty throws and the catch leaves the page empty.
-            _usbTotalCount = root.GetProperty("totalCount").GetInt32();
+            _usbTotalCount = root.GetProperty("total").GetInt32();
             _usbLogs.Clear();
-            foreach (var item in root.GetProperty("logs").EnumerateArray())
+            foreach (var item in root.GetProperty("items").EnumerateArray())
             {
                 _usbLogs.Add(new UsbLogDto
                 {
@@ -469,7 +469,7 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
         {
             var http = ApiClient.Create();
             await ApiYanit.Dogrula(
-                http.PostAsJsonAsync($"api/MakineNotu/{AgentId}", new { text = _yeniNot, herkeseAcik = _notHerkeseAcik }));
+                http.PostAsJsonAsync($"api/MakineNotu/{AgentId}", new { notMetni = _yeniNot, herkeseAcik = _notHerkeseAcik }));
             _yeniNot = "";
             // The list is reloaded from the server after the write instead of adding the note
             // locally, so server-side ordering and visibility rules apply.

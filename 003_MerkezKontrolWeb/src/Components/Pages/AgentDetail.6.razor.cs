@@ -557,7 +557,7 @@ public partial class AgentDetail
     /// Asset tag data for the agent; the rename fields record the machine's earlier name and when
     /// it changed, and they are null if it was never renamed.
     /// </summary>
-    sealed class KunyeAgentDto { public string? KunyeNo { get; set; } public string? PreviousMachineName { get; set; } public DateTimeOffset? RenamedAt { get; set; } public int? FacilityId { get; set; } public DateTime? PurchaseDate { get; set; } public DateTime? WarrantyEnd { get; set; } public string Supplier { get; set; } = ""; public string ComputerDescription { get; set; } = ""; }
+    sealed class KunyeAgentDto { public string? KunyeNo { get; set; } public string? PreviousMachineName { get; set; } public DateTimeOffset? RenamedAt { get; set; } public int? FacilityId { get; set; } public DateTime? PurchaseDate { get; set; } public DateTime? WarrantyEnd { get; set; } public string Supplier { get; set; } = ""; public string ComputerDescription { get; set; } = ""; public bool IsMaintenance { get; set; } }
     sealed class TesisAdDto { public int Id { get; set; } public string Name { get; set; } = ""; }
     sealed class ProcessItem
     {

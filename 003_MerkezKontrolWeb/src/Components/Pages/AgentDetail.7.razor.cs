@@ -14,6 +14,17 @@ namespace MerkezKontrol.Web.Components.Pages;
 
 public partial class AgentDetail : ComponentBase, IAsyncDisposable
 {
+    private bool _bakimda;
+
+    /// <summary>Bakım modunu açar/kapatır (PUT …/maintenance tersine çevirir); yeni durum yanıttan okunur.</summary>
+    private async Task BakimModuDegistir() {
+        try {
+            var yanit = await ApiYanit.Dogrula(ApiClient.Create().PutAsync($"api/Agents/{Uri.EscapeDataString(AgentId)}/maintenance", null));
+            _bakimda = (await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("isMaintenance").GetBoolean();
+        }
+        catch (Exception ex) { Bildirim.Hata(HataCevirici.Turkce(ex)); }
+    }
+
     /// <summary>
     /// Deletes only when the typed confirmation equals the machine name, or the id when no agent is
     /// loaded; connected machines get a remove command, others a direct delete.
