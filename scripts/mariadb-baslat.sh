@@ -23,5 +23,7 @@ GRANT ALL ON merkezkontrol_test.* TO 'mk'@'127.0.0.1';
 GRANT ALL ON merkezkontrol_ajan_test.* TO 'mk'@'127.0.0.1';
 GRANT ALL ON `merkezkontrol\_%`.* TO 'mk'@'localhost';
 GRANT ALL ON `merkezkontrol\_%`.* TO 'mk'@'127.0.0.1';
+GRANT ALL ON `mk\_tatbikat\_%`.* TO 'mk'@'localhost';
+GRANT ALL ON `mk\_tatbikat\_%`.* TO 'mk'@'127.0.0.1';
 FLUSH PRIVILEGES;
 SQL

@@ -460,6 +460,6 @@ public sealed partial class AgentsController : ControllerBase
             .Take(pageSize)
             .ToListAsync();
 
-        return Ok(new { total, page, pageSize, items });
+        return Ok(new { totalCount = total, page, pageSize, logs = items });
     }
 }

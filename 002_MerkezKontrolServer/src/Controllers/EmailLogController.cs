@@ -64,7 +64,7 @@ public sealed class EmailLogController : ControllerBase
                 e.Id, e.Recipient, e.Subject, e.MailType, e.IsSuccess, e.ErrorMessage, e.SentAt
             }).ToListAsync(HttpContext.RequestAborted);
 
-        return Ok(new { items, total, page, pageSize });
+        return Ok(new { logs = items, totalCount = total, page, pageSize });
     }
 
     // Filtre dropdown'u için — sadece log'u olan mail tipleri

@@ -74,7 +74,7 @@ public sealed class IslemLogController : ControllerBase
             l.TargetAgentId, l.TargetName,
             l.FacilityId.HasValue ? tesisAdlari.GetValueOrDefault(l.FacilityId.Value, "") : "",
             l.Detail, l.BeforeValue, l.AfterValue, l.Result)).ToList();
-        return Ok(new { toplam, sayfa = page, boyut = pageSize, satirlar = satirlarDto });
+        return Ok(new { totalCount = toplam, sayfa = page, boyut = pageSize, items = satirlarDto });
     }
 
     /// <summary>Filtre açılır listeleri için benzersiz değerler (son 90 gün).</summary>
@@ -92,7 +92,7 @@ public sealed class IslemLogController : ControllerBase
         var kategoriler = await q.Select(l => l.Category).Distinct().OrderBy(x => x).ToListAsync(HttpContext.RequestAborted);
         var eylemler = await q.Select(l => l.Action).Distinct().OrderBy(x => x).ToListAsync(HttpContext.RequestAborted);
         var kullanicilar = await q.Select(l => l.Username).Distinct().OrderBy(x => x).ToListAsync(HttpContext.RequestAborted);
-        return Ok(new { kategoriler, eylemler, kullanicilar });
+        return Ok(new { kumeler = kategoriler, eylemler, kullanicilar });
     }
 
     /// <summary>Bir ajanın son işlemleri.</summary>

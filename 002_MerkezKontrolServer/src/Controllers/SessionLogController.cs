@@ -64,7 +64,7 @@ public sealed class SessionLogController : ControllerBase
             .Take(pageSize)
             .ToListAsync();
 
-        return Ok(new { total, page, pageSize, logs });
+        return Ok(new { totalCount = total, page, pageSize, logs });
     }
 
     [HttpGet("active")]

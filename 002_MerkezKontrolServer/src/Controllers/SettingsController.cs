@@ -230,7 +230,7 @@ public sealed class SettingsController : ControllerBase
         var (basarili, hata) = await sms.GonderAsync(numaralar,
             "Merkez Kontrol test mesaji. Bu mesaji aldiysaniz SMS ayarlari calisiyor.",
             "test", HttpContext.RequestAborted);
-        return Ok(new { Basarili = basarili, Hata = hata });
+        return Ok(new { Basarili = basarili, Mesaj = hata });
     }
 
     /// <summary>
@@ -335,7 +335,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> YedekTatbikat([FromServices] YedekTatbikatServisi servis)
     {
         var sonuc = await servis.CalistirAsync(HttpContext.RequestAborted);
-        return Ok(new { sonuc.Basarili, sonuc.Mesaj, sonuc.Tablo, sonuc.Satir, Sure = (int)sonuc.Sure.TotalSeconds });
+        return Ok(new { sonuc.Basarili, sonuc.Mesaj, sonuc.Tablo, sonuc.Satir, Saniye = (int)sonuc.Sure.TotalSeconds });
     }
 
     /// <summary>Anahtar yedeginin durumu.</summary>
@@ -542,7 +542,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> TestSmtp()
     {
         var (ok, message) = await _emailService.TestConnectionAsync();
-        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { Hata = message });
+        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { ErrorMessage = message });
     }
 
     /// <summary>Send test email.</summary>
@@ -551,7 +551,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> TestEmail([FromBody] TestEmailRequest request)
             {
         var (ok, message) = await _emailService.SendAsync(request.To, "MerkezKontrol Test Maili", "<div style='font-family:Segoe UI; padding:20px;'><h2>✅ Test Maili</h2><p>Bu mail MerkezKontrol mail ayarlarını doğrulamak için gönderilmiştir.</p></div>", "Test");
-        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { Hata = message });
+        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { ErrorMessage = message });
     }
 
     /// <summary>Get active users with username and email for notification management.</summary>

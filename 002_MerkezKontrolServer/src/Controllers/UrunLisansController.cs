@@ -50,12 +50,12 @@ public sealed class UrunLisansController : ControllerBase
         return Ok(new
         {
             gecerli,
-            durum,
+            hata = durum,
             demo = _lisans.DemoKipi,
-            demoMaxTerminal = 10,
-            maxTerminal = _lisans.MaxTerminal,
-            yuklendi = _lisans.Yuklendi,
-            anahtarVar = LisansServisi.AcikAnahtarVar,
+            demoTerminal = 10,
+            terminalSinir = _lisans.MaxTerminal,
+            lisansVar = _lisans.Yuklendi,
+            acikAnahtarVar = LisansServisi.AcikAnahtarVar,
             makineKimligi = _lisans.MakineKimligi,
             kalanGun = _lisans.KalanGun(),
             demoGun = 30,
@@ -93,13 +93,13 @@ public sealed class UrunLisansController : ControllerBase
         return Ok(new
         {
             gecerli = _lisans.GecerliMi(out var durum),
-            durum,
+            hata = durum,
             demo = _lisans.DemoKipi,
-            demoMaxTerminal = 10,
-            anahtarVar = LisansServisi.AcikAnahtarVar,
+            demoTerminal = 10,
+            acikAnahtarVar = LisansServisi.AcikAnahtarVar,
             makineKimligi = _lisans.MakineKimligi,
-            cevrimiciKontrol = _lisans.CevrimiciKontrolAcik,
-            cevrimiciKontrolAcik = !string.IsNullOrWhiteSpace(_lisans.DogrulamaAdresi),
+            cevrimiciKontrolAcik = _lisans.CevrimiciKontrolAcik,
+            dogrulamaAdresiTanimli = !string.IsNullOrWhiteSpace(_lisans.DogrulamaAdresi),
             cevrimdisiToleransGun = (int)LisansServisi.CevrimdisiTolerans.TotalDays,
             lisans = l == null ? null : new
             {
@@ -124,10 +124,10 @@ public sealed class UrunLisansController : ControllerBase
             },
             kullanim = new
             {
-                terminalKullanimi = terminal,
-                maxTerminal = _lisans.MaxTerminal,
-                kullaniciKullanimi = kullanici,
-                maxKullanici = _lisans.MaxKullanici,
+                terminal,
+                terminalSinir = _lisans.MaxTerminal,
+                kullanici,
+                kullaniciSinir = _lisans.MaxKullanici,
             },
             dogrulama = new
             {

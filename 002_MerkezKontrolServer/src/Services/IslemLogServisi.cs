@@ -56,7 +56,7 @@ public sealed class IslemLogServisi
             // Explicit user wins; otherwise the authenticated identity name; with no request, no
             // sign-in or a null name, "(sistem)" is stored.
             var kull = kullanici ?? (ctx?.User?.Identity?.IsAuthenticated == true ? ctx.User.Identity!.Name : null) ?? "(sistem)";
-            var addr = ip ?? ctx?.Connection.RemoteIpAddress?.ToString() ?? "";
+            var addr = ip ?? (ctx != null ? Security.IstemciAdresi.Coz(ctx) : "");
 
             await using var db = await _dbFactory.CreateDbContextAsync(ct);
 

@@ -96,7 +96,7 @@ public sealed class VeritabaniYedekService : BackgroundService
         return TimeZoneInfo.CreateCustomTimeZone("MK-TR", TimeSpan.FromHours(3), "Turkiye", "Turkiye");
     }
 
-    private string VarsayilanHedef
+    internal string VarsayilanHedef
         => Path.Combine(Directory.GetParent(_ortam.ContentRootPath)?.FullName ?? _ortam.ContentRootPath, "Yedek", "Veritabani");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -661,13 +661,13 @@ public sealed class VeritabaniYedekService : BackgroundService
         }
 
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        // PATH is split on ';' and only "mysqldump.exe" is looked for, so this search assumes
-        // Windows.
-        foreach (var klasor in path.Split(';', StringSplitOptions.RemoveEmptyEntries))
+        // PATH is split on the platform's separator (';' on Windows, ':' elsewhere); the tool is
+        // "mysqldump.exe" on Windows and "mysqldump" elsewhere.
+        foreach (var klasor in path.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
-                var aday = Path.Combine(klasor.Trim(), "mysqldump.exe");
+                var aday = Path.Combine(klasor.Trim(), OperatingSystem.IsWindows() ? "mysqldump.exe" : "mysqldump");
                 if (File.Exists(aday)) return aday;
             }
             catch { /* geçersiz PATH girdisi */ }

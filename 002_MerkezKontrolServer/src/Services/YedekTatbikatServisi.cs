@@ -28,13 +28,16 @@ public sealed class YedekTatbikatServisi : BackgroundService
     private readonly Microsoft.Extensions.Configuration.IConfiguration _config;
     private readonly EmailService _mail;
     private readonly ILogger<YedekTatbikatServisi> _logger;
+    private readonly VeritabaniYedekService _yedek;
 
     public YedekTatbikatServisi(
         IDbContextFactory<MerkezKontrolDbContext> dbFactory,
         Microsoft.Extensions.Configuration.IConfiguration config,
         EmailService mail,
-        ILogger<YedekTatbikatServisi> logger)
+        ILogger<YedekTatbikatServisi> logger,
+        VeritabaniYedekService yedek)
     {
+        _yedek = yedek;
         _dbFactory = dbFactory;
         _config = config;
         _mail = mail;
@@ -101,7 +104,8 @@ public sealed class YedekTatbikatServisi : BackgroundService
 
         try
         {
-            var dizin = ayarlar.GetValueOrDefault("DbBackupPath", "").Trim();
+            // Klasör boşsa yedeğin yazıldığı varsayılan klasöre bakılır.
+            var dizin = VeritabaniYedekService.TamYol(ayarlar.GetValueOrDefault("DbBackupPath", ""), _yedek.VarsayilanHedef);
             if (dizin.Length == 0 || !Directory.Exists(dizin))
                 return await BitirAsync(db, new Sonuc(false,
                     "Yedek klasörü tanımlı değil.", 0, 0, DateTimeOffset.UtcNow - baslangic), ct);
@@ -405,17 +409,17 @@ public sealed class YedekTatbikatServisi : BackgroundService
         {
             // mysql.exe is looked for first next to the mysqldump that VeritabaniYedekService
             // finds. That way both tools come from the same install.
-            var yanda = Path.Combine(Path.GetDirectoryName(dump) ?? "", "mysql.exe");
+            var yanda = Path.Combine(Path.GetDirectoryName(dump) ?? "", OperatingSystem.IsWindows() ? "mysql.exe" : "mysql");
             if (File.Exists(yanda)) return yanda;
         }
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        // PATH is split on ';', the Windows separator. Bad entries that make Path.Combine throw
+        // PATH is split on the platform's separator. Bad entries that make Path.Combine throw
         // are skipped.
-        foreach (var parca in path.Split(';', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var parca in path.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
-                var aday = Path.Combine(parca.Trim(), "mysql.exe");
+                var aday = Path.Combine(parca.Trim(), OperatingSystem.IsWindows() ? "mysql.exe" : "mysql");
                 if (File.Exists(aday)) return aday;
             }
             catch { }

@@ -213,6 +213,13 @@ public partial class Settings : ComponentBase
         return string.IsNullOrEmpty(v) || v.Equals("true", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>Sunucuda boşken kapalı sayılan anahtarlar; ekranda da kapalı çizilir.</summary>
+    private static readonly HashSet<string> BosKenKapali = new(StringComparer.OrdinalIgnoreCase)
+        { "SyslogAcik", "LogRetentionEnabled", "YedekTatbikatAcik" };
+
+    private bool AcikMi(string key) =>
+        BosKenKapali.Contains(key) ? GetValue(key).Equals("true", StringComparison.OrdinalIgnoreCase) : IsToggleOn(key);
+
     private void ToggleSetting(string key, ChangeEventArgs e)
     {
         // A null event value is treated as unchecked.
@@ -333,7 +340,7 @@ public partial class Settings : ComponentBase
             }
             
             var client = ApiClient.Create();
-            var response = await client.PostAsJsonAsync("api/Settings/test-email", new { email = senderEmail });
+            var response = await client.PostAsJsonAsync("api/Settings/test-email", new { to = senderEmail });
             
             if (response.IsSuccessStatusCode)
             {

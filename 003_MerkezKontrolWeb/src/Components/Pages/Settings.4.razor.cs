@@ -11,7 +11,7 @@ public partial class Settings
     private static readonly SettingItem[] _settingItems = new SettingItem[]
     {
         new("ServerUrl", "Sunucu URL", "Ajan ve web arayüzünün bağlandığı sunucu adresi", "https://sunucu:5000", "connection", "width:100%;"),
-        new("SoftwareSharePath", "Yazılım Paylaşım Yolu", "Yazılım paketlerinin depolandığı ağ paylaşım yolu", "\\\\sunucu\\yazilimlar", "software", "width:100%;"),
+        new("SoftwareSharePaths", "Yazılım Paylaşım Yolu", "Yazılım paketlerinin depolandığı ağ paylaşım yolu", "\\\\sunucu\\yazilimlar", "software", "width:100%;"),
         new("AgentDownloadUrl", "Ajan İndirme URL", "Ajan kurulum dosyasının indirileceği adres", "https://sunucu:5000/downloads/agent.exe", "software", "width:100%;"),
         new("HeartbeatIntervalSeconds", "Heartbeat Aralığı (saniye)", "Ajanların sunucuya kalp atışı gönderme sıklığı", "30", "general", "width:200px;"),
         new("PingTimeoutMs", "Ping Timeout (ms)", "Bulk ping işleminde bekleme süresi", "1500", "general", "width:200px;"),

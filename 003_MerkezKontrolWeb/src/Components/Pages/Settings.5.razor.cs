@@ -40,14 +40,14 @@ namespace MerkezKontrol.Web.Components.Pages
         private sealed class ServerInfoDto
         {
             public string MachineName { get; set; } = "";
-            public string OsVersion { get; set; } = "";
-            public string Architecture { get; set; } = "";
+            public string Os { get; set; } = "";
+            public string OsArchitecture { get; set; } = "";
             public int ProcessorCount { get; set; }
-            public string DotNetVersion { get; set; } = "";
-            public string ServerVersion { get; set; } = "";
+            public string Framework { get; set; } = "";
+            public string AppVersion { get; set; } = "";
             public int UptimeSeconds { get; set; }
             public double WorkingSetMB { get; set; }
-            public double GcTotalMemoryMB { get; set; }
+            public double GcMemoryMB { get; set; }
             public int ThreadCount { get; set; }
             public int AgentCount { get; set; }
             public int OnlineAgentCount { get; set; }

@@ -415,7 +415,7 @@ public partial class SoftwareManagement : IAsyncDisposable
         try
         {
             var http = CreateClient();
-            var resp = await http.GetAsync("api/Settings/SoftwareSharePath");
+            var resp = await http.GetAsync("api/Settings/SoftwareSharePaths");
             if (resp.IsSuccessStatusCode)
             {
                 var raw = await resp.Content.ReadAsStringAsync();
