@@ -3,8 +3,6 @@
 set -e
 cd "$(dirname "$0")/.."
 bash scripts/mariadb-baslat.sh
-if ! curl -s -o /dev/null http://127.0.0.1:5099/api/lisans/durum; then
-  (python3 stubs/lisans-sunucusu/lisans_sunucusu.py 5099 >/dev/null 2>&1 &)
-fi
+bash scripts/lisans-sunucusu-baslat.sh
 export ConnectionStrings__DefaultConnection="${ConnectionStrings__DefaultConnection:-Server=127.0.0.1;Port=3306;Database=merkezkontrol;User=mk;Password=mk;}"
 exec dotnet run --project 002_MerkezKontrolServer/MerkezKontrol.Server.csproj

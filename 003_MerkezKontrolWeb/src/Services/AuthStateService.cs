@@ -63,6 +63,8 @@ public sealed class AuthStateService
 
     public Kullanici? CurrentUser { get; private set; }
     public string? AuthCookie { get; private set; }
+    /// <summary>Tarayıcının adresi (sayfadaki izden çözülür); sunucuya X-Istemci-Adresi ile bildirilir.</summary>
+    public string? IstemciAdresi { get; set; }
     public string? LastLoginError { get; private set; }
     public bool IsAuthenticated { get; private set; }
     /// <summary>Sunucu kayıtlı çerezi açıkça reddetti (401/403); ağ hatasında false kalır.</summary>
