@@ -292,6 +292,8 @@ public sealed class AuthStateService
         var c = _http.CreateClient("ServerApi");
         if (cerezli && !string.IsNullOrEmpty(AuthCookie))
             c.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", AuthCookie);
+        if (!string.IsNullOrEmpty(IstemciAdresi))
+            c.DefaultRequestHeaders.TryAddWithoutValidation("X-Istemci-Adresi", IstemciAdresi);
         return c;
     }
 

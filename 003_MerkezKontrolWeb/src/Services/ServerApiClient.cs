@@ -20,6 +20,8 @@ public sealed class ServerApiClient
         var c = _fabrika.CreateClient("ServerApi");
         if (!string.IsNullOrEmpty(_auth.AuthCookie))
             c.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", _auth.AuthCookie);
+        if (!string.IsNullOrEmpty(_auth.IstemciAdresi))
+            c.DefaultRequestHeaders.TryAddWithoutValidation("X-Istemci-Adresi", _auth.IstemciAdresi);
         return c;
     }
 }

@@ -15,8 +15,6 @@ public sealed class YetkiMesajiHandler : DelegatingHandler
         if (!istek.Headers.Contains("Cookie")
             && servisler?.GetService<AuthStateService>()?.AuthCookie is { Length: > 0 } cerez)
             istek.Headers.TryAddWithoutValidation("Cookie", cerez);
-        if (servisler?.GetService<AuthStateService>()?.IstemciAdresi is { Length: > 0 } adres)
-            istek.Headers.TryAddWithoutValidation("X-Istemci-Adresi", adres);
 
         var yanit = await base.SendAsync(istek, ct);
         if (yanit.StatusCode == HttpStatusCode.Forbidden && servisler?.GetService<YetkiEksikleri>() is { } eksikler)
