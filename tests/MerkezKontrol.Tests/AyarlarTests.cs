@@ -38,12 +38,15 @@ public class AyarlarTests(SunucuFabrikasi sunucu)
         await PanelBaglami.AdminAsync(ctx, f);
         var cut = ctx.Render<UrunKayit>();
         cut.WaitForAssertion(() => cut.Find("#uk-ad"), Bekleme);
-        cut.Find("#uk-ad").Change("Ayşe Yılmaz");
-        cut.Find("#uk-kurum").Change("Test Hastanesi");
-        cut.Find("#uk-eposta").Change("ayse@test.local");
-        cut.Find("#uk-tel").Change("0532 123 45 67");
-        cut.Find(".urun-kayit-onay input").Change(true);
-        cut.FindAll("button").First(b => b.TextContent.Contains("Etkinleştirme kodunu gönder")).Click();
+        await cut.InvokeAsync(() =>
+        {
+            cut.Find("#uk-ad").Change("Ayşe Yılmaz");
+            cut.Find("#uk-kurum").Change("Test Hastanesi");
+            cut.Find("#uk-eposta").Change("ayse@test.local");
+            cut.Find("#uk-tel").Change("0532 123 45 67");
+            cut.Find(".urun-kayit-onay input").Change(true);
+        });
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Etkinleştirme kodunu gönder")).Click());
         var bildirim = ctx.Services.GetRequiredService<BildirimService>();
         cut.WaitForAssertion(() => Assert.Equal("hata", bildirim.Tur), Bekleme);
         return new(ctx, bildirim.Mesaj ?? "", cut.Find("details.urun-kayit-cevrimdisi").HasAttribute("open"));

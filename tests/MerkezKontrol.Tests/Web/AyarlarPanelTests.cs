@@ -60,8 +60,15 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
     private static IElement Alan(IRenderedComponent<Settings> cut, string etiket) =>
         cut.FindAll(".form-group").First(g => g.QuerySelector("label")?.TextContent.Trim() == etiket).QuerySelector("input, textarea")!;
 
-    private static void BolumAc(IRenderedComponent<Settings> cut, string ad) =>
-        cut.FindAll("button.me-tab").First(b => b.TextContent.Trim().StartsWith(ad)).Click();
+    // Sayfanın kendi yüklemeleri arada yeniden çizer: bul ve tetikle aynı adımda.
+    private static Task BolumAc(IRenderedComponent<Settings> cut, string ad) =>
+        cut.InvokeAsync(() => cut.FindAll("button.me-tab").First(b => b.TextContent.Trim().StartsWith(ad)).Click());
+
+    private static Task Degistir(IRenderedComponent<Settings> cut, string etiket, string deger) =>
+        cut.InvokeAsync(() => Alan(cut, etiket).Change(deger));
+
+    private static Task Tikla<T>(IRenderedComponent<T> cut, string metin) where T : Microsoft.AspNetCore.Components.IComponent =>
+        cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains(metin)).Click());
 
     private async Task<IRenderedComponent<Settings>> AyarlarAsync(BunitContext ctx)
     {
@@ -79,12 +86,12 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
         var cut = await AyarlarAsync(ctx);
         var ad = "Kurum-" + Guid.NewGuid().ToString("N")[..6];
 
-        BolumAc(cut, "Genel");
-        Alan(cut, "Kurum Adı").Change(ad);
-        BolumAc(cut, "Posta ve SMS");
-        Alan(cut, "SMTP Şifre").Change("gizli-parola");
-        Assert.Equal(2, cut.FindAll("button.me-tab").Sum(b => b.QuerySelector(".badge") is { } r ? int.Parse(r.TextContent) : 0));
-        cut.FindAll("button").First(b => b.TextContent.Trim() == "Kaydet").Click();
+        await BolumAc(cut, "Genel");
+        await Degistir(cut, "Kurum Adı", ad);
+        await BolumAc(cut, "Posta ve SMS");
+        await Degistir(cut, "SMTP Şifre", "gizli-parola");
+        Assert.True(2 == cut.FindAll("button.me-tab").Sum(b => b.QuerySelector(".badge") is { } r ? int.Parse(r.TextContent) : 0), cut.Find(".me-page-header").TextContent);
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Kaydet").Click());
 
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("button.me-tab .badge")), Bekleme);
         using (var kapsam = sunucu.Lisansli.Services.CreateScope())
@@ -99,7 +106,7 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
         Assert.Equal("********", hepsi["SmtpPassword"]);
 
         // Sunucuda boşken kapalı olan anahtar kapalı çizilir.
-        BolumAc(cut, "Günlükler");
+        await BolumAc(cut, "Günlükler");
         Assert.False(Alan(cut, "Merkezî Log Aktarımı").HasAttribute("checked"));
     }
 
@@ -111,9 +118,9 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
         await AyarAsync(sunucu.Lisansli.Services, ("SmtpSenderEmail", alici));
         await using var ctx = PanelBaglami.Olustur(sunucu.Lisansli);
         var cut = await AyarlarAsync(ctx);
-        BolumAc(cut, "Posta ve SMS");
+        await BolumAc(cut, "Posta ve SMS");
 
-        cut.FindAll("button").First(b => b.TextContent.Contains("Test maili gönder")).Click();
+        await Tikla(cut, "Test maili gönder");
         cut.WaitForAssertion(() => Assert.Contains($"Test maili {alici} adresine gönderildi", cut.Markup), Bekleme);
         Assert.NotEmpty(await Posta.BekleAsync(alici));
         using (var kapsam = sunucu.Lisansli.Services.CreateScope())
@@ -122,8 +129,9 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
 
         // SMTP kapalıyken posta kuyruğa girer; "Şimdi dene" SMTP dönünce gönderir.
         var ikinci = $"j123k-{Guid.NewGuid():N}@x.test";
-        await AyarAsync(sunucu.Lisansli.Services, ("SmtpPort", "1"), ("SmtpSenderEmail", ikinci));
-        cut.FindAll("button").First(b => b.TextContent.Contains("Test maili gönder")).Click();
+        await Degistir(cut, "SMTP Port", "1");
+        await Degistir(cut, "Gönderen E-posta", ikinci);
+        await Tikla(cut, "Test maili gönder");
         cut.WaitForAssertion(() => Assert.Contains("Mail gönderilemedi", cut.Markup), Bekleme);
         await Posta.AyarlaAsync(sunucu.Lisansli.Services);
         using (var kapsam = sunucu.Lisansli.Services.CreateScope())
@@ -133,7 +141,7 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
             kayit.SonrakiDeneme = DateTimeOffset.UtcNow.AddMinutes(-1);
             await db.SaveChangesAsync();
         }
-        cut.FindAll("button").First(b => b.TextContent.Contains("Şimdi dene")).Click();
+        await Tikla(cut, "Şimdi dene");
         cut.WaitForAssertion(() => Assert.Contains("gönderildi.", cut.Markup), Bekleme);
         Assert.NotEmpty(await Posta.BekleAsync(ikinci));
     }
@@ -149,14 +157,14 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
 
         await using var ctx = PanelBaglami.Olustur(sunucu.Lisansli);
         var cut = await AyarlarAsync(ctx);
-        BolumAc(cut, "Yedekleme");
-        cut.FindAll("button").First(b => b.TextContent.Contains("Tatbikatı şimdi çalıştır")).Click();
+        await BolumAc(cut, "Yedekleme");
+        await Tikla(cut, "Tatbikatı şimdi çalıştır");
         cut.WaitForAssertion(() => Assert.Contains("tablo geri yüklendi", cut.Find(".alert-success").TextContent), Bekleme);
 
         // Yarım kalmış bir döküm (daha yeni) geri yüklenemez.
         var bayt = await File.ReadAllBytesAsync(dosya);
         await File.WriteAllBytesAsync(Path.Combine(klasor, "yarim.sql.gz"), bayt[..(bayt.Length / 2)]);
-        cut.FindAll("button").First(b => b.TextContent.Contains("Tatbikatı şimdi çalıştır")).Click();
+        await Tikla(cut, "Tatbikatı şimdi çalıştır");
         cut.WaitForAssertion(() => Assert.Contains("Geri yükleme hata verdi", cut.Find(".alert-danger").TextContent), Bekleme);
     }
 
@@ -172,7 +180,7 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
         var cut = ctx.Render<UrunLisans>();
         cut.WaitForAssertion(() => Assert.Contains("/ 321", cut.Markup), Bekleme);
 
-        cut.FindAll("button").First(b => b.TextContent.Contains("Şimdi kontrol et")).Click();
+        await Tikla(cut, "Şimdi kontrol et");
         cut.WaitForAssertion(() => Assert.Contains("Bulunamadi", cut.Markup), Bekleme);
         File.Delete(dogrulama);
     }
