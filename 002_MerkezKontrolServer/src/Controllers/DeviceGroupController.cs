@@ -258,9 +258,9 @@ namespace MerkezKontrol.Server.Controllers
 
             return Ok(new
             {
-                requiresConsent,
-                consentGiven,
-                groupNames = groups.Select(g => g.Name)
+                NeedsConsent = requiresConsent,
+                HasConsent = consentGiven,
+                Groups = groups.Select(g => g.Name)
             });
         }
     }

@@ -106,7 +106,7 @@ public sealed class MessagesController : ControllerBase
             });
         }
         await _db.SaveChangesAsync();
-        return Ok(new { msg.Id });
+        return Ok(new { MessageId = msg.Id });
     }
 
     public sealed class SendMessageRequest

@@ -212,6 +212,7 @@ public sealed partial class MeshBridgeHub : Hub
 
         // Track session changes
         _ = TrackSessionChangeAsync(heartbeat);
+        YeniOturumlariDenetle(heartbeat);
 
         // Fire-and-forget DB operations — heartbeat hemen dönsün
         var connectionId = Context.ConnectionId;
@@ -429,8 +430,10 @@ public sealed partial class MeshBridgeHub : Hub
             _akisBaglantilari[frame.AgentId] = Context.ConnectionId;
 
         // Kayıt sürüyorsa kare her zaman kayda işlenir — FPS sınırlaması yalnız normal aktarıma.
-        if (frame.AgentId != null && frame.Data.Length > 0 && _kayit.KayitSuruyorMu(frame.AgentId))
-            _kayit.KareyiIsle(frame.AgentId, frame.Data);
+        // Ajan yalnız Paket gönderir: kayda paketteki tam kare (JPEG) yazılır.
+        var kayitKaresi = frame.Data.Length > 0 ? frame.Data : KarePaketi.TamKareJpegi(frame.Paket);
+        if (frame.AgentId != null && kayitKaresi.Length > 0 && _kayit.KayitSuruyorMu(frame.AgentId))
+            _kayit.KareyiIsle(frame.AgentId, kayitKaresi);
 
         var viewerIds = frame.AgentId is not null
             ? _sessions.GetViewerConnectionIds(frame.AgentId)

@@ -22,7 +22,7 @@ public sealed class KapsamHubFiltresi : IHubFilter
         "StartRemoteControl", "StopRemoteControl", "ChangeStreamQuality", "KaroDesteginiBildir", "RequestMonitorList", "SwitchMonitor",
         // Kullanıcıdan izin isteme.
         "RequestUserConsent" };
-    private static readonly string[] MisafirKontrol = { "SendInputToAgent", "OpenChat", "SendChatMessage", "CloseChat" };
+    private static readonly string[] MisafirKontrol = { "SendInputToAgent", "OpenChat", "ChatMessageToAgent", "CloseChat" };
     // Pano ve dosya aktarmasi, misafir kaydinda ilgili izin varsa acilir.
     private static readonly string[] MisafirPano = { "GetClipboard", "SetClipboard", "SetClipboardFilesBegin", "SetClipboardFileChunk", "SetClipboardFilesCommit" };
     private static readonly string[] MisafirDosya = { "RequestFileList", "RequestFileDownload", "UploadFileChunk" };

@@ -77,6 +77,14 @@ public sealed class MisafirSuresiServisi : BackgroundService
         // undoes a closure.
         await db.SaveChangesAsync(token);
 
+        // Süresi dolan misafirin StopRemoteControl çağrısı artık reddedilir; görüntüleyicisi burada düşürülür.
+        var hub = kapsam.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<Hubs.MeshBridgeHub>>();
+        var oturumlar = kapsam.ServiceProvider.GetRequiredService<AgentSessionManager>();
+        foreach (var (baglanti, kullanici) in Hubs.MeshBridgeHub.PanelBaglantilari())
+            if (dolanlar.FirstOrDefault(m => MisafirServisi.KullaniciAdi(m.Id) == kullanici) is { } d)
+                await Hubs.MeshBridgeHub.BaglantiyiKesAsync(hub, oturumlar, kapsam.ServiceProvider.GetRequiredService<IAgentRepository>(),
+                    kapsam.ServiceProvider.GetRequiredService<KapsamServisi>(), d.AgentId, baglanti, "Misafir bağlantısının süresi doldu.");
+
         foreach (var m in dolanlar)
         {
             try

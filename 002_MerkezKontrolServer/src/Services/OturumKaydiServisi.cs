@@ -34,6 +34,7 @@ public sealed class OturumKaydiServisi : IDisposable
     private readonly AgentSessionManager _sessions;
     private readonly IHubContext<MeshBridgeHub> _hub;
     private readonly ILogger<OturumKaydiServisi> _logger;
+    private readonly WebDavIstemci _webdav;
     private readonly Timer _zamanlayici;
     private readonly SemaphoreSlim _turKilidi = new(1, 1);
 
@@ -44,8 +45,9 @@ public sealed class OturumKaydiServisi : IDisposable
     private DateTime _ayarZamani = DateTime.MinValue;
 
     public OturumKaydiServisi(IWebHostEnvironment env, IDbContextFactory<MerkezKontrolDbContext> dbFactory,
-        AgentSessionManager sessions, IHubContext<MeshBridgeHub> hub, ILogger<OturumKaydiServisi> logger)
+        AgentSessionManager sessions, IHubContext<MeshBridgeHub> hub, ILogger<OturumKaydiServisi> logger, WebDavIstemci webdav)
     {
+        _webdav = webdav;
         _kok = Path.Combine(env.ContentRootPath, "App_Data", "OturumKayitlari");
         _dbFactory = dbFactory;
         _sessions = sessions;
@@ -101,10 +103,13 @@ public sealed class OturumKaydiServisi : IDisposable
         var yerel = Path.Combine(_kok, folder);
         if (Directory.Exists(yerel)) return;
         await AyarlariOkuAsync(ct);
-        if (string.IsNullOrWhiteSpace(_arsiv)) return;
-        var arsivde = Path.Combine(_arsiv, folder);
-        if (!Directory.Exists(arsivde)) return;
-        await Task.Run(() => Kopyala(arsivde, yerel), ct);
+        var arsivde = string.IsNullOrWhiteSpace(_arsiv) ? "" : Path.Combine(_arsiv, folder);
+        if (arsivde.Length > 0 && Directory.Exists(arsivde)) { await Task.Run(() => Kopyala(arsivde, yerel), ct); return; }
+        // WebDAV'a yüklenmiş kayıt (WebDavKayitKlasor) kare kare geri indirilir.
+        var webdav = await _webdav.KlasorAsync(WebDavIstemci.AnahtarKayitKlasor, ct);
+        if (webdav.Length == 0) return;
+        foreach (var (ad, _) in await _webdav.ListeleAsync(webdav + "/" + folder, ct))
+            await _webdav.IndirAsync($"{webdav}/{folder}/{ad}", Path.Combine(yerel, ad), ct);
     }
 
     /// <summary>Kayıt klasöründeki kare dosyalarının adları, sırayla.</summary>
@@ -136,6 +141,8 @@ public sealed class OturumKaydiServisi : IDisposable
             var arsivde = Path.Combine(_arsiv, folder);
             if (Directory.Exists(arsivde)) Directory.Delete(arsivde, true);
         }
+        var webdav = await _webdav.KlasorAsync(WebDavIstemci.AnahtarKayitKlasor, ct);
+        if (webdav.Length > 0) await _webdav.SilAsync(webdav + "/" + folder, ct);
     }
 
     public static string Boyut(long bytes) => bytes switch
@@ -236,16 +243,25 @@ public sealed class OturumKaydiServisi : IDisposable
         _aktif.TryRemove(agentId, out _);
         await YazAsync(k, DateTimeOffset.UtcNow);
         _logger.LogInformation("[KAYIT] Ekran kaydı bitti: #{Id} ({Kare} kare, {Boyut})", k.Id, k.Kare, Boyut(k.Boyut));
-        if (string.IsNullOrWhiteSpace(_arsiv)) return;
         var arsiv = _arsiv;
-        _ = Task.Run(() =>
+        var webdav = await _webdav.KlasorAsync(WebDavIstemci.AnahtarKayitKlasor);
+        if (string.IsNullOrWhiteSpace(arsiv) && webdav.Length == 0) return;
+        _ = Task.Run(async () =>
         {
             var yerel = Path.Combine(_kok, k.Klasor);
             try
             {
                 if (!Directory.Exists(yerel)) return;
-                Kopyala(yerel, Path.Combine(arsiv, k.Klasor));
-                Directory.Delete(yerel, true);
+                var tasindi = false;
+                if (webdav.Length > 0)
+                {
+                    // Yükleme yarım kalırsa kayıt yerelde korunur.
+                    var s = await _webdav.KlasorYukleAsync(webdav + "/" + k.Klasor, yerel);
+                    if (!s.Basarili) _logger.LogWarning("[KAYIT] WebDAV'a yüklenemedi, kayıt yerelde kaldı: {Klasor} ({Hata})", k.Klasor, s.Mesaj);
+                    tasindi = s.Basarili;
+                }
+                if (!string.IsNullOrWhiteSpace(arsiv)) { Kopyala(yerel, Path.Combine(arsiv, k.Klasor)); tasindi = true; }
+                if (tasindi) Directory.Delete(yerel, true);
             }
             catch (Exception ex) { _logger.LogWarning(ex, "[KAYIT] Arşive taşınamadı, kayıt yerelde kaldı: {Klasor}", k.Klasor); }
         });

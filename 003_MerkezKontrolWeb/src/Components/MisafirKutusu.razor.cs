@@ -125,7 +125,7 @@ public class MisafirKutusu : ComponentBase
             // changes what the server receives.
             var yanit = await http.PostAsJsonAsync("api/Misafir",
                 new { AgentId, MisafirAdi = _misafirAdi ?? "", Izinler = izinler,
-                      Sure = _sure, TekKullanim = _tekKullanim });
+                      SureDakika = _sure, TekKullanim = _tekKullanim });
             if (!yanit.IsSuccessStatusCode)
             {
                 // A non-success response body is shown to the user verbatim as the error text.

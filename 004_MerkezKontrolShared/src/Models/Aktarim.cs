@@ -68,6 +68,14 @@ public static class KarePaketi
     public static byte[] Karolar(List<(int x, int y, int g, int h, byte[] jpeg)> karolar, int genislik, int yukseklik)
         => Yaz(TurKarolar, karolar, genislik, yukseklik);
 
+    /// <summary>Tam kare paketindeki JPEG; paket karolarsa ya da bozuksa boş dizi.</summary>
+    public static byte[] TamKareJpegi(byte[] paket)
+    {
+        if (paket.Length < 19 || paket[0] != TurTamKare) return [];
+        var uzunluk = BitConverter.ToInt32(paket, 15);
+        return uzunluk > 0 && 19 + uzunluk <= paket.Length ? paket.Skip(19).Take(uzunluk).ToArray() : [];
+    }
+
     private static byte[] Yaz(byte tur, List<(int x, int y, int g, int h, byte[] jpeg)> karolar, int genislik, int yukseklik)
     {
         var ms = new MemoryStream(7 + karolar.Sum(k => 12 + k.jpeg.Length));

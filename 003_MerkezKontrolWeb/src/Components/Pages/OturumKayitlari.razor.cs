@@ -25,8 +25,8 @@ public class OturumKayitlari : ComponentBase
         public int FrameCount { get; set; }
         public string Boyut { get; set; } = "";
         public string Note { get; set; } = "";
-        public int? SureDk { get; set; }
-        public bool Suruyor { get; set; }
+        public int? Dakika { get; set; }
+        public bool Devam { get; set; }
         public string Folder { get; set; } = "";
     }
 
@@ -235,7 +235,7 @@ public class OturumKayitlari : ComponentBase
             builder.AddComponentParameter(73, "AgentId", k.AgentId);
             builder.CloseComponent();
             builder.CloseElement();
-            if (k.Suruyor)
+            if (k.Devam)
                 builder.AddMarkupContent(74, "<span class=\"badge badge-danger\" style=\"margin-left:6px;\">sürüyor</span>");
             builder.CloseElement();
             builder.AddMarkupContent(75, "\n                            ");
@@ -266,7 +266,7 @@ public class OturumKayitlari : ComponentBase
 
             builder.OpenElement(92, "td");
             builder.AddAttribute(93, "style", "text-align:right; font-size:.78rem;");
-            builder.AddContent(94, k.SureDk.HasValue ? $"{k.SureDk} dk" : "—");
+            builder.AddContent(94, k.Dakika.HasValue ? $"{k.Dakika} dk" : "—");
             builder.CloseElement();
             builder.AddMarkupContent(95, "\n                            ");
 
