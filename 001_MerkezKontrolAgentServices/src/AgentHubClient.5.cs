@@ -113,8 +113,9 @@ public sealed partial class AgentHubClient
             var (ok, mesaj) = ChromeTemizle(hedefler);
             await Cevap("CleanChromeResult", _agentId, ok, mesaj, istek);
         }));
-        hub.On<string>("RequestFileList", yol => Arka(async () =>
-            await Cevap("FileSystemList", _agentId, _dosyalar.ListDirectory(yol), "")));
+        hub.On<string, string>("RequestFileList", (yol, istek) => Arka(async () =>
+            await Cevap("FileSystemList", _agentId, _dosyalar.ListDirectory(yol), istek)));
+        UzakIsleyicileriKaydet(hub);
         hub.On("RequestInventory", () => Arka(CollectAndSendInventoryAsync));
         hub.On("WebFilterRefresh", () => BayrakYaz(WebFilterService.RefreshFlagPath));
         hub.On("UsbPolitikaRefresh", () => BayrakYaz(UsbPolitikaServisi.RefreshFlagPath));

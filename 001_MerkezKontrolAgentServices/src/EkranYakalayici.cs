@@ -5,7 +5,7 @@ using MerkezKontrol.Shared.Models;
 
 namespace MerkezKontrol.Agent.Services;
 
-/// <summary>Birincil ekranı GDI ile yakalar, <see cref="KaroFarki"/> ile paketler ve kare kare gönderir.</summary>
+/// <summary>Seçili (yoksa birincil) ekranı GDI ile yakalar, <see cref="KaroFarki"/> ile paketler ve kare kare gönderir.</summary>
 public sealed class EkranYakalayici : IDisposable
 {
     private readonly string _agentId;
@@ -14,9 +14,13 @@ public sealed class EkranYakalayici : IDisposable
 
     public EkranYakalayici(string agentId) => _agentId = agentId;
 
+    /// <summary>Yakalanan monitörün sırası (Screen.AllScreens); yoksa birincil ekran.</summary>
+    public int Ekran { get; set; } = -1;
+    public Rectangle Alan => _alan;
+
     public void Initialize()
     {
-        var ekran = Screen.PrimaryScreen ?? throw new InvalidOperationException("Ekran bulunamadı");
+        var ekran = Screen.AllScreens.ElementAtOrDefault(Ekran) ?? Screen.PrimaryScreen ?? throw new InvalidOperationException("Ekran bulunamadı");
         _alan = ekran.Bounds;
         if (_alan.Width <= 0 || _alan.Height <= 0) throw new InvalidOperationException("Ekran boyutu okunamadı");
     }
