@@ -66,6 +66,8 @@ public sealed class HubConnectionService : IAsyncDisposable
     public event Action<string, string>? OnFileTransferComplete;
     public event Action<string, string, string, string>? OnIndirmeDurumu;
     public event Action<string, string, string, bool, string>? OnUploadFileResult;
+    public event Action<ScreenFrame>? OnScreenFrame;
+    public event Action<string, string>? OnBaglantiKesildi;
     public event Action<int, string>? OnMessageRead;
     public event Action<string, string, string, string, string>? YaziciAyariSonucu;
     public event Action<string, string, bool, string>? YaziciUygulamaSonucu;
@@ -152,6 +154,17 @@ public sealed class HubConnectionService : IAsyncDisposable
     public Task SetComputerDescription(string agentId, string description) => Cagir(nameof(SetComputerDescription), agentId, description);
     public Task SetStartupItemEnabled(string agentId, string registryPath, bool enabled) => Cagir(nameof(SetStartupItemEnabled), agentId, registryPath, enabled);
     public Task StopRemoteControl(string agentId) => Cagir(nameof(StopRemoteControl), agentId);
+    public Task StartRemoteControl(string agentId, int quality) => Cagir(nameof(StartRemoteControl), agentId, quality);
+    public Task SendInputToAgent(string agentId, string girdi) => Cagir(nameof(SendInputToAgent), agentId, girdi);
+    public Task ChangeStreamQuality(string agentId, int quality) => Cagir(nameof(ChangeStreamQuality), agentId, quality);
+    public Task KaroDesteginiBildir(bool destek) => Cagir(nameof(KaroDesteginiBildir), destek);
+    public async Task<List<MonitorInfo>> RequestMonitorList(string agentId) =>
+        await (await Hazir()).InvokeCoreAsync<List<MonitorInfo>>(nameof(RequestMonitorList), [agentId]) ?? new();
+    public Task SwitchMonitor(string agentId, int monitorIndex) => Cagir(nameof(SwitchMonitor), agentId, monitorIndex);
+    public async Task<string> GetClipboard(string agentId) => await CagirSonuclu(nameof(GetClipboard), agentId) ?? "";
+    public Task SetClipboard(string agentId, string text) => Cagir(nameof(SetClipboard), agentId, text);
+    public async Task<string> OturumuKonsolaAl(string agentId) => await CagirSonuclu(nameof(OturumuKonsolaAl), agentId) ?? "";
+    public async Task<string> SanalEkranAyarla(string agentId, bool acik) => await CagirSonuclu(nameof(SanalEkranAyarla), agentId, acik) ?? "";
     public Task UninstallSoftware(string agentId, string uninstallString, string appName) => Cagir(nameof(UninstallSoftware), agentId, uninstallString, appName);
     public Task UploadFileChunk(string agentId, FileChunkPayload chunk) => Cagir(nameof(UploadFileChunk), agentId, chunk);
     public Task WakeOnLan(string macAddress) => Cagir(nameof(WakeOnLan), macAddress);
@@ -236,6 +249,8 @@ public sealed class HubConnectionService : IAsyncDisposable
         b.On<string, string>("FileTransferComplete", (t, f) => OnFileTransferComplete?.Invoke(t, f));
         b.On<string, string, string, string>("IndirmeDurumu", (a, y, d, m) => OnIndirmeDurumu?.Invoke(a, y, d, m));
         b.On<string, string, string, bool, string>("UploadFileResult", (a, t, f, o, m) => OnUploadFileResult?.Invoke(a, t, f, o, m));
+        b.On<ScreenFrame>("ReceiveScreenFrame", k => OnScreenFrame?.Invoke(k));
+        b.On<string, string>("BaglantiKesildi", (a, m) => OnBaglantiKesildi?.Invoke(a, m));
         b.On<int, string>("MessageReadNotification", (id, a) => OnMessageRead?.Invoke(id, a));
         b.On<string, string, string, string, string>("YaziciAyariSonucu", (a, y, d, s, h) => YaziciAyariSonucu?.Invoke(a, y, d, s, h));
         b.On<string, string, bool, string>("YaziciUygulamaSonucu", (a, y, o, m) => YaziciUygulamaSonucu?.Invoke(a, y, o, m));
