@@ -83,7 +83,8 @@ public sealed class FileManagerService
 
         // Sistem diskinin (Windows surucusu) kokune dogrudan calistirilabilir dosya da engelli;
         // diger disklerin kokleri acik kalir.
-        var sistemKoku = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\";
+        var windowsDizini = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var sistemKoku = (windowsDizini.Length > 0 ? Path.GetPathRoot(windowsDizini) : null) ?? "C:\\";
         // Only a file directly in the root counts: GetDirectoryName equals GetPathRoot just for
         // "C:\x.exe", not "C:\sub\x.exe".
         if (CalistirilabilirUzantilar.Contains(uzanti, StringComparer.OrdinalIgnoreCase)
