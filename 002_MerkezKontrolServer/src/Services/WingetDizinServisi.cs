@@ -54,12 +54,14 @@ public sealed class WingetDizinServisi
     private readonly string _klasor;
     private readonly SemaphoreSlim _kilit = new(1, 1);
     private Dizin? _dizin;
+    private readonly string _dizinAdresi;
     public DateTimeOffset? Yuklendi { get; private set; }
     public string Hata { get; private set; } = "";
 
     public WingetDizinServisi(IHttpClientFactory http, IWebHostEnvironment env,
-                              ILogger<WingetDizinServisi> logger)
+                              ILogger<WingetDizinServisi> logger, IConfiguration config)
     {
+        _dizinAdresi = config["YamaKatalog:DizinAdresi"] ?? DizinAdresi;
         _http = http;
         _logger = logger;
         _klasor = Path.Combine(env.ContentRootPath, "App_Data", "winget");
@@ -101,7 +103,7 @@ public sealed class WingetDizinServisi
                     }
                     // Headers-first reading streams the package to disk instead of buffering it in
                     // memory.
-                    using var yanit = await istemci.GetAsync(DizinAdresi, HttpCompletionOption.ResponseHeadersRead, ct);
+                    using var yanit = await istemci.GetAsync(_dizinAdresi, HttpCompletionOption.ResponseHeadersRead, ct);
                     yanit.EnsureSuccessStatusCode();
                     await using var hedef = File.Create(gecici);
                     await yanit.Content.CopyToAsync(hedef, ct);

@@ -24,9 +24,11 @@ public sealed partial class YamaKatalogServisi : BackgroundService
 {
     public YamaKatalogServisi(IDbContextFactory<MerkezKontrolDbContext> dbFactory,
         IHttpClientFactory http, IslemLogServisi islemLog, ILogger<YamaKatalogServisi> logger,
-        WingetDizinServisi dizin)
+        WingetDizinServisi dizin, IConfiguration config)
     {
         _dizin = dizin;
+        ManifestKok = config["YamaKatalog:ManifestKok"] ?? ManifestKok;
+        ApiKok = config["YamaKatalog:ApiKok"] ?? ApiKok;
         _dbFactory = dbFactory;
         _http = http;
         _islemLog = islemLog;
@@ -256,8 +258,9 @@ public sealed partial class YamaKatalogServisi : BackgroundService
         return c;
     }
 
-    private const string ManifestKok = "https://raw.githubusercontent.com/microsoft/winget-pkgs/master/";
-    private const string ApiKok = "https://api.github.com/repos/microsoft/winget-pkgs/contents/";
+    // Ayarla (YamaKatalog:ManifestKok / ApiKok) değiştirilebilir.
+    private readonly string ManifestKok = "https://raw.githubusercontent.com/microsoft/winget-pkgs/master/";
+    private readonly string ApiKok = "https://api.github.com/repos/microsoft/winget-pkgs/contents/";
 
     /// <summary>winget manifest yolu: manifests/ilk harf/Üretici/Paket. Her kimlik parçası
     /// ayrı ayrı kaçırılır (":" gibi karakterler URI'yi bozmasın).</summary>
@@ -302,7 +305,7 @@ public sealed partial class YamaKatalogServisi : BackgroundService
 
     /// <summary>winget-pkgs'ta bir paketin belli sürümündeki kurulum manifestini okur.
     /// Tek dosyalı manifestte ".installer.yaml" yoktur; ana ".yaml" kurulum bilgisini de taşır.</summary>
-    public static async Task<string> ManifestOkuAsync(HttpClient istemci, string wingetId, string surum, CancellationToken ct)
+    public async Task<string> ManifestOkuAsync(HttpClient istemci, string wingetId, string surum, CancellationToken ct)
     {
         var taban = ManifestKok + ManifestYolu(wingetId)
                     + "/" + Uri.EscapeDataString(surum) + "/" + Uri.EscapeDataString(wingetId);
@@ -734,7 +737,7 @@ public sealed partial class YamaKatalogServisi : BackgroundService
 
     /// <summary>Paketin yayıncı, lisans, açıklama ve adres bilgisini manifestin
     /// varsayılan dil dosyasından okur.</summary>
-    private static async Task YerelBilgiDoldurAsync(HttpClient istemci, string id, string surum, PaketBilgisi bilgi, CancellationToken ct)
+    private async Task YerelBilgiDoldurAsync(HttpClient istemci, string id, string surum, PaketBilgisi bilgi, CancellationToken ct)
     {
         var kok = ManifestKok + ManifestYolu(id) + "/" + Uri.EscapeDataString(surum) + "/" + Uri.EscapeDataString(id);
         // The main file gives DefaultLocale. The locale file, when found, replaces it as the
