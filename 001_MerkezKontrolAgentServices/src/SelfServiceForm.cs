@@ -364,13 +364,10 @@ public sealed class SelfServiceForm : Form
             {
                 // Any failure fetching the organization name is swallowed, and the window keeps
                 // the locally read name.
-                var cliffyKey = EmbeddedConfigService.GetClientApiKey()
-                    ?? throw new InvalidOperationException("ClientApiKey bulunamadi");
-                using var orgClient = new HttpClient();
-                orgClient.DefaultRequestHeaders.Add("X-Api-Key", cliffyKey);
+                using var orgClient = AgentTlsPolicy.CreateClient();
                 // ConfigureAwait(false) means the rest may run off the UI thread, so every control
                 // update below goes through BeginInvoke.
-                var orgName = await orgClient.GetStringAsync($"{_serverUrl}/api/AselfConfig/org-name").ConfigureAwait(false);
+                var orgName = await orgClient.GetStringAsync($"{_serverUrl}/api/Settings/public/OrganizationName").ConfigureAwait(false);
 
                 BeginInvoke(() =>
                 {
@@ -401,12 +398,9 @@ public sealed class SelfServiceForm : Form
                         await Task.Delay(TimeSpan.FromSeconds(5 * attempt));
                     }
 
-                    var cliffyKey = EmbeddedConfigService.GetClientApiKey()
-                        ?? throw new InvalidOperationException("ClientApiKey bulunamadi");
-                    using var http = new HttpClient();
-                    http.DefaultRequestHeaders.Add("X-Api-Key", cliffyKey);
+                    using var http = AgentTlsPolicy.CreateClient();
 
-                    packages = await http.GetFromJsonAsync<List<SelfServicePackage>>($"{_serverUrl}/api/aself/packages").ConfigureAwait(false);
+                    packages = await http.GetFromJsonAsync<List<SelfServicePackage>>($"{_serverUrl}/api/SoftwarePackage/self-service").ConfigureAwait(false);
                     // Installed apps are keyed by lowercased name. Among apps with the same name,
                     // the first one reported is kept.
                     _installedApps = (await Task.Run(() => _installedSoftware.GetInstalledApps()))

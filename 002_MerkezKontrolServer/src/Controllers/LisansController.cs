@@ -76,15 +76,15 @@ public sealed class LisansController : ControllerBase
                 l.CreatedBy,
                 l.UpdatedAt,
                 l.UpdatedBy,
-                AtanmisMakine = atanan,
-                KullanilmayanSayisi = kullanilmayan,
-                KullanimVerisiYok = verisiz,
+                Kurulu = atanan,
+                Kullanilmayan = kullanilmayan,
+                KullanimBilinmeyen = verisiz,
                 KullanilmamaGunu = kullanilmamaGunu,
-                BosAdet = l.OwnedCount - atanan,
-                FazlaAtanmis = l.OwnedCount > 0 && atanan > l.OwnedCount,
-                SureyiYaklasiyor = l.ExpiryDate.HasValue
+                Fark = l.OwnedCount - atanan,
+                Asim = l.OwnedCount > 0 && atanan > l.OwnedCount,
+                SureBitiyor = l.ExpiryDate.HasValue
                                    && l.ExpiryDate.Value.Date <= DateTime.UtcNow.Date.AddDays(60),
-                Ornekler = ornekler,
+                OrnekMakineler = ornekler,
             };
         }));
     }
@@ -122,10 +122,10 @@ public sealed class LisansController : ControllerBase
         return Ok(new
         {
             Toplam = lisanslar.Count,
-            FazlaAtanmis = fazlaAtanmis,
-            BosAdet = bosAdet,
-            KullanilmayanKurulum = kullanilmayanKurulum,
-            SureyiYaklasan = lisanslar.Count(l => l.ExpiryDate.HasValue
+            Asim = fazlaAtanmis,
+            KullanilmayanLisans = bosAdet,
+            AtilKurulum = kullanilmayanKurulum,
+            SureBitiyor = lisanslar.Count(l => l.ExpiryDate.HasValue
                                                   && l.ExpiryDate.Value.Date <= DateTime.UtcNow.Date.AddDays(60)),
         });
     }
@@ -174,7 +174,7 @@ public sealed class LisansController : ControllerBase
         {
             m.AgentId,
             m.MachineName,
-            SonRapor = m.LastSeen,
+            LastSeen = m.LastSeen,
             TesisAdi = m.FacilityId is not null ? tesisAdlari.GetValueOrDefault(m.FacilityId.Value, "") : "",
             SonKullanim = kullanimHaritasi.GetValueOrDefault(m.AgentId),
             KullanilmayanGun = kullanimHaritasi.GetValueOrDefault(m.AgentId) is { } s

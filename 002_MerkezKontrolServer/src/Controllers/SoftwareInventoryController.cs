@@ -194,10 +194,10 @@ public sealed class SoftwareInventoryController(IDbContextFactory<MerkezKontrolD
                     {
                         agentId     = agentId,
                         machineName = makine?.MachineName ?? agentId,
-                        isOnline    = makine != null ? (DateTimeOffset.UtcNow - makine.LastSeen).TotalMinutes < 2 : false,
-                        softwareName= maxAd,
-                        maxVersion  = maxVersion,
-                        targetVersion = p.Version,
+                        online      = makine != null ? (DateTimeOffset.UtcNow - makine.LastSeen).TotalMinutes < 2 : false,
+                        kuruluAd    = maxAd,
+                        kuruluSurum = maxVersion,
+                        hedefSurum  = p.Version,
                     });
                 }
             }
@@ -207,13 +207,13 @@ public sealed class SoftwareInventoryController(IDbContextFactory<MerkezKontrolD
 
             sonuc.Add(new
             {
-                id            = p.Id,
+                paketId       = p.Id,
                 name          = p.Name,
                 category      = p.Category,
-                targetVersion = p.Version,
-                currentCount  = guncelSayisi,
-                targetCount   = hedefMakinalar.Count,
-                targets       = hedefMakinalar
+                hedefSurum    = p.Version,
+                guncelSayi    = guncelSayisi,
+                eskiSayi      = hedefMakinalar.Count,
+                makineler     = hedefMakinalar
             });
         }
 

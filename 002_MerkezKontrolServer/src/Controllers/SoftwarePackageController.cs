@@ -817,7 +817,7 @@ public sealed class SoftwarePackageController : ControllerBase
         foreach (var pkg in packages)
         {
             var r = AnalyzeInstallerFile(pkg.NetworkPath!);
-            results.Add(new { id = pkg.Id, name = pkg.Name, currentArgs = pkg.SilentInstallArgs, detected = r });
+            results.Add(new { packageId = pkg.Id, packageName = pkg.Name, currentArgs = pkg.SilentInstallArgs, scan = r });
         }
         return Ok(results);
     }

@@ -119,7 +119,7 @@ public sealed class YazilimKaldirmaController : ControllerBase
         var bekleyen = await _db.YazilimKaldirmaHedefleri.AsNoTracking()
             .CountAsync(h => h.GorevId == gorev.Id && h.Durum != "bekliyor", HttpContext.RequestAborted);
         // The last field is the count computed just above, after dispatch.
-        return Ok(new { gorevId = gorev.Id, hedef = adaylar.Count, hemenBaslamadi = bekleyen });
+        return Ok(new { id = gorev.Id, hedef = adaylar.Count, gonderilen = bekleyen });
     }
 
     [HttpGet]
@@ -151,8 +151,8 @@ public sealed class YazilimKaldirmaController : ControllerBase
                 createdAt = g.Key.CreatedAt, createdBy = g.Key.CreatedBy,
                 toplam = g.Count(),
                 tamam = g.Count(x => x.Durum == "tamam"),
-                bekliyor = g.Count(x => x.Durum == "bekliyor" || x.Durum == "gonderildi"),
-                hata = g.Count(x => x.Durum == "hata" || x.Durum == "bulunamadi" || x.Durum == "zaman_asimi")
+                bekleyen = g.Count(x => x.Durum == "bekliyor" || x.Durum == "gonderildi"),
+                sorunlu = g.Count(x => x.Durum == "hata" || x.Durum == "bulunamadi" || x.Durum == "zaman_asimi")
             })
             .OrderByDescending(g => g.createdAt)
             .ToList();

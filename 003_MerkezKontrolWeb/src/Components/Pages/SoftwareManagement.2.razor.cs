@@ -156,9 +156,9 @@ public partial class SoftwareManagement : IAsyncDisposable
                 "api/SoftwarePackage/tasks",
                 new
                 {
-                    description = $"{g.Name} {g.HedefSurum} güncellemesi — {gonderilen.Count} bilgisayar",
+                    name = $"{g.Name} {g.HedefSurum} güncellemesi — {gonderilen.Count} bilgisayar",
                     packageId = g.PaketId,
-                    deploymentType = "Immediate",
+                    deployMode = "Immediate",
                     agentIds = gonderilen,
                     serverUrl = sunucu
                 });

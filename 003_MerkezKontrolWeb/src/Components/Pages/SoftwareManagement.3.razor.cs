@@ -42,9 +42,9 @@ namespace MerkezKontrol.Web.Components.Pages
                     _bilesenMesaj = "Bileşen listesi alınamadı.";
                     return;
                 }
-                if (!yanit.Destekli)
+                if (!yanit.Destekleniyor)
                 {
-                    _bilesenMesaj = yanit.Mesaj;
+                    _bilesenMesaj = yanit.Neden;
                     _bilesenler = new();
                     return;
                 }

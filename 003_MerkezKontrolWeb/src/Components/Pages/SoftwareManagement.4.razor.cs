@@ -104,7 +104,7 @@ public partial class SoftwareManagement : IAsyncDisposable
         try
         {
             var client = CreateClient();
-            var response = await client.PostAsJsonAsync("api/SoftwarePackage/scan-silent-args", new { networkPath = _editingPackage.NetworkPath });
+            var response = await client.PostAsJsonAsync("api/SoftwarePackage/scan-silent-args", new { filePath = _editingPackage.NetworkPath });
             // A failed status or an exception leaves _editScanResult null. Errors are swallowed
             // here, and only the busy flag is reset in finally.
             if (response.IsSuccessStatusCode)
@@ -121,7 +121,7 @@ public partial class SoftwareManagement : IAsyncDisposable
             var client = CreateClient();
             await ApiYanit.Dogrula(client.PostAsJsonAsync(
                 "api/SoftwarePackage/scan-silent-args/apply",
-                new { packageId = sr.PackageId, suggestedArgs = sr.SuggestedArgs }));
+                new { packageId = sr.PackageId, silentArgs = sr.SuggestedArgs }));
             // The row and the cached package are marked only after Dogrula returns. If it throws,
             // the local state stays unchanged and only the error is reported.
             sr.Applied = true;
@@ -464,8 +464,8 @@ public partial class SoftwareManagement : IAsyncDisposable
 
     private sealed class BilesenYaniti
     {
-        public bool Destekli { get; set; }
-        public string Mesaj { get; set; } = "";
+        public bool Destekleniyor { get; set; }
+        public string Neden { get; set; } = "";
         public List<BilesenSatiri> Bilesenler { get; set; } = new();
     }
 

@@ -625,7 +625,7 @@ public class SoftwareTasks : ComponentBase, IAsyncDisposable
             // username and password.
             var domain = _selectedDomainConfigId > 0 ? _domainConfigs.FirstOrDefault(d => d.Id == _selectedDomainConfigId) : null;
             var response = await http.PostAsJsonAsync("api/SoftwarePackage/tasks", new {
-                taskName = string.IsNullOrWhiteSpace(_newTaskName) ? _packages.FirstOrDefault(p => p.Id == _newTaskPackageId)?.Name + " Dağıtımı" : _newTaskName,
+                name = string.IsNullOrWhiteSpace(_newTaskName) ? _packages.FirstOrDefault(p => p.Id == _newTaskPackageId)?.Name + " Dağıtımı" : _newTaskName,
                 packageId = _newTaskPackageId,
                 deployMode = _newTaskMode,
                 agentIds = _selectedAgentIds.ToList(),
