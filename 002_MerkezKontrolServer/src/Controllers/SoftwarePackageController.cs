@@ -500,7 +500,7 @@ public sealed class SoftwarePackageController : ControllerBase
     [HttpPost("{id:int}/ek-dosya")]
     [RequestSizeLimit(200_000_000)] [RequestFormLimits(MultipartBodyLengthLimit = 200_000_000)]
     [MerkezKontrol.Server.Security.RequirePermission("software.manage")]
-    public async Task<IActionResult> EkDosyaYukle(int id, [FromForm] IFormFile file, [FromForm] string targetPath,
+    public async Task<IActionResult> EkDosyaYukle(int id, [FromForm] IFormFile file, [FromForm] string? targetPath,
             [FromForm] string? copyPhase = null, [FromForm] bool overwrite = true)
     {
         if (file is null || file.Length == 0) return BadRequest(new { error = "Dosya bulunamadı." });
