@@ -41,7 +41,7 @@ public sealed class DosyaDagitimAlici
             var tamDosya = Path.GetFullPath( hedefYol );
             // A trailing backslash is added to the folder before comparing. Without it, C:\\Data
             // would wrongly accept the sibling folder C:\\Data2.
-            if ( !tamDosya.StartsWith( tamKlasor.TrimEnd( '\\' ) + "\\", StringComparison.OrdinalIgnoreCase ) )
+            if ( !tamDosya.StartsWith( tamKlasor.TrimEnd( Path.DirectorySeparatorChar ) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase ) )
                 return ( false, "Hedef dosya belirtilen klasörün dışına çıkıyor." );
 
             // This check runs before anything is downloaded, so a conflict costs no network
