@@ -56,7 +56,9 @@ public sealed partial class AgentHubClient
         {
             var i = paket.LastIndexOf('|');
             var (ad, istek) = i < 0 ? (paket, "") : (paket.Substring(0, i), paket.Substring(i + 1));
-            var s = YaziciAyarServisi.Oku(ad);
+            YaziciAyarServisi.OkumaSonucu s;
+            try { s = await Task.Run(() => YaziciAyarServisi.Oku(ad)); }
+            catch (Exception ex) { s = new(false, null, null, HataCevirici.Turkce(ex)); }
             await Cevap("YaziciAyariSonucu", _agentId, ad, s.DevModeB64 ?? "", s.Surucu ?? "", s.Hata ?? "", istek);
         }));
         hub.On<string, string, bool, string>("YaziciAyariUygula", (ad, dm, temizle, istek) =>
@@ -66,10 +68,13 @@ public sealed partial class AgentHubClient
         hub.On<string, string, string, bool, string>("YaziciAlanUygula", (surucu, dm, alanlar, temizle, istek) =>
             YaziciSonuc(surucu, istek, () => YaziciAyarServisi.SurucuyeUygula(surucu, dm, Alanlar(alanlar), temizle)));
         hub.On<string, string, string, string, bool, string>("YaziciProfilGonder", (surucu, dm, alanlar, komut, temizle, istek) =>
-        {
-            _logger.LogInformation("[YAZICI] Profil: {Surucu} {Komut}", surucu, komut);
-            YaziciSonuc(surucu, istek, () => YaziciAyarServisi.SurucuyeUygula(surucu, dm, Alanlar(alanlar), temizle));
-        });
+            YaziciSonuc(surucu, istek, () =>
+            {
+                var s = YaziciAyarServisi.SurucuyeUygula(surucu, dm, Alanlar(alanlar), temizle);
+                if (string.IsNullOrEmpty(komut)) return s;
+                var k = YaziciAyarServisi.HamGonder(surucu, komut);
+                return new(s.Basarili && k.Basarili, s.Mesaj + " " + k.Mesaj);
+            }));
         hub.On<string, string, string>("DeleteUserProfile", (sid, yol, istek) => Arka(async () =>
         {
             var (ok, mesaj) = await Task.Run(() => _profiller.DeleteProfile(sid, yol));

@@ -454,6 +454,45 @@ public static class YaziciAyarServisi
     }
 
 
+    [DllImport("winspool.drv", EntryPoint = "StartDocPrinterW", SetLastError = true, CharSet = CharSet.Unicode)]
+    static extern int StartDocPrinter(nint hPrinter, int Level, ref DOC_INFO_1 pDocInfo);
+
+    [DllImport("winspool.drv", SetLastError = true)]
+    static extern bool WritePrinter(nint hPrinter, byte[] pBuf, int cbBuf, out int pcWritten);
+
+    [DllImport("winspool.drv", SetLastError = true)]
+    static extern bool EndDocPrinter(nint hPrinter);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct DOC_INFO_1 { public string pDocName; public string? pOutputFile; public string pDatatype; }
+
+    /// <summary>Profilin komut metnini (ZPL/TSPL…) sürücünün her yazıcısına RAW iş olarak gönderir.</summary>
+    public static UygulamaSonucu HamGonder(string surucuAdi, string komut)
+    {
+        var veri = System.Text.Encoding.UTF8.GetBytes(komut);
+        var hatalar = new List<string>();
+        int gonderilen = 0;
+        using var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Printer");
+        foreach (System.Management.ManagementObject p in searcher.Get())
+        {
+            string? ad = p["Name"]?.ToString();
+            if (string.IsNullOrWhiteSpace(ad) || (surucuAdi != "*" && !string.Equals(p["DriverName"]?.ToString(), surucuAdi, StringComparison.OrdinalIgnoreCase))) continue;
+            var def = new PRINTER_DEFAULTS { DesiredAccess = PRINTER_ACCESS_USE };
+            if (!OpenPrinter(ad, out var h, ref def)) { hatalar.Add($"{ad}: açılamadı ({Marshal.GetLastWin32Error()})"); continue; }
+            try
+            {
+                var doc = new DOC_INFO_1 { pDocName = "Yazıcı komutu", pDatatype = "RAW" };
+                if (StartDocPrinter(h, 1, ref doc) == 0 || !WritePrinter(h, veri, veri.Length, out _))
+                    hatalar.Add($"{ad}: yazılamadı ({Marshal.GetLastWin32Error()})");
+                else gonderilen++;
+                EndDocPrinter(h);
+            }
+            finally { ClosePrinter(h); }
+        }
+        return new UygulamaSonucu(gonderilen > 0 && hatalar.Count == 0,
+            $"Komut {gonderilen} yazıcıya gönderildi." + (hatalar.Count > 0 ? " " + string.Join(" | ", hatalar) : ""));
+    }
+
     /// <summary>Bu makinedeki yazıcı adları; okunamazsa liste boş.</summary>
     public static List<string> Yazicilar()
     {

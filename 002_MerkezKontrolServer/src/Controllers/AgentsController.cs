@@ -163,7 +163,7 @@ public sealed partial class AgentsController : ControllerBase
     /// Bilgisayar künyesinin güncellenmesi
     /// </summary>
     [HttpPut("{agentId}/kunye")]
-    [RequirePermission("agents.manage")]
+    [RequirePermission("agents.kunye")]
     public async Task<IActionResult> UpdateKunye(string agentId, [FromBody] KunyeUpdateDto dto, [FromServices] IslemLogServisi islemLog)
     {
         var agent = await _db.Agents.FindAsync(agentId);

@@ -89,7 +89,7 @@ public sealed class FacilityController : ControllerBase
         {
             a.AgentId, a.MachineName, a.IpAddress, a.DomainName, a.LastSeen, a.ActiveUser,
             ReportedFacilityCode = a.ReportedFacilityCode,
-            Reason = string.IsNullOrWhiteSpace(a.ReportedFacilityCode)
+            Neden = string.IsNullOrWhiteSpace(a.ReportedFacilityCode)
                 ? "Kurulumda tesis kodu verilmemiş, hiçbir kural da tutmadı"
                 : kodKumesi.Contains(a.ReportedFacilityCode) ? $"Taşıdığı kod ({a.ReportedFacilityCode}) pasif bir tesise ait"
                 : $"Taşıdığı kod tanımlı değil: {a.ReportedFacilityCode} (yazım hatası?)"
@@ -274,10 +274,29 @@ public sealed class FacilityController : ControllerBase
         return Ok();
     }
 
-    /// <summary>
-    /// Not referenced by any action here.
-    /// </summary>
     public record TopluAtamaIstek(List<string>? AgentIds, int? FacilityId);
+
+    /// <summary>Seçilen bilgisayarları elle tesise taşır; kurallar bir daha dokunmaz.</summary>
+    [HttpPost("assign")]
+    [RequirePermission("facilities.manage", "settings.manage")]
+    public async Task<IActionResult> Ata([FromBody] TopluAtamaIstek istek)
+    {
+        int tesisId = istek.FacilityId ?? 0;
+        if (await TesisYonetimEngeliAsync(tesisId) is { } kapsam) return StatusCode(StatusCodes.Status403Forbidden, new { message = kapsam });
+        string? tesisAdi = await _db.Facilities.Where(t => t.Id == tesisId).Select(t => t.Name).FirstOrDefaultAsync(HttpContext.RequestAborted);
+        if (tesisAdi == null) return BadRequest(new { message = "Tesis bulunamadı." });
+        List<string> idler = istek.AgentIds ?? new();
+        HashSet<int>? izinliTesisler = await KullaniciTesisleriAsync();
+        IQueryable<AgentEntity> q = _db.Agents.Where(a => idler.Contains(a.AgentId));
+        if (izinliTesisler != null) q = q.Where(a => a.FacilityId == null || izinliTesisler.Contains(a.FacilityId.Value));
+        List<AgentEntity> ajanlar = await q.ToListAsync();
+        foreach (AgentEntity a in ajanlar) { a.FacilityId = tesisId; a.FacilitySource = TesisAtamaServisi.KaynakElle; }
+        await _db.SaveChangesAsync();
+        _kapsam.Temizle();
+        _log.LogInformation("[TESIS] {Kullanici} {Sayi} bilgisayari elle tasidi -> tesis {TesisId}", Kullanici, ajanlar.Count, tesisId);
+        await _islemLog.YazAsync("tesis.ata", "Tesis", null, tesisAdi, $"{ajanlar.Count} bilgisayar elle taşındı: {string.Join(", ", ajanlar.Select(a => a.MachineName))}", null, null, "ok", null, null, HttpContext.RequestAborted);
+        return Ok(new { tasinan = ajanlar.Count });
+    }
 
     [HttpPost("reapply-rules")]
     [RequirePermission("facilities.manage", "settings.manage")]
@@ -305,7 +324,7 @@ public sealed class FacilityController : ControllerBase
         int cihaz = await TesisAtamaServisi.CihazlariYerlestirAsync(_db, HttpContext.RequestAborted);
         _log.LogInformation("[TESIS] {Kullanici} kurallari yeniden uyguladi: {Degisen}/{Toplam}", Kullanici, degisen, ajanlar.Count);
         await _islemLog.YazAsync("tesis.kurallari-uygula", "Tesis", null, null, $"{degisen}/{ajanlar.Count} bilgisayarın tesisi kurallara göre güncellendi", null, null, "ok", null, null, HttpContext.RequestAborted);
-        return Ok(new { degisen, toplam = ajanlar.Count, cihaz });
+        return Ok(new { changed = degisen, toplam = ajanlar.Count, cihaz });
     }
 
     [HttpGet("summary")]
@@ -375,7 +394,7 @@ public sealed class FacilityController : ControllerBase
         return Ok(new
         {
             tesisler = tesisOzetleri,
-            enYeniSurum = enYeni,
+            enYeniAjanSurumu = enYeni,
             // Atanmamış: tesisi olmayan aktif bilgisayarlar.
             atanmamis = izinli == null ? await _db.Agents.CountAsync(a => a.FacilityId == null && a.IsActive) : 0
         });

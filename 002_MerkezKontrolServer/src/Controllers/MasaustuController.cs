@@ -146,7 +146,7 @@ public sealed class MasaustuController : ControllerBase
                     s.Id,
                     s.Ad,
                     s.FacilityId,
-                    FacilityAd = s.FacilityId is { } a ? fac.GetValueOrDefault(a, "") : "Bütün tesisler",
+                    TesisAdi = s.FacilityId is { } a ? fac.GetValueOrDefault(a, "") : "Bütün tesisler",
                     s.Etkin,
                     s.DuvarKagidiAcik,
                     s.KilitEkraniAcik,
@@ -164,12 +164,12 @@ public sealed class MasaustuController : ControllerBase
                     s.UpdatedAt,
                     s.UpdatedBy,
                     s.CreatedBy,
-                    Uygulanan = sayimlar[s.Id].Item1,
-                    ToplamMakine = sayimlar[s.Id].Item2,
-                    Yonetebilir = izinli is null || (s.FacilityId is { } t && izinli.Contains(t)),
+                    Uygulayan = sayimlar[s.Id].Item1,
+                    Bildiren = sayimlar[s.Id].Item2,
+                    Duzenlenebilir = izinli is null || (s.FacilityId is { } t && izinli.Contains(t)),
                 })
                 .ToList(),
-            merkez = izinli is null,
+            Sinirsiz = izinli is null,
             alanlar = MasaustuAlanlari.Hepsi.Select(a => new { anahtar = a.Anahtar, ad = a.Ad }),
         });
     }

@@ -88,12 +88,12 @@ public sealed class UsbPolitikaController : ControllerBase
                 sonuc.Add(new
                 {
                     kural.Id,
-                    Kapsam = "makine",
+                    Tur = "makine",
                     kural.AgentId,
-                    ajan.MachineName,
-                    Tesis = ajan.FacilityId.HasValue ? tesisler.GetValueOrDefault(ajan.FacilityId.Value, "") : "",
+                    MakineAdi = ajan.MachineName,
+                    TesisAdi = ajan.FacilityId.HasValue ? tesisler.GetValueOrDefault(ajan.FacilityId.Value, "") : "",
                     kural.Mod,
-                    ModEtiket = UsbPolitikaModlari.Etiket(kural.Mod),
+                    ModAdi = UsbPolitikaModlari.Etiket(kural.Mod),
                     kural.CdDahil,
                     kural.TelefonDahil,
                     kural.Note,
@@ -112,12 +112,12 @@ public sealed class UsbPolitikaController : ControllerBase
                     sonuc.Add(new
                     {
                         kural.Id,
-                        Kapsam = "merkez",
+                        Tur = "merkez",
                         AgentId = "",
-                        MachineName = "",
-                        Tesis = "(tüm tesisler)",
+                        MakineAdi = "",
+                        TesisAdi = "(tüm tesisler)",
                         kural.Mod,
-                        ModEtiket = UsbPolitikaModlari.Etiket(kural.Mod),
+                        ModAdi = UsbPolitikaModlari.Etiket(kural.Mod),
                         kural.CdDahil,
                         kural.TelefonDahil,
                         kural.Note,
@@ -133,12 +133,12 @@ public sealed class UsbPolitikaController : ControllerBase
                 sonuc.Add(new
                 {
                     kural.Id,
-                    Kapsam = "tesis",
+                    Tur = "tesis",
                     AgentId = "",
-                    MachineName = "",
-                    Tesis = tesisler.GetValueOrDefault(kural.FacilityId, $"#{kural.FacilityId}"),
+                    MakineAdi = "",
+                    TesisAdi = tesisler.GetValueOrDefault(kural.FacilityId, $"#{kural.FacilityId}"),
                     kural.Mod,
-                    ModEtiket = UsbPolitikaModlari.Etiket(kural.Mod),
+                    ModAdi = UsbPolitikaModlari.Etiket(kural.Mod),
                     kural.CdDahil,
                     kural.TelefonDahil,
                     kural.Note,
@@ -191,13 +191,42 @@ public sealed class UsbPolitikaController : ControllerBase
         // When no machine matches, an empty result is returned without calling the status service.
         if (ajanIdleri.Count == 0)
         {
-            return Ok(new { Toplam = 0, Sayilar = new Dictionary<string, int>(), Makineler = Array.Empty<object>() });
+            return Ok(new { Toplam = 0, Ozet = new Dictionary<string, int>(), Makineler = Array.Empty<object>() });
         }
 
         var durumlar = await _politika.MakineDurumlariAsync(_db, ajanIdleri, HttpContext.RequestAborted);
         // Counts are keyed by state. For example, three "ok" and one "hata" give {ok:3, hata:1}.
         var sayilar = durumlar.GroupBy(d => d.Durum).ToDictionary(g => g.Key, g => g.Count());
-        return Ok(new { Toplam = durumlar.Count, Sayilar = sayilar, Makineler = durumlar });
+        return Ok(new { Toplam = durumlar.Count, Ozet = sayilar, Makineler = durumlar });
+    }
+
+    /// <summary>Son <paramref name="gun"/> günün USB takma kayıtları, ajanın engel bildirimindeki cihaz sınıflarına göre.</summary>
+    [HttpGet("onizleme")]
+    public async Task<IActionResult> Onizleme([FromQuery] int gun = 90)
+    {
+        var esik = DateTime.UtcNow.AddDays(-Math.Clamp(gun, 1, 3650));
+        var kayitlar = await _db.UsbDeviceLogs.AsNoTracking().Where(l => l.CreatedAt >= esik && l.EventType == "Connected")
+            .Select(l => new { l.DeviceId, l.DeviceName, l.DeviceType }).ToListAsync(HttpContext.RequestAborted);
+        // Sınıfı olmayan (eski ajan) kayıtlar cihaz adına bakılarak sınıflandırılır.
+        static string Sinif(string tur, string ad) => tur.Length > 0 ? tur
+            : ad.Contains("Phone", StringComparison.OrdinalIgnoreCase) || ad.Contains("MTP", StringComparison.OrdinalIgnoreCase) ? "WPD"
+            : ad.Contains("CD", StringComparison.Ordinal) || ad.Contains("DVD", StringComparison.OrdinalIgnoreCase) ? "CDROM"
+            : ad.Contains("Disk", StringComparison.OrdinalIgnoreCase) || ad.Contains("Storage", StringComparison.OrdinalIgnoreCase) ? "DiskDrive" : "";
+        // Etkilenme, yeni kural formunun varsayılanlarıyla (telefon dahil, CD hariç) ajanın engel bildirimi gibi.
+        var gruplar = kayitlar.GroupBy(k => Sinif(k.DeviceType, k.DeviceName) switch
+            {
+                "DiskDrive" or "Floppy" => ("USB bellek / harici disk", true),
+                "WPD" => ("Telefon / tablet", true),
+                "CDROM" => ("CD / DVD", false),
+                _ => ("Diğer (klavye, fare, yazıcı, e-imza...)", false)
+            })
+            .Select(g => new
+            {
+                Kategori = g.Key.Item1, Etkilenir = g.Key.Item2,
+                FarkliCihaz = g.Select(k => k.DeviceId).Distinct().Count(), Olay = g.Count(),
+                Ornekler = g.Select(k => k.DeviceName).Where(a => a.Length > 0).Distinct().Take(3).ToList()
+            }).OrderByDescending(g => g.Etkilenir).ThenByDescending(g => g.Olay).ToList();
+        return Ok(new { Gun = gun, ToplamOlay = kayitlar.Count, SinifsizKayit = kayitlar.Count(k => k.DeviceType.Length == 0), Gruplar = gruplar });
     }
 
     /// <summary>Çağıranın kapsamının sınırsız olup olmadığı.</summary>

@@ -212,8 +212,8 @@ public sealed class UygulamaEngelController : ControllerBase
         var makineler = await _servis.KuralDurumuAsync(_db, kural, izinli, Ct);
         return Ok(new
         {
-            hedefSayisi = makineler.Count,
-            durumlar = makineler.GroupBy(m => m.Durum).ToDictionary(g => g.Key, g => g.Count()),
+            toplam = makineler.Count,
+            ozet = makineler.GroupBy(m => m.Durum).ToDictionary(g => g.Key, g => g.Count()),
             makineler,
         });
     }
@@ -278,9 +278,9 @@ public sealed class UygulamaEngelController : ControllerBase
             g.Aciklama,
             g.FacilityId,
             tesisAdi = g.FacilityId is int f ? tesisler.GetValueOrDefault(f, $"#{f}") : "",
-            uyeSayisi = uyeler.Count(u => u.GrupId == g.Id),
+            uye = uyeler.Count(u => u.GrupId == g.Id),
             uyeler = uyeler.Where(u => u.GrupId == g.Id).OrderBy(u => u.MachineName, StringComparer.OrdinalIgnoreCase)
-                .Select(u => new { u.AgentId, u.MachineName, u.IpAddress }).ToList(),
+                .Select(u => new { u.AgentId, Ad = u.MachineName, Ip = u.IpAddress }).ToList(),
             g.CreatedAt,
             g.CreatedBy,
             g.UpdatedAt,

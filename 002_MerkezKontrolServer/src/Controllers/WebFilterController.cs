@@ -137,9 +137,9 @@ public sealed class WebFilterController : ControllerBase
                 TargetGroupIds = targets,
                 ExcludeGroupIds = excludes,
                 r.CreatedBy, r.UpdatedAt, r.FacilityId,
-                FacilityName = r.FacilityId.HasValue
+                TesisAdi = r.FacilityId.HasValue
                     ? tesisAdlari.GetValueOrDefault(r.FacilityId.Value, "?") : "",
-                AgentCount = agents,
+                AffectedAgents = agents,
             };
         }).ToList();
         LogIfSlow("rules", sw, $"yetki={tPerm}ms db={tDb - tPerm}ms");
@@ -191,7 +191,7 @@ public sealed class WebFilterController : ControllerBase
             return new
             {
                 g.Id, g.Name, g.Color, g.Description, g.CreatedBy,
-                Count = groupMembers.Count,
+                AgentCount = groupMembers.Count,
                 Members = groupMembers
                     .Select(m =>
                     {
@@ -514,8 +514,8 @@ public sealed class WebFilterController : ControllerBase
             return new
             {
                 pattern = p, valid = ok, error, kind = parsed?.Kind.ToString() ?? "",
-                AppliesToDns = parsed?.AppliesToDns ?? false,
-                AppliesToBrowser = parsed?.AppliesToBrowser ?? false,
+                Dns = parsed?.AppliesToDns ?? false,
+                Browser = parsed?.AppliesToBrowser ?? false,
             };
         }).ToList());
     }
@@ -720,7 +720,7 @@ public sealed class WebFilterController : ControllerBase
                 st.Error,
                 st.ReportedAt,
                 UpToDate = st.AppliedVersion == policy.Version,
-                PolicyBlockCount = policy.Block.Count,
+                BlockCount = policy.Block.Count,
             });
         }
         return Ok(list);

@@ -37,12 +37,12 @@ public sealed class YaziciProfilController : ControllerBase
             .OrderBy(x => x.Surucu).ThenBy(x => x.Ad)
             .ToListAsync(HttpContext.RequestAborted);
         // Every row decodes its JSON and DevMode for the summary, so the cost grows with the
-        // number of profiles; DevModeBoyutu is the string length, 0 when DevMode is null.
+        // number of profiles; Boyut is the string length, 0 when DevMode is null.
         return Ok(liste.Select(x => new
         {
             x.Id, x.Ad, x.Surucu, x.KaynakYazici, x.KaynakMakine, x.Aciklama,
-            x.CreatedAt, x.CreatedBy, DevModeBoyutu = (x.DevMode ?? "").Length, BosMu = string.IsNullOrEmpty(x.DevMode),
-            Alanlar = AlanlariCoz(x.Alanlar), Komut = KomutCoz(x.Komut), AyarOzeti = AyarOzeti(x)
+            x.CreatedAt, x.CreatedBy, Boyut = (x.DevMode ?? "").Length, Elle = string.IsNullOrEmpty(x.DevMode),
+            Alanlar = AlanlariCoz(x.Alanlar), Komut = KomutCoz(x.Komut), Ozet = AyarOzeti(x)
         }));
     }
 
@@ -84,7 +84,7 @@ public sealed class YaziciProfilController : ControllerBase
         }
         // Most used first; ties are ordered by name in the server's current culture.
         return Ok(sayac.OrderByDescending(x => x.Value).ThenBy(x => x.Key, StringComparer.CurrentCulture)
-            .Select(x => new { surucu = x.Key, adet = x.Value }));
+            .Select(x => new { surucu = x.Key, yazici = x.Value }));
     }
 
     [HttpPost]

@@ -180,7 +180,7 @@ public sealed class ZimmetController : ControllerBase
             $"Teslim alan: {z.KisiAd}" + (z.KisiBirim.Length > 0 ? $" / {z.KisiBirim}" : ""), null, null, "ok", ct: Ct);
         var onayMesaji = await OnayPostasiAsync(z, istek.PanelAdresi);
         var tesisler = await TesislerAsync();
-        return Ok(new { zimmet = Dto(z, tesisler), onayMesaji });
+        return Ok(new { zimmet = Dto(z, tesisler), posta = onayMesaji });
     }
 
     // Teslim alan kişiye, panel adresi üzerinden onay bağlantısı gönderir. Kişinin e-postası yoksa ya da posta

@@ -279,7 +279,7 @@ public partial class UsbPolitikasi
                 // AgentId is a machine rule.
                 var yanit = http.PostAsJsonAsync("api/UsbPolitika", new
                 {
-                    TesisId = tesisId,
+                    FacilityId = tesisId,
                     AgentId = agentId,
                     Mod = _mod,
                     CdDahil = _cdDahil,
@@ -336,7 +336,7 @@ public partial class UsbPolitikasi
                 {
                     AgentId = agentId,
                     Dakika = _izinDakika,
-                    Sebep = _izinSebep,
+                    Reason = _izinSebep,
                 });
                 await ApiYanit.Dogrula(yanit);
             }

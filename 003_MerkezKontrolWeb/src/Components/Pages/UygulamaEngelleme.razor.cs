@@ -1347,7 +1347,7 @@ Windows Server bilgisayarlara uygulanmaz.")));
         _kaydediliyor = true;
         try
         {
-            var istek = new { grupAd = ad, aciklama = _grupAciklama, facilityId = _grupTesisId };
+            var istek = new { ad = ad, aciklama = _grupAciklama, facilityId = _grupTesisId };
             var http = ApiClient.Create();
             var yanit = _grupId == null
                 ? http.PostAsJsonAsync("api/UygulamaEngel/gruplar", istek)

@@ -1033,7 +1033,7 @@ public class Zimmet : ComponentBase
                 _yeni.SeriNo, _yeni.KunyeNo,
                 FacilityId = _yeni.FacilityId > 0 ? _yeni.FacilityId : (int?)null,
                 _yeni.KisiAd, _yeni.KisiKullanici, _yeni.KisiEposta, _yeni.KisiBirim,
-                _yeni.Aciklama, Base = Nav.BaseUri,
+                _yeni.Aciklama, PanelAdresi = Nav.BaseUri,
             }));
             var sonuc = await yanit.Content.ReadFromJsonAsync<OlusturSonucu>();
             // The draft is cleared before reloading, so the window closes even if the reload
@@ -1079,7 +1079,7 @@ public class Zimmet : ComponentBase
     }
 
     private Task YenidenGonder(ZimmetDto z) =>
-        Islem(c => c.PostAsJsonAsync("api/Zimmet/" + z.Id + "/yeniden-gonder", new { Base = Nav.BaseUri }),
+        Islem(c => c.PostAsJsonAsync("api/Zimmet/" + z.Id + "/yeniden-gonder", new { PanelAdresi = Nav.BaseUri }),
             "Onay bağlantısı yeniden gönderildi.");
 
     private async Task IadeAl(ZimmetDto z)
