@@ -29,10 +29,10 @@ public sealed class SettingsController : ControllerBase
     // Parcalardan herhangi biri anahtar adinda geciyorsa gizli sayilir.
     private static readonly string[] GizliAnahtarParcalari = { "password", "sifre", "secret", "token", "apikey", "parola" };
 
-    // "parola" parcasi var ama gizli degiller: bunlar politika sayilari.
+    // "parola"/"token" parcasi var ama gizli degiller: politika sayilari ve garanti belirteç adresi.
     private static readonly System.Collections.Generic.HashSet<string> GizliOlmayanlar = new(StringComparer.OrdinalIgnoreCase)
     {
-        "ParolaEnAzUzunluk", "ParolaKarmasiklik", "ParolaGecmisSayisi", "ParolaGecerlilikGun"
+        "ParolaEnAzUzunluk", "ParolaKarmasiklik", "ParolaGecmisSayisi", "ParolaGecerlilikGun", "GarantiDellTokenAdresi"
     };
 
     // Ayar tablosunda tutulsa da asla ayar olmayanlar: sunucunun kendi kaydidir.
