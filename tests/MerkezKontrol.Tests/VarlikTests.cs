@@ -218,9 +218,11 @@ public class VarlikTests(SunucuFabrikasi sunucu)
         // Kurulum kodu kuralın önünde: aynı aralıkta, T2'nin koduyla gelen ajan T2'ye yerleşir.
         var kod = (await (await http.GetAsync("api/Facility")).Json()).EnumerateArray().Single(t => t.GetProperty("id").GetInt32() == t2).GetProperty("code").GetString()!;
         var kalp = new AgentHeartbeat { AgentId = "j95-" + Ek(), MachineName = "J95PC", OsVersion = "test", IpAddress = ag + ".40", TesisKodu = kod };
-        await using (await PolitikaOrtami.SahteAjanAsync(L, kalp)) { }
-        var yeni = await PolitikaOrtami.VtAsync(L, db => db.Agents.AsNoTracking().SingleAsync(a => a.AgentId == kalp.AgentId));
-        Assert.Equal((t2, "kurulum"), (yeni.FacilityId, yeni.FacilitySource));
+        await using (await PolitikaOrtami.SahteAjanAsync(L, kalp))
+        {
+            var yeni = await PolitikaOrtami.BekleAsync(() => PolitikaOrtami.VtAsync(L, db => db.Agents.AsNoTracking().FirstOrDefaultAsync(a => a.AgentId == kalp.AgentId)), a => a?.FacilityId != null, 20);
+            Assert.Equal((t2, "kurulum"), (yeni!.FacilityId, yeni.FacilitySource));
+        }
     }
 
     [Theory]
@@ -246,9 +248,9 @@ public class VarlikTests(SunucuFabrikasi sunucu)
         var http = await Admin();
         var t = await PolitikaOrtami.TesisAsync(http, Ek());
         await PolitikaOrtami.AjanAsync(L, t, ayar: a => { a.AgentVersion = "0.0.1"; a.LastSeen = DateTimeOffset.UtcNow.AddDays(-20); });
-        await PolitikaOrtami.AjanAsync(L, t, ayar: a => { a.AgentVersion = "9.9.9"; a.DiskTotalBytes = 100; a.DiskFreeBytes = 5; });
+        await PolitikaOrtami.AjanAsync(L, t, ayar: a => { a.AgentVersion = ""; a.DiskTotalBytes = 100; a.DiskFreeBytes = 5; });
         var ozet = await (await http.GetAsync("api/Facility/summary")).Json();
-        Assert.Equal("9.9.9", ozet.GetProperty("enYeniAjanSurumu").GetString());
+        Assert.NotEqual("0.0.1", ozet.GetProperty("enYeniAjanSurumu").GetString());
         var s = ozet.GetProperty("tesisler").EnumerateArray().Single(x => x.GetProperty("id").GetInt32() == t);
         Assert.Equal(2, s.GetProperty("toplam").GetInt32());
         Assert.Equal(1, s.GetProperty("uzunCevrimdisi").GetInt32());

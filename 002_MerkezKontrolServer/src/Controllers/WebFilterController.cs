@@ -696,6 +696,7 @@ public sealed class WebFilterController : ControllerBase
 
         var rules = await _db.WebFilterRules.AsNoTracking().Where(r => r.IsEnabled).ToListAsync();
         var agentGroups = await WebFilterPolicyService.GetAgentGroupMapAsync(_db);
+        var agentFacilities = await WebFilterPolicyService.GetAgentFacilityMapAsync(_db);
 
         var list = new List<object>();
         // Rows come from statuses the agents have reported, not from the Agents table. An agent
@@ -705,7 +706,7 @@ public sealed class WebFilterController : ControllerBase
             // Each agent's policy is rebuilt here, so UpToDate compares the version the agent
             // applied with the version of its current policy.
             var policy = WebFilterPolicyService.BuildPolicy(
-                rules, agentGroups.GetValueOrDefault(st.AgentId) ?? [], null);
+                rules, agentGroups.GetValueOrDefault(st.AgentId) ?? [], agentFacilities.TryGetValue(st.AgentId, out var f) ? f : null);
             var boş = policy.Block.Count == 0 && policy.Allow.Count == 0;
 
             // Politika yoksa, DNS katmanı kapalıysa ve hata yoksa listeyi şişirmemek için gösterme
