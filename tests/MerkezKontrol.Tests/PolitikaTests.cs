@@ -72,6 +72,9 @@ internal static class PolitikaOrtami
         return hub;
     }
 
+    /// <summary>Testin eklediği ajan satırları (pol-*) silinir: kayıtsız sunucunun terminal sınırı başka testlerde dolmasın.</summary>
+    public static Task TemizleAsync(WebApplicationFactory<Program> f) => VtAsync(f, db => db.Agents.Where(a => a.AgentId.StartsWith("pol-")).ExecuteDeleteAsync());
+
     public static async Task<T> BekleAsync<T>(Func<Task<T>> oku, Func<T, bool> tamam, int saniye = 60)
     {
         var son = DateTime.UtcNow.AddSeconds(saniye);
@@ -85,9 +88,11 @@ internal static class PolitikaOrtami
 }
 
 [Collection(SunucuKoleksiyonu.Ad)]
-public class PolitikaTests(SunucuFabrikasi sunucu)
+public class PolitikaTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
     private WebApplicationFactory<Program> L => sunucu.Lisansli;
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => PolitikaOrtami.TemizleAsync(L);
     private Task<HttpClient> Admin() => SunucuFabrikasi.GirisYapmisIstemciAsync(L);
 
     private async Task<JsonElement> UsbPolitika(string agentId, string? uygulanan = null) =>
@@ -172,7 +177,7 @@ public class PolitikaTests(SunucuFabrikasi sunucu)
     public async Task J62_UsbCihazBildirimi_KayitOzetVeExcel()
     {
         var http = await Admin();
-        var kalp = new AgentHeartbeat { AgentId = "j62-" + PolitikaOrtami.Ek(), MachineName = "J62PC", OsVersion = "test" };
+        var kalp = new AgentHeartbeat { AgentId = "pol-j62-" + PolitikaOrtami.Ek(), MachineName = "J62PC", OsVersion = "test" };
         await using (var hub = await PolitikaOrtami.SahteAjanAsync(L, kalp))
             await hub.InvokeAsync("ReportUsbDevices", kalp.AgentId, kalp.MachineName, "ayse", new List<UsbDeviceInfo>
             {
@@ -320,7 +325,7 @@ public class PolitikaTests(SunucuFabrikasi sunucu)
     {
         var http = await Admin();
         var tesis = await PolitikaOrtami.TesisAsync(http, PolitikaOrtami.Ek());
-        var kalp = new AgentHeartbeat { AgentId = "j67-" + PolitikaOrtami.Ek(), MachineName = "J67PC", OsVersion = "test" };
+        var kalp = new AgentHeartbeat { AgentId = "pol-j67-" + PolitikaOrtami.Ek(), MachineName = "J67PC", OsVersion = "test" };
         await PolitikaOrtami.AjanAsync(L, tesis, ayar: a => a.AgentId = kalp.AgentId);
         var cevrimdisi = await PolitikaOrtami.AjanAsync(L, tesis);
         await using var hub = await PolitikaOrtami.SahteAjanAsync(L, kalp, h => h.On<string, string, string>("RemoteCommand", (tur, komut, geri) =>
@@ -339,8 +344,8 @@ public class PolitikaTests(SunucuFabrikasi sunucu)
     {
         var http = await Admin();
         var komutlar = new List<string>();
-        var kalp = new AgentHeartbeat { AgentId = "j68-" + PolitikaOrtami.Ek(), MachineName = "J68PC", OsVersion = "Windows 11 Pro", ActiveUser = "ali" };
-        var haric = new AgentHeartbeat { AgentId = "j68h-" + PolitikaOrtami.Ek(), MachineName = "J68SRV", OsVersion = "Windows Server 2022", ActiveUser = "" };
+        var kalp = new AgentHeartbeat { AgentId = "pol-j68-" + PolitikaOrtami.Ek(), MachineName = "J68PC", OsVersion = "Windows 11 Pro", ActiveUser = "ali" };
+        var haric = new AgentHeartbeat { AgentId = "pol-j68h-" + PolitikaOrtami.Ek(), MachineName = "J68SRV", OsVersion = "Windows Server 2022", ActiveUser = "" };
         await using var hub = await PolitikaOrtami.SahteAjanAsync(L, kalp, h => h.On<string>("SystemCommand", k => { lock (komutlar) komutlar.Add(k); }));
         await using var sunucuHub = await PolitikaOrtami.SahteAjanAsync(L, haric);
         await (await http.PostAsJsonAsync("api/AutoShutdown/config", new { featureEnabled = true, enabled = false, time = "20:00", weekdaysOnly = true, warningMinutes = 4, postponeMinutes = 10, maxPostpones = 2, excludeServers = true })).Json();

@@ -19,9 +19,11 @@ using Xunit;
 namespace MerkezKontrol.Tests;
 
 [Collection(SunucuKoleksiyonu.Ad)]
-public class VarlikTests(SunucuFabrikasi sunucu)
+public class VarlikTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
     private WebApplicationFactory<Program> L => sunucu.Lisansli;
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => PolitikaOrtami.TemizleAsync(L);
     private Task<HttpClient> Admin() => SunucuFabrikasi.GirisYapmisIstemciAsync(L);
     private static string Ek() => PolitikaOrtami.Ek();
 
@@ -217,7 +219,7 @@ public class VarlikTests(SunucuFabrikasi sunucu)
 
         // Kurulum kodu kuralın önünde: aynı aralıkta, T2'nin koduyla gelen ajan T2'ye yerleşir.
         var kod = (await (await http.GetAsync("api/Facility")).Json()).EnumerateArray().Single(t => t.GetProperty("id").GetInt32() == t2).GetProperty("code").GetString()!;
-        var kalp = new AgentHeartbeat { AgentId = "j95-" + Ek(), MachineName = "J95PC", OsVersion = "test", IpAddress = ag + ".40", TesisKodu = kod };
+        var kalp = new AgentHeartbeat { AgentId = "pol-j95-" + Ek(), MachineName = "J95PC", OsVersion = "test", IpAddress = ag + ".40", TesisKodu = kod };
         await using (await PolitikaOrtami.SahteAjanAsync(L, kalp))
         {
             var yeni = await PolitikaOrtami.BekleAsync(() => PolitikaOrtami.VtAsync(L, db => db.Agents.AsNoTracking().FirstOrDefaultAsync(a => a.AgentId == kalp.AgentId)), a => a?.FacilityId != null, 20);

@@ -11,10 +11,12 @@ namespace MerkezKontrol.Tests.Web;
 
 /// <summary>Politika ve varlık sayfaları, süreç içi sunucunun (lisans denetimi arkasında) gerçek yanıtlarıyla.</summary>
 [Collection(SunucuKoleksiyonu.Ad)]
-public class PolitikaPanelTests(SunucuFabrikasi sunucu)
+public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
     private WebApplicationFactory<Program> L => sunucu.Lisansli;
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => PolitikaOrtami.TemizleAsync(L);
 
     private readonly List<string> _mesajlar = new();
 
