@@ -71,10 +71,10 @@ public sealed class AgYedekController : ControllerBase
             .Select(y => new SurumDto(y.Id, y.Zaman, y.Alan, y.Boyut, y.Satir, y.Eklenen, y.Silinen, y.Komut))
             .ToListAsync(Ct);
 
-        var komutlar = AgYapilandirmaOkuyucu.Adaylar.Select(k => new { Aciklama = k.cihaz, Komut = k.deyim });
+        var komutlar = AgYapilandirmaOkuyucu.Adaylar.Select(k => new { Ad = k.cihaz, Komut = k.deyim });
         return Ok(new
         {
-            ip, ad,
+            ip, cihazAdi = ad,
             ayar = new
             {
                 kullanici = ayar?.Kullanici ?? "",
@@ -90,7 +90,7 @@ public sealed class AgYedekController : ControllerBase
             },
             komutlar,
             surumler,
-            sonSayisi = 30,
+            saklanan = 30,
         });
     }
 
@@ -211,11 +211,11 @@ public sealed class AgYedekController : ControllerBase
             alan = hedef.Alan,
             komut = hedef.Komut,
             icerik,
-            onceki = onceki?.Zaman,
+            oncekiZaman = onceki?.Zaman,
             eklenen = eklenen.Take(500),
             silinen = silinen.Take(500),
-            eklenenAdet = eklenen.Count,
-            silinenAdet = silinen.Count,
+            eklenenSayisi = eklenen.Count,
+            silinenSayisi = silinen.Count,
         });
     }
 

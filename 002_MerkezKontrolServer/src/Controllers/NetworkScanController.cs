@@ -367,10 +367,18 @@ public sealed class NetworkScanController : ControllerBase
     {
         var ip = (istek.IpAddress ?? "").Trim();
         if (!IPAddress.TryParse(ip, out _)) return BadRequest(new ApiResponse<string>("Geçerli bir IP adresi yazın."));
-        var sonuc = await _ssh.ScanAsync(ip, istek.Username ?? "", istek.Password ?? "", istek.Port, Ct);
+        var sonuc = await _ssh.ScanAsync(ip, istek.Username ?? "", await SshParolasiAsync(istek), istek.Port, Ct);
         if (sonuc.Success) await SshKaydetAsync(ip, sonuc);
         return Ok(sonuc);
     }
+
+    /// <summary>
+    /// Parola boşsa (panel kayıtlı kimliklerin parolasını almaz) aynı kullanıcı adlı kayıtlı etkin SSH kimliğinin
+    /// parolası kullanılır, ssh/scan-auto'daki gibi.
+    /// </summary>
+    private async Task<string> SshParolasiAsync(SshIstek istek) => !string.IsNullOrEmpty(istek.Password) ? istek.Password
+        : await _db.ScanCredentials.AsNoTracking().Where(c => c.IsActive && c.CredentialType == "SSH" && c.Username == (istek.Username ?? ""))
+            .OrderBy(c => c.Id).Select(c => c.PasswordEncrypted).FirstOrDefaultAsync(Ct) ?? "";
 
     /// <summary>Kayıtlı etkin SSH kimlik bilgilerini sırayla dener.</summary>
     [HttpPost("ssh/scan-auto")]
@@ -419,7 +427,7 @@ public sealed class NetworkScanController : ControllerBase
             return BadRequest(new ApiResponse<string>($"Bu komut izin verilen komutlardan değil ({string.Join(", ", IzinliSshKomutlari)})."));
         var d = await _db.NetworkDevices.AsNoTracking().FirstOrDefaultAsync(x => x.IpAddress == ip, Ct);
         if (d != null && !Kapsamda(await IzinliAsync(), d.FacilityId)) return StatusCode(403, new ApiResponse<string>("Bu cihaz erişim kapsamınızda değil."));
-        var (ok, cikti, hata) = await _ssh.KomutCalistirAsync(ip, istek.Port, istek.Username ?? "", istek.Password ?? "", komut, Ct);
+        var (ok, cikti, hata) = await _ssh.KomutCalistirAsync(ip, istek.Port, istek.Username ?? "", await SshParolasiAsync(istek), komut, Ct);
         await _islemLog.YazAsync("ag.ssh-komut", "ag", null, d != null ? $"{d.Name} ({ip})" : ip, komut, null, null, ok ? "ok" : "hata", null, null, Ct);
         return Ok(new { Success = ok, Output = cikti, Error = hata });
     }

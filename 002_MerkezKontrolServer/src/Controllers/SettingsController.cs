@@ -621,15 +621,17 @@ public sealed class SettingsController : ControllerBase
         var query = _db.Set<DhcpAlertEntity>()
             .OrderByDescending(a => a.DetectedAt)
             .AsQueryable();
-        // The total is counted before paging so the client can work out the page count; the search
-        // parameter is not applied to the query.
+        if (!string.IsNullOrWhiteSpace(search))
+            query = query.Where(a => a.ServerIp.Contains(search.Trim()) || a.MacAddress.Contains(search.Trim())
+                || a.SwitchName.Contains(search.Trim()) || a.Message.Contains(search.Trim()));
+        // The total is counted before paging so the client can work out the page count.
         var total = await query.CountAsync();
         var items = await query
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
             .Select(a => new { a.Id, a.DetectedAt, a.ServerIp, a.MacAddress, a.SwitchName, a.SwitchPort, a.Message, a.SmsSent })
             .ToListAsync();
-        return Ok(new { Total = total, Items = items });
+        return Ok(new { TotalCount = total, Page = page, PageSize = pageSize, Items = items });
     }
 
     /// <summary>Check if Npcap is installed on the server.</summary>
@@ -643,7 +645,7 @@ public sealed class SettingsController : ControllerBase
         var wpcapExists = System.IO.Directory.Exists(npcapDir) ||
                           System.IO.File.Exists(System.IO.Path.Combine(sys, "wpcap.dll")) ||
                           System.IO.Directory.Exists(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Npcap"));
-        return Ok(new { Installed = wpcapExists });
+        return Ok(new { Installed = wpcapExists || RogueDhcpMonitorService.IsNpcapInstalled() });
     }
 
     public sealed class SmsTestIstek

@@ -575,8 +575,15 @@ public sealed class RogueDhcpMonitorService : BackgroundService
     /// Presence check only, by looking in the system and Program Files folders; whether the library
     /// loads is found out when capture starts.
     /// </summary>
-    private static bool IsNpcapInstalled()
+    internal static bool IsNpcapInstalled()
     {
+        // Windows dışında SharpPcap libpcap'i yükler: kitaplık yüklenebiliyorsa kurulu sayılır.
+        if (!OperatingSystem.IsWindows())
+        {
+            foreach (var ad in new[] { "libpcap.so", "libpcap.so.1", "libpcap.so.0.8" })
+                if (System.Runtime.InteropServices.NativeLibrary.TryLoad(ad, out var h)) { System.Runtime.InteropServices.NativeLibrary.Free(h); return true; }
+            return false;
+        }
         var sysDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
         if (Directory.Exists(Path.Combine(sysDir, "Npcap"))) return true;
         if (File.Exists(Path.Combine(sysDir, "wpcap.dll"))) return true;

@@ -1878,7 +1878,7 @@ public class TopolojiSekmesi : ComponentBase, IDisposable
 
         try
         {
-            using var yanit = await ApiClient.Create().PutAsJsonAsync("api/AgHarita/konum", new { pin, x, y });
+            using var yanit = await ApiClient.Create().PutAsJsonAsync("api/AgHarita/konum", new { anahtar = pin, x, y });
             if (!yanit.IsSuccessStatusCode)
             {
                 Bildirim.Hata(await ApiYanit.HataMesaji(yanit));
@@ -1912,7 +1912,7 @@ public class TopolojiSekmesi : ComponentBase, IDisposable
     private async Task BaglantiKaydet(AgDugumDto s)
     {
         var tamam = await Islem(c => c.PostAsJsonAsync("api/AgHarita/baglanti",
-            new { pin = s.Id, otherPin = _bagKarsi, myPort = _bagBuPort, otherPort = _bagOPort, aciklama = _bagAciklama }), "Bağlantı eklendi.");
+            new { a = s.Id, b = _bagKarsi, aPort = _bagBuPort, bPort = _bagOPort, aciklama = _bagAciklama }), "Bağlantı eklendi.");
         if (tamam)
         {
             _bagFormu = false;
@@ -1930,7 +1930,7 @@ public class TopolojiSekmesi : ComponentBase, IDisposable
         {
             return;
         }
-        await Islem(c => c.PostAsJsonAsync("api/AgHarita/gizle", new { aPin = k.A, bPin = k.B }), "Bağlantı kaldırıldı.");
+        await Islem(c => c.PostAsJsonAsync("api/AgHarita/gizle", new { a = k.A, b = k.B }), "Bağlantı kaldırıldı.");
     }
 
     private async Task ElleSilAsync(AgElleDto e)
