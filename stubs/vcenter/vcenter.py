@@ -84,12 +84,13 @@ class Isleyici(BaseHTTPRequestHandler):
             return self.yanit(500, hata('NotAuthenticated', 'The session is not authenticated.'), 'text/xml')
         if ad == 'RetrieveProperties':
             donen = ''
-            for ps in istek.iter('{urn:vim25}propSet'):
-                tur = ps.findtext('{urn:vim25}type')
-                yollar = [p.text for p in ps.findall('{urn:vim25}pathSet')]
-                for moref, ozellik in NESNELER.get(tur, []):
+            istenen = {ps.findtext('{urn:vim25}type'): [p.text for p in ps.findall('{urn:vim25}pathSet')]
+                       for ps in istek.iter('{urn:vim25}propSet')}
+            # Gezinme sırası: önce hostlar, sonra üzerlerindeki VM'ler.
+            for tur, nesneler in NESNELER.items():
+                for moref, ozellik in (nesneler if tur in istenen else []):
                     donen += f'<returnval><obj type="{tur}">{moref}</obj>' + ''.join(
-                        f'<propSet><name>{y}</name><val>{escape(str(ozellik[y]))}</val></propSet>' for y in yollar if y in ozellik) + '</returnval>'
+                        f'<propSet><name>{y}</name><val>{escape(str(ozellik[y]))}</val></propSet>' for y in istenen[tur] if y in ozellik) + '</returnval>'
             return self.yanit(200, soap(f'<RetrievePropertiesResponse xmlns="urn:vim25">{donen}</RetrievePropertiesResponse>'), 'text/xml')
         self.yanit(500, hata('MethodNotFound', ad), 'text/xml')
 

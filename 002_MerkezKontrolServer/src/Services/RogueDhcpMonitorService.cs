@@ -200,7 +200,7 @@ public sealed class RogueDhcpMonitorService : BackgroundService
             for (int i = 0; i < devices.Count; i++)
             {
                 if (devices[i].Name.Contains(preferredIface, StringComparison.OrdinalIgnoreCase) ||
-                    devices[i].Description.Contains(preferredIface, StringComparison.OrdinalIgnoreCase))
+                    (devices[i].Description ?? "").Contains(preferredIface, StringComparison.OrdinalIgnoreCase))
                     return devices[i];
             }
             SafeLog(LogLevel.Warning, "Ayarlardaki arayuz bulunamadi: {Iface}", preferredIface);
