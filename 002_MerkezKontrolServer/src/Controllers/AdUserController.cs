@@ -79,7 +79,7 @@ public sealed class AdUserController : ControllerBase
     {
         if (!await HasPerm("adusers.manage")) return Forbid();
 
-        (bool success, string message) = await _adService.EnableDisableUserAsync(username, request.Enable);
+        (bool success, string message) = await _adService.EnableDisableUserAsync(username, request.Enabled);
         return success ? Ok(new { message }) : BadRequest(new { error = message });
     }
 
@@ -186,14 +186,14 @@ public sealed class AdUserController : ControllerBase
                 email = u.Email,
                 department = u.Department,
                 title = u.Title,
-                pwdLastSet = u.PasswordLastSet,
-                lastLogin = u.LastLogon,
-                isLocked = !u.IsEnabled,
+                passwordLastSet = u.PasswordLastSet,
+                lastLogon = u.LastLogon,
+                isEnabled = u.IsEnabled,
                 lastSyncedAt = u.LastSyncedAt
             })
             .ToListAsync();
 
-        return Ok(new { items = result, total, page, pageSize });
+        return Ok(new { users = result, totalCount = total, page, pageSize });
     }
 
     /// <summary>Manuel AD sync tetikle.</summary>
@@ -220,7 +220,7 @@ public sealed class AdUserController : ControllerBase
         // MaxAsync.
         DateTime? lastSynced = await _db.AdUserCache.MaxAsync(u => (DateTime?)u.LastSyncedAt);
 
-        return Ok(new { total, lastSyncedAt = lastSynced });
+        return Ok(new { total, lastSync = lastSynced });
     }
 
     /// <summary>Active Directory'deki tüm grupları listele.</summary>
@@ -338,5 +338,5 @@ public sealed class AdUserUpdateRequest
 
 public sealed class ToggleUserRequest
 {
-    public bool Enable { get; set; }
+    public bool Enabled { get; set; }
 }

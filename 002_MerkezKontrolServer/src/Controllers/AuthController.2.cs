@@ -52,8 +52,8 @@ public sealed class IkiAdimliKurulumIstek
     /// <summary>
     /// Null when missing from the request body, unlike the other string fields here.
     /// </summary>
-    public string Ticket { get; set; }
-    public string Password { get; set; }
+    public string? Ticket { get; set; }
+    public string? Password { get; set; }
     public string Secret { get; set; } = "";
     public string Code { get; set; } = "";
 }

@@ -784,7 +784,7 @@ public sealed class AuthController : ControllerBase
         // Counts the stored hashes that are left. Gives 0 when 2FA is off or the recovery list is
         // empty.
         var kalanKurtarma = (appUser.TotpRecovery ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Length;
-        return Ok(new { enabled = appUser.TotpEnabled, required = zorunlu, remainingRecovery = kalanKurtarma });
+        return Ok(new { acik = appUser.TotpEnabled, zorunlu, kalanKurtarmaKodu = kalanKurtarma });
     }
 
     /// <summary>

@@ -512,6 +512,8 @@ public sealed class SettingsController : ControllerBase
         // "dhcpMonitorX" would not trigger a reload.
         if (settings.Keys.Any(k => k.StartsWith("DhcpMonitor")))
             _dhcpMonitor.Reload();
+        if (settings.Keys.Any(k => k.StartsWith("Parola", StringComparison.OrdinalIgnoreCase)))
+            (HttpContext.RequestServices.GetService<ParolaPolitikaServisi>())?.Unut();
 
         if (sonrakiler.Count > 0)
         {

@@ -346,7 +346,7 @@ public sealed class UsersController(
             .Where(u => u.IsAdUser && u.IsActive && (u.Email == "" || u.Phone == ""))
             .ToListAsync(HttpContext.RequestAborted);
         if (adaylar.Count == 0)
-            return Ok(new { taranan = 0, guncellenen = 0, bulunamayan = 0, message = "Tamamlanacak boş alan yok." });
+            return Ok(new { bakilan = 0, guncellenen = 0, bulunamayan = 0, mesaj = "Tamamlanacak boş alan yok." });
 
         var guncellenen = 0;
         var bulunamayan = 0;
@@ -398,10 +398,10 @@ public sealed class UsersController(
             null, null, "ok", null, null, HttpContext.RequestAborted);
         return Ok(new
         {
-            taranan = adaylar.Count,
+            bakilan = adaylar.Count,
             guncellenen,
             bulunamayan,
-            message = $"{adaylar.Count} kullanıcı tarandı, {guncellenen} tanesinin eksik bilgisi dolduruldu"
+            mesaj = $"{adaylar.Count} kullanıcı tarandı, {guncellenen} tanesinin eksik bilgisi dolduruldu"
                       + (bulunamayan > 0 ? $", {bulunamayan} kullanıcı AD'de bulunamadı." : ".")
         });
     }
@@ -484,7 +484,7 @@ public sealed class UsersController(
                 .Join(db.AppUsers, g => g.UserId, u => u.Id, (g, u) => u.Username)
                 .Distinct()
                 .ToListAsync();
-        return Ok(new { eski, yeni, kullanicilar });
+        return Ok(new { legacyCount = eski, facilityCount = yeni, users = kullanicilar });
     }
 
     // -- Roller --
@@ -613,9 +613,9 @@ public sealed class UsersController(
                 k.Id,
                 k.GroupName,
                 k.RoleId,
-                RoleName = roller.GetValueOrDefault(k.RoleId, "(silinmis rol)"),
+                RolAdi = roller.GetValueOrDefault(k.RoleId, "(silinmis rol)"),
                 FacilityIds = ids,
-                FacilityNames = ids.Select(id => tesisler.GetValueOrDefault(id, "")).Where(a => a.Length > 0).ToList(),
+                TesisAdlari = ids.Select(id => tesisler.GetValueOrDefault(id, "")).Where(a => a.Length > 0).ToList(),
                 k.AutoCreate,
                 k.IsActive,
                 k.Note,

@@ -15,16 +15,21 @@ public sealed class HesapDurumServisi : BackgroundService
     /// on other threads see either the old or the new set, never a half-built one.
     /// </summary>
     private volatile HashSet<string> _pasifler = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Etkin AD hesapları: AD'de devre dışı/süresi dolmuşsa (AdHesapDurumServisi) onlar da pasif sayılır.</summary>
+    private volatile HashSet<string> _adHesaplari = new(StringComparer.OrdinalIgnoreCase);
+    private readonly AdHesapDurumServisi _adDurum;
 
     public HesapDurumServisi(IDbContextFactory<MerkezKontrolDbContext> dbFactory,
-                             ILogger<HesapDurumServisi> logger)
+                             ILogger<HesapDurumServisi> logger, AdHesapDurumServisi adDurum)
     {
         _dbFactory = dbFactory;
         _logger = logger;
+        _adDurum = adDurum;
     }
 
     public bool Pasif(string kullaniciAdi) =>
-        !string.IsNullOrWhiteSpace(kullaniciAdi) && _pasifler.Contains(kullaniciAdi);
+        !string.IsNullOrWhiteSpace(kullaniciAdi) && (_pasifler.Contains(kullaniciAdi)
+            || _adHesaplari.Contains(kullaniciAdi) && _adDurum.DevreDisiMi(kullaniciAdi));
 
     protected override async Task ExecuteAsync(CancellationToken token)
     {
@@ -40,6 +45,8 @@ public sealed class HesapDurumServisi : BackgroundService
                 // On a failed read the previous set stays in place, so a database outage keeps the
                 // last known disabled accounts rather than clearing them.
                 _pasifler = pasifAdlar.ToHashSet(StringComparer.OrdinalIgnoreCase);
+                _adHesaplari = (await db.AppUsers.AsNoTracking().Where(u => u.IsActive && u.IsAdUser)
+                    .Select(u => u.Username).ToListAsync(token)).ToHashSet(StringComparer.OrdinalIgnoreCase);
             }
             catch (Exception ex) when (!token.IsCancellationRequested)
             {

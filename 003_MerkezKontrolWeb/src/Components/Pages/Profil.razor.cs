@@ -687,7 +687,7 @@ namespace MerkezKontrol.Web.Components.Pages
                     string.Equals(u.Username, Auth.CurrentUser?.Username, StringComparison.OrdinalIgnoreCase));
                 if (ben != null) _adKullanicisi = ben.IsAdUser;
             }
-            catch { /* yerel hesap varsayimiyla gosterilir */ }
+            catch { _adKullanicisi = false; /* yerel hesap varsayimiyla gosterilir */ }
         }
 
         private async Task DurumYukle()

@@ -467,11 +467,9 @@ namespace MerkezKontrol.Web.Components.Pages
             }
             else
             {
-                // On failure the form stays open with its entries intact. The error text is read
-                // from an ErrorMessage field in the JSON body. If the body deserializes to null,
-                // the generic "Hata" is shown.
-                var err = await res.Content.ReadFromJsonAsync<ErrMsg>();
-                _formError = err?.ErrorMessage ?? "Hata";
+                // On failure the form stays open with its entries intact. With no message in the
+                // body, the generic "Hata" is shown.
+                _formError = await MerkezKontrol.Web.Services.ApiYanit.HataMesaji(res) ?? "Hata";
             }
         }
 
@@ -505,12 +503,6 @@ namespace MerkezKontrol.Web.Components.Pages
                 else _formPerms.Remove(kv.Key);
             }
         }
-
-        /// <summary>
-        /// The shape of the error body read after a failed save. A missing field falls back to an
-        /// empty string.
-        /// </summary>
-        private sealed class ErrMsg { public string ErrorMessage { get; set; } = ""; }
 
         /// <summary>
         /// Rolün hangi grupları açtığı ve her gruptaki sayı; kart okunabilir kalsın diye uzun listeyi açmıyoruz.

@@ -1287,9 +1287,8 @@ public class UserManagement : ComponentBase
 
         if (!response.IsSuccessStatusCode)
         {
-            // The error body is read as ErrorMsg; a missing message falls back to a generic text.
-            var err = await response.Content.ReadFromJsonAsync<ErrorMsg>();
-            _formError = err?.ErrorMessage ?? "Bir hata oluştu.";
+            // A missing message falls back to a generic text.
+            _formError = await MerkezKontrol.Web.Services.ApiYanit.HataMesaji(response) ?? "Bir hata oluştu.";
             return;
         }
 
@@ -1734,14 +1733,6 @@ public class UserManagement : ComponentBase
         public string DisplayName { get; set; } = "";
         public string Email { get; set; } = "";
         public string Phone { get; set; } = "";
-    }
-
-    /// <summary>
-    /// Error body shape read when a save is rejected.
-    /// </summary>
-    private sealed class ErrorMsg
-    {
-        public string ErrorMessage { get; set; } = "";
     }
 
     /// <summary>Sayfa etkileşimli sunucu kipinde çalışır.</summary>
