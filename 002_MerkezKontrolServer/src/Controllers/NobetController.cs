@@ -77,17 +77,17 @@ public sealed class NobetController : ControllerBase
             {
                 n.Id,
                 n.Username,
-                DisplayName = k?.DisplayName ?? n.Username,
-                Email = k?.Email ?? "",
-                Phone = k?.Phone ?? "",
+                AdSoyad = k?.DisplayName ?? n.Username,
+                Eposta = k?.Email ?? "",
+                Telefon = k?.Phone ?? "",
                 n.StartAt,
                 n.EndAt,
                 n.FacilityId,
                 TesisAdi = n.FacilityId.HasValue ? tesisAdlari.GetValueOrDefault(n.FacilityId.Value, "") : "",
                 n.Note,
                 n.CreatedBy,
-                Aktif = n.StartAt <= simdi && n.EndAt >= simdi,
-                IletimUyarisi = string.IsNullOrWhiteSpace(k?.Email) && string.IsNullOrWhiteSpace(k?.Phone),
+                SuAn = n.StartAt <= simdi && n.EndAt >= simdi,
+                BildirimGidemez = string.IsNullOrWhiteSpace(k?.Email) && string.IsNullOrWhiteSpace(k?.Phone),
             };
         }));
     }
@@ -112,7 +112,7 @@ public sealed class NobetController : ControllerBase
         return Ok(nobetciler.Select(n => new
         {
             n.Username,
-            n.DisplayName,
+            AdSoyad = n.DisplayName,
             n.Email,
             n.Telefon,
             TesisAdi = n.FacilityId.HasValue ? tesisAdlari.GetValueOrDefault(n.FacilityId.Value, "") : "Merkez",

@@ -18,7 +18,7 @@ public sealed partial class TalepController : ControllerBase
     /// 403.
     /// </summary>
     [HttpPost]
-    [RequirePermission("tickets.create")]
+    [RequirePermission("tickets.manage")]
     public async Task<IActionResult> Ekle([FromBody] TalepIstek istek)
     {
         if (string.IsNullOrWhiteSpace(istek.Title)) return BadRequest(new { Hata = "Talep başlığı boş olamaz." });

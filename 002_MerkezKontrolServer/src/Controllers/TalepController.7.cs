@@ -5,8 +5,8 @@ namespace MerkezKontrol.Server.Controllers;
 
 public sealed partial class TalepController : ControllerBase
 {
-    [HttpGet]
-    public async Task<IActionResult> List([FromQuery] int? tesisId, [FromQuery] int gun = 90)
+    [HttpGet("istatistik")]
+    public async Task<IActionResult> Istatistik([FromQuery] int? tesisId, [FromQuery] int gun = 90)
     {
         // Zaman aralığı — varsayılan son 3 ay (90 gün); 1 gün ile 3 yıl arasına sıkıştırılır.
         gun = Math.Clamp(gun, 1, 365 * 3);
@@ -120,36 +120,36 @@ public sealed partial class TalepController : ControllerBase
         return Ok(new
         {
             Gun = gun,
-            Toplam = donemde.Count,
-            Kapanan = kapanan.Count,
+            DonemdeAcilan = donemde.Count,
+            DonemdeKapanan = kapanan.Count,
             Acik = acik.Count,
-            OrtSureSaat = ortSure,
-            MedSureSaat = medSure,
-            SlaIcinde = slaIcinde,
-            SlaUyumYuzde = kapanan.Count > 0 ? (int?)(int)Math.Round(100d * slaIcinde / kapanan.Count) : null,
-            SureUzayan = sureUzayanlar.Count,
+            OrtalamaCozumSaati = ortSure,
+            OrtancaCozumSaati = medSure,
+            ZamanindaKapanan = slaIcinde,
+            ZamanindaOran = kapanan.Count > 0 ? (int?)(int)Math.Round(100d * slaIcinde / kapanan.Count) : null,
+            GecikenSayisi = sureUzayanlar.Count,
             Sla = slaHedef,
-            Durum = list.GroupBy(t => t.Status).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi),
-            Oncelik = acik.GroupBy(t => t.Priority).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi),
-            Kategori = donemde.GroupBy(t => t.Category).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi),
-            Tesis = donemde.GroupBy(t => t.FacilityId).Select(g => new
+            DurumDagilimi = list.GroupBy(t => t.Status).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi),
+            OncelikDagilimi = acik.GroupBy(t => t.Priority).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi),
+            KategoriDagilimi = donemde.GroupBy(t => t.Category).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi),
+            TesisDagilimi = donemde.GroupBy(t => t.FacilityId).Select(g => new
             {
                 Ad = g.Key != null && tesisAdlari.TryGetValue(g.Key.Value, out var n) ? n : "—",
                 Sayi = g.Count(),
                 Acik = g.Count(t => acikDurumlar.Contains(t.Status)),
             }).OrderByDescending(x => x.Sayi),
-            Atanan = list.Where(t => !string.IsNullOrWhiteSpace(t.AssignedTo)).GroupBy(t => t.AssignedTo).Select(g => new
+            TeknisyenDagilimi = list.Where(t => !string.IsNullOrWhiteSpace(t.AssignedTo)).GroupBy(t => t.AssignedTo).Select(g => new
             {
-                Kullanici = g.Key,
+                Ad = g.Key,
                 Acik = g.Count(t => acikDurumlar.Contains(t.Status)),
                 Kapattigi = g.Count(t => t.ClosedAt != null && t.ClosedAt >= donemBasi),
-                OrtSureSaat = g.Any(t => t.ClosedAt != null && t.ClosedAt >= donemBasi)
+                OrtalamaSaat = g.Any(t => t.ClosedAt != null && t.ClosedAt >= donemBasi)
                     ? Math.Round(g.Where(t => t.ClosedAt != null && t.ClosedAt >= donemBasi)
                         .Average(t => (t.ClosedAt!.Value - t.CreatedAt).TotalHours), 1)
                     : (double?)null,
             }).OrderByDescending(x => x.Acik).ThenByDescending(x => x.Kapattigi),
-            Donem = aylik,
-            SureUzayanlar = sureUzayanlar.Take(50).Select(t => new
+            Aylik = aylik,
+            Gecikenler = sureUzayanlar.Take(50).Select(t => new
             {
                 t.Id,
                 t.No,
@@ -161,9 +161,9 @@ public sealed partial class TalepController : ControllerBase
                 t.CreatedAt,
                 t.GecenSaat,
                 t.HedefSaat,
-                Tesis = t.FacilityId != null && tesisAdlari.TryGetValue(t.FacilityId.Value, out var tn) ? tn : null,
+                TesisAdi = t.FacilityId != null && tesisAdlari.TryGetValue(t.FacilityId.Value, out var tn) ? tn : null,
             }),
-            Makine = donemde.Where(t => !string.IsNullOrWhiteSpace(t.MachineName)).GroupBy(t => t.MachineName).Where(g => g.Count() >= 3).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi).Take(20),
+            TekrarlayanMakineler = donemde.Where(t => !string.IsNullOrWhiteSpace(t.MachineName)).GroupBy(t => t.MachineName).Where(g => g.Count() >= 3).Select(g => new { Ad = g.Key, Sayi = g.Count() }).OrderByDescending(x => x.Sayi).Take(20),
         });
     }
 }

@@ -96,7 +96,7 @@ public sealed partial class TalepController : ControllerBase
         var benim = await q.CountAsync(t => t.AssignedTo == Kullanici && t.Status != "Kapandı" && t.Status != "Çözüldü", HttpContext.RequestAborted);
         // The window is the last 24 hours in UTC, not the calendar day.
         var kapanan = await q.CountAsync(t => t.ClosedAt != null && t.ClosedAt >= dun, HttpContext.RequestAborted);
-        return Ok(new { yeni = acik, islemde, beklemede, benim, kapanan });
+        return Ok(new { yeni = acik, islemde, beklemede, bende = benim, sonGunKapanan = kapanan });
     }
     /// <summary>
     /// Kapatma kontrolü: önce sistem geneli (AppSettings TalepSistemiAcik), sonra talebin

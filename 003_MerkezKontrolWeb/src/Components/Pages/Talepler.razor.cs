@@ -93,6 +93,8 @@ public partial class Talepler : ComponentBase
         // filters, because they render only when _tesisler is non-empty.
         try { _tesisler = await ApiClient.Create().GetFromJsonAsync<List<TesisDto>>("api/Facility") ?? new(); } catch { }
         await Yukle();
+        // "?talep=N" (bilgi bankası, istatistik sayfası) o talebi açar.
+        if (sorgu.TryGetValue("talep", out var tal) && int.TryParse(tal, out var talepId)) await Ac(talepId);
     }
 
     /// <summary>
