@@ -230,7 +230,7 @@ public sealed class SettingsController : ControllerBase
         var (basarili, hata) = await sms.GonderAsync(numaralar,
             "Merkez Kontrol test mesaji. Bu mesaji aldiysaniz SMS ayarlari calisiyor.",
             "test", HttpContext.RequestAborted);
-        return Ok(new { Basarili = basarili, Hata = hata });
+        return Ok(new { Basarili = basarili, Mesaj = hata });
     }
 
     /// <summary>
