@@ -64,7 +64,8 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
             .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         var anahtar = kurulum.GetProperty("secret").GetString()!;
         Assert.Equal(anahtar, kurulum.GetProperty("manualCode").GetString()!.Replace(" ", ""));
-        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("api/Auth/2fa/enable", new { secret = anahtar, code = "000000" })).StatusCode);
+        // Pencere ±1 adım (30 sn): üç adım sonrasının kodu geçmez.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("api/Auth/2fa/enable", new { secret = anahtar, code = Totp(anahtar, 3) })).StatusCode);
         var acildi = await (await c.PostAsJsonAsync("api/Auth/2fa/enable", new { secret = anahtar, code = Totp(anahtar) }))
             .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         var kodlar = acildi.GetProperty("recoveryCodes").EnumerateArray().Select(k => k.GetString()!).ToList();
@@ -93,6 +94,12 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
         var red = await ikinci.PostAsJsonAsync("api/Auth/login-2fa", new { ticket = bilet, code = kodlar[0] });
         Assert.Equal(HttpStatusCode.Unauthorized, red.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await ikinci.PostAsJsonAsync("api/Auth/login-2fa", new { ticket = bilet, code = Totp(anahtar, -1) })).StatusCode);
+        // Bilet beş dakikada düşer.
+        bilet = (await GirisAsync(ikinci, ad, parola)).GetProperty("twoFactorTicket").GetString()!;
+        var bekleyenler = (System.Collections.IDictionary)typeof(IkiAdimliServisi).GetField("_bekleyenler", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        bekleyenler[bilet] = (ad, DateTimeOffset.UtcNow.AddMinutes(-6), false);
+        var eski = await ikinci.PostAsJsonAsync("api/Auth/login-2fa", new { ticket = bilet, code = Totp(anahtar, -1) });
+        Assert.Equal("Doğrulama süresi doldu, baştan giriş yapın.", (await eski.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("errorMessage").GetString());
 
         // Kapatmak güncel kod ister.
         var kapat = await c.PostAsJsonAsync("api/Auth/2fa/disable", new { password = "", code = "12345" });
