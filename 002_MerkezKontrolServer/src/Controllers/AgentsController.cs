@@ -256,9 +256,27 @@ public sealed partial class AgentsController : ControllerBase
         var activeIds = await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
         var query = _db.Agents.Where(a => a.IsActive);
         if (activeIds is not null) query = query.Where(a => activeIds.Contains(a.AgentId));
-        var activeAgents = await query.Select(a => a.AgentId).ToListAsync();
+        var ajanlar = await query.AsNoTracking().ToDictionaryAsync(a => a.AgentId);
+        var activeAgents = ajanlar.Keys.ToList();
 
         if (activeAgents.Count == 0) return Ok(new Dictionary<string, object>());
+
+        var tesisAdlari = await _db.Facilities.AsNoTracking().ToDictionaryAsync(f => f.Id, f => f.Name);
+        // Panelin rapor satırı: makine bilgileri + ham envanter (Reports InventoryData).
+        object Satir(MerkezKontrol.Server.Data.Entities.HardwareInventoryEntity inv)
+        {
+            var a = ajanlar[inv.AgentId];
+            return new
+            {
+                a.AgentId, a.MachineName, a.IpAddress, a.ActiveUser,
+                IsOnline = sessions.GetConnectionId(a.AgentId) is not null,
+                inv.CollectedAt, a.AgentVersion,
+                Inventory = System.Text.Json.JsonDocument.Parse(inv.InventoryJson).RootElement,
+                KunyeNo = a.KunyeNo ?? "", a.ComputerDescription,
+                TesisAdi = a.FacilityId is int fid ? tesisAdlari.GetValueOrDefault(fid, "") : "",
+                a.PurchaseDate, a.WarrantyEnd, a.Supplier
+            };
+        }
 
         var result = new Dictionary<string, object>();
         var uncachedAgents = new List<string>();
@@ -267,7 +285,7 @@ public sealed partial class AgentsController : ControllerBase
         {
             if (cache.TryGetValue(id, out var cachedEntity))
             {
-                result[id] = System.Text.Json.JsonDocument.Parse(((MerkezKontrol.Server.Data.Entities.HardwareInventoryEntity)cachedEntity).InventoryJson).RootElement;
+                result[id] = Satir((MerkezKontrol.Server.Data.Entities.HardwareInventoryEntity)cachedEntity!);
             }
             else
             {
@@ -284,7 +302,7 @@ public sealed partial class AgentsController : ControllerBase
 
             foreach (var inv in dbInvs)
             {
-                result[inv.AgentId] = System.Text.Json.JsonDocument.Parse(inv.InventoryJson).RootElement;
+                result[inv.AgentId] = Satir(inv);
                 cache.Set(inv.AgentId, inv, System.TimeSpan.FromMinutes(10));
             }
         }

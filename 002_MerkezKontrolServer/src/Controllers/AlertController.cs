@@ -178,7 +178,7 @@ public sealed class AlertController : ControllerBase
         var toplam = await filtreli.CountAsync();
         var logs = await filtreli.Skip((page - 1) * pageSize).Take(pageSize).ToListAsync();
 
-        return Ok(new { logs, total = toplam });
+        return Ok(new { Items = logs, TotalCount = toplam, Page = page, PageSize = pageSize });
     }
 
     [HttpDelete("logs")]

@@ -74,22 +74,22 @@ public sealed class GuvenlikController : ControllerBase
                 a.AgentId,
                 a.MachineName,
                 a.LastSeen,
-                online = a.Status != 0,
-                tesis = a.FacilityId is null
+                Cevrimici = a.Status != 0,
+                TesisAdi = a.FacilityId is null
                     ? "" : tesisAdlari.GetValueOrDefault(a.FacilityId.Value, ""),
 
                 // ---- Tarama bilgileri -------------------------------
-                lastScan = g?.ScannedAt,
+                Tarandi = g?.ScannedAt,
                 Bekleyen = g?.PendingCount,
                 Kritik = g?.CriticalCount,
                 // ---- Aksiyon ozeti (MK-MODUL-10 Adim 4) --------------
-                lastAction = g?.LastAction ?? "",
-                lastActionAt = g?.LastActionAt,
-                lastActionBy = g?.LastActionBy ?? "",
-                lastResult = g?.LastResult ?? "",
-                installedCount = g?.InstalledCount ?? 0,
-                rebootRequired = g?.RebootRequired ?? false,
-                titles = Basliklar(g?.TitlesJson),
+                SonEylem = g?.LastAction ?? "",
+                SonEylemZamani = g?.LastActionAt,
+                SonEylemKullanici = g?.LastActionBy ?? "",
+                SonSonuc = g?.LastResult ?? "",
+                Kurulan = g?.InstalledCount ?? 0,
+                YenidenBaslatmaGerekli = g?.RebootRequired ?? false,
+                Basliklar = Basliklar(g?.TitlesJson),
             };
         })
         .OrderByDescending(x => x.Kritik ?? -1)
@@ -182,7 +182,7 @@ public sealed class GuvenlikController : ControllerBase
                     agentId = x.AgentId,
                     machineName = x.MachineName,
                     lastSeen = x.LastSeen,
-                    tesis = x.FacilityId is null
+                    TesisAdi = x.FacilityId is null
                         ? "" : tesisAdlari.GetValueOrDefault(x.FacilityId.Value, ""),
 
                     model = ds.Model,
@@ -241,8 +241,8 @@ public sealed class GuvenlikController : ControllerBase
         {
             surucu = b.Surucu,
             anahtarId = b.AnahtarId,
-            anahtarSifreli = b.AnahtarSifreli,
-            guncelleme = b.UpdatedAt,
+            anahtar = b.AnahtarSifreli,
+            updatedAt = b.UpdatedAt,
         }));
     }
 
@@ -281,7 +281,7 @@ public sealed class GuvenlikController : ControllerBase
         {
             a.AgentId,
             a.MachineName,
-            tesis = a.FacilityId is null
+            TesisAdi = a.FacilityId is null
                 ? "" : tesisAdlari.GetValueOrDefault(a.FacilityId.Value, ""),
             anahtarSayisi = sayilar.GetValueOrDefault(a.AgentId)
         })

@@ -291,9 +291,9 @@ public sealed class IzlemeController : ControllerBase
 
         return Ok(new
         {
-            AyrintiliYetki = kapsam is null,
-            EskiSayisi = eskiSayisi,
-            ToplamSayisi = surumler.Sum(s => s.Sayi),
+            Merkez = kapsam is null,
+            EskiAjan = eskiSayisi,
+            ToplamAjan = surumler.Sum(s => s.Sayi),
             GerekenAjan = GerekenAjan,
             Kurallar = kurallar.Select(k => new KuralDto(k.Id, k.Tur, k.Deger, k.Kosul, k.FacilityId,
                 k.FacilityId is int fid ? tesisler.GetValueOrDefault(fid, "") : "",

@@ -228,7 +228,7 @@ public partial class Reports
             {
                 using var belge = JsonDocument.Parse(icerik);
                 var durum = belge.RootElement.TryGetProperty("durum", out var d) ? d.GetString() ?? "" : "";
-                var mesaj = belge.RootElement.TryGetProperty("mesaj", out var m) ? m.GetString() ?? "" : "";
+                var mesaj = belge.RootElement.TryGetProperty("hata", out var m) ? m.GetString() ?? "" : "";
                 if (durum == "bulundu") _garantiMesaj = "Garanti bilgisi üreticiden alındı ve kaydedildi.";
                 else _garantiHata = mesaj.Length > 0 ? mesaj : $"Sonuç: {durum}";
                 // The list is reloaded even when the manufacturer returned no result, because the
