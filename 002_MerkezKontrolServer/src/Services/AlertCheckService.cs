@@ -12,13 +12,16 @@ namespace MerkezKontrol.Server.Services;
 
 /// <summary>
 /// Alarm motoru: her kalp atışını etkin alarm kurallarıyla (CPU/RAM/Disk yüzdesi) karşılaştırır,
-/// eşik aşılınca alert_logs'a yazar, kural e-posta istiyorsa tesis alıcılarına bildirir, komut
-/// istiyorsa makinede çalıştırır. Aynı kural+makine için tekrar uyarı bastırılır.
+/// eşik aşılınca (CPU/RAM en az 2 dk kesintisiz, disk hemen) alert_logs'a yazar, kural e-posta istiyorsa
+/// tesis alıcılarına bildirir, komut istiyorsa makinede çalıştırır. Aynı kural+makine için tekrar uyarı,
+/// aynı makine+ölçüm için tekrar e-posta 6 saat bastırılır. Zaman, kalp atışının zamanıdır (LastSeen).
 /// </summary>
 public sealed class AlertCheckService
 {
-    /// <summary>Aynı kural aynı makinede bu süre içinde yeniden kaydedilmez.</summary>
-    private static readonly TimeSpan Bastirma = TimeSpan.FromHours(1);
+    /// <summary>Aynı kural aynı makinede (e-posta: aynı makine+ölçüm) bu süre içinde yeniden kaydedilmez.</summary>
+    private static readonly TimeSpan Bastirma = TimeSpan.FromHours(6);
+    /// <summary>CPU/RAM eşiğinin alarm için kesintisiz aşılması gereken süre.</summary>
+    private static readonly TimeSpan SurekliAsim = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan KomutAraligi = TimeSpan.FromHours(6);
     private const int SaatlikKomutSiniri = 20;
     private static readonly TimeSpan OnbellekOmru = TimeSpan.FromMinutes(5);
@@ -35,6 +38,8 @@ public sealed class AlertCheckService
     private DateTime _kurallarZamani;
     private readonly SemaphoreSlim _yukleKilidi = new(1, 1);
     private readonly ConcurrentDictionary<string, DateTime> _sonUyari = new();
+    private readonly ConcurrentDictionary<string, DateTime> _asimBaslangici = new();
+    private readonly ConcurrentDictionary<string, DateTime> _sonPosta = new();
     private readonly ConcurrentDictionary<string, DateTime> _sonKomut = new();
     private readonly ConcurrentQueue<DateTime> _komutGecmisi = new();
 
@@ -69,13 +74,16 @@ public sealed class AlertCheckService
         {
             if (string.IsNullOrEmpty(hb.AgentId)) return;
             var kurallar = await KurallarAsync();
+            var simdi = hb.LastSeen.UtcDateTime;
             var asanlar = new List<(AlertRuleEntity Kural, double Deger)>();
             foreach (var k in kurallar)
             {
-                if (Olcum(hb, k.Metric) is not { } deger || deger <= k.Threshold) continue;
                 var anahtar = $"{k.Id}:{hb.AgentId}";
-                if (_sonUyari.TryGetValue(anahtar, out var son) && DateTime.UtcNow - son < Bastirma) continue;
-                _sonUyari[anahtar] = DateTime.UtcNow;
+                if (Olcum(hb, k.Metric) is not { } deger || deger <= k.Threshold) { _asimBaslangici.TryRemove(anahtar, out _); continue; }
+                // CPU/RAM: kısa zirveler alarm üretmez; disk hemen.
+                if (MetrikAdi(k.Metric) != "Disk" && simdi - _asimBaslangici.GetOrAdd(anahtar, simdi) < SurekliAsim) continue;
+                if (_sonUyari.TryGetValue(anahtar, out var son) && simdi - son < Bastirma) continue;
+                _sonUyari[anahtar] = simdi;
                 asanlar.Add((k, deger));
             }
             if (asanlar.Count == 0) return;
@@ -94,14 +102,19 @@ public sealed class AlertCheckService
                     Metric = kural.Metric,
                     Value = Math.Round(deger, 1),
                     Threshold = kural.Threshold,
-                    Message = Kisalt($"{kural.Name}: {MetrikAdi(kural.Metric)} %{deger:0.#} (eşik %{kural.Threshold})", 500),
+                    Message = Kisalt($"{kural.Name}: {MetrikAdi(kural.Metric)} %{deger:0.#} (eşik %{kural.Threshold})" + EnCokTuketenler(hb, kural.Metric), 500),
                 };
                 db.AlertLogs.Add(log);
                 await db.SaveChangesAsync();
                 _logger.LogWarning("[ALARM] {Makine}: {Mesaj}", hb.MachineName, log.Message);
 
-                if (kural.NotifyEmail || string.Equals(kural.ActionType, "email", StringComparison.OrdinalIgnoreCase))
+                var postaAnahtari = $"{hb.AgentId}:{MetrikAdi(kural.Metric)}";
+                if ((kural.NotifyEmail || string.Equals(kural.ActionType, "email", StringComparison.OrdinalIgnoreCase))
+                    && !(_sonPosta.TryGetValue(postaAnahtari, out var sonPosta) && simdi - sonPosta < Bastirma))
+                {
+                    _sonPosta[postaAnahtari] = simdi;
                     await PostalaAsync(hb, log);
+                }
 
                 if (string.Equals(kural.ActionType, "command", StringComparison.OrdinalIgnoreCase)
                     && !string.IsNullOrWhiteSpace(kural.ActionCommand))
@@ -192,6 +205,11 @@ public sealed class AlertCheckService
         "diskusage" or "disk" => "Disk",
         _ => m,
     };
+
+    /// <summary>CPU/RAM alarmında ajanın bildirdiği en çok kaynak kullanan programlar.</summary>
+    private static string EnCokTuketenler(AgentHeartbeat hb, string metrik) =>
+        MetrikAdi(metrik) == "Disk" || hb.EnCokTuketenler.Count == 0 ? ""
+            : " — En çok: " + string.Join(", ", hb.EnCokTuketenler.Select(p => $"{p.Ad} (%{p.CpuYuzde:0.#}, {p.BellekMb:0} MB)"));
 
     private static string Kisalt(string s, int n) => s.Length <= n ? s : s[..n];
 }
