@@ -1,0 +1,111 @@
+using System.Text;
+using System.Text.Json;
+using Bunit;
+using MerkezKontrol.Server.Data;
+using MerkezKontrol.Server.Data.Entities;
+using MerkezKontrol.Shared.Models;
+using MerkezKontrol.Web.Components.Pages;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace MerkezKontrol.Tests.Web;
+
+[Collection(SunucuKoleksiyonu.Ad)]
+public class RaporPanelTests(SunucuFabrikasi sunucu)
+{
+    private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
+
+    private async Task<string> EnvanterliAjanAsync(string ad, long ramGb, int? tesis = null)
+    {
+        var id = "rpt-" + Guid.NewGuid().ToString("N")[..8];
+        using var kapsam = sunucu.Services.CreateScope();
+        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+        db.Agents.Add(new AgentEntity { AgentId = id, MachineName = ad, IpAddress = "10.9.8.7", FacilityId = tesis });
+        db.HardwareInventories.Add(new HardwareInventoryEntity
+        {
+            AgentId = id,
+            InventoryJson = JsonSerializer.Serialize(new HardwareInventory
+            {
+                RamModules = { new RamModuleInfo { CapacityBytes = ramGb << 30 } },
+                Windows = new WindowsInfo { ProductName = "Microsoft Windows 11 Pro", DisplayVersion = "23H2" },
+            }),
+        });
+        await db.SaveChangesAsync();
+        return id;
+    }
+
+    [Fact]
+    public async Task J109_J110_Raporlar_RamaGoreGruplarDetayaInerDisaAktarirVeSorgular()
+    {
+        var ek = Guid.NewGuid().ToString("N")[..6];
+        await EnvanterliAjanAsync("KUCUK-" + ek, 3);
+        await EnvanterliAjanAsync("BUYUK-" + ek, 64);
+        await using var ctx = PanelBaglami.Olustur(sunucu);
+        await PanelBaglami.AdminAsync(ctx, sunucu);
+        var cut = ctx.Render<Reports>();
+
+        // Tüm cihazlar: ad, IP, durum.
+        cut.WaitForAssertion(() => Assert.Contains("KUCUK-" + ek, cut.Markup), Bekleme);
+        var satir = cut.FindAll("tr").First(r => r.TextContent.Contains("KUCUK-" + ek));
+        Assert.Contains("10.9.8.7", satir.TextContent);
+        Assert.Contains("Çevrimdışı", satir.TextContent);
+
+        // RAM → "3 GB" grubu → makine listesi → dışa aktarma aynı satırlar.
+        cut.FindAll(".me-tab").First(t => t.TextContent.Contains("RAM")).Click();
+        cut.FindAll(".rpt-group-row").First(r => r.TextContent.Contains("3 GB")).Click();
+        Assert.Contains("KUCUK-" + ek, cut.Markup);
+        Assert.DoesNotContain("BUYUK-" + ek, cut.Markup);
+        var gorunen = cut.FindAll("tbody tr").Count;
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent == "Excel").Click());
+        var indirme = ctx.JSInterop.Invocations["remoteControl.downloadFile"].Last();
+        var xml = Encoding.UTF8.GetString(Convert.FromBase64String((string)indirme.Arguments[1]!));
+        Assert.Contains("KUCUK-" + ek, xml);
+        Assert.DoesNotContain("BUYUK-" + ek, xml);
+        Assert.Equal(gorunen + 1, xml.Split("<Row").Length - 1);
+
+        // Sorgu Oluşturucu: RAM (GB) < 8.
+        cut.FindAll(".me-tab").First(t => t.TextContent.Contains("Sorgu")).Click();
+        cut.FindAll("button").First(b => b.TextContent.Contains("Koşul")).Click();
+        cut.FindAll("select.form-input").First(s => s.InnerHtml.Contains("ram-gb")).Change("ram-gb");
+        cut.FindAll("select.form-input").First(s => s.InnerHtml.Contains("\"lt\"")).Change("lt");
+        cut.FindAll("input.form-input").Last().Change("8");
+        cut.FindAll("button").First(b => b.TextContent == "Sorgula").Click();
+        Assert.Contains("KUCUK-" + ek, cut.Markup);
+        Assert.DoesNotContain("BUYUK-" + ek, cut.Markup);
+    }
+
+    [Fact]
+    public async Task J112_GuvenlikMerkezi_TesisGuncellemeVeSaklanaAnahtariGosterirGoruntulemeKayda()
+    {
+        var ek = Guid.NewGuid().ToString("N")[..6];
+        var id = "j112-" + ek;
+        using (var kapsam = sunucu.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            var tesis = new FacilityEntity { Code = "T" + ek, Name = "Tesis-" + ek };
+            db.Facilities.Add(tesis);
+            await db.SaveChangesAsync();
+            db.Agents.Add(new AgentEntity { AgentId = id, MachineName = "GUV-" + ek, FacilityId = tesis.Id, Status = 1 });
+            db.GuncellemeDurumlari.Add(new GuncellemeDurumEntity { AgentId = id, ScannedAt = DateTimeOffset.UtcNow, PendingCount = 4, CriticalCount = 2, RebootRequired = true, LastAction = "kur" });
+            db.BitLockerAnahtarlari.Add(new BitLockerAnahtarEntity { AgentId = id, Surucu = "C:", AnahtarId = "{AB-" + ek + "}", AnahtarSifreli = "111111-222222-" + ek });
+            await db.SaveChangesAsync();
+        }
+        await using var ctx = PanelBaglami.Olustur(sunucu);
+        await PanelBaglami.AdminAsync(ctx, sunucu);
+        var cut = ctx.Render<GuvenlikMerkezi>();
+
+        cut.WaitForAssertion(() => Assert.Contains("GUV-" + ek, cut.Markup), Bekleme);
+        var satir = cut.FindAll("tr").First(r => r.TextContent.Contains("GUV-" + ek));
+        Assert.Contains("Tesis-" + ek, satir.TextContent);
+        Assert.Contains("Çevrimiçi", satir.TextContent);
+        Assert.Contains("yeniden başlatma bekliyor", satir.TextContent);
+
+        cut.FindAll(".me-tab").First(t => t.TextContent.Contains("BitLocker")).Click();
+        cut.FindAll("tr").First(r => r.TextContent.Contains("GUV-" + ek)).QuerySelectorAll("button").First(b => b.TextContent.Contains("Anahtarı göster")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("111111-222222-" + ek, cut.Markup), Bekleme);
+
+        using var kapsam2 = sunucu.Services.CreateScope();
+        var db2 = kapsam2.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+        Assert.Contains(db2.IslemLoglari, l => l.Action == "bitlocker.anahtar.goruntule" && l.TargetAgentId == id && l.Username == "admin");
+    }
+}
