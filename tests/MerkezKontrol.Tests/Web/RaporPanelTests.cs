@@ -108,4 +108,20 @@ public class RaporPanelTests(SunucuFabrikasi sunucu)
         var db2 = kapsam2.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
         Assert.Contains(db2.IslemLoglari, l => l.Action == "bitlocker.anahtar.goruntule" && l.TargetAgentId == id && l.Username == "admin");
     }
+
+    [Fact]
+    public async Task J114_AlarmSayfasi_GecmisKaydiniGosterir()
+    {
+        var ad = "ALARM-" + Guid.NewGuid().ToString("N")[..6];
+        using (var kapsam = sunucu.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            db.AlertLogs.Add(new AlertLogEntity { AgentId = ad, MachineName = ad, Metric = "cpu", Value = 97, Threshold = 90, Message = "CPU %97 (eşik %90)" });
+            await db.SaveChangesAsync();
+        }
+        await using var ctx = PanelBaglami.Olustur(sunucu);
+        await PanelBaglami.AdminAsync(ctx, sunucu);
+        var cut = ctx.Render<Alerts>();
+        cut.WaitForAssertion(() => Assert.Contains(ad, cut.Markup), Bekleme);
+    }
 }

@@ -1,0 +1,290 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using ClosedXML.Excel;
+using MerkezKontrol.Server.Data;
+using MerkezKontrol.Server.Data.Entities;
+using MerkezKontrol.Server.Services;
+using MerkezKontrol.Shared.Models;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace MerkezKontrol.Tests;
+
+/// <summary>Alarm kuralları, kritik makineler, bildirim postaları, sunucu sağlığı, dışa aktarma (J111–J121).</summary>
+[Collection(SunucuKoleksiyonu.Ad)]
+public class UyariTests(SunucuFabrikasi sunucu)
+{
+    private static string Alici(string ad) => $"{ad}-{Guid.NewGuid():N}@x.test";
+
+    /// <summary>Ham postanın konusu ve çözülmüş gövdesi.</summary>
+    private static string Metin(string ham)
+    {
+        var m = MimeKit.MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(ham)));
+        return m.Subject + "\n" + (m.HtmlBody ?? m.TextBody);
+    }
+
+    private static async Task<List<string>> PostalarAsync(string alici, string icerik, int adet = 1)
+    {
+        for (var i = 0; i < 80; i++)
+        {
+            var p = Posta.Oku(alici).Select(Metin).Where(m => m.Contains(icerik)).ToList();
+            if (p.Count >= adet) return p;
+            await Task.Delay(300);
+        }
+        return Posta.Oku(alici).Select(Metin).ToList();
+    }
+
+    private static async Task AyarlaAsync(IServiceProvider servisler, params (string Anahtar, string Deger)[] ayarlar)
+    {
+        using var kapsam = servisler.CreateScope();
+        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+        foreach (var (k, v) in ayarlar)
+        {
+            var a = await db.AppSettings.FirstOrDefaultAsync(s => s.Key == k);
+            if (a is null) db.AppSettings.Add(new AppSettingEntity { Key = k, Value = v });
+            else a.Value = v;
+        }
+        await db.SaveChangesAsync();
+    }
+
+    /// <summary>Tesis e-postası verilen alıcı olan bir makine.</summary>
+    private static async Task<AgentEntity> TesisliAjanAsync(IServiceProvider servisler, string alici, Action<AgentEntity>? ayar = null)
+    {
+        using var kapsam = servisler.CreateScope();
+        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+        var ek = Guid.NewGuid().ToString("N")[..8];
+        var tesis = new FacilityEntity { Code = "T" + ek, Name = "Tesis-" + ek, Email = alici };
+        db.Facilities.Add(tesis);
+        await db.SaveChangesAsync();
+        var ajan = new AgentEntity { AgentId = "uy-" + ek, MachineName = "PC-" + ek, FacilityId = tesis.Id };
+        ayar?.Invoke(ajan);
+        db.Agents.Add(ajan);
+        await db.SaveChangesAsync();
+        return ajan;
+    }
+
+    private static int Kayit(IServiceProvider servisler, int kuralId)
+    {
+        using var kapsam = servisler.CreateScope();
+        return kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().AlertLogs.Count(l => l.RuleId == kuralId);
+    }
+
+    private static async Task<int> KuralAsync(HttpClient panel, object kural)
+    {
+        var yanit = await panel.PostAsJsonAsync("api/Alert/rules", kural);
+        yanit.EnsureSuccessStatusCode();
+        return (await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
+    }
+
+    private static HubConnection AjanHub(WebApplicationFactory<Program> f, string anahtar) =>
+        new HubConnectionBuilder().WithUrl(new Uri(f.Server.BaseAddress, "hubs/meshbridge"), o =>
+        {
+            o.Transports = HttpTransportType.ServerSentEvents;
+            o.HttpMessageHandlerFactory = _ => f.Server.CreateHandler();
+            o.Headers["X-Agent-Secret"] = anahtar;
+        }).Build();
+
+    private static async Task<string> AjanAnahtariAsync(IServiceProvider servisler)
+    {
+        await using var db = await servisler.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContextAsync();
+        return await AuthSeedService.GetAgentSecretAsync(db);
+    }
+
+    [Fact]
+    public async Task J114_CpuAlarmi_IkiDakikaKesintisizAsilincaBirKayitBirPosta_AltiSaatTekrarlamaz()
+    {
+        var f = sunucu.Lisansli;
+        await Posta.AyarlaAsync(f.Services);
+        var alici = Alici("j114");
+        var ajan = await TesisliAjanAsync(f.Services, alici);
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
+        var kural = await KuralAsync(panel, new { Name = "J114 CPU", Metric = "CpuUsage", Threshold = 40, NotifyEmail = true, ActionType = "email" });
+        var alarm = f.Services.GetRequiredService<AlertCheckService>();
+        var t0 = DateTimeOffset.UtcNow;
+        Task Kalp(TimeSpan t, double cpu) => alarm.CheckHeartbeatAsync(new AgentHeartbeat
+        {
+            AgentId = ajan.AgentId, MachineName = ajan.MachineName, CpuUsage = cpu, LastSeen = t0 + t,
+            EnCokTuketenler = { new SurecOzeti { Ad = "yogun.exe", CpuYuzde = 45, BellekMb = 300 } },
+        });
+        try
+        {
+            // 30 sn'lik zirve ve araya giren düşük ölçüm alarm üretmez.
+            await Kalp(TimeSpan.Zero, 50);
+            await Kalp(TimeSpan.FromSeconds(30), 50);
+            await Kalp(TimeSpan.FromSeconds(40), 10);
+            await Kalp(TimeSpan.FromSeconds(60), 50);
+            await Kalp(TimeSpan.FromSeconds(150), 50);
+            Assert.Equal(0, Kayit(f.Services, kural));
+
+            // 2 dakikayı geçen kesintisiz aşım: bir kayıt, bir posta; alarmda en yoğun program yazılı.
+            await Kalp(TimeSpan.FromSeconds(185), 50);
+            Assert.Equal(1, Kayit(f.Services, kural));
+            Assert.Single(await PostalarAsync(alici, "yogun.exe"));
+
+            // 6 saat içinde yeni kayıt ve posta yok; sonra yeniden.
+            await Kalp(TimeSpan.FromHours(1), 50);
+            await Kalp(TimeSpan.FromHours(6), 50);
+            await Task.Delay(1500);
+            Assert.Equal(1, Kayit(f.Services, kural));
+            Assert.Single(Posta.Oku(alici));
+            await Kalp(TimeSpan.FromHours(6) + TimeSpan.FromMinutes(5), 50);
+            Assert.Equal(2, Kayit(f.Services, kural));
+            Assert.Equal(2, (await PostalarAsync(alici, "yogun.exe", 2)).Count);
+        }
+        finally { await panel.DeleteAsync($"api/Alert/rules/{kural}"); }
+    }
+
+    [Fact]
+    public async Task J114_DiskAlarmiHemen_KomutKuraliAjandaRemoteCommandCalistirir()
+    {
+        var f = sunucu.Lisansli;
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
+        var kural = await KuralAsync(panel, new { Name = "J114 Disk", Metric = "DiskUsage", Threshold = 80, NotifyEmail = false, ActionType = "command", ActionCommand = "Remove-Item C:\\Temp\\j114" });
+        await using var hub = AjanHub(f, await AjanAnahtariAsync(f.Services));
+        var gelen = new TaskCompletionSource<(string Tur, string Komut, string GeriCagri)>();
+        hub.On<string, string, string>("RemoteCommand", (tur, komut, geri) => gelen.TrySetResult((tur, komut, geri)));
+        await hub.StartAsync();
+        var id = "j114d-" + Guid.NewGuid().ToString("N")[..8];
+        try
+        {
+            await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "DISK-" + id, OsVersion = "test", DiskTotalBytes = 100, DiskFreeBytes = 5 });
+            var (tur, komut, geriCagri) = await gelen.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal("execute", tur);
+            Assert.Contains("Remove-Item C:\\Temp\\j114", komut);
+            await hub.InvokeAsync("RemoteCommandResult", id, geriCagri, "tamam");
+
+            AlertLogEntity? kayit = null;
+            for (var i = 0; i < 40 && kayit?.EylemSonuc is null; i++)
+            {
+                await Task.Delay(250);
+                using var kapsam = f.Services.CreateScope();
+                kayit = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().AlertLogs.AsNoTracking().SingleOrDefault(l => l.RuleId == kural);
+            }
+            Assert.NotNull(kayit);
+            Assert.Equal(95, kayit.Value);
+            Assert.Equal("tamam", kayit.EylemSonuc);
+        }
+        finally { await panel.DeleteAsync($"api/Alert/rules/{kural}"); }
+    }
+
+    [Fact]
+    public async Task J116_KritikMakine_DusunceVeGelinceBildirilir()
+    {
+        var f = sunucu.Lisansli;
+        await Posta.AyarlaAsync(f.Services);
+        var alici = Alici("j116");
+        var ajan = await TesisliAjanAsync(f.Services, alici, a => { a.KritikIzleme = true; a.LastSeen = DateTimeOffset.UtcNow.AddHours(-1); });
+        var servis = f.Services.GetRequiredService<KritikIzlemeServisi>();
+
+        var kararlar = await servis.TurAsync(DateTimeOffset.UtcNow.AddMinutes(30));
+        Assert.Contains(new KritikIzlemeServisi.Karar(ajan.AgentId, "dustu"), kararlar);
+        Assert.NotEmpty(await PostalarAsync(alici, "sunucuya bağlanmıyor"));
+
+        await using var hub = AjanHub(f, await AjanAnahtariAsync(f.Services));
+        await hub.StartAsync();
+        await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = ajan.AgentId, MachineName = ajan.MachineName, OsVersion = "test" });
+        kararlar = await servis.TurAsync(DateTimeOffset.UtcNow);
+        Assert.Contains(new KritikIzlemeServisi.Karar(ajan.AgentId, "geldi"), kararlar);
+        Assert.NotEmpty(await PostalarAsync(alici, "yeniden çevrimiçi"));
+    }
+
+    [Fact]
+    public async Task J113_YonetimRaporu_GonderAlicilaraUlasir()
+    {
+        var f = sunucu.Lisansli;
+        await Posta.AyarlaAsync(f.Services);
+        var alici = Alici("j113");
+        await AyarlaAsync(f.Services, (YonetimRaporuServisi.AnahtarAlicilar, alici), ("ItNotificationEmails", alici));
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
+        var yanit = await panel.PostAsync("api/Settings/yonetim-raporu/gonder", null);
+        Assert.True((await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("basarili").GetBoolean());
+        Assert.NotEmpty(await PostalarAsync(alici, "Yönetim raporu"));
+    }
+
+    [Fact]
+    public async Task J117_UzunSuredirCevrimdisi_KontrolDondururTesisAlicisinaPostalanir()
+    {
+        var f = sunucu.Lisansli;
+        await Posta.AyarlaAsync(f.Services);
+        var alici = Alici("j117");
+        await AyarlaAsync(f.Services, (CevrimdisiUyariServisi.AnahtarGun, "1"));
+        var ajan = await TesisliAjanAsync(f.Services, alici, a => a.LastSeen = DateTimeOffset.UtcNow.AddDays(-3));
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
+        var sonuc = await (await panel.PostAsync("api/Settings/cevrimdisi/kontrol", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(sonuc.GetProperty("makine").GetInt32() >= 1);
+        Assert.NotEmpty(await PostalarAsync(alici, ajan.MachineName));
+    }
+
+    [Fact]
+    public async Task J118_BasarisizDagitim_BtListesinePostalanir()
+    {
+        var f = sunucu.Lisansli;
+        await Posta.AyarlaAsync(f.Services);
+        var alici = Alici("j118");
+        await AyarlaAsync(f.Services, ("EventNotificationEnabled", "true"), ("EventNotificationTypes", "deployment-fail"), ("ItNotificationEmails", alici));
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
+        var yanit = await panel.PostAsJsonAsync("api/Deployment/deploy", new DeploymentRequest { TargetHost = "127.0.0.1", Username = "yonetici", Password = "x" });
+        Assert.Equal(HttpStatusCode.BadRequest, yanit.StatusCode);
+        Assert.NotEmpty(await PostalarAsync(alici, "127.0.0.1"));
+    }
+
+    [Fact]
+    public async Task J119_SaglikKapisi_VeritabaniYoksa503()
+    {
+        using (var istemci = sunucu.CreateClient())
+        {
+            var iyi = await istemci.GetAsync("health");
+            Assert.Equal(HttpStatusCode.OK, iyi.StatusCode);
+        }
+        var opts = new DbContextOptionsBuilder<MerkezKontrolDbContext>()
+            .UseMySql("Server=127.0.0.1;Port=1;Database=yok;User=mk;Password=mk;", ServerVersion.Parse("10.11.0-mariadb")).Options;
+        await using (var kapali = sunucu.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+                         s.AddSingleton<IDbContextFactory<MerkezKontrolDbContext>>(new KapaliVeritabani(opts)))))
+        {
+            var yanit = await kapali.CreateClient().GetAsync("health");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, yanit.StatusCode);
+            Assert.Equal("kritik", (await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("durum").GetString());
+        }
+
+    }
+
+    private sealed class KapaliVeritabani(DbContextOptions<MerkezKontrolDbContext> o) : IDbContextFactory<MerkezKontrolDbContext>
+    {
+        public MerkezKontrolDbContext CreateDbContext() => new(o);
+    }
+
+    [Fact]
+    public async Task J121_Hazirlik_SmtpBosKritik()
+    {
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);
+        await AyarlaAsync(sunucu.Services, ("SmtpHost", ""));
+        try
+        {
+            var liste = await panel.GetFromJsonAsync<List<JsonElement>>("api/Settings/hazirlik");
+            Assert.Contains(liste!, k => k.GetProperty("baslik").GetString() == "E-posta gönderimi" && k.GetProperty("durum").GetString() == "kritik");
+        }
+        finally { await Posta.AyarlaAsync(sunucu.Services); }
+        var sonra = await panel.GetFromJsonAsync<List<JsonElement>>("api/Settings/hazirlik");
+        Assert.Contains(sonra!, k => k.GetProperty("baslik").GetString() == "E-posta gönderimi" && k.GetProperty("durum").GetString() == "tamam");
+    }
+
+    [Fact]
+    public async Task J111_DisaAktarmalar_BaslikSatirliXlsx()
+    {
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu);
+        foreach (var tur in new[] { "software-inventory", "usb-logs", "session-logs", "alert-logs" })
+        {
+            var yanit = await panel.GetAsync("api/Export/" + tur);
+            Assert.Equal(HttpStatusCode.OK, yanit.StatusCode);
+            using var kitap = new XLWorkbook(await yanit.Content.ReadAsStreamAsync());
+            var baslik = kitap.Worksheets.First().Row(1);
+            Assert.False(baslik.Cell(1).IsEmpty(), tur);
+        }
+    }
+}
