@@ -28,7 +28,7 @@ public sealed class AjanGuncellemeTests
             Assert.True(yanit.IsSuccessStatusCode, await yanit.Content.ReadAsStringAsync());
             string Durumlar() => SunucuFixture.Mysql($"SELECT GROUP_CONCAT(status) FROM {_f.Veritabani}.agent_update_logs WHERE agent_id='{_f.Ajan.AgentId}';");
             Assert.Contains("Sent", Durumlar());
-            // Sunucunun verdiği indirme adresi (Deployment:ServerUrl, :5001) ajanın bağlandığı adres değil:
+            // Güncellemenin indirme adresi (Deployment:ServerUrl, burada boş) ajanın bağlandığı sunucu değil:
             // ajan reddeder ve sonucunu ReportUpdateResult ile bildirir.
             var durumlar = await _f.Bekle(() => Task.FromResult<string?>(Durumlar()), d => d.Contains("Failed"));
             Assert.Contains("Failed", durumlar);

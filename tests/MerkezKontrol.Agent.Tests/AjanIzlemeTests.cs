@@ -7,7 +7,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Ajanın izleme servisi (klasör kuralı) sunucuya karşı; olay nöbetçiye postalanır (J115).</summary>
-public sealed class AjanIzlemeTests : IClassFixture<SunucuFixture>
+[Collection(AjanKoleksiyonu.Ad)]
+public sealed class AjanIzlemeTests
 {
     private readonly SunucuFixture _f;
 

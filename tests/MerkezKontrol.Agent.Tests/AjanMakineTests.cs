@@ -10,7 +10,8 @@ using Microsoft.Win32;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Makine detay sayfasının hub çağrıları: panel bağlantısı → sunucu → ajanın kendi AgentHubClient'ı → isteyen panel.</summary>
-public sealed class AjanMakineTests : IClassFixture<SunucuFixture>, IAsyncLifetime
+[Collection(AjanKoleksiyonu.Ad)]
+public sealed class AjanMakineTests : IAsyncLifetime
 {
     private readonly SunucuFixture _f;
     private HubConnection _panel = null!;

@@ -7,7 +7,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Uzak bağlantı: panel hub bağlantısı → sunucu → ajanın kendi AgentHubClient'ı (Mono + Xvfb) ve geri.</summary>
-public sealed class AjanUzakTests : IClassFixture<SunucuFixture>, IAsyncLifetime
+[Collection(AjanKoleksiyonu.Ad)]
+public sealed class AjanUzakTests : IAsyncLifetime
 {
     private static readonly TimeSpan Sure = TimeSpan.FromSeconds(30);
     private readonly SunucuFixture _f;

@@ -10,11 +10,12 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Yazılım dağıtımı, toplu kaldırma, self-servis portalı ve dosya gönderimi: panelden ajana ve geri.</summary>
-public sealed class AjanYazilimTests : IClassFixture<YazilimSunucuFixture>
+[Collection(AjanKoleksiyonu.Ad)]
+public sealed class AjanYazilimTests
 {
     private readonly SunucuFixture _f;
 
-    public AjanYazilimTests(YazilimSunucuFixture f) => _f = f;
+    public AjanYazilimTests(SunucuFixture f) => _f = f;
 
     private static string Ek() => Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -164,16 +165,5 @@ public sealed class AjanYazilimTests : IClassFixture<YazilimSunucuFixture>
             Assert.Equal("Hata", hedef.GetProperty("status").GetString());
         }
         finally { try { Directory.Delete(Path.GetFullPath(klasor), true); } catch { } }
-    }
-}
-
-/// <summary>Sunucu, ajana verdiği indirme adreslerini isteğin geldiği adresten kurar (Deployment:ServerUrl boş).</summary>
-public sealed class YazilimSunucuFixture : SunucuFixture, IAsyncLifetime
-{
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        Environment.SetEnvironmentVariable("Deployment__ServerUrl", " ");
-        try { await InitializeAsync(); }
-        finally { Environment.SetEnvironmentVariable("Deployment__ServerUrl", null); }
     }
 }

@@ -50,6 +50,8 @@ public class SunucuFixture : IAsyncLifetime
         };
         psi.EnvironmentVariables["ConnectionStrings__DefaultConnection"] = BaglantiDizesi;
         psi.EnvironmentVariables["MK_TEST_LISANS"] = Lisansli ? "1" : "0";
+        // Sunucu, ajana verdiği indirme adreslerini isteğin geldiği adresten kurar (appsettings'teki :5001 değil).
+        psi.EnvironmentVariables["Deployment__ServerUrl"] = " ";
         _sunucu = Process.Start(psi)!;
         _sunucu.OutputDataReceived += (_, e) => { lock (_sunucuCiktisi) _sunucuCiktisi.AppendLine(e.Data); };
         _sunucu.ErrorDataReceived += (_, e) => { lock (_sunucuCiktisi) _sunucuCiktisi.AppendLine(e.Data); };

@@ -53,6 +53,7 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
             lock (_cerezler)
             {
                 if (_lisansli is not null) return _lisansli;
+                _ = Server; // önce bu sunucu şemayı kurar: iki sunucu aynı anda EnsureCreated çalıştırmaz
                 var f = WithWebHostBuilder(b => b.UseSetting("Lisans:DogrulamaAdresi", ""));
                 typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
                     new LisansServisi.LisansPayload
