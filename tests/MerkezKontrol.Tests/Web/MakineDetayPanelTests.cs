@@ -72,6 +72,8 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         var betik = await admin.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString(S.Server.BaseAddress.ToString()));
         var h = await HubAsync(S, ajanAnahtari: Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value);
         await h.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "PC-" + id, OsVersion = "test" });
+        // Heartbeat kaydı arka planda yazılır: sayfa açılmadan kayıt görünsün.
+        for (var i = 0; i < 40 && !(await admin.GetAsync($"api/Agents/{id}/heartbeat")).IsSuccessStatusCode; i++) await Task.Delay(500);
         return h;
     }
 
@@ -83,7 +85,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         using (var kapsam = S.Services.CreateScope())
             await kapsam.ServiceProvider.GetRequiredService<IAgentRepository>().UpsertHardwareInventoryAsync(id,
                 JsonSerializer.Serialize(new HardwareInventory { AgentId = id, CollectedAt = DateTimeOffset.UtcNow, Processors = { new CpuInfo { Name = "ESKI-CPU" } } }));
-        ajan.On("RequestInventory", () => ajan.InvokeAsync("ReportInventory",
+        ajan.On("RequestInventory", () => ajan.SendAsync("ReportInventory",
             new HardwareInventory { AgentId = id, CollectedAt = DateTimeOffset.UtcNow, Processors = { new CpuInfo { Name = "YENI-CPU" } } }));
 
         var (ctx, cut) = await Ac(id);
@@ -116,7 +118,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         var id = "j07-" + Guid.NewGuid().ToString("N")[..6];
         await using var ajan = await AjanBaglan(id);
         ajan.On<string, string>("SetComputerDescription", (_, istek) =>
-            ajan.InvokeAsync("ComputerDescriptionResult", id, false, "WMI erişim reddedildi", istek));
+            ajan.SendAsync("ComputerDescriptionResult", id, false, "WMI erişim reddedildi", istek));
         var (ctx, cut) = await Ac(id);
         await using var _ = ctx;
         await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Düzenle").Click());
@@ -232,7 +234,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
     }
 
     [Fact]
-    public async Task Kurallar_YetkisizKullaniciMakineKomutuVeremez()
+    public async Task Kurallar_YetkiVeKapsam_MakineKomutlariniSinirlar()
     {
         var ek = Guid.NewGuid().ToString("N")[..6];
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
@@ -240,10 +242,25 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         const string parola = "Kestane-Yaprak-71!q";
         var kullanici = await admin.PostAsJsonAsync("api/Users", new { username = "izleyici-" + ek, displayName = "İzleyici", email = "", phone = "", password = parola, roleIds = new[] { rol.GetProperty("id").GetInt32() } });
         Assert.True(kullanici.IsSuccessStatusCode, await kullanici.Content.ReadAsStringAsync());
+        // Kullanıcı yalnız T1 tesisine bağlı; ajanlardan biri T1'de, diğeri dışında.
+        var icerde = await AjanEkle("kapsam-ic");
+        var disarda = await AjanEkle("kapsam-dis");
+        using (var kapsam = S.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            var tesis = new FacilityEntity { Code = "T1-" + ek, Name = "T1-" + ek };
+            db.Facilities.Add(tesis);
+            await db.SaveChangesAsync();
+            (await db.Agents.FindAsync(icerde))!.FacilityId = tesis.Id;
+            db.UserFacilities.Add(new UserFacilityEntity { UserId = db.AppUsers.Single(u => u.Username == "izleyici-" + ek).Id, FacilityId = tesis.Id });
+            await db.SaveChangesAsync();
+        }
         using var izleyici = await SunucuFabrikasi.GirisYapmisIstemciAsync(S, "izleyici-" + ek, parola);
         await using var hub = await HubAsync(S, izleyici.DefaultRequestHeaders.GetValues("Cookie").Single());
-        var hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("KillProcess", "herhangi", 1, "x"));
+        var hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("KillProcess", icerde, 1, "x"));
         Assert.Contains("yetkiniz yok", hata.Message);
-        await hub.InvokeAsync("RequestProcessList", "herhangi"); // görüntüleme yetkisi yeter
+        await hub.InvokeAsync("RequestProcessList", icerde); // görüntüleme yetkisi yeter
+        hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("RequestProcessList", disarda));
+        Assert.Contains("erişim kapsamınızda değil", hata.Message);
     }
 }
