@@ -23,14 +23,26 @@ namespace MerkezKontrol.Tests.Web;
 
 /// <summary>Makine detay sayfası (/agent/{id} → AgentDetail), süreç içi sunucuya karşı (lisanslı host).</summary>
 [Collection(SunucuKoleksiyonu.Ad)]
-public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
+public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
     private WebApplicationFactory<Program> S => sunucu.Lisansli;
+    private readonly List<string> _ajanlar = new();
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>Eklenen makineler silinir: lisanssız hostun DEMO terminal sınırı aynı veritabanını sayar.</summary>
+    public async Task DisposeAsync()
+    {
+        using var kapsam = S.Services.CreateScope();
+        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+        await db.Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync();
+    }
 
     private async Task<string> AjanEkle(string onek)
     {
         var id = onek + "-" + Guid.NewGuid().ToString("N")[..6];
+        _ajanlar.Add(id);
         using var kapsam = S.Services.CreateScope();
         var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
         db.Agents.Add(new AgentEntity { AgentId = id, MachineName = "PC-" + id, IpAddress = "10.0.0.9" });
@@ -68,6 +80,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
     /// <summary>Hub'a ajan anahtarıyla bağlanan ve heartbeat gönderen test eşi; isteklerine testin verdiği yanıtı döner.</summary>
     private async Task<HubConnection> AjanBaglan(string id)
     {
+        _ajanlar.Add(id);
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
         var betik = await admin.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString(S.Server.BaseAddress.ToString()));
         var h = await HubAsync(S, ajanAnahtari: Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value);
