@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using MerkezKontrol.Agent.Services;
 using MerkezKontrol.Shared.Models;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -21,7 +23,10 @@ public sealed class AjanMakineTests : IClassFixture<SunucuFixture>, IAsyncLifeti
     public async Task InitializeAsync()
     {
         _panel = await PanelBaglan(_f.Url);
-        await _f.Ajan.SendHeartbeatAsync();
+        // Yalnız heartbeat (SendHeartbeatAsync süreçteki güç olaylarını da tüketir; J11 onları kendi sunucusunda bekler).
+        const BindingFlags gizli = BindingFlags.NonPublic | BindingFlags.Instance;
+        var hub = (HubConnection)typeof(AgentHubClient).GetField("_hub", gizli)!.GetValue(_f.Ajan)!;
+        await hub.InvokeAsync("AgentHeartbeat", typeof(AgentHubClient).GetMethod("BuildHeartbeat", gizli)!.Invoke(_f.Ajan, null));
     }
 
     public async Task DisposeAsync() => await _panel.DisposeAsync();
