@@ -82,12 +82,29 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     {
         _ajanlar.Add(id);
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
-        var betik = await admin.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString(S.Server.BaseAddress.ToString()));
-        var h = await HubAsync(S, ajanAnahtari: Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value);
+        var h = await HubAsync(S, ajanAnahtari: await AjanAnahtari());
         await h.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "PC-" + id, OsVersion = "test" });
         // Heartbeat kaydı arka planda yazılır: sayfa açılmadan kayıt görünsün.
         for (var i = 0; i < 40 && !(await admin.GetAsync($"api/Agents/{id}/heartbeat")).IsSuccessStatusCode; i++) await Task.Delay(500);
         return h;
+    }
+
+    private async Task<string> AjanAnahtari()
+    {
+        using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
+        var betik = await admin.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString(S.Server.BaseAddress.ToString()));
+        return Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value;
+    }
+
+    [Fact]
+    public async Task J28_HizTesti_AjanAnahtariylaIndirmeVeGonderimYanitlanir()
+    {
+        using var http = S.CreateClient();
+        Assert.False((await http.GetAsync("api/Izleme/hiz-testi?mb=1")).IsSuccessStatusCode);
+        http.DefaultRequestHeaders.Add("X-Agent-Secret", await AjanAnahtari());
+        Assert.Equal(1024 * 1024, (await http.GetByteArrayAsync("api/Izleme/hiz-testi?mb=1")).Length);
+        var gonderim = await http.PostAsync("api/Izleme/hiz-testi", new ByteArrayContent(new byte[5000]));
+        Assert.Equal(5000, (await gonderim.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("bayt").GetInt64());
     }
 
     [Fact]
