@@ -7,8 +7,8 @@ namespace MerkezKontrol.Server.Hubs;
 /// <summary>Makine detay sayfasının istekleri (envanter, hizmetler, süreçler, başlangıç, zamanlanmış görevler, uzak komut) ve ajanın yanıtlarının isteyene iletilmesi.</summary>
 public sealed partial class MeshBridgeHub : Hub
 {
-    // Envanter isteyen panel bağlantısı → ajan (ajan envanteri ReportInventory ile gönderince iletilir).
-    private static readonly ConcurrentDictionary<string, string> _envanterIsteyenler = new();
+    // Envanter isteyen (panel bağlantısı, ajan) çiftleri: ajan envanteri ReportInventory ile gönderince iletilir.
+    private static readonly ConcurrentDictionary<(string Baglanti, string Ajan), byte> _envanterIsteyenler = new();
     private static readonly string[] GucKomutlari = { "restart", "shutdown", "lock", "logoff", "cancel-shutdown", "sleep" };
     private const string Cevrimdisi = "Hata: Makine çevrimdışı.";
 
@@ -44,15 +44,15 @@ public sealed partial class MeshBridgeHub : Hub
         Require("agents.view");
         var connId = _sessions.GetConnectionId(agentId);
         if (connId == null) return;
-        _envanterIsteyenler[Context.ConnectionId] = agentId;
+        _envanterIsteyenler[(Context.ConnectionId, agentId)] = 0;
         await Clients.Client(connId).SendAsync("RequestInventory");
     }
 
     private async Task EnvanteriIsteyenlereGonder(string agentId, HardwareInventory envanter)
     {
-        foreach (var (baglanti, ajan) in _envanterIsteyenler)
-            if (ajan == agentId && _envanterIsteyenler.TryRemove(baglanti, out _))
-                await Clients.Client(baglanti).SendAsync("InventoryResponse", agentId, envanter);
+        foreach (var istek in _envanterIsteyenler.Keys)
+            if (istek.Ajan == agentId && _envanterIsteyenler.TryRemove(istek, out _))
+                await Clients.Client(istek.Baglanti).SendAsync("InventoryResponse", agentId, envanter);
     }
 
     public Task RequestServices(string agentId) => Ilet("agents.view", agentId, "RequestServices");

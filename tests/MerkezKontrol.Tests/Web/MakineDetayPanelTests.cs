@@ -246,6 +246,31 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task J62_J68_UsbSekmesiVeOtomatikKapatmaModu_SunucununDegerleriniGosterir()
+    {
+        var id = await AjanEkle("j62");
+        using (var kapsam = S.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            db.UsbDeviceLogs.Add(new UsbDeviceLogEntity { AgentId = id, MachineName = "PC-" + id, DeviceName = "Bellek-" + id, EventType = "Connected" });
+            await db.SaveChangesAsync();
+        }
+        using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
+        (await admin.PutAsJsonAsync("api/Settings/AutoShutdownEnabled", "true")).EnsureSuccessStatusCode();
+        try
+        {
+            var (ctx, cut) = await Ac(id);
+            await using var _ = ctx;
+            await Dugme(cut, "Hariç tut").ClickAsync(new MouseEventArgs());
+            cut.WaitForAssertion(() => Assert.Contains("(mod: exclude)", Metin(cut)), Bekleme);
+            await cut.FindAll(".me-tab").Single(t => t.TextContent == "USB").ClickAsync(new MouseEventArgs());
+            cut.WaitForAssertion(() => Assert.Contains("Bellek-" + id, Metin(cut)), Bekleme);
+            Assert.Contains("(1 kayıt)", Metin(cut));
+        }
+        finally { await admin.PutAsJsonAsync("api/Settings/AutoShutdownEnabled", "false"); }
+    }
+
+    [Fact]
     public async Task J05_WakeOnLan_SihirliPaketMaciTasir()
     {
         var id = await AjanEkle("j05");
