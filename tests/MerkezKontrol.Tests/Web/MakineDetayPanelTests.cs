@@ -23,14 +23,26 @@ namespace MerkezKontrol.Tests.Web;
 
 /// <summary>Makine detay sayfası (/agent/{id} → AgentDetail), süreç içi sunucuya karşı (lisanslı host).</summary>
 [Collection(SunucuKoleksiyonu.Ad)]
-public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
+public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
     private WebApplicationFactory<Program> S => sunucu.Lisansli;
+    private readonly List<string> _ajanlar = new();
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>Eklenen makineler silinir: lisanssız hostun DEMO terminal sınırı aynı veritabanını sayar.</summary>
+    public async Task DisposeAsync()
+    {
+        using var kapsam = S.Services.CreateScope();
+        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+        await db.Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync();
+    }
 
     private async Task<string> AjanEkle(string onek)
     {
         var id = onek + "-" + Guid.NewGuid().ToString("N")[..6];
+        _ajanlar.Add(id);
         using var kapsam = S.Services.CreateScope();
         var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
         db.Agents.Add(new AgentEntity { AgentId = id, MachineName = "PC-" + id, IpAddress = "10.0.0.9" });
@@ -68,11 +80,31 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
     /// <summary>Hub'a ajan anahtarıyla bağlanan ve heartbeat gönderen test eşi; isteklerine testin verdiği yanıtı döner.</summary>
     private async Task<HubConnection> AjanBaglan(string id)
     {
+        _ajanlar.Add(id);
+        using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
+        var h = await HubAsync(S, ajanAnahtari: await AjanAnahtari());
+        await h.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "PC-" + id, OsVersion = "test" });
+        // Heartbeat kaydı arka planda yazılır: sayfa açılmadan kayıt görünsün.
+        for (var i = 0; i < 40 && !(await admin.GetAsync($"api/Agents/{id}/heartbeat")).IsSuccessStatusCode; i++) await Task.Delay(500);
+        return h;
+    }
+
+    private async Task<string> AjanAnahtari()
+    {
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
         var betik = await admin.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString(S.Server.BaseAddress.ToString()));
-        var h = await HubAsync(S, ajanAnahtari: Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value);
-        await h.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "PC-" + id, OsVersion = "test" });
-        return h;
+        return Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value;
+    }
+
+    [Fact]
+    public async Task J28_HizTesti_AjanAnahtariylaIndirmeVeGonderimYanitlanir()
+    {
+        using var http = S.CreateClient();
+        Assert.False((await http.GetAsync("api/Izleme/hiz-testi?mb=1")).IsSuccessStatusCode);
+        http.DefaultRequestHeaders.Add("X-Agent-Secret", await AjanAnahtari());
+        Assert.Equal(1024 * 1024, (await http.GetByteArrayAsync("api/Izleme/hiz-testi?mb=1")).Length);
+        var gonderim = await http.PostAsync("api/Izleme/hiz-testi", new ByteArrayContent(new byte[5000]));
+        Assert.Equal(5000, (await gonderim.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("bayt").GetInt64());
     }
 
     [Fact]
@@ -83,7 +115,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         using (var kapsam = S.Services.CreateScope())
             await kapsam.ServiceProvider.GetRequiredService<IAgentRepository>().UpsertHardwareInventoryAsync(id,
                 JsonSerializer.Serialize(new HardwareInventory { AgentId = id, CollectedAt = DateTimeOffset.UtcNow, Processors = { new CpuInfo { Name = "ESKI-CPU" } } }));
-        ajan.On("RequestInventory", () => ajan.InvokeAsync("ReportInventory",
+        ajan.On("RequestInventory", () => ajan.SendAsync("ReportInventory",
             new HardwareInventory { AgentId = id, CollectedAt = DateTimeOffset.UtcNow, Processors = { new CpuInfo { Name = "YENI-CPU" } } }));
 
         var (ctx, cut) = await Ac(id);
@@ -116,7 +148,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         var id = "j07-" + Guid.NewGuid().ToString("N")[..6];
         await using var ajan = await AjanBaglan(id);
         ajan.On<string, string>("SetComputerDescription", (_, istek) =>
-            ajan.InvokeAsync("ComputerDescriptionResult", id, false, "WMI erişim reddedildi", istek));
+            ajan.SendAsync("ComputerDescriptionResult", id, false, "WMI erişim reddedildi", istek));
         var (ctx, cut) = await Ac(id);
         await using var _ = ctx;
         await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Düzenle").Click());
@@ -214,6 +246,31 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
     }
 
     [Fact]
+    public async Task J62_J68_UsbSekmesiVeOtomatikKapatmaModu_SunucununDegerleriniGosterir()
+    {
+        var id = await AjanEkle("j62");
+        using (var kapsam = S.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            db.UsbDeviceLogs.Add(new UsbDeviceLogEntity { AgentId = id, MachineName = "PC-" + id, DeviceName = "Bellek-" + id, EventType = "Connected" });
+            await db.SaveChangesAsync();
+        }
+        using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
+        (await admin.PutAsJsonAsync("api/Settings/AutoShutdownEnabled", "true")).EnsureSuccessStatusCode();
+        try
+        {
+            var (ctx, cut) = await Ac(id);
+            await using var _ = ctx;
+            await Dugme(cut, "Hariç tut").ClickAsync(new MouseEventArgs());
+            cut.WaitForAssertion(() => Assert.Contains("(mod: exclude)", Metin(cut)), Bekleme);
+            await cut.FindAll(".me-tab").Single(t => t.TextContent == "USB").ClickAsync(new MouseEventArgs());
+            cut.WaitForAssertion(() => Assert.Contains("Bellek-" + id, Metin(cut)), Bekleme);
+            Assert.Contains("(1 kayıt)", Metin(cut));
+        }
+        finally { await admin.PutAsJsonAsync("api/Settings/AutoShutdownEnabled", "false"); }
+    }
+
+    [Fact]
     public async Task J05_WakeOnLan_SihirliPaketMaciTasir()
     {
         var id = await AjanEkle("j05");
@@ -232,7 +289,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
     }
 
     [Fact]
-    public async Task Kurallar_YetkisizKullaniciMakineKomutuVeremez()
+    public async Task Kurallar_YetkiVeKapsam_MakineKomutlariniSinirlar()
     {
         var ek = Guid.NewGuid().ToString("N")[..6];
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
@@ -240,10 +297,25 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu)
         const string parola = "Kestane-Yaprak-71!q";
         var kullanici = await admin.PostAsJsonAsync("api/Users", new { username = "izleyici-" + ek, displayName = "İzleyici", email = "", phone = "", password = parola, roleIds = new[] { rol.GetProperty("id").GetInt32() } });
         Assert.True(kullanici.IsSuccessStatusCode, await kullanici.Content.ReadAsStringAsync());
+        // Kullanıcı yalnız T1 tesisine bağlı; ajanlardan biri T1'de, diğeri dışında.
+        var icerde = await AjanEkle("kapsam-ic");
+        var disarda = await AjanEkle("kapsam-dis");
+        using (var kapsam = S.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            var tesis = new FacilityEntity { Code = "T1-" + ek, Name = "T1-" + ek };
+            db.Facilities.Add(tesis);
+            await db.SaveChangesAsync();
+            (await db.Agents.FindAsync(icerde))!.FacilityId = tesis.Id;
+            db.UserFacilities.Add(new UserFacilityEntity { UserId = db.AppUsers.Single(u => u.Username == "izleyici-" + ek).Id, FacilityId = tesis.Id });
+            await db.SaveChangesAsync();
+        }
         using var izleyici = await SunucuFabrikasi.GirisYapmisIstemciAsync(S, "izleyici-" + ek, parola);
         await using var hub = await HubAsync(S, izleyici.DefaultRequestHeaders.GetValues("Cookie").Single());
-        var hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("KillProcess", "herhangi", 1, "x"));
+        var hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("KillProcess", icerde, 1, "x"));
         Assert.Contains("yetkiniz yok", hata.Message);
-        await hub.InvokeAsync("RequestProcessList", "herhangi"); // görüntüleme yetkisi yeter
+        await hub.InvokeAsync("RequestProcessList", icerde); // görüntüleme yetkisi yeter
+        hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("RequestProcessList", disarda));
+        Assert.Contains("erişim kapsamınızda değil", hata.Message);
     }
 }
