@@ -213,12 +213,14 @@ public partial class Settings : ComponentBase
         return string.IsNullOrEmpty(v) || v.Equals("true", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>Sunucuda boşken kapalı sayılan anahtarlar; ekranda da kapalı çizilir.</summary>
+    /// <summary>Sunucuda boşken kapalı sayılan, ayar satırı olmayan anahtarlar; ekranda da kapalı çizilir.</summary>
     private static readonly HashSet<string> BosKenKapali = new(StringComparer.OrdinalIgnoreCase)
-        { "SyslogAcik", "LogRetentionEnabled", "YedekTatbikatAcik" };
+        { "LogRetentionEnabled", "YedekTatbikatAcik" };
 
+    /// <summary>Boş değer sunucunun varsayılanıdır: ayar satırının örnek değeri (true/false), yoksa IsToggleOn.</summary>
     private bool AcikMi(string key) =>
-        BosKenKapali.Contains(key) ? GetValue(key).Equals("true", StringComparison.OrdinalIgnoreCase) : IsToggleOn(key);
+        GetValue(key).Length == 0 && _settingItems.FirstOrDefault(i => i.Key == key) is { } item ? item.Placeholder == "true"
+        : BosKenKapali.Contains(key) ? GetValue(key).Equals("true", StringComparison.OrdinalIgnoreCase) : IsToggleOn(key);
 
     private void ToggleSetting(string key, ChangeEventArgs e)
     {
