@@ -1,15 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
 using MerkezKontrol.Server.Data;
-using MerkezKontrol.Server.Security;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared.Models;
 using Microsoft.AspNetCore.Http.Connections;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -22,12 +19,8 @@ public class AjanKaldirmaTests(SunucuFabrikasi sunucu)
     [Fact]
     public async Task J10_SilinenAjaninHeartbeatiReddedilir()
     {
-        // Kayıtsız ürünün salt-okunur filtresi yalnız bu testin kendi sunucusundan çıkarılır (DELETE için).
-        await using var fabrika = sunucu.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.PostConfigure<MvcOptions>(o =>
-        {
-            foreach (var f in o.Filters.OfType<TypeFilterAttribute>().Where(f => f.ImplementationType == typeof(DemoSaltOkunurFiltresi)).ToList())
-                o.Filters.Remove(f);
-        })));
+        // Lisans denetiminin arkasında (DEMO terminal sınırı paylaşılan test veritabanında dolu olabilir).
+        var fabrika = sunucu.Lisansli;
         string anahtar;
         await using (var db = await fabrika.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContextAsync())
             anahtar = await AuthSeedService.GetAgentSecretAsync(db);
