@@ -30,6 +30,15 @@ public class UzakTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     public async Task DisposeAsync()
     {
         foreach (var b in _baglantilar) await b.DisposeAsync();
+        await AjanlariSilAsync(F, _ek);
+    }
+
+    /// <summary>Testin sahte ajanları silinir: lisanssız sunucunun DEMO terminal sınırını doldurmasınlar.</summary>
+    internal static async Task AjanlariSilAsync(WebApplicationFactory<Program> f, string ek)
+    {
+        await Task.Delay(300);
+        await using var db = f.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContext();
+        await db.Agents.Where(a => a.AgentId.EndsWith("-" + ek)).ExecuteDeleteAsync();
     }
 
     private MerkezKontrolDbContext Db() => F.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContext();

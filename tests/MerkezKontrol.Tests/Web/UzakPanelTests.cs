@@ -19,11 +19,14 @@ namespace MerkezKontrol.Tests.Web;
 
 /// <summary>Uzak bağlantı bileşenleri ve sayfaları, süreç içi lisanslı sunucuya karşı.</summary>
 [Collection(SunucuKoleksiyonu.Ad)]
-public class UzakPanelTests(SunucuFabrikasi sunucu)
+public class UzakPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
     private WebApplicationFactory<Program> F => sunucu.Lisansli;
     private readonly string _ek = Guid.NewGuid().ToString("N")[..8];
+
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => UzakTests.AjanlariSilAsync(F, _ek);
 
     private MerkezKontrolDbContext Db() => F.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContext();
 
