@@ -163,6 +163,9 @@ public sealed class HubConnectionService : IAsyncDisposable
     public Task SwitchMonitor(string agentId, int monitorIndex) => Cagir(nameof(SwitchMonitor), agentId, monitorIndex);
     public async Task<string> GetClipboard(string agentId) => await CagirSonuclu(nameof(GetClipboard), agentId) ?? "";
     public Task SetClipboard(string agentId, string text) => Cagir(nameof(SetClipboard), agentId, text);
+    public Task SetClipboardFilesBegin(string agentId, int fileCount, long totalSize) => Cagir(nameof(SetClipboardFilesBegin), agentId, fileCount, totalSize);
+    public Task SetClipboardFileChunk(string agentId, string fileName, byte[] data, bool isLast) => Cagir(nameof(SetClipboardFileChunk), agentId, fileName, data, isLast);
+    public Task SetClipboardFilesCommit(string agentId) => Cagir(nameof(SetClipboardFilesCommit), agentId);
     public async Task<string> OturumuKonsolaAl(string agentId) => await CagirSonuclu(nameof(OturumuKonsolaAl), agentId) ?? "";
     public async Task<string> SanalEkranAyarla(string agentId, bool acik) => await CagirSonuclu(nameof(SanalEkranAyarla), agentId, acik) ?? "";
     public Task UninstallSoftware(string agentId, string uninstallString, string appName) => Cagir(nameof(UninstallSoftware), agentId, uninstallString, appName);
