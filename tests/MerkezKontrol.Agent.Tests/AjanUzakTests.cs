@@ -17,7 +17,7 @@ public sealed class AjanUzakTests : IClassFixture<SunucuFixture>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await _f.Ajan.SendHeartbeatAsync();
+        // Fikstürün bağlantı heartbeat'i ajanı kaydeder; SendHeartbeatAsync süreçte bir kez bildirilen güç olaylarını tüketirdi (J11).
         var cerezler = new CookieContainer();
         using var http = new HttpClient(new HttpClientHandler { CookieContainer = cerezler }) { BaseAddress = new Uri(_f.Url + "/") };
         var giris = await http.PostAsync("api/Auth/login",
