@@ -147,14 +147,7 @@ public class UzakTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var (ajan, id) = await AjanAsync("j34");
         var girdi = 0;
         ajan.On<string, string>("RemoteInput", (_, _) => Interlocked.Increment(ref girdi));
-        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(F);
-        var kayit = Veri(await (await panel.PostAsJsonAsync("api/Misafir",
-            new { agentId = id, misafirAdi = "Teknisyen", izinler = new[] { "ekran" }, sureDakika = 10, tekKullanim = false }))
-            .Content.ReadFromJsonAsync<JsonElement>());
-        var giris = await F.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false })
-            .PostAsync("api/Misafir/giris/" + kayit.GetProperty("token").GetString(), null);
-        giris.EnsureSuccessStatusCode();
-        var misafir = await HubAsync(cerez: string.Join("; ", giris.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0])));
+        var (misafir, kayit) = await MisafirAsync(id, "ekran");
         var kesildi = new TaskCompletionSource<string>();
         misafir.On<string, string>("BaglantiKesildi", (_, m) => kesildi.TrySetResult(m));
 
@@ -175,6 +168,34 @@ public class UzakTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.DoesNotContain(F.Services.GetRequiredService<AgentSessionManager>().TumIzleyiciler(), v => v.AgentId == id);
         await using (var db = Db())
             Assert.True(await db.IslemLoglari.AnyAsync(l => l.Action == "misafir.kapat" && l.TargetAgentId == id));
+    }
+
+    /// <summary>Panelden oluşturulan misafir bağlantısıyla giriş yapmış misafirin hub bağlantısı.</summary>
+    private async Task<(HubConnection Hub, JsonElement Kayit)> MisafirAsync(string id, params string[] izinler)
+    {
+        using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(F);
+        var kayit = Veri(await (await panel.PostAsJsonAsync("api/Misafir",
+            new { agentId = id, misafirAdi = "Teknisyen", izinler, sureDakika = 10, tekKullanim = false }))
+            .Content.ReadFromJsonAsync<JsonElement>());
+        var giris = await F.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false })
+            .PostAsync("api/Misafir/giris/" + kayit.GetProperty("token").GetString(), null);
+        giris.EnsureSuccessStatusCode();
+        return (await HubAsync(cerez: string.Join("; ", giris.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]))), kayit);
+    }
+
+    [Fact]
+    public async Task Misafir_KontrolVePanoIzni_GirdiVePanoyuAcar_DosyaKapaliKalir()
+    {
+        var (ajan, id) = await AjanAsync("mizin");
+        var girdi = new TaskCompletionSource<string>();
+        ajan.On<string, string>("RemoteInput", (g, _) => girdi.TrySetResult(g));
+        var (misafir, _) = await MisafirAsync(id, "kontrol", "pano");
+
+        await misafir.InvokeAsync("SendInputToAgent", id, "k 65 1");
+        Assert.Equal("k 65 1", await Gelir(girdi));
+        await misafir.InvokeAsync("SetClipboard", id, "metin");
+        var hata = await Assert.ThrowsAsync<HubException>(() => misafir.InvokeAsync("RequestFileList", id, "C:\\"));
+        Assert.Contains("misafir", hata.Message);
     }
 
     [Fact]
