@@ -82,8 +82,12 @@ public sealed class MisafirSuresiServisi : BackgroundService
         var oturumlar = kapsam.ServiceProvider.GetRequiredService<AgentSessionManager>();
         foreach (var (baglanti, kullanici) in Hubs.MeshBridgeHub.PanelBaglantilari())
             if (dolanlar.FirstOrDefault(m => MisafirServisi.KullaniciAdi(m.Id) == kullanici) is { } d)
-                await Hubs.MeshBridgeHub.BaglantiyiKesAsync(hub, oturumlar, kapsam.ServiceProvider.GetRequiredService<IAgentRepository>(),
-                    kapsam.ServiceProvider.GetRequiredService<KapsamServisi>(), d.AgentId, baglanti, "Misafir bağlantısının süresi doldu.");
+                try
+                {
+                    await Hubs.MeshBridgeHub.BaglantiyiKesAsync(hub, oturumlar, kapsam.ServiceProvider.GetRequiredService<IAgentRepository>(),
+                        kapsam.ServiceProvider.GetRequiredService<KapsamServisi>(), d.AgentId, baglanti, "Misafir bağlantısının süresi doldu.");
+                }
+                catch (Exception ex) { _logger.LogWarning(ex, "[MISAFIR] Süresi dolan misafirin bağlantısı kesilemedi: {Kullanici}", kullanici); }
 
         foreach (var m in dolanlar)
         {
