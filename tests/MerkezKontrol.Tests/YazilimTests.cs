@@ -203,6 +203,9 @@ public class YazilimTests(SunucuFabrikasi sunucu)
         await using (var hub2 = await AjanAsync("j56b-" + ek, "J56B-" + ek))
             await hub2.InvokeAsync("ReportInventory", Envanter("j56b-" + ek, ("Ofis" + ek + " 2019", "15.0"), ("Baska", "1")));
 
+        // Envanter listesi beş dakika önbellekte tutulur; başka bir testin doldurduğu liste boşaltılır.
+        ((System.Collections.IDictionary)typeof(MerkezKontrol.Server.Controllers.LisansController)
+            .GetField("_envanterOnbellek", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(Sunucu);
         (await panel.PostAsJsonAsync("api/Lisans", new { name = "Ofis " + ek, matchKeyword = "Ofis" + ek, ownedCount = 1 })).EnsureSuccessStatusCode();
         var lisans = (await panel.GetFromJsonAsync<JsonElement>("api/Lisans")).EnumerateArray()

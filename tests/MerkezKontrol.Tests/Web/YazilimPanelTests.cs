@@ -42,9 +42,10 @@ public class YazilimPanelTests(SunucuFabrikasi sunucu)
         var ad = "J49 Araç " + Guid.NewGuid().ToString("N")[..6];
         var (ctx, cut) = await SayfaAsync();
         await using var _ = ctx;
-        cut.FindAll("button").First(b => b.TextContent.Contains("Dosya Yükle")).Click();
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Yükleniyor...", cut.Markup), Bekleme);
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Dosya Yükle")).Click());
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("MZ kurulum", "j49-kurulum-2.0.exe"));
-        cut.FindAll(".modal-panel input.field").First().Change(ad);
+        await cut.InvokeAsync(() => cut.FindAll(".modal-panel input.field").First().Change(ad));
         await cut.InvokeAsync(() => cut.FindAll(".modal-foot button").First(b => b.TextContent.Contains("Yükle")).Click());
 
         cut.WaitForAssertion(() => Assert.Contains(ad, cut.Find("table.table-ctrl").TextContent), Bekleme);
@@ -70,11 +71,12 @@ public class YazilimPanelTests(SunucuFabrikasi sunucu)
         });
         var (ctx, cut) = await SayfaAsync();
         await using var _ = ctx;
+        cut.WaitForAssertion(() => Assert.Contains("J51-" + ek, cut.Markup), Bekleme);
         await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Tümünü Tara")).Click());
 
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains("J51-" + ek) && r.TextContent.Contains("/S")), Bekleme);
-        var satir = cut.FindAll("tr").First(r => r.TextContent.Contains("J51-" + ek) && r.QuerySelector("button") is not null && r.TextContent.Contains("Uygula"));
-        await cut.InvokeAsync(() => satir.QuerySelector("button")!.Click());
+        await cut.InvokeAsync(() => cut.FindAll("tr").First(r => r.TextContent.Contains("J51-" + ek) && r.TextContent.Contains("Uygula"))
+            .QuerySelector("button")!.Click());
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains("J51-" + ek) && r.TextContent.Contains("Uygulandı")), Bekleme);
         Assert.Equal("/S", (await VtAsync(db => db.SoftwarePackages.AsNoTracking().SingleAsync(p => p.Id == id))).SilentInstallArgs);
     }
