@@ -18,8 +18,19 @@ namespace MerkezKontrol.Tests;
 
 /// <summary>Alarm kuralları, kritik makineler, bildirim postaları, sunucu sağlığı, dışa aktarma (J111–J121).</summary>
 [Collection(SunucuKoleksiyonu.Ad)]
-public class UyariTests(SunucuFabrikasi sunucu)
+public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
+    private readonly List<string> _ajanlar = new();
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>Testin makineleri silinir (kayıtsız sunucunun 10 terminal sınırı ortak veritabanında dolmasın).</summary>
+    public async Task DisposeAsync()
+    {
+        using var kapsam = sunucu.Services.CreateScope();
+        await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync();
+    }
+
     private static string Alici(string ad) => $"{ad}-{Guid.NewGuid():N}@x.test";
 
     /// <summary>Ham postanın konusu ve çözülmüş gövdesi.</summary>
@@ -54,7 +65,7 @@ public class UyariTests(SunucuFabrikasi sunucu)
     }
 
     /// <summary>Tesis e-postası verilen alıcı olan bir makine.</summary>
-    private static async Task<AgentEntity> TesisliAjanAsync(IServiceProvider servisler, string alici, Action<AgentEntity>? ayar = null)
+    private async Task<AgentEntity> TesisliAjanAsync(IServiceProvider servisler, string alici, Action<AgentEntity>? ayar = null)
     {
         using var kapsam = servisler.CreateScope();
         var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
@@ -64,6 +75,7 @@ public class UyariTests(SunucuFabrikasi sunucu)
         await db.SaveChangesAsync();
         var ajan = new AgentEntity { AgentId = "uy-" + ek, MachineName = "PC-" + ek, FacilityId = tesis.Id };
         ayar?.Invoke(ajan);
+        _ajanlar.Add(ajan.AgentId);
         db.Agents.Add(ajan);
         await db.SaveChangesAsync();
         return ajan;
@@ -151,6 +163,7 @@ public class UyariTests(SunucuFabrikasi sunucu)
         hub.On<string, string, string>("RemoteCommand", (tur, komut, geri) => gelen.TrySetResult((tur, komut, geri)));
         await hub.StartAsync();
         var id = "j114d-" + Guid.NewGuid().ToString("N")[..8];
+        _ajanlar.Add(id);
         try
         {
             await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "DISK-" + id, OsVersion = "test", DiskTotalBytes = 100, DiskFreeBytes = 5 });

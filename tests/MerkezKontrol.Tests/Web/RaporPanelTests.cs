@@ -5,19 +5,32 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Shared.Models;
 using MerkezKontrol.Web.Components.Pages;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace MerkezKontrol.Tests.Web;
 
 [Collection(SunucuKoleksiyonu.Ad)]
-public class RaporPanelTests(SunucuFabrikasi sunucu)
+public class RaporPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 {
+    private readonly List<string> _ajanlar = new();
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>Testin makineleri silinir (kayıtsız sunucunun 10 terminal sınırı ortak veritabanında dolmasın).</summary>
+    public async Task DisposeAsync()
+    {
+        using var kapsam = sunucu.Services.CreateScope();
+        await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync();
+    }
+
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
 
     private async Task<string> EnvanterliAjanAsync(string ad, long ramGb, int? tesis = null)
     {
         var id = "rpt-" + Guid.NewGuid().ToString("N")[..8];
+        _ajanlar.Add(id);
         using var kapsam = sunucu.Services.CreateScope();
         var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
         db.Agents.Add(new AgentEntity { AgentId = id, MachineName = ad, IpAddress = "10.9.8.7", FacilityId = tesis });
@@ -79,6 +92,7 @@ public class RaporPanelTests(SunucuFabrikasi sunucu)
     {
         var ek = Guid.NewGuid().ToString("N")[..6];
         var id = "j112-" + ek;
+        _ajanlar.Add(id);
         using (var kapsam = sunucu.Services.CreateScope())
         {
             var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
