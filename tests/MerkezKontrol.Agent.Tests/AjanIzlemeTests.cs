@@ -6,13 +6,10 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MerkezKontrol.Agent.Tests;
 
-/// <summary>Ajanın izleme servisi (klasör kuralı) sunucuya karşı; olay nöbetçiye postalanır (J115).</summary>
-public sealed class AjanIzlemeTests : IClassFixture<SunucuFixture>
+/// <summary>Ajanın izleme servisi (klasör kuralı) sunucuya karşı; olay nöbetçiye postalanır (J115).
+/// Aynı sunucu fikstürünü paylaşır (fikstür veritabanını baştan kurar, güç olayları süreçte bir kez bildirilir).</summary>
+public sealed partial class AjanSunucuTests
 {
-    private readonly SunucuFixture _f;
-
-    public AjanIzlemeTests(SunucuFixture f) => _f = f;
-
     [Fact]
     public async Task J115_KlasorKurali_YeniDosyaOlustuOlarakGelirNobetciyePostalanir()
     {

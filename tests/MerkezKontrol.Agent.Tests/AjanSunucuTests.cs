@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Ajanın kendi AgentHubClient'ı, ayrı süreçte çalışan sunucuya karşı.</summary>
-public sealed class AjanSunucuTests : IClassFixture<SunucuFixture>
+public sealed partial class AjanSunucuTests : IClassFixture<SunucuFixture>
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
     private readonly SunucuFixture _f;
