@@ -337,6 +337,9 @@ public class PolitikaTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Contains(loglar, l => l.GetProperty("agentId").GetString() == kalp.AgentId && l.GetProperty("output").GetString() == "HOSTNAME-CIKTI" && l.GetProperty("status").GetString() == "OK");
         Assert.Contains(loglar, l => l.GetProperty("agentId").GetString() == cevrimdisi && l.GetProperty("status").GetString() == "Offline");
         Assert.False(await PolitikaOrtami.VtAsync(L, db => db.ScheduledTasks.Where(t => t.Id == id).Select(t => t.IsEnabled).SingleAsync()));
+        var gunluk = await (await http.PostAsJsonAsync("api/ScheduledTask", new { name = "Gunluk", command = "hostname", targetAgents = kalp.AgentId, scheduleType = "daily" })).Json();
+        Assert.InRange(gunluk.GetProperty("nextRunAt").GetDateTime(), DateTime.UtcNow.AddHours(23), DateTime.UtcNow.AddHours(25));
+        await http.DeleteAsync($"api/ScheduledTask/{gunluk.GetProperty("id").GetInt32()}");
     }
 
     [Fact]
@@ -348,7 +351,7 @@ public class PolitikaTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var haric = new AgentHeartbeat { AgentId = "pol-j68h-" + PolitikaOrtami.Ek(), MachineName = "J68SRV", OsVersion = "Windows Server 2022", ActiveUser = "" };
         await using var hub = await PolitikaOrtami.SahteAjanAsync(L, kalp, h => h.On<string>("SystemCommand", k => { lock (komutlar) komutlar.Add(k); }));
         await using var sunucuHub = await PolitikaOrtami.SahteAjanAsync(L, haric);
-        await (await http.PostAsJsonAsync("api/AutoShutdown/config", new { featureEnabled = true, enabled = false, time = "20:00", weekdaysOnly = true, warningMinutes = 4, postponeMinutes = 10, maxPostpones = 2, excludeServers = true })).Json();
+        await (await http.PostAsJsonAsync("api/AutoShutdown/config", new { enabled = false, time = "20:00", weekdaysOnly = true, warningMinutes = 4, postponeMinutes = 10, maxPostpones = 2, excludeServers = true })).Json();
 
         var sonuc = await (await http.PostAsJsonAsync("api/AutoShutdown/shutdown-now", new { agentIds = new[] { kalp.AgentId } })).Json();
         Assert.Equal(1, sonuc.GetProperty("sent").GetInt32());
@@ -364,6 +367,31 @@ public class PolitikaTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         await (await http.PostAsJsonAsync("api/AutoShutdown/set-mode", new { agentIds = new[] { haric.AgentId }, mode = "include" })).Json();
         rapor = (await (await http.GetAsync("api/AutoShutdown/report")).Json()).EnumerateArray().Single(r => r.GetProperty("agentId").GetString() == haric.AgentId);
         Assert.False(rapor.GetProperty("isExcluded").GetBoolean());
+    }
+
+    [Fact]
+    public async Task OtomatikKapatma_OzellikAnahtariVeZamanPenceresi()
+    {
+        var http = await Admin();
+        var kalp = new AgentHeartbeat { AgentId = "pol-oto-" + PolitikaOrtami.Ek(), MachineName = "OTOPC", OsVersion = "Windows 11 Pro", ActiveUser = "ali" };
+        await using var hub = await PolitikaOrtami.SahteAjanAsync(L, kalp);
+        var servis = L.Services.GetRequiredService<AutoShutdownService>();
+        var denetle = typeof(AutoShutdownService).GetMethod("CheckScheduleAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        async Task<int> Tur(bool ozellik, int dakikaOnce)
+        {
+            await (await http.PostAsJsonAsync("api/Settings", new Dictionary<string, string> { ["AutoShutdownEnabled"] = ozellik ? "true" : "false" })).Json();
+            await (await http.PostAsJsonAsync("api/AutoShutdown/config", new { enabled = true, time = DateTime.Now.AddMinutes(-dakikaOnce).ToString("HH:mm"), weekdaysOnly = false, warningMinutes = 5, postponeMinutes = 15, maxPostpones = 3, excludeServers = true })).Json();
+            await (Task)denetle.Invoke(servis, [])!;
+            return await PolitikaOrtami.VtAsync(L, db => db.AutoShutdownLogs.CountAsync(l => l.AgentId == kalp.AgentId && l.Trigger == "scheduled"));
+        }
+        try
+        {
+            Assert.Equal(0, await Tur(false, 1));   // özellik kapalı
+            Assert.Equal(0, await Tur(true, 40));   // 30 dakikalık pencere geçti
+            Assert.Equal(1, await Tur(true, 1));
+            Assert.Equal(1, await Tur(true, 1));    // günde bir kez
+        }
+        finally { await (await http.PostAsJsonAsync("api/AutoShutdown/config", new { enabled = false, time = "20:00" })).Json(); }
     }
 
     [Fact]
