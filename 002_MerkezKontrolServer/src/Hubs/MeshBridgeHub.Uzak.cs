@@ -223,15 +223,9 @@ public sealed partial class MeshBridgeHub : Hub
             await Clients.Client(requestingClientId).SendAsync("FileTransferComplete", chunk.TransferId, chunk.FileName);
     }
 
-    public async Task IndirmeDurumu(string agentId, string yol, string durum, string mesaj, string requestingClientId)
-    {
-        RequireAgent(agentId);
-        await Clients.Client(requestingClientId).SendAsync("IndirmeDurumu", agentId, yol, durum, mesaj);
-    }
+    public Task IndirmeDurumu(string agentId, string yol, string durum, string mesaj, string requestingClientId) =>
+        Yanitla(agentId, requestingClientId, "IndirmeDurumu", agentId, yol, durum, mesaj);
 
-    public async Task UploadFileResult(string agentId, string transferId, string fileName, bool basarili, string mesaj, string requestingClientId)
-    {
-        RequireAgent(agentId);
-        await Clients.Client(requestingClientId).SendAsync("UploadFileResult", agentId, transferId, fileName, basarili, mesaj);
-    }
+    public Task UploadFileResult(string agentId, string transferId, string fileName, bool basarili, string mesaj, string requestingClientId) =>
+        Yanitla(agentId, requestingClientId, "UploadFileResult", agentId, transferId, fileName, basarili, mesaj);
 }
