@@ -149,38 +149,35 @@ public sealed partial class MeshBridgeHub : Hub
 
     public async Task RequestFileList(string agentId, string path)
     {
-        Require("agents.files");
-        KesmeEngeliKapisi(agentId);
-        await OnayKapisiAsync(agentId);
-        DosyaErisiminiYaz(agentId);
+        await DosyaKapisiAsync(agentId);
         await Clients.Client(AjanBaglantisi(agentId)).SendAsync("RequestFileList", path ?? "", Context.ConnectionId);
     }
 
     public async Task RequestFileDownload(string agentId, string path)
     {
-        Require("agents.files");
-        KesmeEngeliKapisi(agentId);
-        await OnayKapisiAsync(agentId);
-        DosyaErisiminiYaz(agentId);
+        await DosyaKapisiAsync(agentId);
         await Clients.Client(AjanBaglantisi(agentId)).SendAsync("RequestFileDownload", path ?? "", Context.ConnectionId);
     }
 
     public async Task UploadFileChunk(string agentId, FileChunkPayload chunk)
     {
-        Require("agents.files");
-        KesmeEngeliKapisi(agentId);
-        await OnayKapisiAsync(agentId);
-        DosyaErisiminiYaz(agentId);
+        await DosyaKapisiAsync(agentId);
         await Clients.Client(AjanBaglantisi(agentId)).SendAsync("UploadFileChunk", chunk, Context.ConnectionId);
     }
 
-    /// <summary>klasor / sil / adlandir; ajanın "OK:"/"Hata:" metnini döner.</summary>
-    public async Task<string> DosyaIslemi(string agentId, string islem, string path, string? ad)
+    /// <summary>Dosya yöneticisi işlemlerinin ortak denetimi: yetki, kesme engeli, KVKK onayı; erişim kaydı tutulur.</summary>
+    private async Task DosyaKapisiAsync(string agentId)
     {
         Require("agents.files");
         KesmeEngeliKapisi(agentId);
         await OnayKapisiAsync(agentId);
         DosyaErisiminiYaz(agentId);
+    }
+
+    /// <summary>klasor / sil / adlandir; ajanın "OK:"/"Hata:" metnini döner.</summary>
+    public async Task<string> DosyaIslemi(string agentId, string islem, string path, string? ad)
+    {
+        await DosyaKapisiAsync(agentId);
         return await AjanMetniAsync(agentId, "DosyaIslemi", JsonSerializer.Serialize(new { islem, yol = path, ad }));
     }
 
