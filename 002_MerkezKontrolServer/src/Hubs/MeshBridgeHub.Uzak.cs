@@ -149,38 +149,35 @@ public sealed partial class MeshBridgeHub : Hub
 
     public async Task RequestFileList(string agentId, string path)
     {
-        Require("agents.files");
-        KesmeEngeliKapisi(agentId);
-        await OnayKapisiAsync(agentId);
-        DosyaErisiminiYaz(agentId);
+        await DosyaKapisiAsync(agentId);
         await Clients.Client(AjanBaglantisi(agentId)).SendAsync("RequestFileList", path ?? "", Context.ConnectionId);
     }
 
     public async Task RequestFileDownload(string agentId, string path)
     {
-        Require("agents.files");
-        KesmeEngeliKapisi(agentId);
-        await OnayKapisiAsync(agentId);
-        DosyaErisiminiYaz(agentId);
+        await DosyaKapisiAsync(agentId);
         await Clients.Client(AjanBaglantisi(agentId)).SendAsync("RequestFileDownload", path ?? "", Context.ConnectionId);
     }
 
     public async Task UploadFileChunk(string agentId, FileChunkPayload chunk)
     {
-        Require("agents.files");
-        KesmeEngeliKapisi(agentId);
-        await OnayKapisiAsync(agentId);
-        DosyaErisiminiYaz(agentId);
+        await DosyaKapisiAsync(agentId);
         await Clients.Client(AjanBaglantisi(agentId)).SendAsync("UploadFileChunk", chunk, Context.ConnectionId);
     }
 
-    /// <summary>klasor / sil / adlandir; ajanın "OK:"/"Hata:" metnini döner.</summary>
-    public async Task<string> DosyaIslemi(string agentId, string islem, string path, string? ad)
+    /// <summary>Dosya yöneticisi işlemlerinin ortak denetimi: yetki, kesme engeli, KVKK onayı; erişim kaydı tutulur.</summary>
+    private async Task DosyaKapisiAsync(string agentId)
     {
         Require("agents.files");
         KesmeEngeliKapisi(agentId);
         await OnayKapisiAsync(agentId);
         DosyaErisiminiYaz(agentId);
+    }
+
+    /// <summary>klasor / sil / adlandir; ajanın "OK:"/"Hata:" metnini döner.</summary>
+    public async Task<string> DosyaIslemi(string agentId, string islem, string path, string? ad)
+    {
+        await DosyaKapisiAsync(agentId);
         return await AjanMetniAsync(agentId, "DosyaIslemi", JsonSerializer.Serialize(new { islem, yol = path, ad }));
     }
 
@@ -223,15 +220,9 @@ public sealed partial class MeshBridgeHub : Hub
             await Clients.Client(requestingClientId).SendAsync("FileTransferComplete", chunk.TransferId, chunk.FileName);
     }
 
-    public async Task IndirmeDurumu(string agentId, string yol, string durum, string mesaj, string requestingClientId)
-    {
-        RequireAgent(agentId);
-        await Clients.Client(requestingClientId).SendAsync("IndirmeDurumu", agentId, yol, durum, mesaj);
-    }
+    public Task IndirmeDurumu(string agentId, string yol, string durum, string mesaj, string requestingClientId) =>
+        Yanitla(agentId, requestingClientId, "IndirmeDurumu", agentId, yol, durum, mesaj);
 
-    public async Task UploadFileResult(string agentId, string transferId, string fileName, bool basarili, string mesaj, string requestingClientId)
-    {
-        RequireAgent(agentId);
-        await Clients.Client(requestingClientId).SendAsync("UploadFileResult", agentId, transferId, fileName, basarili, mesaj);
-    }
+    public Task UploadFileResult(string agentId, string transferId, string fileName, bool basarili, string mesaj, string requestingClientId) =>
+        Yanitla(agentId, requestingClientId, "UploadFileResult", agentId, transferId, fileName, basarili, mesaj);
 }
