@@ -55,11 +55,14 @@ public sealed class AjanSunucuTests
     [Fact]
     public async Task J11_GucOlaylariCalismaSuresiGorunumundeGorunur()
     {
-        var acilis = PowerEventTracker.AcilisZamani!.Value;
-        await _f.Ajan.SendHeartbeatAsync(); // heartbeat'ten sonra biriken olaylar (açılış) gönderilir
+        // Açılış olayı süreçte bir kez, ilk bağlanan ajanla gider; bu yüzden ajanın kendi kuyruğuna bir uyku olayı eklenir
+        // (sistem olayının yaptığı gibi) ve heartbeat'ten sonra gönderilmesi beklenir.
+        var an = DateTimeOffset.UtcNow;
+        typeof(PowerEventTracker).GetMethod("Ekle", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { "sleep" });
+        await _f.Ajan.SendHeartbeatAsync();
         var json = await _f.Bekle(async () => await _f.Panel.GetStringAsync($"api/Agents/{_f.Ajan.AgentId}/uptime?days=90"),
-            s => OlayVar(s, "boot", acilis));
-        Assert.True(OlayVar(json, "boot", acilis));
+            s => OlayVar(s, "sleep", an));
+        Assert.True(OlayVar(json, "sleep", an));
     }
 
     private static bool OlayVar(string json, string neden, DateTimeOffset zaman)

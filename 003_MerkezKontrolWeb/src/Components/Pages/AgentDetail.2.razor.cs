@@ -53,7 +53,7 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
     private async Task TalepSekmesiniAc()
     {
         _activeTab = "talepler";
-        try { _talepler = await ApiClient.Create().GetFromJsonAsync<List<TalepSatiri>>($"api/Talep/list?agentId={Uri.EscapeDataString(AgentId)}") ?? new(); }
+        try { _talepler = await ApiClient.Create().GetFromJsonAsync<List<TalepSatiri>>($"api/Talep/agent/{AgentId}") ?? new(); }
         catch { _talepler = new(); }
     }
 
