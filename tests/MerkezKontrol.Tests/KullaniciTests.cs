@@ -239,7 +239,7 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
             db.AdUserCache.Add(new AdUserCacheEntity { Username = "taze" + ek, Email = $"taze-{ek}@x.test", LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-10) });
             await db.SaveChangesAsync();
         }
-        var servis = sunucu.Services.GetServices<IHostedService>().OfType<PasswordExpiryNotificationService>().Single();
+        var servis = sunucu.Lisansli.Services.GetServices<IHostedService>().OfType<PasswordExpiryNotificationService>().Single();
         await (Task)typeof(PasswordExpiryNotificationService).GetMethod("CheckAndNotifyAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(servis, null)!;
 
         Assert.Single(await Posta.BekleAsync($"sure-{ek}@x.test"));

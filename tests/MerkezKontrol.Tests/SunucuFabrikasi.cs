@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using MerkezKontrol.Server.Services;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc.Testing;
 using MySqlConnector;
@@ -22,6 +24,24 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
     private WebApplicationFactory<Program>? _lisansli;
 
     public SunucuFabrikasi() => _ = _baglanti.Value;
+
+    /// <summary>
+    /// Aynı veritabanında iki sunucu çalışır; ürünün arka plan işleri (zamanlanmış görev, tarama, alarm…) yalnız
+    /// <see cref="Lisansli"/> sunucuda döner, yoksa iki kopya aynı işi kendi bağlantılarıyla yapar.
+    /// </summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        var arkaPlanli = _lisansli is not null || _lisansliKuruluyor;
+        if (!arkaPlanli)
+            builder.ConfigureTestServices(s =>
+            {
+                foreach (var d in s.Where(d => d.ServiceType == typeof(IHostedService)
+                             && (d.ImplementationFactory is not null || d.ImplementationType?.Assembly == typeof(Program).Assembly)).ToList())
+                    s.Remove(d);
+            });
+    }
+
+    private bool _lisansliKuruluyor;
 
     public string BaglantiDizesi => _baglanti.Value;
 
@@ -54,6 +74,7 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
             {
                 if (_lisansli is not null) return _lisansli;
                 _ = Server; // önce bu sunucu şemayı kurar: iki sunucu aynı anda EnsureCreated çalıştırmaz
+                _lisansliKuruluyor = true;
                 var f = WithWebHostBuilder(b => b.UseSetting("Lisans:DogrulamaAdresi", ""));
                 typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
                     new LisansServisi.LisansPayload
