@@ -16,7 +16,8 @@ using Microsoft.Win32;
 namespace MerkezKontrol.Agent.Tests;
 
 /// <summary>Politikalar: sunucuda yazılan kuralı ajanın kendi döngüleri çeker, uygular ve durumunu bildirir.</summary>
-public sealed class AjanPolitikaTests : IClassFixture<SunucuFixture>
+[Collection(AjanKoleksiyonu.Ad)]
+public sealed class AjanPolitikaTests
 {
     private readonly SunucuFixture _f;
     public AjanPolitikaTests(SunucuFixture f) => _f = f;
