@@ -192,6 +192,7 @@ public sealed class AjanPolitikaTests
     [Fact]
     public async Task J67_ZamanlanmisGorev_AjaninCevabiKayitlanir()
     {
+        await _f.Ajan.SendHeartbeatAsync(); // görev anında bağlı olan ajana gider
         var gorev = await Post("api/ScheduledTask", new { name = "Ad " + Ek(), command = "hostname", targetAgents = _f.Ajan.AgentId, scheduleType = "once", scheduledAt = DateTime.UtcNow.AddSeconds(-1) });
         var id = gorev.GetProperty("id").GetInt32();
         var loglar = await _f.Bekle(async () => (await Get($"api/ScheduledTask/{id}/logs")).GetRawText(), j => j.Contains(_f.Ajan.AgentId), 120);
