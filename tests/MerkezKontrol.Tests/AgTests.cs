@@ -85,7 +85,7 @@ public class AgTests(SunucuFabrikasi sunucu)
         Assert.Equal("mk-switch", cihaz.GetProperty("name").GetString());
         Assert.True(cihaz.GetProperty("isOnline").GetBoolean());
         var kayitlar = await http.GetFromJsonAsync<JsonElement>("api/ScanLog?type=Ağ Tarama");
-        Assert.Contains(kayitlar.GetProperty("items").EnumerateArray(), k =>
+        Assert.Contains(kayitlar.GetProperty("logs").EnumerateArray(), k =>
             k.GetProperty("groupName").GetString() == "Ağ taraması: 127.0.0.1/32" && k.GetProperty("status").GetString() == "OK");
 
         var id = cihaz.GetProperty("id").GetInt32();
@@ -97,17 +97,43 @@ public class AgTests(SunucuFabrikasi sunucu)
         Assert.Equal(HttpStatusCode.NotFound, (await http.DeleteAsync($"api/NetworkScan/devices/{id}")).StatusCode);
     }
 
+    /// <summary>
+    /// Ayrı veritabanlı (boşaltılmış) sunucu: arka plan servisleri yalnız bu testin verisini görür ve koleksiyonun öteki
+    /// sunucularıyla (aynı süreçte) yakalama aygıtı ya da tarama sırası paylaşmaz.
+    /// </summary>
+    private async Task<WebApplicationFactory<Program>> AyriSunucuAsync(string ek)
+    {
+        var vt = new MySqlConnector.MySqlConnectionStringBuilder(sunucu.BaglantiDizesi);
+        vt.Database += "_" + ek;
+        await using (var b = new MySqlConnector.MySqlConnection(new MySqlConnector.MySqlConnectionStringBuilder(vt.ConnectionString) { Database = "" }.ConnectionString))
+        {
+            await b.OpenAsync();
+            await new MySqlConnector.MySqlCommand($"DROP DATABASE IF EXISTS `{vt.Database}`", b).ExecuteNonQueryAsync();
+        }
+        return sunucu.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", vt.ConnectionString));
+    }
+
     [Fact]
     public async Task J71_PeriyodikTarama_IlkTurdaPingVeSnmpKaydiYazar()
     {
-        _ = sunucu.Lisansli.Services;
-        var http = await PanelAsync();
-        // İlk tur sunucu açıldıktan bir dakika sonra.
-        var satirlar = await BekleAsync(async () => (await http.GetFromJsonAsync<JsonElement>("api/ScanLog?pageSize=500"))
-                .GetProperty("items").EnumerateArray().Select(k => (Tur: k.GetProperty("scanType").GetString(), Grup: k.GetProperty("groupName").GetString())).ToList(),
-            l => l.Any(k => k.Tur == "Ping") && l.Any(k => k.Tur == "SNMP"), 150);
-        Assert.Contains(("Ping", "Tüm Cihazlar"), satirlar);
-        Assert.Contains(("SNMP", "Tüm Switchler/Yazıcılar"), satirlar);
+        await using var fabrika = await AyriSunucuAsync("tarama");
+        using (var kapsam = fabrika.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            db.NetworkDevices.Add(new NetworkDeviceEntity { IpAddress = "127.0.0.1", Name = "127.0.0.1", DeviceType = "Switch", IsManaged = true, SnmpCommunity = "public" });
+            await db.SaveChangesAsync();
+        }
+        // İlk tur sunucu açıldıktan bir dakika sonra: ping, sonra switch'lerin SNMP taraması.
+        async Task<List<ScanLogEntity>> KayitlarAsync()
+        {
+            using var kapsam = fabrika.Services.CreateScope();
+            return await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().ScanLogs.AsNoTracking().ToListAsync();
+        }
+        var kayitlar = await BekleAsync(KayitlarAsync, l => l.Any(k => k.ScanType == "SNMP"), 150);
+        Assert.Contains(kayitlar, k => (k.ScanType, k.GroupName, k.Status) == ("Ping", "Tüm Cihazlar", "OK"));
+        Assert.Contains(kayitlar, k => (k.ScanType, k.GroupName, k.Status) == ("SNMP", "Tüm Switchler/Yazıcılar", "OK"));
+        using var son = fabrika.Services.CreateScope();
+        Assert.Contains(await son.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().SwitchPortMappings.AsNoTracking().Select(m => m.MacAddress).ToListAsync(), m => m == "024D4B001001");
     }
 
     [Fact]
@@ -279,21 +305,10 @@ public class AgTests(SunucuFabrikasi sunucu)
 
     // ---------- J79: sahte DHCP sunucusu (libpcap, lo) ----------
 
-    /// <summary>
-    /// Ayrı veritabanlı sunucu: izleme yalnız bu sunucuda açılır (koleksiyonun öteki sunucuları aynı süreçte aynı
-    /// yakalama aygıtını paylaşmasın diye).
-    /// </summary>
     [Fact]
     public async Task J79_SahteDhcp_TeklifAlarmVePostaUretir_IzinliSunucuVeSogumadaYok()
     {
-        var vt = new MySqlConnector.MySqlConnectionStringBuilder(sunucu.BaglantiDizesi);
-        vt.Database += "_dhcp";
-        await using (var b = new MySqlConnector.MySqlConnection(new MySqlConnector.MySqlConnectionStringBuilder(vt.ConnectionString) { Database = "" }.ConnectionString))
-        {
-            await b.OpenAsync();
-            await new MySqlConnector.MySqlCommand($"DROP DATABASE IF EXISTS `{vt.Database}`", b).ExecuteNonQueryAsync();
-        }
-        await using var fabrika = sunucu.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", vt.ConnectionString));
+        await using var fabrika = await AyriSunucuAsync("dhcp");
         var ek = Random.Shared.Next(1, 250);
         string sahte = $"10.79.{ek}.1", izinli = $"10.79.{ek}.2", alici = $"dhcp-{Guid.NewGuid():N}@ag.test";
         await Posta.AyarlaAsync(fabrika.Services);

@@ -71,7 +71,7 @@ public sealed class ScanLogController(MerkezKontrolDbContext db, PermissionServi
             })
             .ToListAsync();
 
-        return Ok(new { total, page, pageSize, items });
+        return Ok(new { totalCount = total, page, pageSize, logs = items });
     }
 
     private async Task<bool> HasPerm(string permission)

@@ -26,6 +26,24 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
     }
 
     [Fact]
+    public async Task J70_TaramaKayitlariSayfasi_SunucununKaydiniGosterir()
+    {
+        var grup = "Ağ taraması: 10.70." + Random.Shared.Next(1, 250) + ".0/24";
+        using (var kapsam = sunucu.Lisansli.Services.CreateScope())
+        {
+            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
+            db.ScanLogs.Add(new ScanLogEntity { ScanType = "Ağ Tarama", GroupName = grup, Status = "OK", Message = "Ağ taraması tamamlandı.",
+                DurationMs = 12345, StartedAt = DateTimeOffset.UtcNow, CompletedAt = DateTimeOffset.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        await using var ctx = PanelBaglami.Olustur(sunucu.Lisansli);
+        await PanelBaglami.AdminAsync(ctx, sunucu.Lisansli);
+        var cut = ctx.Render<ScanLogs>();
+        cut.WaitForAssertion(() => Assert.Contains(grup, cut.Markup), Bekleme);
+        Assert.Contains("12.3", cut.Markup);
+    }
+
+    [Fact]
     public async Task J73_TopolojiSekmesi_ElleBaglantiGizlemeVeYerlesimYenidenYuklemedeKalir()
     {
         var http = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);
@@ -44,33 +62,41 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
             return cut;
         }
 
-        var cut = await Ac("127.0.0.3");
-        await cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Bağlantı ekle").Click());
-        await cut.InvokeAsync(() => cut.Find(".topo-form select").Change(a));
-        await cut.InvokeAsync(() => cut.FindAll(".topo-form input")[0].Change("Gi0/48"));
-        await cut.InvokeAsync(() => cut.FindAll(".topo-form input")[1].Change("Gi0/1"));
-        await cut.InvokeAsync(() => cut.FindAll(".topo-form button").Single(x => x.TextContent == "Kaydet").Click());
-        bool Elle(AgKenarDto k) => k.ElleId != null && new[] { k.A, k.B }.Order().SequenceEqual(new[] { a, b }.Order());
-        Assert.Contains((await AgTests.BekleAsync(HaritaAsync, h => h.Kenarlar.Any(Elle))).Kenarlar, Elle);
+        try
+        {
+            var cut = await Ac("127.0.0.3");
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Bağlantı ekle").Click());
+            await cut.InvokeAsync(() => cut.Find(".topo-form select").Change(a));
+            await cut.InvokeAsync(() => cut.FindAll(".topo-form input")[0].Change("Gi0/48"));
+            await cut.InvokeAsync(() => cut.FindAll(".topo-form input")[1].Change("Gi0/1"));
+            await cut.InvokeAsync(() => cut.FindAll(".topo-form button").Single(x => x.TextContent == "Kaydet").Click());
+            bool Elle(AgKenarDto k) => k.ElleId != null && new[] { k.A, k.B }.Order().SequenceEqual(new[] { a, b }.Order());
+            Assert.Contains((await AgTests.BekleAsync(HaritaAsync, h => h.Kenarlar.Any(Elle))).Kenarlar, Elle);
 
-        // Yeniden yükleme: bağlantı seçili kutunun listesinde, kenar haritada.
-        cut = await Ac("127.0.0.3");
-        cut.WaitForAssertion(() => Assert.Contains("Bağlantılar (1)", cut.Markup), Bekleme);
-        var kenar = (await HaritaAsync()).Kenarlar.Single(k => k.ElleId != null && new[] { k.A, k.B }.Contains(b));
-        Assert.Equal("Gi0/48", kenar.A == b ? kenar.APort : kenar.BPort);
+            // Yeniden yükleme: bağlantı seçili kutunun listesinde, kenar haritada.
+            cut = await Ac("127.0.0.3");
+            cut.WaitForAssertion(() => Assert.Contains("Bağlantılar (1)", cut.Markup), Bekleme);
+            var kenar = (await HaritaAsync()).Kenarlar.Single(k => k.ElleId != null && new[] { k.A, k.B }.Contains(b));
+            Assert.Equal("Gi0/48", kenar.A == b ? kenar.APort : kenar.BPort);
 
-        await cut.InvokeAsync(() => cut.Instance.KutuTasindi(b, 0, 0));
-        var once = (await HaritaAsync()).Dugumler.Single(d => d.Id == b);
-        await cut.InvokeAsync(() => cut.Instance.KutuTasindi(b, 120, 80));
-        var sonra = (await HaritaAsync()).Dugumler.Single(d => d.Id == b);
-        Assert.Equal((once.X + 120, once.Y + 80), (sonra.X, sonra.Y));
+            await cut.InvokeAsync(() => cut.Instance.KutuTasindi(b, 0, 0));
+            var once = (await HaritaAsync()).Dugumler.Single(d => d.Id == b);
+            await cut.InvokeAsync(() => cut.Instance.KutuTasindi(b, 120, 80));
+            var sonra = (await HaritaAsync()).Dugumler.Single(d => d.Id == b);
+            Assert.Equal((once.X + 120, once.Y + 80), (sonra.X, sonra.Y));
 
-        await cut.InvokeAsync(() => cut.Find(".topo-kenar").Click());
-        await cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Elle eklenen bağlantıyı sil").Click());
-        Assert.DoesNotContain((await AgTests.BekleAsync(HaritaAsync, h => !h.Kenarlar.Any(Elle))).Kenarlar, Elle);
-        cut = await Ac("127.0.0.3");
-        Assert.DoesNotContain("Bağlantılar (", cut.Markup);
-        Assert.Equal((sonra.X, sonra.Y), (await HaritaAsync()).Dugumler.Where(d => d.Id == b).Select(d => (d.X, d.Y)).Single());
+            await cut.InvokeAsync(() => cut.Find(".topo-kenar").Click());
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Elle eklenen bağlantıyı sil").Click());
+            Assert.DoesNotContain((await AgTests.BekleAsync(HaritaAsync, h => !h.Kenarlar.Any(Elle))).Kenarlar, Elle);
+            cut = await Ac("127.0.0.3");
+            Assert.DoesNotContain("Bağlantılar (", cut.Markup);
+            Assert.Equal((sonra.X, sonra.Y), (await HaritaAsync()).Dugumler.Where(d => d.Id == b).Select(d => (d.X, d.Y)).Single());
+        }
+        finally
+        {
+            // SNMP'siz ikinci switch yönetimden çıkar: periyodik SNMP turları onu beklemesin.
+            await http.DeleteAsync("api/NetworkScan/snmp/switches?ip=127.0.0.3");
+        }
     }
 
     [Fact]
