@@ -20,6 +20,7 @@ public sealed partial class AgentHubClient
     private void IsleyicileriKaydet(HubConnection hub)
     {
         hub.On<string, string, string>("RemoteCommand", (tur, yuk, geriCagri) => Arka(() => UzakKomutAsync(tur, yuk ?? "", geriCagri ?? "")));
+        MakineIsleyicileriniKaydet(hub);
         hub.On<string>("SystemCommand", komut => Arka(() => { SistemKomutu(komut ?? ""); return Task.CompletedTask; }));
         hub.On<string>("SelfUpdate", url => TriggerSelfUpdate(url));
         hub.On("RefreshIcon", () => SelfServiceTrayService.Yenile());
@@ -56,7 +57,9 @@ public sealed partial class AgentHubClient
         {
             var i = paket.LastIndexOf('|');
             var (ad, istek) = i < 0 ? (paket, "") : (paket.Substring(0, i), paket.Substring(i + 1));
-            var s = YaziciAyarServisi.Oku(ad);
+            YaziciAyarServisi.OkumaSonucu s;
+            try { s = await Task.Run(() => YaziciAyarServisi.Oku(ad)); }
+            catch (Exception ex) { s = new(false, null, null, HataCevirici.Turkce(ex)); }
             await Cevap("YaziciAyariSonucu", _agentId, ad, s.DevModeB64 ?? "", s.Surucu ?? "", s.Hata ?? "", istek);
         }));
         hub.On<string, string, bool, string>("YaziciAyariUygula", (ad, dm, temizle, istek) =>
@@ -66,10 +69,13 @@ public sealed partial class AgentHubClient
         hub.On<string, string, string, bool, string>("YaziciAlanUygula", (surucu, dm, alanlar, temizle, istek) =>
             YaziciSonuc(surucu, istek, () => YaziciAyarServisi.SurucuyeUygula(surucu, dm, Alanlar(alanlar), temizle)));
         hub.On<string, string, string, string, bool, string>("YaziciProfilGonder", (surucu, dm, alanlar, komut, temizle, istek) =>
-        {
-            _logger.LogInformation("[YAZICI] Profil: {Surucu} {Komut}", surucu, komut);
-            YaziciSonuc(surucu, istek, () => YaziciAyarServisi.SurucuyeUygula(surucu, dm, Alanlar(alanlar), temizle));
-        });
+            YaziciSonuc(surucu, istek, () =>
+            {
+                var s = YaziciAyarServisi.SurucuyeUygula(surucu, dm, Alanlar(alanlar), temizle);
+                if (string.IsNullOrEmpty(komut)) return s;
+                var k = YaziciAyarServisi.HamGonder(surucu, komut);
+                return new(s.Basarili && k.Basarili, s.Mesaj + " " + k.Mesaj);
+            }));
         hub.On<string, string, string>("DeleteUserProfile", (sid, yol, istek) => Arka(async () =>
         {
             var (ok, mesaj) = await Task.Run(() => _profiller.DeleteProfile(sid, yol));
@@ -113,8 +119,9 @@ public sealed partial class AgentHubClient
             var (ok, mesaj) = ChromeTemizle(hedefler);
             await Cevap("CleanChromeResult", _agentId, ok, mesaj, istek);
         }));
-        hub.On<string>("RequestFileList", yol => Arka(async () =>
-            await Cevap("FileSystemList", _agentId, _dosyalar.ListDirectory(yol), "")));
+        hub.On<string, string>("RequestFileList", (yol, istek) => Arka(async () =>
+            await Cevap("FileSystemList", _agentId, _dosyalar.ListDirectory(yol), istek)));
+        UzakIsleyicileriKaydet(hub);
         hub.On("RequestInventory", () => Arka(CollectAndSendInventoryAsync));
         hub.On("WebFilterRefresh", () => BayrakYaz(WebFilterService.RefreshFlagPath));
         hub.On("UsbPolitikaRefresh", () => BayrakYaz(UsbPolitikaServisi.RefreshFlagPath));

@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using MerkezKontrol.Server.Services;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc.Testing;
 using MySqlConnector;
@@ -22,6 +24,24 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
     private WebApplicationFactory<Program>? _lisansli;
 
     public SunucuFabrikasi() => _ = _baglanti.Value;
+
+    /// <summary>
+    /// Aynı veritabanında iki sunucu çalışır; ürünün arka plan işleri (zamanlanmış görev, tarama, alarm…) yalnız
+    /// <see cref="Lisansli"/> sunucuda döner, yoksa iki kopya aynı işi kendi bağlantılarıyla yapar.
+    /// </summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        var arkaPlanli = _lisansli is not null || _lisansliKuruluyor;
+        if (!arkaPlanli)
+            builder.ConfigureTestServices(s =>
+            {
+                foreach (var d in s.Where(d => d.ServiceType == typeof(IHostedService)
+                             && (d.ImplementationFactory is not null || d.ImplementationType?.Assembly == typeof(Program).Assembly)).ToList())
+                    s.Remove(d);
+            });
+    }
+
+    private bool _lisansliKuruluyor;
 
     public string BaglantiDizesi => _baglanti.Value;
 
@@ -53,6 +73,8 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
             lock (_cerezler)
             {
                 if (_lisansli is not null) return _lisansli;
+                _ = Server; // önce bu sunucu şemayı kurar: iki sunucu aynı anda EnsureCreated çalıştırmaz
+                _lisansliKuruluyor = true;
                 var f = WithWebHostBuilder(b => b.UseSetting("Lisans:DogrulamaAdresi", ""));
                 typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
                     new LisansServisi.LisansPayload
@@ -72,13 +94,14 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
     /// <summary>Verilen sunucuya (bu ya da <see cref="Lisansli"/>) giriş yapmış istemci.</summary>
     public static async Task<HttpClient> GirisYapmisIstemciAsync(WebApplicationFactory<Program> sunucu, string kullanici = "admin", string? parola = null)
     {
-        if (!_cerezler.TryGetValue(kullanici, out var cerez))
+        var anahtar = $"{System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(sunucu)}:{kullanici}"; // çerez, veren sunucuya özgü
+        if (!_cerezler.TryGetValue(anahtar, out var cerez))
         {
             using var giris = sunucu.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
             var yanit = await giris.PostAsJsonAsync("api/Auth/login", new { username = kullanici, password = parola ?? AuthSeedService.IlkParola });
             yanit.EnsureSuccessStatusCode();
             cerez = string.Join("; ", yanit.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
-            _cerezler[kullanici] = cerez;
+            _cerezler[anahtar] = cerez;
         }
         var istemci = sunucu.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
         istemci.DefaultRequestHeaders.Add("Cookie", cerez);

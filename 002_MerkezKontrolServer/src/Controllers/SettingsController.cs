@@ -29,10 +29,10 @@ public sealed class SettingsController : ControllerBase
     // Parcalardan herhangi biri anahtar adinda geciyorsa gizli sayilir.
     private static readonly string[] GizliAnahtarParcalari = { "password", "sifre", "secret", "token", "apikey", "parola" };
 
-    // "parola" parcasi var ama gizli degiller: bunlar politika sayilari.
+    // "parola"/"token" parcasi var ama gizli degiller: politika sayilari ve garanti belirteç adresi.
     private static readonly System.Collections.Generic.HashSet<string> GizliOlmayanlar = new(StringComparer.OrdinalIgnoreCase)
     {
-        "ParolaEnAzUzunluk", "ParolaKarmasiklik", "ParolaGecmisSayisi", "ParolaGecerlilikGun"
+        "ParolaEnAzUzunluk", "ParolaKarmasiklik", "ParolaGecmisSayisi", "ParolaGecerlilikGun", "GarantiDellTokenAdresi"
     };
 
     // Ayar tablosunda tutulsa da asla ayar olmayanlar: sunucunun kendi kaydidir.
@@ -230,7 +230,7 @@ public sealed class SettingsController : ControllerBase
         var (basarili, hata) = await sms.GonderAsync(numaralar,
             "Merkez Kontrol test mesaji. Bu mesaji aldiysaniz SMS ayarlari calisiyor.",
             "test", HttpContext.RequestAborted);
-        return Ok(new { Basarili = basarili, Hata = hata });
+        return Ok(new { Basarili = basarili, Mesaj = hata });
     }
 
     /// <summary>
@@ -335,7 +335,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> YedekTatbikat([FromServices] YedekTatbikatServisi servis)
     {
         var sonuc = await servis.CalistirAsync(HttpContext.RequestAborted);
-        return Ok(new { sonuc.Basarili, sonuc.Mesaj, sonuc.Tablo, sonuc.Satir, Sure = (int)sonuc.Sure.TotalSeconds });
+        return Ok(new { sonuc.Basarili, sonuc.Mesaj, sonuc.Tablo, sonuc.Satir, Saniye = (int)sonuc.Sure.TotalSeconds });
     }
 
     /// <summary>Anahtar yedeginin durumu.</summary>
@@ -512,6 +512,8 @@ public sealed class SettingsController : ControllerBase
         // "dhcpMonitorX" would not trigger a reload.
         if (settings.Keys.Any(k => k.StartsWith("DhcpMonitor")))
             _dhcpMonitor.Reload();
+        if (settings.Keys.Any(k => k.StartsWith("Parola", StringComparison.OrdinalIgnoreCase)))
+            (HttpContext.RequestServices.GetService<ParolaPolitikaServisi>())?.Unut();
 
         if (sonrakiler.Count > 0)
         {
@@ -542,7 +544,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> TestSmtp()
     {
         var (ok, message) = await _emailService.TestConnectionAsync();
-        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { Hata = message });
+        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { ErrorMessage = message });
     }
 
     /// <summary>Send test email.</summary>
@@ -551,7 +553,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IActionResult> TestEmail([FromBody] TestEmailRequest request)
             {
         var (ok, message) = await _emailService.SendAsync(request.To, "MerkezKontrol Test Maili", "<div style='font-family:Segoe UI; padding:20px;'><h2>✅ Test Maili</h2><p>Bu mail MerkezKontrol mail ayarlarını doğrulamak için gönderilmiştir.</p></div>", "Test");
-        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { Hata = message });
+        return ok ? Ok(new { Mesaj = message }) : BadRequest(new { ErrorMessage = message });
     }
 
     /// <summary>Get active users with username and email for notification management.</summary>

@@ -137,9 +137,9 @@ public sealed class WebFilterController : ControllerBase
                 TargetGroupIds = targets,
                 ExcludeGroupIds = excludes,
                 r.CreatedBy, r.UpdatedAt, r.FacilityId,
-                FacilityName = r.FacilityId.HasValue
+                TesisAdi = r.FacilityId.HasValue
                     ? tesisAdlari.GetValueOrDefault(r.FacilityId.Value, "?") : "",
-                AgentCount = agents,
+                AffectedAgents = agents,
             };
         }).ToList();
         LogIfSlow("rules", sw, $"yetki={tPerm}ms db={tDb - tPerm}ms");
@@ -191,7 +191,7 @@ public sealed class WebFilterController : ControllerBase
             return new
             {
                 g.Id, g.Name, g.Color, g.Description, g.CreatedBy,
-                Count = groupMembers.Count,
+                AgentCount = groupMembers.Count,
                 Members = groupMembers
                     .Select(m =>
                     {
@@ -514,8 +514,8 @@ public sealed class WebFilterController : ControllerBase
             return new
             {
                 pattern = p, valid = ok, error, kind = parsed?.Kind.ToString() ?? "",
-                AppliesToDns = parsed?.AppliesToDns ?? false,
-                AppliesToBrowser = parsed?.AppliesToBrowser ?? false,
+                Dns = parsed?.AppliesToDns ?? false,
+                Browser = parsed?.AppliesToBrowser ?? false,
             };
         }).ToList());
     }
@@ -696,6 +696,7 @@ public sealed class WebFilterController : ControllerBase
 
         var rules = await _db.WebFilterRules.AsNoTracking().Where(r => r.IsEnabled).ToListAsync();
         var agentGroups = await WebFilterPolicyService.GetAgentGroupMapAsync(_db);
+        var agentFacilities = await WebFilterPolicyService.GetAgentFacilityMapAsync(_db);
 
         var list = new List<object>();
         // Rows come from statuses the agents have reported, not from the Agents table. An agent
@@ -705,7 +706,7 @@ public sealed class WebFilterController : ControllerBase
             // Each agent's policy is rebuilt here, so UpToDate compares the version the agent
             // applied with the version of its current policy.
             var policy = WebFilterPolicyService.BuildPolicy(
-                rules, agentGroups.GetValueOrDefault(st.AgentId) ?? [], null);
+                rules, agentGroups.GetValueOrDefault(st.AgentId) ?? [], agentFacilities.TryGetValue(st.AgentId, out var f) ? f : null);
             var boş = policy.Block.Count == 0 && policy.Allow.Count == 0;
 
             // Politika yoksa, DNS katmanı kapalıysa ve hata yoksa listeyi şişirmemek için gösterme
@@ -720,7 +721,7 @@ public sealed class WebFilterController : ControllerBase
                 st.Error,
                 st.ReportedAt,
                 UpToDate = st.AppliedVersion == policy.Version,
-                PolicyBlockCount = policy.Block.Count,
+                BlockCount = policy.Block.Count,
             });
         }
         return Ok(list);

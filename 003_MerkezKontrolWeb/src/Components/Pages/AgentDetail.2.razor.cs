@@ -75,10 +75,10 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
                 new
                 {
                     kunyeNo = _kunyeNo,
-                    alimTarihi = _alimTarihi,
-                    garantiBitis = _garantiBitis,
-                    tedarikci = _tedarikci,
-                    manuel = !_alimTarihi.HasValue && !_garantiBitis.HasValue && string.IsNullOrWhiteSpace(_tedarikci)
+                    purchaseDate = _alimTarihi,
+                    warrantyEnd = _garantiBitis,
+                    supplier = _tedarikci,
+                    temizle = !_alimTarihi.HasValue && !_garantiBitis.HasValue && string.IsNullOrWhiteSpace(_tedarikci)
                 }));
             _garantiDuzenle = false;
         }

@@ -213,6 +213,15 @@ public partial class Settings : ComponentBase
         return string.IsNullOrEmpty(v) || v.Equals("true", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>Sunucuda boşken kapalı sayılan, ayar satırı olmayan anahtarlar; ekranda da kapalı çizilir.</summary>
+    private static readonly HashSet<string> BosKenKapali = new(StringComparer.OrdinalIgnoreCase)
+        { "LogRetentionEnabled", "YedekTatbikatAcik" };
+
+    /// <summary>Boş değer sunucunun varsayılanıdır: ayar satırının örnek değeri (true/false), yoksa IsToggleOn.</summary>
+    private bool AcikMi(string key) =>
+        GetValue(key).Length == 0 && _settingItems.FirstOrDefault(i => i.Key == key) is { } item ? item.Placeholder == "true"
+        : BosKenKapali.Contains(key) ? GetValue(key).Equals("true", StringComparison.OrdinalIgnoreCase) : IsToggleOn(key);
+
     private void ToggleSetting(string key, ChangeEventArgs e)
     {
         // A null event value is treated as unchecked.
@@ -333,7 +342,7 @@ public partial class Settings : ComponentBase
             }
             
             var client = ApiClient.Create();
-            var response = await client.PostAsJsonAsync("api/Settings/test-email", new { email = senderEmail });
+            var response = await client.PostAsJsonAsync("api/Settings/test-email", new { to = senderEmail });
             
             if (response.IsSuccessStatusCode)
             {

@@ -156,9 +156,9 @@ public partial class SoftwareManagement : IAsyncDisposable
                 "api/SoftwarePackage/tasks",
                 new
                 {
-                    description = $"{g.Name} {g.HedefSurum} güncellemesi — {gonderilen.Count} bilgisayar",
+                    name = $"{g.Name} {g.HedefSurum} güncellemesi — {gonderilen.Count} bilgisayar",
                     packageId = g.PaketId,
-                    deploymentType = "Immediate",
+                    deployMode = "Immediate",
                     agentIds = gonderilen,
                     serverUrl = sunucu
                 });
@@ -415,7 +415,7 @@ public partial class SoftwareManagement : IAsyncDisposable
         try
         {
             var http = CreateClient();
-            var resp = await http.GetAsync("api/Settings/SoftwareSharePath");
+            var resp = await http.GetAsync("api/Settings/SoftwareSharePaths");
             if (resp.IsSuccessStatusCode)
             {
                 var raw = await resp.Content.ReadAsStringAsync();
