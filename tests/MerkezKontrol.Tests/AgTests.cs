@@ -110,7 +110,7 @@ public class AgTests(SunucuFabrikasi sunucu)
             await b.OpenAsync();
             await new MySqlConnector.MySqlCommand($"DROP DATABASE IF EXISTS `{vt.Database}`", b).ExecuteNonQueryAsync();
         }
-        return sunucu.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", vt.ConnectionString));
+        return sunucu.Lisansli.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", vt.ConnectionString));
     }
 
     [Fact]
@@ -385,7 +385,7 @@ public class AgTests(SunucuFabrikasi sunucu)
             _ = dinleyen.Services;
             var ek = Guid.NewGuid().ToString("N")[..8];
             async Task<List<string>> MesajlarAsync() => (await http.GetFromJsonAsync<JsonElement>($"api/Alert/logs?metric=snmptrap&search={ek}&pageSize=50"))
-                .GetProperty("logs").EnumerateArray().Select(l => l.GetProperty("message").GetString()!).ToList();
+                .GetProperty("items").EnumerateArray().Select(l => l.GetProperty("message").GetString()!).ToList();
             var v2 = await BekleAsync(async () =>
             {
                 Snmptrap("-v2c", "-c", "public", $"127.0.0.1:{port}", "", "1.3.6.1.6.3.1.1.5.3", "1.3.6.1.2.1.2.2.1.2.7", "s", $"Gi0/7 {ek}");
