@@ -572,7 +572,7 @@ public sealed class RogueDhcpMonitorService : BackgroundService
     }
 
     /// <summary>
-    /// Presence check only, by looking in the system and Program Files folders; whether the library
+    /// On Windows a presence check only, by looking in the system and Program Files folders; whether the library
     /// loads is found out when capture starts.
     /// </summary>
     internal static bool IsNpcapInstalled()
