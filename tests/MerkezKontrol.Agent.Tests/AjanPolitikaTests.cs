@@ -124,6 +124,9 @@ public sealed class AjanPolitikaTests
         var id = (await Post("api/UygulamaEngel", new { ad = "Not defteri " + Ek(), programlar = "notepad.exe", hedefMakineler = new[] { _f.Ajan.AgentId }, mesaj = "Bilgi işleme başvurun." })).GetProperty("id").GetInt32();
         try
         {
+            // Kayıt defteri makinede ortaktır (başka bir ajanın eski anahtarı kalmış olabilir): önce bu ajanın kuralı çekmesi beklenir.
+            await _f.Bekle(async () => { File.WriteAllText(UygulamaEngelServisi.RefreshFlagPath, ""); await Task.Delay(500); return UygulamaEngelServisi.OnbellektenOku(); },
+                p => p.Mesaj.Contains("Bilgi işleme başvurun."), 90);
             var debugger = await _f.Bekle(async () =>
             {
                 await Task.Yield();
@@ -131,7 +134,6 @@ public sealed class AjanPolitikaTests
                 return k?.GetValue("Debugger")?.ToString();
             }, v => v.Contains("--uygulama-engellendi"), 90);
             Assert.Contains("--uygulama-engellendi", debugger);
-            Assert.Contains("Bilgi işleme başvurun.", UygulamaEngelServisi.OnbellektenOku()!.Mesaj);
 
             // Windows engellenen programın yerine ajanı bu bayrakla başlatır: bildirim penceresi açılır.
             var t = new Thread(() => UygulamaEngelMesaji.Goster(new[] { "--uygulama-engellendi", @"C:\Windows\notepad.exe" })) { IsBackground = true };

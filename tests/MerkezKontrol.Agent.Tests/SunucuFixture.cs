@@ -52,6 +52,8 @@ public class SunucuFixture : IAsyncLifetime
         psi.EnvironmentVariables["MK_TEST_LISANS"] = Lisansli ? "1" : "0";
         // Sunucu, ajana verdiği indirme adreslerini isteğin geldiği adresten kurar (appsettings'teki :5001 değil).
         psi.EnvironmentVariables["Deployment__ServerUrl"] = " ";
+        // Test süreci yarıda kesilse de sunucu onunla kapanır: kalan eski sunucu aynı veritabanındaki işleri (zamanlanmış görev) kapmasın.
+        psi.EnvironmentVariables["MK_TEST_UST_SUREC"] = Process.GetCurrentProcess().Id.ToString();
         _sunucu = Process.Start(psi)!;
         _sunucu.OutputDataReceived += (_, e) => { lock (_sunucuCiktisi) _sunucuCiktisi.AppendLine(e.Data); };
         _sunucu.ErrorDataReceived += (_, e) => { lock (_sunucuCiktisi) _sunucuCiktisi.AppendLine(e.Data); };

@@ -27,6 +27,9 @@ static class TestSunucusu
                     LisansKodu = "TEST", UrunAdi = "MerkezKontrol", FirmaAdi = "Test", LisansTipi = "Suresiz",
                     MaxKullanici = 50, MaxTerminal = 500, OlusturmaTarihi = DateTime.Now.AddDays(-1).ToString("s"),
                 });
-        await Task.Delay(Timeout.Infinite);
+        // Başlatan test süreci (MK_TEST_UST_SUREC) bitince sunucu da biter; yoksa elle durdurulana dek çalışır.
+        if (int.TryParse(Environment.GetEnvironmentVariable("MK_TEST_UST_SUREC"), out var ust))
+            await System.Diagnostics.Process.GetProcessById(ust).WaitForExitAsync();
+        else await Task.Delay(Timeout.Infinite);
     }
 }
