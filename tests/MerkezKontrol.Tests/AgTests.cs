@@ -31,17 +31,6 @@ public class AgTests(SunucuFabrikasi sunucu)
     internal const string CihazKullanici = "mkcihaz", CihazParola = "Cihaz-Test-2026";
     private const string Vcenter = "127.0.0.1:18443";
 
-    internal static async Task<T> BekleAsync<T>(Func<Task<T>> al, Func<T, bool> tamam, int saniye = 60)
-    {
-        var son = DateTime.UtcNow.AddSeconds(saniye);
-        while (true)
-        {
-            var x = await al();
-            if (tamam(x) || DateTime.UtcNow > son) return x;
-            await Task.Delay(500);
-        }
-    }
-
     private async Task<HttpClient> PanelAsync() => await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);
 
     internal static async Task AyarAsync(HttpClient http, string anahtar, string deger) =>
@@ -51,7 +40,7 @@ public class AgTests(SunucuFabrikasi sunucu)
     {
         var isler = sunucu.Lisansli.Services.GetRequiredService<BackgroundScanService>();
         var id = yanit.GetProperty("jobId").GetString()!;
-        var bitti = await BekleAsync(() => Task.FromResult(isler.GetJob(id)), j => j is { Status: not "running" }, 120);
+        var bitti = await PolitikaOrtami.BekleAsync(() => Task.FromResult(isler.GetJob(id)), j => j is { Status: not "running" }, 120);
         Assert.Equal("completed", bitti!.Status);
         return bitti.Message;
     }
@@ -77,7 +66,7 @@ public class AgTests(SunucuFabrikasi sunucu)
             (await http.DeleteAsync($"api/NetworkScan/devices/{eski.GetProperty("id").GetInt32()}")).EnsureSuccessStatusCode();
         var yanit = await http.PostAsJsonAsync("api/NetworkScan/scan", new { subnet = "127.0.0.1/32" });
         var jobId = (await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("jobId").GetString()!;
-        await BekleAsync(() => Task.FromResult(bitenler.Count), _ => bitenler.Any(b => b.StartsWith(jobId)), 90);
+        await PolitikaOrtami.BekleAsync(() => Task.FromResult(bitenler.Count), _ => bitenler.Any(b => b.StartsWith(jobId)), 90);
         Assert.Contains(bitenler, b => b == $"{jobId}|network|Ağ taraması tamamlandı.");
 
         var cihaz = (await http.GetFromJsonAsync<JsonElement>("api/NetworkScan/devices")).EnumerateArray()
@@ -129,7 +118,7 @@ public class AgTests(SunucuFabrikasi sunucu)
             using var kapsam = fabrika.Services.CreateScope();
             return await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().ScanLogs.AsNoTracking().ToListAsync();
         }
-        var kayitlar = await BekleAsync(KayitlarAsync, l => l.Any(k => k.ScanType == "SNMP"), 150);
+        var kayitlar = await PolitikaOrtami.BekleAsync(KayitlarAsync, l => l.Any(k => k.ScanType == "SNMP"), 150);
         Assert.Contains(kayitlar, k => (k.ScanType, k.GroupName, k.Status) == ("Ping", "Tüm Cihazlar", "OK"));
         Assert.Contains(kayitlar, k => (k.ScanType, k.GroupName, k.Status) == ("SNMP", "Tüm Switchler/Yazıcılar", "OK"));
         using var son = fabrika.Services.CreateScope();
@@ -151,7 +140,7 @@ public class AgTests(SunucuFabrikasi sunucu)
         var yanit = await http.PostAsJsonAsync("api/NetworkScan/snmp/scan", new { ipAddress = "127.0.0.1", community = "public" });
         await IsBitinceAsync(await yanit.Content.ReadFromJsonAsync<JsonElement>());
 
-        var eslemeler = await BekleAsync(() => http.GetFromJsonAsync<JsonElement>("api/NetworkScan/snmp/mappings?switchIp=127.0.0.1"),
+        var eslemeler = await PolitikaOrtami.BekleAsync(() => http.GetFromJsonAsync<JsonElement>("api/NetworkScan/snmp/mappings?switchIp=127.0.0.1"),
             e => e.GetArrayLength() > 0, 10);
         var esleme = eslemeler.EnumerateArray().Single(m => m.GetProperty("macAddress").GetString() == "024D4B001002");
         Assert.Equal("mk-switch", esleme.GetProperty("switchName").GetString());
@@ -335,8 +324,8 @@ public class AgTests(SunucuFabrikasi sunucu)
         void Gonder(byte tur, string sunucuIp) => udp.Send(DhcpPaketi(tur, sunucuIp), new IPEndPoint(IPAddress.Loopback, 68));
 
         // Yakalama başlayana dek teklif yinelenir; ilk yakalanan alarm olur, sonrakiler soğumada kalır.
-        await BekleAsync(async () => { Gonder(2, sahte); await Task.Delay(500); return await AlarmSayisiAsync(sahte); }, n => n > 0, 60);
-        var alarm = await BekleAsync(async () =>
+        await PolitikaOrtami.BekleAsync(async () => { Gonder(2, sahte); await Task.Delay(500); return await AlarmSayisiAsync(sahte); }, n => n > 0, 60);
+        var alarm = await PolitikaOrtami.BekleAsync(async () =>
         {
             using var kapsam = fabrika.Services.CreateScope();
             return await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().DhcpAlerts.AsNoTracking().SingleAsync(a => a.ServerIp == sahte);
@@ -386,7 +375,7 @@ public class AgTests(SunucuFabrikasi sunucu)
             var ek = Guid.NewGuid().ToString("N")[..8];
             async Task<List<string>> MesajlarAsync() => (await http.GetFromJsonAsync<JsonElement>($"api/Alert/logs?metric=snmptrap&search={ek}&pageSize=50"))
                 .GetProperty("items").EnumerateArray().Select(l => l.GetProperty("message").GetString()!).ToList();
-            var v2 = await BekleAsync(async () =>
+            var v2 = await PolitikaOrtami.BekleAsync(async () =>
             {
                 Snmptrap("-v2c", "-c", "public", $"127.0.0.1:{port}", "", "1.3.6.1.6.3.1.1.5.3", "1.3.6.1.2.1.2.2.1.2.7", "s", $"Gi0/7 {ek}");
                 await Task.Delay(700);
@@ -395,12 +384,12 @@ public class AgTests(SunucuFabrikasi sunucu)
             Assert.Equal($"SNMP trap: Port düştü (linkDown) — 1.3.6.1.2.1.2.2.1.2.7=Gi0/7 {ek}", v2[0]);
             var uzun = new string('x', 200) + ek;
             Snmptrap("-v1", "-c", "public", $"127.0.0.1:{port}", "1.3.6.1.4.1.8072", "127.0.0.1", "6", "17", "", "1.3.6.1.4.1.8072.9.1", "s", uzun);
-            var v1 = await BekleAsync(MesajlarAsync, m => m.Count > 1, 10);
+            var v1 = await PolitikaOrtami.BekleAsync(MesajlarAsync, m => m.Count > 1, 10);
             Assert.Contains($"SNMP trap: 1.3.6.1.4.1.8072.0.17 — 1.3.6.1.4.1.8072.9.1={uzun}", v1);
 
             await using var ikinci = sunucu.Lisansli.WithWebHostBuilder(b => b.ConfigureLogging(l => l.AddProvider(gunluk)));
             _ = ikinci.Services;
-            await BekleAsync(() => Task.FromResult(gunluk.Satirlar.Count), _ => gunluk.Satirlar.Any(s => s.Contains($"UDP {port} açılamadı")), 20);
+            await PolitikaOrtami.BekleAsync(() => Task.FromResult(gunluk.Satirlar.Count), _ => gunluk.Satirlar.Any(s => s.Contains($"UDP {port} açılamadı")), 20);
             Assert.Contains(gunluk.Satirlar, s => s.Contains($"UDP {port} açılamadı"));
             Assert.Equal(HttpStatusCode.OK, (await (await SunucuFabrikasi.GirisYapmisIstemciAsync(ikinci)).GetAsync("api/Alert/logs")).StatusCode);
         }

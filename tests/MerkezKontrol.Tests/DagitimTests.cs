@@ -22,14 +22,7 @@ public class DagitimTests(SunucuFabrikasi sunucu)
     private WebApplicationFactory<Program> Lisansli => sunucu.Lisansli;
     private static string Ek() => Guid.NewGuid().ToString("N")[..6];
 
-    private async Task AyarAsync(string anahtar, string? deger)
-    {
-        using var kapsam = Lisansli.Services.CreateScope();
-        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
-        db.AppSettings.RemoveRange(db.AppSettings.Where(s => s.Key == anahtar));
-        if (deger is not null) db.AppSettings.Add(new AppSettingEntity { Key = anahtar, Value = deger });
-        await db.SaveChangesAsync();
-    }
+    private Task AyarAsync(params (string, string?)[] ayarlar) => Web.AyarlarPanelTests.AyarAsync(Lisansli.Services, ayarlar);
 
     /// <summary>Arka planda yazılan kaydı en çok 20 sn bekler.</summary>
     private async Task<T> BekleAsync<T>(Func<MerkezKontrolDbContext, Task<T>> oku, Func<T, bool> tamam)
@@ -87,9 +80,7 @@ public class DagitimTests(SunucuFabrikasi sunucu)
         var ek = Ek();
         using var servisler = Lisansli.Services.CreateScope();
         var kesif = servisler.ServiceProvider.GetRequiredService<IAdComputerDiscoveryService>();
-        await AyarAsync("AutoDeployNewComputers", "true");
-        await AyarAsync("DeployUsername", "dagitici");
-        await AyarAsync("DeployPassword", "Gizli-1");
+        await AyarAsync(("AutoDeployNewComputers", "true"), ("DeployUsername", "dagitici"), ("DeployPassword", "Gizli-1"));
         try
         {
             AdComputer Pc(string ad) => new() { Name = ad, DnsHostName = ad, Domain = "oto.test", IsEnabled = true };
@@ -104,9 +95,7 @@ public class DagitimTests(SunucuFabrikasi sunucu)
         }
         finally
         {
-            await AyarAsync("AutoDeployNewComputers", null);
-            await AyarAsync("DeployUsername", null);
-            await AyarAsync("DeployPassword", null);
+            await AyarAsync(("AutoDeployNewComputers", null), ("DeployUsername", null), ("DeployPassword", null));
         }
     }
 
@@ -124,7 +113,7 @@ public class DagitimTests(SunucuFabrikasi sunucu)
     [Fact]
     public async Task J45_TopluDagitim_HesapYoksaSebebiyleReddedilirVarsaIsHerHedefinSonucunuBaslatanaBildirir()
     {
-        await AyarAsync("DeployUsername", null);
+        await AyarAsync(("DeployUsername", null));
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(Lisansli);
         var ek = Ek();
         var hedefler = new[] { "DGT1-" + ek, "DGT2-" + ek };

@@ -51,19 +51,6 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         return Posta.Oku(alici).Select(Metin).ToList();
     }
 
-    private static async Task AyarlaAsync(IServiceProvider servisler, params (string Anahtar, string Deger)[] ayarlar)
-    {
-        using var kapsam = servisler.CreateScope();
-        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
-        foreach (var (k, v) in ayarlar)
-        {
-            var a = await db.AppSettings.FirstOrDefaultAsync(s => s.Key == k);
-            if (a is null) db.AppSettings.Add(new AppSettingEntity { Key = k, Value = v });
-            else a.Value = v;
-        }
-        await db.SaveChangesAsync();
-    }
-
     /// <summary>Tesis e-postası verilen alıcı olan bir makine.</summary>
     private async Task<AgentEntity> TesisliAjanAsync(IServiceProvider servisler, string alici, Action<AgentEntity>? ayar = null)
     {
@@ -213,7 +200,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var f = sunucu.Lisansli;
         await Posta.AyarlaAsync(f.Services);
         var alici = Alici("j113");
-        await AyarlaAsync(f.Services, (YonetimRaporuServisi.AnahtarAlicilar, alici), ("ItNotificationEmails", alici));
+        await Web.AyarlarPanelTests.AyarAsync(f.Services, (YonetimRaporuServisi.AnahtarAlicilar, alici), ("ItNotificationEmails", alici));
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
         var yanit = await panel.PostAsync("api/Settings/yonetim-raporu/gonder", null);
         Assert.True((await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("basarili").GetBoolean());
@@ -226,7 +213,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var f = sunucu.Lisansli;
         await Posta.AyarlaAsync(f.Services);
         var alici = Alici("j117");
-        await AyarlaAsync(f.Services, (CevrimdisiUyariServisi.AnahtarGun, "1"));
+        await Web.AyarlarPanelTests.AyarAsync(f.Services, (CevrimdisiUyariServisi.AnahtarGun, "1"));
         var ajan = await TesisliAjanAsync(f.Services, alici, a => a.LastSeen = DateTimeOffset.UtcNow.AddDays(-3));
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
         var sonuc = await (await panel.PostAsync("api/Settings/cevrimdisi/kontrol", null)).Content.ReadFromJsonAsync<JsonElement>();
@@ -240,7 +227,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var f = sunucu.Lisansli;
         await Posta.AyarlaAsync(f.Services);
         var alici = Alici("j118");
-        await AyarlaAsync(f.Services, ("EventNotificationEnabled", "true"), ("EventNotificationTypes", "deployment-fail"), ("ItNotificationEmails", alici));
+        await Web.AyarlarPanelTests.AyarAsync(f.Services, ("EventNotificationEnabled", "true"), ("EventNotificationTypes", "deployment-fail"), ("ItNotificationEmails", alici));
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
         var yanit = await panel.PostAsJsonAsync("api/Deployment/deploy", new DeploymentRequest { TargetHost = "127.0.0.1", Username = "yonetici", Password = "x" });
         Assert.Equal(HttpStatusCode.BadRequest, yanit.StatusCode);
@@ -276,7 +263,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     public async Task J121_Hazirlik_SmtpBosKritik()
     {
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);
-        await AyarlaAsync(sunucu.Services, ("SmtpHost", ""));
+        await Web.AyarlarPanelTests.AyarAsync(sunucu.Services, ("SmtpHost", ""));
         try
         {
             var liste = await panel.GetFromJsonAsync<List<JsonElement>>("api/Settings/hazirlik");

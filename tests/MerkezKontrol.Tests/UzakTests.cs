@@ -90,14 +90,7 @@ public class UzakTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 
     private static JsonElement Veri(JsonElement e) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty("data", out var d) ? d : e;
 
-    private async Task AyarAsync(string anahtar, string deger)
-    {
-        await using var db = Db();
-        var a = await db.AppSettings.FirstOrDefaultAsync(s => s.Key == anahtar);
-        if (a is null) db.AppSettings.Add(new AppSettingEntity { Key = anahtar, Value = deger });
-        else a.Value = deger;
-        await db.SaveChangesAsync();
-    }
+    private Task AyarAsync(string anahtar, string deger) => Web.AyarlarPanelTests.AyarAsync(F.Services, (anahtar, deger));
 
     [Fact]
     public async Task J32_KvkkGrubundakiBilgisayar_OnaysizBaslatilamaz_RedSonrasiAkisYok()

@@ -71,7 +71,7 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
             await cut.InvokeAsync(() => cut.FindAll(".topo-form input")[1].Change("Gi0/1"));
             await cut.InvokeAsync(() => cut.FindAll(".topo-form button").Single(x => x.TextContent == "Kaydet").Click());
             bool Elle(AgKenarDto k) => k.ElleId != null && new[] { k.A, k.B }.Order().SequenceEqual(new[] { a, b }.Order());
-            Assert.Contains((await AgTests.BekleAsync(HaritaAsync, h => h.Kenarlar.Any(Elle))).Kenarlar, Elle);
+            Assert.Contains((await PolitikaOrtami.BekleAsync(HaritaAsync, h => h.Kenarlar.Any(Elle))).Kenarlar, Elle);
 
             // Yeniden yükleme: bağlantı seçili kutunun listesinde, kenar haritada.
             cut = await Ac("127.0.0.3");
@@ -87,7 +87,7 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
 
             await cut.InvokeAsync(() => cut.Find(".topo-kenar").Click());
             await cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Elle eklenen bağlantıyı sil").Click());
-            Assert.DoesNotContain((await AgTests.BekleAsync(HaritaAsync, h => !h.Kenarlar.Any(Elle))).Kenarlar, Elle);
+            Assert.DoesNotContain((await PolitikaOrtami.BekleAsync(HaritaAsync, h => !h.Kenarlar.Any(Elle))).Kenarlar, Elle);
             cut = await Ac("127.0.0.3");
             Assert.DoesNotContain("Bağlantılar (", cut.Markup);
             Assert.Equal((sonra.X, sonra.Y), (await HaritaAsync()).Dugumler.Where(d => d.Id == b).Select(d => (d.X, d.Y)).Single());

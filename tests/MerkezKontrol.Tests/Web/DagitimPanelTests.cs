@@ -1,10 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Bunit;
-using MerkezKontrol.Server.Data;
-using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Web.Components.Pages;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace MerkezKontrol.Tests.Web;
@@ -33,13 +30,7 @@ public class DagitimPanelTests(SunucuFabrikasi sunucu)
         await cut.InvokeAsync(() => Tekrar().First().Click());
         cut.WaitForAssertion(() => Assert.Contains("Dağıtım kullanıcısı tanımlı değil", cut.Markup), TimeSpan.FromSeconds(20));
 
-        using (var kapsam = f.Services.CreateScope())
-        {
-            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
-            db.AppSettings.Add(new AppSettingEntity { Key = "DeployUsername", Value = "dagitici" });
-            db.AppSettings.Add(new AppSettingEntity { Key = "DeployPassword", Value = "Gizli-1" });
-            await db.SaveChangesAsync();
-        }
+        await AyarlarPanelTests.AyarAsync(f.Services, ("DeployUsername", "dagitici"), ("DeployPassword", "Gizli-1"));
         try
         {
             await cut.InvokeAsync(() => Tekrar().First().Click());
@@ -48,12 +39,6 @@ public class DagitimPanelTests(SunucuFabrikasi sunucu)
             var yeni = isler!.First(i => i.GetProperty("jobId").GetString() != ilk && i.GetRawText().Contains(hedef));
             Assert.Equal(1, yeni.GetProperty("totalCount").GetInt32());
         }
-        finally
-        {
-            using var kapsam = f.Services.CreateScope();
-            var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
-            db.AppSettings.RemoveRange(db.AppSettings.Where(s => s.Key == "DeployUsername" || s.Key == "DeployPassword"));
-            await db.SaveChangesAsync();
-        }
+        finally { await AyarlarPanelTests.AyarAsync(f.Services, ("DeployUsername", null), ("DeployPassword", null)); }
     }
 }

@@ -114,8 +114,10 @@ public class RaporPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Contains("Çevrimiçi", satir.TextContent);
         Assert.Contains("yeniden başlatma bekliyor", satir.TextContent);
 
-        cut.FindAll(".me-tab").First(t => t.TextContent.Contains("BitLocker")).Click();
-        cut.FindAll("tr").First(r => r.TextContent.Contains("GUV-" + ek)).QuerySelectorAll("button").First(b => b.TextContent.Contains("Anahtarı göster")).Click();
+        await cut.InvokeAsync(() => cut.FindAll(".me-tab").First(t => t.TextContent.Contains("BitLocker")).Click());
+        // Sekme verisini ayrıca yükler: satır gelince anahtar istenir.
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains("GUV-" + ek) && r.TextContent.Contains("Anahtarı göster")), Bekleme);
+        await cut.InvokeAsync(() => cut.FindAll("tr").First(r => r.TextContent.Contains("GUV-" + ek)).QuerySelectorAll("button").First(b => b.TextContent.Contains("Anahtarı göster")).Click());
         cut.WaitForAssertion(() => Assert.Contains("111111-222222-" + ek, cut.Markup), Bekleme);
 
         using var kapsam2 = sunucu.Services.CreateScope();
