@@ -103,10 +103,11 @@ public sealed class AjanLisansDenetimiTests : IClassFixture<LisanssizSunucuFixtu
 
             // Yeni kimlikli ikinci ajan: bağlantı kurulur, heartbeat lisans sınırıyla reddedilir.
             var idDosyasi = Path.Combine(AppContext.BaseDirectory, ".agent-id");
-            var eskiId = File.ReadAllText(idDosyasi);
+            var eskiId = File.Exists(idDosyasi) ? File.ReadAllText(idDosyasi) : null; // temiz derlemede henüz yok
             File.WriteAllText(idDosyasi, "yeni-" + Guid.NewGuid().ToString("N").Substring(0, 12));
             AgentHubClient yeni;
-            try { yeni = _f.AjanOlustur(); } finally { File.WriteAllText(idDosyasi, eskiId); }
+            try { yeni = _f.AjanOlustur(); }
+            finally { if (eskiId == null) File.Delete(idDosyasi); else File.WriteAllText(idDosyasi, eskiId); }
             using var cts = new CancellationTokenSource();
             await yeni.ConnectAsync(cts.Token).WithTimeout(TimeSpan.FromSeconds(60));
             var hata = await Assert.ThrowsAsync<HubException>(() => yeni.SendHeartbeatAsync());
