@@ -105,6 +105,7 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         cut.WaitForAssertion(() => Assert.False(Dugme(cut, "Yenile").HasAttribute("disabled")), Bekleme);
         Dugme(cut, "Gruplar").Click();
         var grupAdi = "Poliklinik " + PolitikaOrtami.Ek();
+        cut.WaitForAssertion(() => Dugme(cut, "Yeni Grup"), Bekleme);
         Dugme(cut, "Yeni Grup").Click();
         cut.WaitForAssertion(() => Assert.Contains("Yeni Grup", cut.Markup), Bekleme);
         cut.FindAll("input.form-input").First(i => i.GetAttribute("value") is null or "").Change(grupAdi);
