@@ -103,9 +103,8 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var ad = await PolitikaOrtami.VtAsync(L, db => db.Agents.Where(a => a.AgentId == ajan).Select(a => a.MachineName).SingleAsync());
         IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut = ctx.Render<UygulamaEngelleme>();
         cut.WaitForAssertion(() => Assert.False(Dugme(cut, "Yenile").HasAttribute("disabled")), Bekleme);
-        Dugme(cut, "Gruplar").Click();
+        cut.WaitForAssertion(() => { Dugme(cut, "Gruplar").Click(); Dugme(cut, "Yeni Grup"); }, Bekleme);
         var grupAdi = "Poliklinik " + PolitikaOrtami.Ek();
-        cut.WaitForAssertion(() => Dugme(cut, "Yeni Grup"), Bekleme);
         Dugme(cut, "Yeni Grup").Click();
         cut.WaitForAssertion(() => Assert.Contains("Yeni Grup", cut.Markup), Bekleme);
         cut.FindAll("input.form-input").First(i => i.GetAttribute("value") is null or "").Change(grupAdi);
@@ -115,10 +114,9 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 
         await (await http.PutAsJsonAsync($"api/UygulamaEngel/gruplar/{id}/uyeler", new[] { ajan })).Json();
         cut = ctx.Render<UygulamaEngelleme>();
-        cut.WaitForAssertion(() => Dugme(cut, "Gruplar"), Bekleme);
-        Dugme(cut, "Gruplar").Click();
         cut.WaitForAssertion(() =>
         {
+            Dugme(cut, "Gruplar").Click();
             var satir = cut.FindAll("tr").Single(t => t.TextContent.Contains(grupAdi));
             Assert.Contains(ad, satir.TextContent);
             Assert.Contains(satir.QuerySelectorAll("td"), td => td.TextContent.Trim().StartsWith("1"));
