@@ -41,11 +41,11 @@ public class KullaniciPanelTests(SunucuFabrikasi sunucu)
         cut.WaitForAssertion(() => Assert.Contains("Parolayı değiştir", cut.Markup), Bekleme);
         cut.WaitForAssertion(() => Assert.Contains("kapalı", cut.Markup), Bekleme);
 
-        cut.FindAll("button").Single(b => b.TextContent.Contains("İki adımlı doğrulamayı aç")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("İki adımlı doğrulamayı aç")).Click());
         cut.WaitForAssertion(() => Assert.Contains("Uygulamadaki 6 haneli kod", cut.Markup), Bekleme);
         var anahtar = cut.FindAll("details div").Last().TextContent.Trim();
         cut.Find("input[name='dogrulama-kodu']").Change(KullaniciTests.Totp(anahtar));
-        cut.FindAll("button").Single(b => b.TextContent == "Etkinleştir").Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "Etkinleştir").Click());
         cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent == "Kaydettim").Click(), Bekleme);
         cut.WaitForAssertion(() => Assert.Contains(">Açık</div>", cut.Markup), Bekleme);
     }
@@ -62,7 +62,7 @@ public class KullaniciPanelTests(SunucuFabrikasi sunucu)
 
         async Task FormuDoldurAsync()
         {
-            cut.FindAll("button").First(b => b.TextContent.Contains("Yerel Kullanıcı Ekle")).Click();
+            await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Yerel Kullanıcı Ekle")).Click());
             cut.Find("input[placeholder='ornek: ahmet.yilmaz']").Change(ad);
             cut.Find("input[placeholder='Ahmet Yılmaz']").Change("Panel Kullanıcısı");
             cut.Find("input[placeholder='••••••']").Change(parola);
@@ -101,7 +101,7 @@ public class KullaniciPanelTests(SunucuFabrikasi sunucu)
 
         var ad = ctx.Render<AdUserManagement>();
         ad.Find("input.liste-arama").Input("onb" + ek);
-        ad.FindAll("button").Single(b => b.TextContent == "Ara").Click();
+        await ad.InvokeAsync(() => ad.FindAll("button").Single(b => b.TextContent == "Ara").Click());
         ad.WaitForAssertion(() =>
         {
             var satir = Assert.Single(ad.FindAll("tr"), tr => tr.TextContent.Contains("onb" + ek));

@@ -30,7 +30,7 @@ public class PanelTests(SunucuFabrikasi sunucu)
 
         cut.Find("#giris-kullanici").Input("admin");
         cut.Find("#giris-parola").Input(AuthSeedService.IlkParola);
-        cut.Find("button.giris-dugme").Click();
+        await cut.InvokeAsync(() => cut.Find("button.giris-dugme").Click());
 
         cut.WaitForAssertion(() => Assert.Equal("http://localhost/", nav.Uri), Bekleme);
         var kayit = ctx.JSInterop.Invocations["localStorage.setItem"].Single(i => (string?)i.Arguments[0] == "auth_cookie");

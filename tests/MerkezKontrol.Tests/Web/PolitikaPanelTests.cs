@@ -43,17 +43,17 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut = ctx.Render<UsbPolitikasi>();
         cut.WaitForAssertion(() => Assert.DoesNotContain("Yükleniyor...", cut.Find(".card").TextContent), Bekleme);
 
-        Dugme(cut, "Kural Ekle").Click();
+        await cut.InvokeAsync(() => Dugme(cut, "Kural Ekle").Click());
         cut.FindAll("select.form-input").Single(s => s.TextContent.Contains("— seçin —")).Change(tesis.ToString());
         cut.FindAll("input[type=radio]")[2].Change(true);
-        Dugme(cut, "Kaydet").Click();
+        await cut.InvokeAsync(() => Dugme(cut, "Kaydet").Click());
         cut.WaitForAssertion(() => Assert.Contains(_mesajlar, m => m.Contains("kural kaydedildi")), Bekleme);
         var kural = await PolitikaOrtami.VtAsync(L, db => db.UsbPolitikalari.SingleAsync(k => k.FacilityId == tesis));
         Assert.Equal("engelli", kural.Mod);
         var satir = cut.FindAll("tr").Single(t => t.TextContent.Contains("Tesis " + ek));
         Assert.Contains("Engelli", satir.TextContent);
 
-        satir.QuerySelectorAll("button").First(b => b.TextContent == "Durum").Click();
+        await cut.InvokeAsync(() => satir.QuerySelectorAll("button").First(b => b.TextContent == "Durum").Click());
         cut.WaitForAssertion(() => Assert.Contains("Toplam: 1", cut.Markup), Bekleme);
     }
 
@@ -79,7 +79,7 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
                 Assert.Contains("Tesis " + ek, satir.TextContent);
                 Assert.Contains(satir.QuerySelectorAll("td"), td => td.TextContent.Trim() == "1");
             }, Bekleme);
-            Dugme(cut, "Gruplar").Click();
+            await cut.InvokeAsync(() => Dugme(cut, "Gruplar").Click());
             cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr, div"), e => e.TextContent.Contains("Grup " + ek) && e.TextContent.Contains("1 bilgisayar")), Bekleme);
 
             var nav = (Microsoft.AspNetCore.Components.NavigationManager)ctx.Services.GetService(typeof(Microsoft.AspNetCore.Components.NavigationManager))!;
@@ -105,10 +105,10 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         cut.WaitForAssertion(() => Assert.False(Dugme(cut, "Yenile").HasAttribute("disabled")), Bekleme);
         cut.WaitForAssertion(() => { Dugme(cut, "Gruplar").Click(); Dugme(cut, "Yeni Grup"); }, Bekleme);
         var grupAdi = "Poliklinik " + PolitikaOrtami.Ek();
-        Dugme(cut, "Yeni Grup").Click();
+        await cut.InvokeAsync(() => Dugme(cut, "Yeni Grup").Click());
         cut.WaitForAssertion(() => Assert.Contains("Yeni Grup", cut.Markup), Bekleme);
         cut.FindAll("input.form-input").First(i => i.GetAttribute("value") is null or "").Change(grupAdi);
-        Dugme(cut, "Kaydet").Click();
+        await cut.InvokeAsync(() => Dugme(cut, "Kaydet").Click());
         var id = await PolitikaOrtami.BekleAsync(() => PolitikaOrtami.VtAsync(L, db => db.UygulamaEngelGruplari.Where(g => g.Ad == grupAdi).Select(g => g.Id).FirstOrDefaultAsync()), i => i > 0, 20);
         Assert.True(id > 0, string.Join(" | ", _mesajlar));
 
@@ -174,7 +174,7 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         cut.WaitForAssertion(() => Assert.Contains("tesis kodu verilmemiş", cut.Markup), Bekleme);
 
         await (await http.PostAsJsonAsync("api/Facility/rules", new { facilityId = tesis, ruleType = 0, value = ag + ".0/24", priority = 5 })).Json();
-        Dugme(cut, "Kuralları yeniden uygula").Click();
+        await cut.InvokeAsync(() => Dugme(cut, "Kuralları yeniden uygula").Click());
         cut.WaitForAssertion(() => Assert.Contains(_mesajlar, m => m.EndsWith("bilgisayarın tesisi güncellendi.") && !m.StartsWith("0 ")), Bekleme);
         Assert.Equal(tesis, await PolitikaOrtami.VtAsync(L, db => db.Agents.Where(a => a.AgentId == ajan).Select(a => a.FacilityId).SingleAsync()));
     }
@@ -199,7 +199,7 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var cut = ctx.Render<Etiketler>();
         cut.WaitForAssertion(() => cut.FindAll("tr").Single(t => t.TextContent.Contains(ad)), Bekleme);
         cut.FindAll("tr").Single(t => t.TextContent.Contains(ad)).QuerySelector("input")!.Change(true);
-        cut.Find("button.etiket-uret").Click();
+        await cut.InvokeAsync(() => cut.Find("button.etiket-uret").Click());
         cut.WaitForAssertion(() =>
         {
             var etiket = cut.Find(".etiket");
@@ -220,7 +220,7 @@ public class PolitikaPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         await Posta.BekleAsync(eposta);
         IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut = ctx.Render<Zimmet>();
         cut.WaitForAssertion(() => cut.FindAll("tr").Single(t => t.TextContent.Contains("Can Demir")), Bekleme);
-        cut.FindAll("tr").Single(t => t.TextContent.Contains("Can Demir")).QuerySelectorAll("button").First(b => b.TextContent.Contains("yeniden", StringComparison.OrdinalIgnoreCase) || (b.GetAttribute("title") ?? "").Contains("yeniden", StringComparison.OrdinalIgnoreCase)).Click();
+        await cut.InvokeAsync(() => cut.FindAll("tr").Single(t => t.TextContent.Contains("Can Demir")).QuerySelectorAll("button").First(b => b.TextContent.Contains("yeniden", StringComparison.OrdinalIgnoreCase) || (b.GetAttribute("title") ?? "").Contains("yeniden", StringComparison.OrdinalIgnoreCase)).Click());
         var postalar = await Posta.BekleAsync(eposta, _ => Posta.Oku(eposta).Count >= 2);
         Assert.Equal(2, postalar.Count);
         Assert.Contains("localhost", string.Join("", postalar)); // panelin kendi adresiyle

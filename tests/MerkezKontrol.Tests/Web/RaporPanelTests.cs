@@ -64,9 +64,13 @@ public class RaporPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Contains("Çevrimdışı", satir.TextContent);
 
         // RAM → "3 GB" grubu → makine listesi → dışa aktarma aynı satırlar.
-        cut.FindAll(".me-tab").First(t => t.TextContent.Contains("RAM")).Click();
-        cut.FindAll(".rpt-group-row").First(r => r.TextContent.Contains("3 GB")).Click();
-        Assert.Contains("KUCUK-" + ek, cut.Markup);
+        // Sayfa yüklemeyi bitirirken gelen bir çizim tıklamayı düşürebilir: tıklama beklemenin içinde.
+        cut.WaitForAssertion(() =>
+        {
+            cut.FindAll(".me-tab").First(t => t.TextContent.Contains("RAM")).Click();
+            cut.FindAll(".rpt-group-row").First(r => r.TextContent.Contains("3 GB")).Click();
+            Assert.Contains("KUCUK-" + ek, cut.Markup);
+        }, Bekleme);
         Assert.DoesNotContain("BUYUK-" + ek, cut.Markup);
         var gorunen = cut.FindAll("tbody tr").Count;
         await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent == "Excel").Click());
@@ -77,12 +81,12 @@ public class RaporPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Equal(gorunen + 1, xml.Split("<Row").Length - 1);
 
         // Sorgu Oluşturucu: RAM (GB) < 8.
-        cut.FindAll(".me-tab").First(t => t.TextContent.Contains("Sorgu")).Click();
-        cut.FindAll("button").First(b => b.TextContent.Contains("Koşul")).Click();
+        await cut.InvokeAsync(() => cut.FindAll(".me-tab").First(t => t.TextContent.Contains("Sorgu")).Click());
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Koşul")).Click());
         cut.FindAll("select.form-input").First(s => s.InnerHtml.Contains("ram-gb")).Change("ram-gb");
         cut.FindAll("select.form-input").First(s => s.InnerHtml.Contains("\"lt\"")).Change("lt");
         cut.FindAll("input.form-input").Last().Change("8");
-        cut.FindAll("button").First(b => b.TextContent == "Sorgula").Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent == "Sorgula").Click());
         Assert.Contains("KUCUK-" + ek, cut.Markup);
         Assert.DoesNotContain("BUYUK-" + ek, cut.Markup);
     }

@@ -21,7 +21,13 @@ public class TalepPanelTests(SunucuFabrikasi sunucu)
         await PanelBaglami.AdminAsync(ctx, sunucu.Lisansli);
         var baslik = "Tarayıcı bağlanmıyor " + Guid.NewGuid().ToString("N")[..8];
         var cut = ctx.Render<Talepler>();
-        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent == "+ Yeni talep").Click(), Bekleme);
+        // İlk yükleme bitmeden kaydedilirse onun eski listesi kaydın ardından gelen listeyi ezer.
+        cut.WaitForAssertion(() => cut.Find("h3.card-title"), Bekleme);
+        cut.WaitForAssertion(() =>
+        {
+            cut.FindAll("button").Single(b => b.TextContent == "+ Yeni talep").Click();
+            cut.Find("input[placeholder='Yazıcı kağıt sıkıştırıyor']");
+        }, Bekleme);
         cut.Find("input[placeholder='Yazıcı kağıt sıkıştırıyor']").Change(baslik);
         cut.FindAll("label").Single(l => l.TextContent == "Cep telefonu *").NextElementSibling!.Change("0533 444 55 66");
         await cut.FindAll("button").Single(b => b.TextContent == "Kaydet").ClickAsync(new());

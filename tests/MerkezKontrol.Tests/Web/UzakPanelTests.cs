@@ -86,7 +86,7 @@ public class UzakPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var cut = ctx.Render<MisafirKutusu>(p => p.Add(x => x.AgentId, id).Add(x => x.Acik, true));
 
         cut.FindAll("select").Single(s => s.InnerHtml.Contains("30 dakika")).Change("30");
-        cut.FindAll("button").Single(b => b.TextContent.Contains("Bağlantı oluştur")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Bağlantı oluştur")).Click());
 
         MisafirBaglantiEntity? kayit = null;
         cut.WaitForAssertion(() =>
@@ -127,10 +127,10 @@ public class UzakPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var cut = ctx.Render<Messages>();
         cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Yeni Mesaj")).Click(), Bekleme);
         cut.Find("input[placeholder='Mesaj başlığı...']").Change(baslik);
-        cut.FindAll("button").Single(b => b.TextContent == "Bilgisayar Seç").Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "Bilgisayar Seç").Click());
         cut.WaitForAssertion(() => cut.FindAll(".picker-card").Single(k => k.TextContent.Contains(id.ToUpperInvariant())).Click(), Bekleme);
-        cut.FindAll("button").Single(b => b.TextContent.Contains("Seç (1)")).Click();
-        cut.FindAll("button").Single(b => b.TextContent.Contains("Gönder (1)")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Seç (1)")).Click());
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Gönder (1)")).Click());
 
         cut.WaitForAssertion(() =>
         {
