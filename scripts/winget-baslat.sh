@@ -4,7 +4,7 @@
 set -e
 PORT="${MK_WINGET_PORT:-5094}"
 DIZIN=/tmp/mk-winget
-KOK="$(cd "$(dirname "$0")/.." && pwd)"
+cd "$(dirname "$0")/.."
 mkdir -p "$DIZIN"
 if [ ! -f "$DIZIN/sertifika.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=127.0.0.1" -addext "subjectAltName=IP:127.0.0.1" \
@@ -15,6 +15,6 @@ if ! cmp -s "$DIZIN/sertifika.pem" /usr/local/share/ca-certificates/mk-winget-st
   update-ca-certificates >/dev/null 2>&1
 fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null; then
-  (setsid /usr/bin/python3 "$KOK/stubs/winget/winget_stub.py" "$PORT" "$DIZIN/sertifika.pem" "$DIZIN/anahtar.pem" >"$DIZIN/log" 2>&1 &)
+  (setsid /usr/bin/python3 stubs/winget/winget_stub.py "$PORT" "$DIZIN/sertifika.pem" "$DIZIN/anahtar.pem" >"$DIZIN/log" 2>&1 &)
   for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null && break; sleep 0.5; done
 fi
