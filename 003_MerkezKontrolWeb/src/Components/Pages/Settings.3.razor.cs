@@ -217,10 +217,9 @@ public partial class Settings : ComponentBase
     private static readonly HashSet<string> BosKenKapali = new(StringComparer.OrdinalIgnoreCase)
         { "LogRetentionEnabled", "YedekTatbikatAcik" };
 
-    /// <summary>Boş değer sunucunun varsayılanıdır: ayar satırının örnek değeri (true/false), yoksa IsToggleOn.</summary>
-    private bool AcikMi(string key) =>
-        GetValue(key).Length == 0 && _settingItems.FirstOrDefault(i => i.Key == key) is { } item ? item.Placeholder == "true"
-        : BosKenKapali.Contains(key) ? GetValue(key).Equals("true", StringComparison.OrdinalIgnoreCase) : IsToggleOn(key);
+    /// <summary>Boş değer sunucunun varsayılanıdır: ayar satırının örnek değeri (true/false), satırı yoksa açık (BosKenKapali dışında).</summary>
+    private bool AcikMi(string key) => GetValue(key) is { Length: > 0 } v ? v.Equals("true", StringComparison.OrdinalIgnoreCase)
+        : _settingItems.FirstOrDefault(i => i.Key == key) is { } item ? item.Placeholder == "true" : !BosKenKapali.Contains(key);
 
     private void ToggleSetting(string key, ChangeEventArgs e)
     {
