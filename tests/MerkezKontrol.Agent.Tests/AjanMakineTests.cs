@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using MerkezKontrol.Agent.Services;
@@ -24,10 +23,7 @@ public sealed class AjanMakineTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _panel = await PanelBaglan(_f.Url);
-        // Yalnız heartbeat (SendHeartbeatAsync süreçteki güç olaylarını da tüketir; J11 onları kendi sunucusunda bekler).
-        const BindingFlags gizli = BindingFlags.NonPublic | BindingFlags.Instance;
-        var hub = (HubConnection)typeof(AgentHubClient).GetField("_hub", gizli)!.GetValue(_f.Ajan)!;
-        await hub.InvokeAsync("AgentHeartbeat", typeof(AgentHubClient).GetMethod("BuildHeartbeat", gizli)!.Invoke(_f.Ajan, null));
+        await _f.Ajan.SendHeartbeatAsync();
     }
 
     public async Task DisposeAsync() => await _panel.DisposeAsync();

@@ -46,16 +46,6 @@ public sealed class AjanPolitikaTests
         return tesis;
     }
 
-    private async Task<HubConnection> PanelHub()
-    {
-        var cerezler = new CookieContainer();
-        using var giris = new HttpClient(new HttpClientHandler { CookieContainer = cerezler }) { BaseAddress = new Uri(_f.Url + "/") };
-        (await giris.PostAsync("api/Auth/login", new StringContent("{\"username\":\"admin\",\"password\":\"Ilk-Giris-2026\"}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-        var hub = new HubConnectionBuilder().WithUrl(_f.Url + "/hubs/meshbridge", o => o.Cookies = cerezler).Build();
-        await hub.StartAsync();
-        return hub;
-    }
-
     [Fact]
     public async Task J60_UsbTesisKurali_AjanDenyYazarDurumUygulandi()
     {
@@ -175,7 +165,7 @@ public sealed class AjanPolitikaTests
     [Fact]
     public async Task J66_YaziciAyariOkuVeUygula_AjaninNedeniPanelaDoner()
     {
-        await using var hub = await PanelHub();
+        await using var hub = await AjanMakineTests.PanelBaglan(_f.Url);
         var okuma = new TaskCompletionSource<string>();
         var uygulama = new TaskCompletionSource<string>();
         hub.On<string, string, string, string, string>("YaziciAyariSonucu", (a, ad, dm, surucu, hata) => okuma.TrySetResult(hata));
@@ -251,14 +241,5 @@ internal sealed class ListeGunlugu : Microsoft.Extensions.Logging.ILogger
     public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
     {
         lock (_satirlar) _satirlar.Add(formatter(state, exception));
-    }
-}
-
-internal static class SonucUzantisi
-{
-    public static async Task<T> WithResult<T>(this Task<T> gorev, TimeSpan sure)
-    {
-        if (await Task.WhenAny(gorev, Task.Delay(sure)) != gorev) throw new TimeoutException("Cevap gelmedi");
-        return await gorev;
     }
 }

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using MerkezKontrol.Shared.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 
@@ -16,26 +14,9 @@ public sealed class AjanUzakTests : IAsyncLifetime
 
     public AjanUzakTests(SunucuFixture f) => _f = f;
 
-    public async Task InitializeAsync()
-    {
-        // Fikstürün bağlantı heartbeat'i ajanı kaydeder; SendHeartbeatAsync süreçte bir kez bildirilen güç olaylarını tüketirdi (J11).
-        var cerezler = new CookieContainer();
-        using var http = new HttpClient(new HttpClientHandler { CookieContainer = cerezler }) { BaseAddress = new Uri(_f.Url + "/") };
-        var giris = await http.PostAsync("api/Auth/login",
-            new StringContent("{\"username\":\"admin\",\"password\":\"Ilk-Giris-2026\"}", Encoding.UTF8, "application/json"));
-        Assert.True(giris.IsSuccessStatusCode);
-        var cerez = cerezler.GetCookieHeader(new Uri(_f.Url));
-        _panel = new HubConnectionBuilder().WithUrl(_f.Url + "/hubs/meshbridge", o => o.Headers["Cookie"] = cerez).Build();
-        await _panel.StartAsync();
-    }
+    public async Task InitializeAsync() => _panel = await AjanMakineTests.PanelBaglan(_f.Url);
 
     public async Task DisposeAsync() => await _panel.DisposeAsync();
-
-    private static async Task<T> Gelir<T>(TaskCompletionSource<T> tcs)
-    {
-        if (await Task.WhenAny(tcs.Task, Task.Delay(Sure)) != tcs.Task) throw new TimeoutException("Panel mesajı gelmedi");
-        return await tcs.Task;
-    }
 
     [Fact]
     public async Task J29_UzakBaglanti_EkranKaresiGelirVeOturumSatiriYazilir()
@@ -43,7 +24,7 @@ public sealed class AjanUzakTests : IAsyncLifetime
         var kare = new TaskCompletionSource<ScreenFrame>();
         using var abone = _panel.On<ScreenFrame>("ReceiveScreenFrame", k => kare.TrySetResult(k));
         await _panel.InvokeAsync("StartRemoteControl", _f.Ajan.AgentId, 50);
-        var gelen = await Gelir(kare);
+        var gelen = await kare.Task.WithResult(Sure);
         // Xvfb'nin ekranı GDI yerine Mono ile yakalanır; ilk kare tam kare (tür 1) ve içinde JPEG var.
         Assert.Equal(_f.Ajan.AgentId, gelen.AgentId);
         Assert.Equal(1, gelen.Paket[0]);
@@ -90,7 +71,7 @@ public sealed class AjanUzakTests : IAsyncLifetime
         });
         await Yukle("t1", yol, veri);
         await Yukle("t2", klasor + "/../disari.bin", veri.Take(10).ToArray());
-        await Gelir(sonuc);
+        await sonuc.Task.WithResult(Sure);
         Assert.True(sonuclar.Single(s => s.Transfer == "t1").Ok, sonuclar.Single(s => s.Transfer == "t1").Mesaj);
         var red = sonuclar.Single(s => s.Transfer == "t2");
         Assert.False(red.Ok);
@@ -101,7 +82,7 @@ public sealed class AjanUzakTests : IAsyncLifetime
         using var a2 = _panel.On<FileChunkPayload>("ReceiveFileChunk", p => gelen.Write(p.Data, 0, p.Data.Length));
         using var a3 = _panel.On<string, string>("FileTransferComplete", (_, ad) => bitti.TrySetResult(ad));
         await _panel.InvokeAsync("RequestFileDownload", _f.Ajan.AgentId, yol);
-        Assert.Equal("test.bin", await Gelir(bitti));
+        Assert.Equal("test.bin", await bitti.Task.WithResult(Sure));
         using var sha = SHA256.Create();
         Assert.Equal(sha.ComputeHash(veri), sha.ComputeHash(gelen.ToArray()));
 
@@ -128,7 +109,7 @@ public sealed class AjanUzakTests : IAsyncLifetime
         var acildi = new TaskCompletionSource<string>();
         using var abone = _panel.On<string>("ChatOpened", a => acildi.TrySetResult(a));
         await _panel.InvokeAsync("OpenChat", _f.Ajan.AgentId, "Yönetici");
-        Assert.Equal(_f.Ajan.AgentId, await Gelir(acildi));
+        Assert.Equal(_f.Ajan.AgentId, await acildi.Task.WithResult(Sure));
         await _panel.InvokeAsync("CloseChat", _f.Ajan.AgentId);
     }
 }

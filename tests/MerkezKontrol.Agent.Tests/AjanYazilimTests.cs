@@ -1,4 +1,3 @@
-using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -20,19 +19,6 @@ public sealed class AjanYazilimTests
     private static string Ek() => Guid.NewGuid().ToString("N").Substring(0, 6);
 
     private async Task<JsonElement> Json(string adres) => JsonDocument.Parse(await _f.Panel.GetStringAsync(adres)).RootElement;
-
-    private static async Task<JsonElement> BekleAsync(Func<Task<JsonElement>> oku, Func<JsonElement, bool> tamam, int saniye = 30)
-    {
-        var son = DateTime.UtcNow.AddSeconds(saniye);
-        var deger = await oku();
-        while (!tamam(deger) && DateTime.UtcNow < son)
-        {
-            await Task.Delay(500);
-            deger = await oku();
-        }
-        Assert.True(tamam(deger), "Beklenen durum oluşmadı: " + deger);
-        return deger;
-    }
 
     private async Task<JsonElement> GonderAsync(HttpResponseMessage yanit)
     {
@@ -64,18 +50,13 @@ public sealed class AjanYazilimTests
         var gorevId = gorev.GetProperty("id").GetInt32();
 
         // Sayfanın yaptığı gibi: görev kaydından sonra hub üzerinden DeploySoftware.
-        var cerezler = new CookieContainer();
-        using (var giris = new HttpClient(new HttpClientHandler { CookieContainer = cerezler }))
-            Assert.True((await giris.PostAsync(_f.Url + "/api/Auth/login", new StringContent(
-                "{\"username\":\"admin\",\"password\":\"Ilk-Giris-2026\"}", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
-        var panelHub = new HubConnectionBuilder().WithUrl(_f.Url + "/hubs/meshbridge", o => o.Cookies = cerezler).Build();
-        await panelHub.StartAsync();
+        var panelHub = await AjanMakineTests.PanelBaglan(_f.Url);
         try
         {
             var sonuc = await panelHub.InvokeAsync<string>("DeploySoftware", _f.Ajan.AgentId, paketId,
                 $"{_f.Url}/api/SoftwarePackage/download/{paketId}", "kurulum.exe", "/S", "EXE");
             Assert.Equal("sent", sonuc);
-            var son = await BekleAsync(async () => (await Json($"api/SoftwarePackage/tasks/{gorevId}/deployments")).EnumerateArray().Single(),
+            var son = await _f.Bekle(async () => (await Json($"api/SoftwarePackage/tasks/{gorevId}/deployments")).EnumerateArray().Single(),
                 d => d.GetProperty("status").GetString() is "Completed" or "Failed" && d.GetProperty("resultMessage").GetString() != "", 90);
             // Mono'da Windows kurulumu çalışmaz: görev ajanın bildirdiği sebeple biter.
             Assert.Equal("Failed", son.GetProperty("status").GetString());
@@ -92,7 +73,7 @@ public sealed class AjanYazilimTests
             new { keyword = anahtar, appName = anahtar, agentIds = new[] { _f.Ajan.AgentId } }), Encoding.UTF8, "application/json")));
         Assert.Equal(1, gorev.GetProperty("gonderilen").GetInt32());
         var id = gorev.GetProperty("id").GetInt32();
-        var hedef = await BekleAsync(async () => (await Json($"api/YazilimKaldirma/{id}")).EnumerateArray().Single(),
+        var hedef = await _f.Bekle(async () => (await Json($"api/YazilimKaldirma/{id}")).EnumerateArray().Single(),
             h => h.GetProperty("durum").GetString() is not ("bekliyor" or "gonderildi"));
         Assert.Equal("bulunamadi", hedef.GetProperty("durum").GetString());
         Assert.Contains(anahtar, hedef.GetProperty("mesaj").GetString());
@@ -152,7 +133,7 @@ public sealed class AjanYazilimTests
             Assert.Equal(1, dagitim.GetProperty("gonderilen").GetInt32());
 
             async Task<JsonElement> Hedef() => (await Json($"api/DosyaDagitim/{id}")).GetProperty("hedefler").EnumerateArray().Single();
-            var hedef = await BekleAsync(Hedef, h => h.GetProperty("status").GetString() is "Başarılı" or "Hata");
+            var hedef = await _f.Bekle(Hedef, h => h.GetProperty("status").GetString() is "Başarılı" or "Hata");
             Assert.True(hedef.GetProperty("status").GetString() == "Başarılı", hedef.ToString());
             // Mono'da "C:\..." ajanın çalışma klasörü altında bir klasör adıdır.
             Assert.Equal("merhaba ajan", File.ReadAllText(Path.Combine(Path.GetFullPath(klasor), "test.txt")));
@@ -161,7 +142,7 @@ public sealed class AjanYazilimTests
             SunucuFixture.Mysql($"UPDATE {_f.Veritabani}.dosya_dagitim_hedefleri SET status='Hata' WHERE dagitim_id={id}");
             var yeniden = await GonderAsync(await _f.Panel.PostAsync($"api/DosyaDagitim/{id}/yeniden", null));
             Assert.Equal(1, yeniden.GetProperty("gonderilen").GetInt32());
-            hedef = await BekleAsync(Hedef, h => (h.GetProperty("message").GetString() ?? "").Contains("üzerine yazma kapalı"));
+            hedef = await _f.Bekle(Hedef, h => (h.GetProperty("message").GetString() ?? "").Contains("üzerine yazma kapalı"));
             Assert.Equal("Hata", hedef.GetProperty("status").GetString());
         }
         finally { try { Directory.Delete(Path.GetFullPath(klasor), true); } catch { } }

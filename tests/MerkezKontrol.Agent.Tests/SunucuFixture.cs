@@ -95,10 +95,10 @@ public class SunucuFixture : IAsyncLifetime
             new WindowsUpdateService(lf.CreateLogger<WindowsUpdateService>()));
     }
 
-    public async Task<T> Bekle<T>(Func<Task<T?>> oku, Func<T, bool> tamam, int saniye = 30) where T : class
+    public async Task<T> Bekle<T>(Func<Task<T?>> oku, Func<T, bool> tamam, int saniye = 30)
     {
         var son = DateTime.UtcNow.AddSeconds(saniye);
-        T? deger = null;
+        T? deger = default;
         while (DateTime.UtcNow < son)
         {
             deger = await oku();
@@ -185,5 +185,11 @@ internal static class GorevUzantilari
     {
         if (await Task.WhenAny(gorev, Task.Delay(sure)) != gorev) throw new TimeoutException("Ajan sunucuya bağlanamadı");
         await gorev;
+    }
+
+    public static async Task<T> WithResult<T>(this Task<T> gorev, TimeSpan sure)
+    {
+        if (await Task.WhenAny(gorev, Task.Delay(sure)) != gorev) throw new TimeoutException("Cevap gelmedi");
+        return await gorev;
     }
 }
