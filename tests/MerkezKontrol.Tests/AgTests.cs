@@ -10,7 +10,6 @@ using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
@@ -49,16 +48,9 @@ public class AgTests(SunucuFabrikasi sunucu)
     public async Task J70_AltAgTaramasi_CihaziBulurBitisiYayinlarKayitYazar_KunyeVeSilme()
     {
         var http = await PanelAsync();
-        var cerez = http.DefaultRequestHeaders.GetValues("Cookie").Single();
         var bitenler = new List<string>();
-        await using var hub = new HubConnectionBuilder().WithUrl(new Uri(sunucu.Lisansli.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => sunucu.Lisansli.Server.CreateHandler();
-            o.Headers["Cookie"] = cerez;
-        }).Build();
+        await using var hub = await Web.MakineDetayPanelTests.HubAsync(sunucu.Lisansli, http.DefaultRequestHeaders.GetValues("Cookie").Single());
         hub.On<string, string, string>("ScanCompleted", (id, tur, mesaj) => { lock (bitenler) bitenler.Add($"{id}|{tur}|{mesaj}"); });
-        await hub.StartAsync();
 
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/NetworkScan/scan", new { subnet = "10.0.0.0/8" })).StatusCode);
         foreach (var eski in (await http.GetFromJsonAsync<JsonElement>("api/NetworkScan/devices")).EnumerateArray()

@@ -97,11 +97,7 @@ public class AyarlarTests(SunucuFabrikasi sunucu)
         Assert.Equal(bilgi.Sha256, Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(indirme.Simdiki.Yol))).ToLowerInvariant());
     }
 
-    private static async Task BekleAsync(Func<bool> kosul)
-    {
-        var son = DateTime.UtcNow + Bekleme;
-        while (!kosul() && DateTime.UtcNow < son) await Task.Delay(100);
-    }
+    private static Task BekleAsync(Func<bool> kosul) => PolitikaOrtami.BekleAsync(() => Task.FromResult(kosul()), k => k, (int)Bekleme.TotalSeconds);
 
     private async Task SyslogTuruAsync()
     {

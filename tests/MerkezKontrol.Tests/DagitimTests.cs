@@ -5,7 +5,6 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared.Models;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -25,17 +24,8 @@ public class DagitimTests(SunucuFabrikasi sunucu)
     private Task AyarAsync(params (string, string?)[] ayarlar) => Web.AyarlarPanelTests.AyarAsync(Lisansli.Services, ayarlar);
 
     /// <summary>Arka planda yazılan kaydı en çok 20 sn bekler.</summary>
-    private async Task<T> BekleAsync<T>(Func<MerkezKontrolDbContext, Task<T>> oku, Func<T, bool> tamam)
-    {
-        var son = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            using var kapsam = Lisansli.Services.CreateScope();
-            var deger = await oku(kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>());
-            if (tamam(deger) || DateTime.UtcNow > son) return deger;
-            await Task.Delay(300);
-        }
-    }
+    private Task<T> BekleAsync<T>(Func<MerkezKontrolDbContext, Task<T>> oku, Func<T, bool> tamam) =>
+        PolitikaOrtami.BekleAsync(() => PolitikaOrtami.VtAsync(Lisansli, oku), tamam, 20);
 
     [Fact]
     public async Task J14_ServisYenidenBaslatma_HerBilgisayarIcinSunucununSonucu()
@@ -123,30 +113,17 @@ public class DagitimTests(SunucuFabrikasi sunucu)
         Assert.Contains("Dağıtım kullanıcısı tanımlı değil", await red.Content.ReadAsStringAsync());
 
         var ilerleme = new List<string>();
-        await using var hub = new HubConnectionBuilder().WithUrl(new Uri(Lisansli.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => Lisansli.Server.CreateHandler();
-            o.Headers["Cookie"] = panel.DefaultRequestHeaders.GetValues("Cookie").Single();
-        }).Build();
+        await using var hub = await Web.MakineDetayPanelTests.HubAsync(Lisansli, panel.DefaultRequestHeaders.GetValues("Cookie").Single());
         hub.On<JsonElement>("AgentDeployProgress", e => { lock (ilerleme) ilerleme.Add(e.GetRawText()); });
-        await hub.StartAsync();
 
         var kabul = await (await panel.PostAsJsonAsync("api/NetworkScan/deploy-batch", new { hosts = hedefler, adminUser = "yonetici", adminPass = "Gizli-1" }))
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(2, kabul.GetProperty("queuedCount").GetInt32());
         var isNo = kabul.GetProperty("jobId").GetString()!;
 
-        var son = DateTime.UtcNow.AddSeconds(30);
-        JsonElement? isDurumu = null;
-        while (DateTime.UtcNow < son)
-        {
-            var isler = await panel.GetFromJsonAsync<List<JsonElement>>("api/NetworkScan/deploy-batch/jobs");
-            isDurumu = isler!.FirstOrDefault(i => i.GetProperty("jobId").GetString() == isNo);
-            if (isDurumu?.GetProperty("results").GetArrayLength() == 2) break;
-            await Task.Delay(300);
-        }
-        var sonuclar = isDurumu!.Value.GetProperty("results").EnumerateArray().ToList();
+        var isDurumu = await PolitikaOrtami.BekleAsync(async () => (await panel.GetFromJsonAsync<List<JsonElement>>("api/NetworkScan/deploy-batch/jobs"))!
+            .First(i => i.GetProperty("jobId").GetString() == isNo), i => i.GetProperty("results").GetArrayLength() == 2, 30);
+        var sonuclar = isDurumu.GetProperty("results").EnumerateArray().ToList();
         Assert.Equal(2, sonuclar.Count);
         Assert.All(sonuclar, r => Assert.False(r.GetProperty("success").GetBoolean()));
         lock (ilerleme) Assert.Contains(ilerleme, e => e.Contains(hedefler[0]));
@@ -183,9 +160,7 @@ public class DagitimTests(SunucuFabrikasi sunucu)
     public async Task J47_ElleKurulum_BetikSunucuyuVeAnahtariTasirPaketExeYoksa404()
     {
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(Lisansli);
-        string anahtar;
-        await using (var db = await Lisansli.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContextAsync())
-            anahtar = await AuthSeedService.GetAgentSecretAsync(db);
+        var anahtar = await PolitikaOrtami.AnahtarAsync(Lisansli);
         var betik = await panel.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString("http://127.0.0.1:5999"));
         Assert.Contains("http://127.0.0.1:5999", betik);
         Assert.Contains($"$AgentSecret = '{anahtar}'", betik);
@@ -207,24 +182,15 @@ public class DagitimTests(SunucuFabrikasi sunucu)
         Assert.Contains($"$AgentSecret = '{anahtar}'", betik);
         Assert.Contains(kod, betik);
 
-        HubConnection Ajan() => new HubConnectionBuilder().WithUrl(new Uri(Lisansli.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => Lisansli.Server.CreateHandler();
-            o.Headers["X-Agent-Secret"] = anahtar;
-        }).Build();
+        Task<HubConnection> Ajan() => Web.MakineDetayPanelTests.HubAsync(Lisansli, ajanAnahtari: anahtar);
         var kalp = new AgentHeartbeat { AgentId = "j48-" + ek, MachineName = "J48PC" + ek, OsVersion = "test", TesisKodu = kod };
-        await using (var ajan = Ajan())
-        {
-            await ajan.StartAsync();
+        await using (var ajan = await Ajan())
             await ajan.InvokeAsync("AgentHeartbeat", kalp);
-        }
         var kayitli = await BekleAsync(db => db.Agents.AsNoTracking().FirstOrDefaultAsync(a => a.AgentId == kalp.AgentId), a => a?.FacilityId is not null);
         Assert.Equal(tesisId, kayitli!.FacilityId);
 
         (await panel.DeleteAsync($"api/Facility/{tesisId}/enrollment-key")).EnsureSuccessStatusCode();
-        await using var eski = Ajan();
-        await eski.StartAsync();
+        await using var eski = await Ajan();
         await Assert.ThrowsAsync<HubException>(() => eski.InvokeAsync("AgentHeartbeat", kalp));
     }
 }

@@ -6,7 +6,6 @@ using System.Text.Json;
 using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -136,8 +135,7 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
         finally { await AyarAsync(admin, "TwoFactorRequired", "yok"); }
     }
 
-    private static async Task AyarAsync(HttpClient admin, string anahtar, string deger)
-        => (await admin.PostAsJsonAsync("api/Settings", new Dictionary<string, string> { [anahtar] = deger })).EnsureSuccessStatusCode();
+    private static Task AyarAsync(HttpClient admin, string anahtar, string deger) => TalepTests.AyarlarAsync(admin, new() { [anahtar] = deger });
 
     [Fact]
     public async Task J101_ParolaPolitikasi_UzunlukGecmisVeSureDolumu()
@@ -227,14 +225,10 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
     {
         await Posta.AyarlaAsync(sunucu.Services);
         var ek = Guid.NewGuid().ToString("N")[..8];
+        await Web.AyarlarPanelTests.AyarAsync(sunucu.Services, ("PasswordExpiryNotificationEnabled", "true"), ("EventNotificationTypes", "password-expiry"), ("ItNotificationEmails", $"bt-{ek}@x.test"));
         using (var kapsam = sunucu.Services.CreateScope())
         {
             var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
-            foreach (var (k, v) in new[] { ("PasswordExpiryNotificationEnabled", "true"), ("EventNotificationTypes", "password-expiry"), ("ItNotificationEmails", $"bt-{ek}@x.test") })
-            {
-                var a = await db.AppSettings.FindAsync(k);
-                if (a is null) db.AppSettings.Add(new AppSettingEntity { Key = k, Value = v }); else a.Value = v;
-            }
             db.AdUserCache.Add(new AdUserCacheEntity { Username = "sure" + ek, DisplayName = "Süre " + ek, Email = $"sure-{ek}@x.test", LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-85) });
             db.AdUserCache.Add(new AdUserCacheEntity { Username = "taze" + ek, Email = $"taze-{ek}@x.test", LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-10) });
             await db.SaveChangesAsync();
@@ -252,13 +246,7 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
     {
         var (id, ad, parola) = await KullaniciAcAsync(sunucu.Lisansli, "agents.view");
         using var c = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli, ad, parola);
-        await using var hub = new HubConnectionBuilder().WithUrl(new Uri(sunucu.Lisansli.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => sunucu.Lisansli.Server.CreateHandler();
-            o.Headers["Cookie"] = c.DefaultRequestHeaders.GetValues("Cookie").Single();
-        }).Build();
-        await hub.StartAsync();
+        await using var hub = await Web.MakineDetayPanelTests.HubAsync(sunucu.Lisansli, c.DefaultRequestHeaders.GetValues("Cookie").Single());
         await hub.InvokeAsync("GetRemoteSessions");
 
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);

@@ -5,7 +5,6 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared.Models;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
@@ -59,15 +58,8 @@ internal static class PolitikaOrtami
     /// <summary>Ajan anahtarıyla hub'a bağlanıp heartbeat gönderen sahte ajan.</summary>
     public static async Task<HubConnection> SahteAjanAsync(WebApplicationFactory<Program> f, AgentHeartbeat kalp, Action<HubConnection>? dinle = null)
     {
-        var anahtar = await AnahtarAsync(f);
-        var hub = new HubConnectionBuilder().WithUrl(new Uri(f.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => f.Server.CreateHandler();
-            o.Headers["X-Agent-Secret"] = anahtar;
-        }).Build();
+        var hub = await Web.MakineDetayPanelTests.HubAsync(f, ajanAnahtari: await AnahtarAsync(f));
         dinle?.Invoke(hub);
-        await hub.StartAsync();
         await hub.InvokeAsync("AgentHeartbeat", kalp);
         return hub;
     }

@@ -31,8 +31,7 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
     /// </summary>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        var arkaPlanli = _lisansli is not null || _lisansliKuruluyor;
-        if (!arkaPlanli)
+        if (!_lisansliKuruluyor)
             builder.ConfigureTestServices(s =>
             {
                 foreach (var d in s.Where(d => d.ServiceType == typeof(IHostedService)
@@ -75,16 +74,21 @@ public sealed class SunucuFabrikasi : WebApplicationFactory<Program>
                 if (_lisansli is not null) return _lisansli;
                 _ = Server; // önce bu sunucu şemayı kurar: iki sunucu aynı anda EnsureCreated çalıştırmaz
                 _lisansliKuruluyor = true;
-                var f = WithWebHostBuilder(b => b.UseSetting("Lisans:DogrulamaAdresi", ""));
-                typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
-                    new LisansServisi.LisansPayload
-                    {
-                        LisansKodu = "TEST", UrunAdi = "MerkezKontrol", FirmaAdi = "Test", LisansTipi = "Suresiz",
-                        MaxKullanici = 50, MaxTerminal = 500, OlusturmaTarihi = DateTime.Now.AddDays(-1).ToString("s"),
-                    });
-                return _lisansli = f;
+                return _lisansli = Lisansla(WithWebHostBuilder(b => b.UseSetting("Lisans:DogrulamaAdresi", "")), "TEST");
             }
         }
+    }
+
+    /// <summary>Sunucunun LisansServisi'ne test kurulumunun lisansını verir.</summary>
+    internal static WebApplicationFactory<Program> Lisansla(WebApplicationFactory<Program> f, string kod, int terminal = 500)
+    {
+        typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
+            new LisansServisi.LisansPayload
+            {
+                LisansKodu = kod, UrunAdi = "MerkezKontrol", FirmaAdi = "Test", LisansTipi = "Suresiz",
+                MaxKullanici = 50, MaxTerminal = terminal, OlusturmaTarihi = DateTime.Now.AddDays(-1).ToString("s"),
+            });
+        return f;
     }
 
     /// <summary>Giriş yapmış istemci; oturum çerezi kullanıcı başına bir kez alınır (giriş hız sınırına takılmamak için).</summary>

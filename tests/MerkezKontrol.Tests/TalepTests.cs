@@ -6,7 +6,6 @@ using MailKit.Security;
 using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
@@ -23,7 +22,7 @@ public class TalepTests(SunucuFabrikasi sunucu)
 {
     internal const string SmsAnahtari = "sms-deneme-anahtari";
     private static string SmsKaydi => Environment.GetEnvironmentVariable("MK_SMS_KAYIT") ?? "/tmp/mk-sms/istekler.jsonl";
-    private static string Ek() => Guid.NewGuid().ToString("N")[..8];
+    private static string Ek() => PolitikaOrtami.Ek();
 
     private Task<HttpClient> AdminAsync() => SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);
 

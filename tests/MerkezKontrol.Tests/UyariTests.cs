@@ -6,8 +6,6 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared.Models;
-using Microsoft.AspNetCore.Http.Connections;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
@@ -42,13 +40,8 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 
     private static async Task<List<string>> PostalarAsync(string alici, string icerik, int adet = 1)
     {
-        for (var i = 0; i < 80; i++)
-        {
-            var p = Posta.Oku(alici).Select(Metin).Where(m => m.Contains(icerik)).ToList();
-            if (p.Count >= adet) return p;
-            await Task.Delay(300);
-        }
-        return Posta.Oku(alici).Select(Metin).ToList();
+        var p = await PolitikaOrtami.BekleAsync(() => Task.FromResult(Posta.Oku(alici).Select(Metin).Where(m => m.Contains(icerik)).ToList()), l => l.Count >= adet, 24);
+        return p.Count >= adet ? p : Posta.Oku(alici).Select(Metin).ToList();
     }
 
     /// <summary>Tesis e-postası verilen alıcı olan bir makine.</summary>
@@ -79,20 +72,6 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var yanit = await panel.PostAsJsonAsync("api/Alert/rules", kural);
         yanit.EnsureSuccessStatusCode();
         return (await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
-    }
-
-    private static HubConnection AjanHub(WebApplicationFactory<Program> f, string anahtar) =>
-        new HubConnectionBuilder().WithUrl(new Uri(f.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => f.Server.CreateHandler();
-            o.Headers["X-Agent-Secret"] = anahtar;
-        }).Build();
-
-    private static async Task<string> AjanAnahtariAsync(IServiceProvider servisler)
-    {
-        await using var db = await servisler.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContextAsync();
-        return await AuthSeedService.GetAgentSecretAsync(db);
     }
 
     [Fact]
@@ -145,10 +124,9 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var f = sunucu.Lisansli;
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
         var kural = await KuralAsync(panel, new { Name = "J114 Disk", Metric = "DiskUsage", Threshold = 80, NotifyEmail = false, ActionType = "command", ActionCommand = "Remove-Item C:\\Temp\\j114" });
-        await using var hub = AjanHub(f, await AjanAnahtariAsync(f.Services));
+        await using var hub = await Web.MakineDetayPanelTests.HubAsync(f, ajanAnahtari: await PolitikaOrtami.AnahtarAsync(f));
         var gelen = new TaskCompletionSource<(string Tur, string Komut, string GeriCagri)>();
         hub.On<string, string, string>("RemoteCommand", (tur, komut, geri) => gelen.TrySetResult((tur, komut, geri)));
-        await hub.StartAsync();
         var id = "j114d-" + Guid.NewGuid().ToString("N")[..8];
         _ajanlar.Add(id);
         try
@@ -159,13 +137,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
             Assert.Contains("Remove-Item C:\\Temp\\j114", komut);
             await hub.InvokeAsync("RemoteCommandResult", id, geriCagri, "tamam");
 
-            AlertLogEntity? kayit = null;
-            for (var i = 0; i < 40 && kayit?.EylemSonuc is null; i++)
-            {
-                await Task.Delay(250);
-                using var kapsam = f.Services.CreateScope();
-                kayit = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().AlertLogs.AsNoTracking().SingleOrDefault(l => l.RuleId == kural);
-            }
+            var kayit = await PolitikaOrtami.BekleAsync(() => PolitikaOrtami.VtAsync(f, db => db.AlertLogs.AsNoTracking().SingleOrDefaultAsync(l => l.RuleId == kural)), k => k?.EylemSonuc is not null, 10);
             Assert.NotNull(kayit);
             Assert.Equal(95, kayit.Value);
             Assert.Equal("tamam", kayit.EylemSonuc);
@@ -186,8 +158,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Contains(new KritikIzlemeServisi.Karar(ajan.AgentId, "dustu"), kararlar);
         Assert.NotEmpty(await PostalarAsync(alici, "sunucuya bağlanmıyor"));
 
-        await using var hub = AjanHub(f, await AjanAnahtariAsync(f.Services));
-        await hub.StartAsync();
+        await using var hub = await Web.MakineDetayPanelTests.HubAsync(f, ajanAnahtari: await PolitikaOrtami.AnahtarAsync(f));
         await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = ajan.AgentId, MachineName = ajan.MachineName, OsVersion = "test" });
         kararlar = await servis.TurAsync(DateTimeOffset.UtcNow);
         Assert.Contains(new KritikIzlemeServisi.Karar(ajan.AgentId, "geldi"), kararlar);

@@ -5,7 +5,6 @@ using MerkezKontrol.Server.Data;
 using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared.Models;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -45,15 +44,8 @@ public class UzakTests(SunucuFabrikasi sunucu) : IAsyncLifetime
 
     private async Task<HubConnection> HubAsync(string? anahtar = null, string? cerez = null)
     {
-        var h = new HubConnectionBuilder().WithUrl(new Uri(F.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => F.Server.CreateHandler();
-            if (anahtar != null) o.Headers["X-Agent-Secret"] = anahtar;
-            if (cerez != null) o.Headers["Cookie"] = cerez;
-        }).Build();
+        var h = await Web.MakineDetayPanelTests.HubAsync(F, cerez, anahtar);
         _baglantilar.Add(h);
-        await h.StartAsync();
         return h;
     }
 
@@ -72,9 +64,7 @@ public class UzakTests(SunucuFabrikasi sunucu) : IAsyncLifetime
             db.Agents.Add(new AgentEntity { AgentId = id, MachineName = id.ToUpperInvariant(), FacilityId = tesis });
             await db.SaveChangesAsync();
         }
-        string anahtar;
-        await using (var db = Db()) anahtar = await AuthSeedService.GetAgentSecretAsync(db);
-        var hub = await HubAsync(anahtar: anahtar);
+        var hub = await HubAsync(anahtar: await PolitikaOrtami.AnahtarAsync(F));
         await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat
         {
             AgentId = id, MachineName = id.ToUpperInvariant(), OsVersion = "test", ActiveUser = kullanici, Sessions = oturumlar ?? new()

@@ -7,7 +7,6 @@ using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Server.Services.Garanti;
 using MerkezKontrol.Shared.Models;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -308,13 +307,7 @@ public class VarlikTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Equal(HttpStatusCode.Forbidden, (await op.PostAsJsonAsync("api/Facility/assign", new { agentIds = new[] { baska }, facilityId = t2 })).StatusCode);
         Assert.False((await (await op.GetAsync("api/Facility/kapsamim")).Json()).GetProperty("sinirsiz").GetBoolean());
 
-        await using var hub = new HubConnectionBuilder().WithUrl(new Uri(L.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => L.Server.CreateHandler();
-            o.Headers["Cookie"] = op.DefaultRequestHeaders.GetValues("Cookie").Single();
-        }).Build();
-        await hub.StartAsync();
+        await using var hub = await Web.MakineDetayPanelTests.HubAsync(L, op.DefaultRequestHeaders.GetValues("Cookie").Single());
         var hata = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("RequestUsbDevices", baska));
         Assert.Contains("erişim kapsamınızda değil", hata.Message);
     }

@@ -6,7 +6,6 @@ using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Server.Services;
 using MerkezKontrol.Shared;
 using MerkezKontrol.Shared.Models;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
@@ -23,25 +22,10 @@ public class YazilimTests(SunucuFabrikasi sunucu)
     private WebApplicationFactory<Program> Sunucu => sunucu.Lisansli;
     private static string Ek() => Guid.NewGuid().ToString("N")[..6];
 
-    private async Task<T> VtAsync<T>(Func<MerkezKontrolDbContext, Task<T>> is_)
-    {
-        await using var db = await Sunucu.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContextAsync();
-        return await is_(db);
-    }
+    private Task<T> VtAsync<T>(Func<MerkezKontrolDbContext, Task<T>> is_) => PolitikaOrtami.VtAsync(Sunucu, is_);
 
-    private async Task<HubConnection> AjanAsync(string agentId, string makine)
-    {
-        var anahtar = await VtAsync(AuthSeedService.GetAgentSecretAsync);
-        var hub = new HubConnectionBuilder().WithUrl(new Uri(Sunucu.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => Sunucu.Server.CreateHandler();
-            o.Headers["X-Agent-Secret"] = anahtar;
-        }).Build();
-        await hub.StartAsync();
-        await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = agentId, MachineName = makine, OsVersion = "test" });
-        return hub;
-    }
+    private Task<HubConnection> AjanAsync(string agentId, string makine) =>
+        PolitikaOrtami.SahteAjanAsync(Sunucu, new AgentHeartbeat { AgentId = agentId, MachineName = makine, OsVersion = "test" });
 
     private static HardwareInventory Envanter(string agentId, params (string Ad, string Surum)[] yazilimlar) => new()
     {
@@ -51,13 +35,7 @@ public class YazilimTests(SunucuFabrikasi sunucu)
 
     private static async Task<T> BekleAsync<T>(Func<Task<T>> oku, Func<T, bool> tamam, int saniye = 30)
     {
-        var son = DateTime.UtcNow.AddSeconds(saniye);
-        var deger = await oku();
-        while (!tamam(deger) && DateTime.UtcNow < son)
-        {
-            await Task.Delay(500);
-            deger = await oku();
-        }
+        var deger = await PolitikaOrtami.BekleAsync(oku, tamam, saniye);
         Assert.True(tamam(deger), "Beklenen durum oluşmadı: " + JsonSerializer.Serialize(deger));
         return deger;
     }
@@ -82,8 +60,7 @@ public class YazilimTests(SunucuFabrikasi sunucu)
         };
         (await panel.PostAsync($"api/SoftwarePackage/{paket.Id}/ek-dosya", icerik)).EnsureSuccessStatusCode();
 
-        using var ajan = Sunucu.CreateClient();
-        ajan.DefaultRequestHeaders.Add("X-Agent-Secret", await VtAsync(AuthSeedService.GetAgentSecretAsync));
+        using var ajan = await PolitikaOrtami.AjanIstemcisiAsync(Sunucu);
         var liste = await ajan.GetFromJsonAsync<JsonElement>($"api/SoftwarePackage/{paket.Id}/ek-dosyalar/ajan");
         var dosya = Assert.Single(liste.EnumerateArray());
         Assert.Equal("config.ini", dosya.GetProperty("fileName").GetString());

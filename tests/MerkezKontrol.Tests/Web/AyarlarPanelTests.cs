@@ -35,17 +35,8 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
     }
 
     /// <summary>Aynı veritabanında kendi ayarlarıyla ikinci bir sunucu; lisans durumunu yalnız bu test kurulumu verir.</summary>
-    private WebApplicationFactory<Program> LisansliSunucu(Action<IWebHostBuilder> ayar, int terminal = 500)
-    {
-        var f = sunucu.WithWebHostBuilder(b => { b.UseSetting("Lisans:DogrulamaAdresi", ""); ayar(b); });
-        typeof(LisansServisi).GetProperty(nameof(LisansServisi.AktifLisans))!.SetValue(f.Services.GetRequiredService<LisansServisi>(),
-            new LisansServisi.LisansPayload
-            {
-                LisansKodu = "TEST-" + Guid.NewGuid().ToString("N")[..8], UrunAdi = "MerkezKontrol", FirmaAdi = "Test", LisansTipi = "Suresiz",
-                MaxKullanici = 50, MaxTerminal = terminal, OlusturmaTarihi = DateTime.Now.AddDays(-1).ToString("s"),
-            });
-        return f;
-    }
+    private WebApplicationFactory<Program> LisansliSunucu(Action<IWebHostBuilder> ayar, int terminal = 500) => SunucuFabrikasi.Lisansla(
+        sunucu.WithWebHostBuilder(b => { b.UseSetting("Lisans:DogrulamaAdresi", ""); ayar(b); }), "TEST-" + Guid.NewGuid().ToString("N")[..8], terminal);
 
     /// <summary>Panel sunucuyla aynı makinede: bağlantı yerelden gelir (TestServer istemci adresi vermez).</summary>
     private sealed class YerelBaglanti : IStartupFilter

@@ -8,8 +8,6 @@ using MerkezKontrol.Server.Data.Entities;
 using MerkezKontrol.Web.Components.Layout;
 using MerkezKontrol.Web.Components.Pages;
 using MerkezKontrol.Web.Services;
-using Microsoft.AspNetCore.Components.Web;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -21,21 +19,12 @@ public class KullaniciPanelTests(SunucuFabrikasi sunucu)
 {
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
 
-    /// <summary>Verilen kullanıcının oturumu, panelin kendi geri yükleme yolundan.</summary>
-    private static async Task OturumAsync(BunitContext ctx, WebApplicationFactory<Program> s, string ad, string parola)
-    {
-        using var istemci = await SunucuFabrikasi.GirisYapmisIstemciAsync(s, ad, parola);
-        var auth = ctx.Services.GetRequiredService<AuthStateService>();
-        auth.SetCookie(istemci.DefaultRequestHeaders.GetValues("Cookie").Single());
-        Assert.True(await auth.TryRestoreSessionAsync());
-    }
-
     [Fact]
     public async Task J100_J101_Profil_DarKullaniciParolaFormunuGorur_IkiAdimAcilirAcikYazar()
     {
         var (_, ad, parola) = await KullaniciTests.KullaniciAcAsync(sunucu.Lisansli, "agents.view");
         await using var ctx = PanelBaglami.Olustur(sunucu.Lisansli);
-        await OturumAsync(ctx, sunucu.Lisansli, ad, parola);
+        await PanelBaglami.AdminAsync(ctx, sunucu.Lisansli, ad, parola);
         var cut = ctx.Render<Profil>();
         // users.view yetkisi olmayan yerel kullanıcı parola formunu görür.
         cut.WaitForAssertion(() => Assert.Contains("Parolayı değiştir", cut.Markup), Bekleme);
@@ -67,7 +56,7 @@ public class KullaniciPanelTests(SunucuFabrikasi sunucu)
             cut.Find("input[placeholder='Ahmet Yılmaz']").Change("Panel Kullanıcısı");
             cut.Find("input[placeholder='••••••']").Change(parola);
             cut.WaitForAssertion(() => cut.FindAll("div").Last(d => d.TextContent.Trim() == "Izleyici").Click(), Bekleme);
-            await cut.FindAll("button").Single(b => b.TextContent == "Kaydet").ClickAsync(new());
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "Kaydet").Click());
         }
         await FormuDoldurAsync();
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("td"), td => td.TextContent.Contains(ad)), Bekleme);
@@ -124,7 +113,7 @@ public class KullaniciPanelTests(SunucuFabrikasi sunucu)
         isleyici.GetType().GetMethod("SetResult")!.Invoke(isleyici, new[] { JsonSerializer.Deserialize("{\"yaziBoyutu\":\"buyuk\",\"tema\":\"light\"}", tur) });
 
         var cut = ctx.Render<NavMenu>();
-        await cut.Find("button[title='Açık/koyu tema']").ClickAsync(new());
+        await cut.InvokeAsync(() => cut.Find("button[title='Açık/koyu tema']").ClickAsync(new()));
         Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "mkTemaDegistir");
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);
         var kayit = (await admin.GetFromJsonAsync<JsonElement>("api/Tercih")).GetProperty("tercihler").GetString();

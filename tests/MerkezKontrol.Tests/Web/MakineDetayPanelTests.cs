@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using AngleSharp.Dom;
 using Bunit;
 using MerkezKontrol.Server.Data;
@@ -85,16 +84,11 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var h = await HubAsync(S, ajanAnahtari: await AjanAnahtari());
         await h.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = "PC-" + id, OsVersion = "test" });
         // Heartbeat kaydı arka planda yazılır: sayfa açılmadan kayıt görünsün.
-        for (var i = 0; i < 40 && !(await admin.GetAsync($"api/Agents/{id}/heartbeat")).IsSuccessStatusCode; i++) await Task.Delay(500);
+        await PolitikaOrtami.BekleAsync(() => admin.GetAsync($"api/Agents/{id}/heartbeat"), y => y.IsSuccessStatusCode, 20);
         return h;
     }
 
-    private async Task<string> AjanAnahtari()
-    {
-        using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
-        var betik = await admin.GetStringAsync("api/Agents/install-script?serverUrl=" + Uri.EscapeDataString(S.Server.BaseAddress.ToString()));
-        return Regex.Match(betik, @"\$AgentSecret = '([^']+)'").Groups[1].Value;
-    }
+    private Task<string> AjanAnahtari() => PolitikaOrtami.AnahtarAsync(S);
 
     [Fact]
     public async Task J28_HizTesti_AjanAnahtariylaIndirmeVeGonderimYanitlanir()
@@ -182,7 +176,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         await using var _ = ctx;
         cut.WaitForAssertion(() => cut.Find("textarea"), Bekleme); // yazabilirMi sunucudan
         cut.Find("textarea").Change("Fan sesi var " + id);
-        await Dugme(cut, "Not Ekle").ClickAsync(new MouseEventArgs());
+        await cut.InvokeAsync(() => Dugme(cut, "Not Ekle").Click());
         cut.WaitForAssertion(() => Assert.Contains("Fan sesi var " + id, Metin(cut)), Bekleme);
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(S);
         Assert.Contains("Fan sesi var " + id, await admin.GetStringAsync($"api/MakineNotu/{id}"));
@@ -230,7 +224,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         cut.Find("input[title='Alım tarihi']").Change("2025-01-15");
         cut.Find("input[title='Garanti bitişi']").Change("2028-01-15");
         cut.Find("input[placeholder='Tedarikçi']").Change("Tedarikci-" + id);
-        await Dugme(cut, "Kaydet").ClickAsync(new MouseEventArgs());
+        await cut.InvokeAsync(() => Dugme(cut, "Kaydet").ClickAsync(new MouseEventArgs()));
         var s = await Satir();
         Assert.Equal("Tedarikci-" + id, s.GetProperty("supplier").GetString());
         Assert.StartsWith("2028-01-15", s.GetProperty("warrantyEnd").GetString());
@@ -239,7 +233,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         cut.Find("input[title='Alım tarihi']").Change("");
         cut.Find("input[title='Garanti bitişi']").Change("");
         cut.Find("input[placeholder='Tedarikçi']").Change("");
-        await Dugme(cut, "Kaydet").ClickAsync(new MouseEventArgs());
+        await cut.InvokeAsync(() => Dugme(cut, "Kaydet").ClickAsync(new MouseEventArgs()));
         s = await Satir();
         Assert.Equal(JsonValueKind.Null, s.GetProperty("warrantyEnd").ValueKind);
         Assert.Equal("", s.GetProperty("supplier").GetString());
@@ -261,9 +255,9 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         {
             var (ctx, cut) = await Ac(id);
             await using var _ = ctx;
-            await Dugme(cut, "Hariç tut").ClickAsync(new MouseEventArgs());
+            await cut.InvokeAsync(() => Dugme(cut, "Hariç tut").Click());
             cut.WaitForAssertion(() => Assert.Contains("(mod: exclude)", Metin(cut)), Bekleme);
-            await cut.FindAll(".me-tab").Single(t => t.TextContent == "USB").ClickAsync(new MouseEventArgs());
+            await cut.InvokeAsync(() => cut.FindAll(".me-tab").Single(t => t.TextContent == "USB").Click());
             cut.WaitForAssertion(() => Assert.Contains("Bellek-" + id, Metin(cut)), Bekleme);
             Assert.Contains("(1 kayıt)", Metin(cut));
         }

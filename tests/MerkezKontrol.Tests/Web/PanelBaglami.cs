@@ -48,9 +48,9 @@ internal static class PanelBaglami
     }
 
     /// <summary>Admin oturumu (sunucunun verdiği çerezle, panelin kendi geri yükleme yolundan).</summary>
-    public static async Task<AuthStateService> AdminAsync(BunitContext ctx, WebApplicationFactory<Program> sunucu)
+    public static async Task<AuthStateService> AdminAsync(BunitContext ctx, WebApplicationFactory<Program> sunucu, string kullanici = "admin", string? parola = null)
     {
-        using var istemci = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu);
+        using var istemci = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu, kullanici, parola);
         var auth = ctx.Services.GetRequiredService<AuthStateService>();
         auth.SetCookie(istemci.DefaultRequestHeaders.GetValues("Cookie").Single());
         Assert.True(await auth.TryRestoreSessionAsync());

@@ -30,7 +30,7 @@ public class TalepPanelTests(SunucuFabrikasi sunucu)
         }, Bekleme);
         cut.Find("input[placeholder='Yazıcı kağıt sıkıştırıyor']").Change(baslik);
         cut.FindAll("label").Single(l => l.TextContent == "Cep telefonu *").NextElementSibling!.Change("0533 444 55 66");
-        await cut.FindAll("button").Single(b => b.TextContent == "Kaydet").ClickAsync(new());
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "Kaydet").Click());
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr"), tr => tr.TextContent.Contains(baslik) && tr.TextContent.Contains("Yeni")), Bekleme);
 
         using var admin = await SunucuFabrikasi.GirisYapmisIstemciAsync(sunucu.Lisansli);

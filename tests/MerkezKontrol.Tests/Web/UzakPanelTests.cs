@@ -8,7 +8,6 @@ using MerkezKontrol.Shared.Models;
 using MerkezKontrol.Web.Components;
 using MerkezKontrol.Web.Components.Pages;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
@@ -34,22 +33,12 @@ public class UzakPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     private async Task<(HubConnection Hub, string Id)> AjanAsync(string ad)
     {
         var id = $"{ad}-{_ek}";
-        string anahtar;
         await using (var db = Db())
         {
             db.Agents.Add(new AgentEntity { AgentId = id, MachineName = id.ToUpperInvariant() });
             await db.SaveChangesAsync();
-            anahtar = await AuthSeedService.GetAgentSecretAsync(db);
         }
-        var hub = new HubConnectionBuilder().WithUrl(new Uri(F.Server.BaseAddress, "hubs/meshbridge"), o =>
-        {
-            o.Transports = HttpTransportType.ServerSentEvents;
-            o.HttpMessageHandlerFactory = _ => F.Server.CreateHandler();
-            o.Headers["X-Agent-Secret"] = anahtar;
-        }).Build();
-        await hub.StartAsync();
-        await hub.InvokeAsync("AgentHeartbeat", new AgentHeartbeat { AgentId = id, MachineName = id.ToUpperInvariant(), OsVersion = "test" });
-        return (hub, id);
+        return (await PolitikaOrtami.SahteAjanAsync(F, new AgentHeartbeat { AgentId = id, MachineName = id.ToUpperInvariant(), OsVersion = "test" }), id);
     }
 
     [Fact]

@@ -21,11 +21,7 @@ public class YazilimPanelTests(SunucuFabrikasi sunucu)
     private static readonly TimeSpan Bekleme = TimeSpan.FromSeconds(20);
     private WebApplicationFactory<Program> Sunucu => sunucu.Lisansli;
 
-    private async Task<T> VtAsync<T>(Func<MerkezKontrolDbContext, Task<T>> is_)
-    {
-        await using var db = await Sunucu.Services.GetRequiredService<IDbContextFactory<MerkezKontrolDbContext>>().CreateDbContextAsync();
-        return await is_(db);
-    }
+    private Task<T> VtAsync<T>(Func<MerkezKontrolDbContext, Task<T>> is_) => PolitikaOrtami.VtAsync(Sunucu, is_);
 
     private async Task<(BunitContext Ctx, IRenderedComponent<SoftwareManagement> Cut)> SayfaAsync(string adres = "/software")
     {
