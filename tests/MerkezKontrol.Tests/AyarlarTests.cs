@@ -105,12 +105,8 @@ public class AyarlarTests(SunucuFabrikasi sunucu)
         await (Task)typeof(SyslogServisi).GetMethod("TurAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(servis, [CancellationToken.None])!;
     }
 
-    private async Task<string?> AyarOkuAsync(string anahtar)
-    {
-        using var kapsam = sunucu.Lisansli.Services.CreateScope();
-        return (await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().AppSettings.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Key == anahtar))?.Value;
-    }
+    private Task<string?> AyarOkuAsync(string anahtar) =>
+        PolitikaOrtami.VtAsync(sunucu.Lisansli, db => db.AppSettings.AsNoTracking().Where(s => s.Key == anahtar).Select(s => (string?)s.Value).FirstOrDefaultAsync());
 
     private async Task DenetimYazAsync(string ayrinti)
     {

@@ -23,11 +23,7 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     public Task InitializeAsync() => Task.CompletedTask;
 
     /// <summary>Testin makineleri silinir (kayıtsız sunucunun 10 terminal sınırı ortak veritabanında dolmasın).</summary>
-    public async Task DisposeAsync()
-    {
-        using var kapsam = sunucu.Services.CreateScope();
-        await kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>().Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync();
-    }
+    public Task DisposeAsync() => PolitikaOrtami.VtAsync(sunucu, db => db.Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync());
 
     private static string Alici(string ad) => $"{ad}-{Guid.NewGuid():N}@x.test";
 

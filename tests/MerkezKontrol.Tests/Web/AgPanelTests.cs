@@ -121,7 +121,7 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
             await cut.InvokeAsync(() => cut.Find("#agy-kullanici").Change(AgTests.CihazKullanici));
             await cut.InvokeAsync(() => cut.Find("#agy-sifre").Change(AgTests.CihazParola));
             await cut.InvokeAsync(() => cut.Find("#agy-komut").Change("show running-config"));
-            void Yedekle() => cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Kaydet ve şimdi yedekle").Click());
+            Task Yedekle() => cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "Kaydet ve şimdi yedekle").Click());
             // İşlem bitip düğmeler yeniden açılana dek (son çizim) beklenir.
             void Bekle(int surum) => cut.WaitForAssertion(() =>
             {
@@ -129,10 +129,10 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
                 Assert.False(cut.FindAll("button").Single(x => x.TextContent == "Kaydet ve şimdi yedekle").HasAttribute("disabled"));
             }, Bekleme);
 
-            Yedekle();
+            await Yedekle();
             Bekle(1);
             await File.WriteAllTextAsync(AgTests.Yapilandirma, ilk.Replace(" description yazici\n", " description yazici-kat2\n").Replace("end\n", "ntp server 10.0.0.1\nend\n"));
-            Yedekle();
+            await Yedekle();
             Bekle(2);
 
             await cut.InvokeAsync(() => cut.FindAll("button").First(x => x.TextContent == "Görüntüle").Click());
@@ -149,7 +149,7 @@ public class AgPanelTests(SunucuFabrikasi sunucu)
             }
             var onceki = Ayar().SonBasarili;
             await cut.InvokeAsync(() => cut.FindAll("button").Single(x => x.TextContent == "← Sürümlere dön").Click());
-            Yedekle();
+            await Yedekle();
             cut.WaitForAssertion(() => Assert.True(Ayar().SonBasarili > onceki), Bekleme);
             Bekle(2);
             Assert.Equal(("", "show running-config"), (Ayar().SonHata, Ayar().SonKomut));

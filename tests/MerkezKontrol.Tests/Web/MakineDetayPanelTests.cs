@@ -31,12 +31,7 @@ public class MakineDetayPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     public Task InitializeAsync() => Task.CompletedTask;
 
     /// <summary>Eklenen makineler silinir: lisanssız hostun DEMO terminal sınırı aynı veritabanını sayar.</summary>
-    public async Task DisposeAsync()
-    {
-        using var kapsam = S.Services.CreateScope();
-        var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
-        await db.Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync();
-    }
+    public Task DisposeAsync() => PolitikaOrtami.VtAsync(S, db => db.Agents.Where(a => _ajanlar.Contains(a.AgentId)).ExecuteDeleteAsync());
 
     private async Task<string> AjanEkle(string onek)
     {
