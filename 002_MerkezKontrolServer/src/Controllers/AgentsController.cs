@@ -436,7 +436,7 @@ public sealed partial class AgentsController : ControllerBase
         var exePath = Path.Combine(AppContext.BaseDirectory, "AgentInstaller", "MerkezKontrol.Agent.exe");
         if (!System.IO.File.Exists(exePath)) return NotFound("Agent EXE bulunamadı");
 
-        var vi = System.Diagnostics.FileVersionInfo.GetVersionInfo(exePath);
+        var surum = SurumDenetimServisi.DosyaSurumu(exePath);
         var baseUrl = await GetServerUrl();
         var downloadUrl = $"{baseUrl}/api/Agents/agent-download";
 
@@ -445,7 +445,7 @@ public sealed partial class AgentsController : ControllerBase
         if (intervalSetting != null && int.TryParse(intervalSetting.Value, out int h) && h > 0)
             intervalHours = h;
 
-        return Ok(new { version = vi.FileVersion ?? "0.0.0.0", downloadUrl, updateIntervalHours = intervalHours });
+        return Ok(new { version = surum ?? "0.0.0.0", downloadUrl, updateIntervalHours = intervalHours });
     }
 
     [RequirePermission("agents.view")]

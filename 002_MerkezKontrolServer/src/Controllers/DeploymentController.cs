@@ -138,8 +138,7 @@ public sealed class DeploymentController : ControllerBase
         var latestStr = "0.0.0";
         if (System.IO.File.Exists(installerPathSingle))
         {
-            var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(installerPathSingle);
-            if (Version.TryParse(fvi.FileVersion ?? "0.0.0", out var lv))
+            if (Version.TryParse(SurumDenetimServisi.DosyaSurumu(installerPathSingle) ?? "0.0.0", out var lv))
                 latestStr = $"{lv.Major}.{lv.Minor}.{lv.Build}";
         }
         if (IsAgentUpToDate(agent.AgentVersion, latestStr))
@@ -347,8 +346,7 @@ public sealed class DeploymentController : ControllerBase
         var latestStr = "0.0.0";
         if (System.IO.File.Exists(installerPath))
         {
-            var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(installerPath);
-            if (Version.TryParse(fvi.FileVersion ?? "0.0.0", out var lv))
+            if (Version.TryParse(SurumDenetimServisi.DosyaSurumu(installerPath) ?? "0.0.0", out var lv))
                 latestStr = $"{lv.Major}.{lv.Minor}.{lv.Build}";
         }
 

@@ -471,7 +471,7 @@ public sealed class HazirlikServisi(
         string ajanSurumu = "";
         if (File.Exists(ajanDosyasi))
         {
-            var parcalar = (FileVersionInfo.GetVersionInfo(ajanDosyasi).FileVersion ?? "").Split('.');
+            var parcalar = (SurumDenetimServisi.DosyaSurumu(ajanDosyasi) ?? "").Split('.');
             if (parcalar.Length >= 3)
                 ajanSurumu = $"{parcalar[0]}.{parcalar[1]}.{parcalar[2]}";
         }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using AsmResolver.PE;
+using AsmResolver.PE.Win32Resources.Version;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -31,10 +33,15 @@ public sealed class SurumDenetimServisi : BackgroundService
             var yol = Path.Combine(AppContext.BaseDirectory, "AgentInstaller", "MerkezKontrol.Agent.exe");
             // A missing installer or a file with no version yields "", and any I/O error is
             // swallowed to the same result.
-            return File.Exists(yol) ? UcParca(FileVersionInfo.GetVersionInfo(yol).FileVersion ?? "") : "";
+            return File.Exists(yol) ? UcParca(DosyaSurumu(yol) ?? "") : "";
         }
         catch { return ""; }
     }
+
+    /// <summary>Dosyanın FileVersion'ı. Windows dışında FileVersionInfo yalnız .NET derlemelerini okur; tek dosyalık
+    /// ajan exe'sinin sürümü PE sürüm kaynağındadır.</summary>
+    public static string? DosyaSurumu(string yol) => FileVersionInfo.GetVersionInfo(yol).FileVersion
+        ?? (PEImage.FromFile(yol).Resources is { } kaynak ? VersionInfoResource.FromDirectory(kaynak)?.FixedVersionInfo.FileVersion.ToString() : null);
 
     public sealed record SurumNotu(string Surum, string Tarih, string Notlar, bool Kritik, string Ajan = "", IndirmeBilgisi? Indir = null);
 
