@@ -469,7 +469,7 @@ public class AgTests(SunucuFabrikasi sunucu)
         var r = (SshScanResult)coz.Invoke(null, new object[] { cikti })!;
         Assert.Equal("srv01", r.Hostname);
         Assert.Equal("Debian GNU/Linux 12 (bookworm)", r.OsName);
-        Assert.Equal("12", r.OsVersion);
+        Assert.Equal("6.1.0", r.OsVersion);
         Assert.Equal("", r.DeviceModel);
         Assert.Equal(48.3, r.CpuTemperature);
         Assert.Equal(50, r.CpuUsagePercent);

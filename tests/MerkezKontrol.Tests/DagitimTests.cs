@@ -95,9 +95,12 @@ public class DagitimTests(SunucuFabrikasi sunucu)
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(Lisansli);
         Assert.Equal(HttpStatusCode.BadRequest, (await panel.PostAsJsonAsync("api/IpGroup", new { name = "Bozuk", subnets = "10.0.0.0/99", groupType = "mixed" })).StatusCode);
 
-        var grup = await (await panel.PostAsJsonAsync("api/IpGroup", new { name = "Lab-" + Ek(), subnets = "127.0.0.0/30", groupType = "mixed" })).Content.ReadFromJsonAsync<JsonElement>();
+        var grup = await (await panel.PostAsJsonAsync("api/IpGroup", new { name = "Lab-" + Ek(), subnets = "127.0.0.0/30,127.0.0.4/31", groupType = "mixed" })).Content.ReadFromJsonAsync<JsonElement>();
         var bulunan = await panel.GetStringAsync($"api/IpGroup/{grup.GetProperty("id").GetInt32()}/discover-computers");
         Assert.Contains("127.0.0.1", bulunan);
+        // DNS adı olmayan iki makine adresleriyle listelenir (ilk noktada kesilip aynı adı almaz).
+        Assert.Contains("\"name\":\"127.0.0.4\"", bulunan);
+        Assert.Contains("\"name\":\"127.0.0.5\"", bulunan);
     }
 
     [Fact]

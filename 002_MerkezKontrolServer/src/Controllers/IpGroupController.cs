@@ -217,7 +217,7 @@ public sealed class IpGroupController : ControllerBase
                 }
                 catch { }
 
-                var shortName = hostname.Contains('.') ? hostname[..hostname.IndexOf('.')] : hostname;
+                var shortName = hostname.Contains('.') && !IPAddress.TryParse(hostname, out _) ? hostname[..hostname.IndexOf('.')] : hostname;
 
                 var agent = agents.FirstOrDefault(a =>
                     a.IpAddress == ipStr ||

@@ -172,7 +172,7 @@ public sealed class SshScanService
         else
         {
             r.OsName = os.GetValueOrDefault("PRETTY_NAME") ?? os.GetValueOrDefault("NAME") ?? uname[0];
-            r.OsVersion = os.GetValueOrDefault("VERSION_ID") ?? (uname.Length > 1 ? uname[1] : "");
+            r.OsVersion = uname.Length > 1 ? uname[1] : "";
         }
         r.DeviceModel = Ilk("model");
         r.ThrottleStatus = Ilk("throttle").Replace("throttled=", "");
