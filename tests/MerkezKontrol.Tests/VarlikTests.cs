@@ -179,8 +179,9 @@ public class VarlikTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     {
         var http = await Admin();
         var ek = Ek();
-        var id = await PolitikaOrtami.TesisAsync(http, ek);
-        Assert.Contains((await (await http.GetAsync("api/Facility")).Json()).EnumerateArray(), t => t.GetProperty("code").GetString() == "T" + ek);
+        var id = (await (await http.PostAsJsonAsync("api/Facility", new { code = "T" + ek, name = "Tesis " + ek, isActive = true, note = "", recordingEnabled = true, tarayiciGecmisi = true, talepAcik = false })).Json()).GetProperty("id").GetInt32();
+        var tesis = (await (await http.GetAsync("api/Facility")).Json()).EnumerateArray().Single(t => t.GetProperty("code").GetString() == "T" + ek);
+        Assert.Equal((true, true, false), (tesis.GetProperty("recordingEnabled").GetBoolean(), tesis.GetProperty("tarayiciGecmisi").GetBoolean(), tesis.GetProperty("talepAcik").GetBoolean()));
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/Facility", new { code = "T" + ek, name = "İkinci", isActive = true, note = "" })).StatusCode);
         await (await http.PutAsJsonAsync($"api/Facility/{id}", new { code = "T" + ek, name = "Yeni ad", isActive = true, note = "not", email = "t@x.test" })).Json();
         Assert.Contains((await (await http.GetAsync("api/Facility")).Json()).EnumerateArray(), t => t.GetProperty("name").GetString() == "Yeni ad");

@@ -116,6 +116,10 @@ public sealed class FacilityController : ControllerBase
             Phone = (istek.Phone ?? "").Trim(), Email = (istek.Email ?? "").Trim(),
             District = (istek.District ?? "").Trim(), CreatedBy = Kullanici
         };
+        if (istek.RecordingEnabled != null) tesis.RecordingEnabled = istek.RecordingEnabled.Value;
+        if (istek.TarayiciGecmisi != null) tesis.TarayiciGecmisi = istek.TarayiciGecmisi.Value;
+        if (istek.TalepAcik != null) tesis.TalepAcik = istek.TalepAcik.Value;
+        if (istek.TalepGeriBildirim != null) tesis.TalepGeriBildirim = istek.TalepGeriBildirim.Value;
         _db.Facilities.Add(tesis);
         await _db.SaveChangesAsync();
         _log.LogInformation("[TESIS] {Kullanici} tesis ekledi: {Kod} / {Ad}", Kullanici, tesis.Code, tesis.Name);
@@ -548,7 +552,7 @@ public sealed class FacilityController : ControllerBase
         bool TalepAcik = true, bool TalepGeriBildirim = true, bool TarayiciGecmisi = false);
     /// <summary>
     /// Optional fields left null keep their stored value on update. On create, missing text fields
-    /// become empty strings and flags keep the entity defaults.
+    /// become empty strings and flags are taken as sent, null ones keeping the entity defaults.
     /// </summary>
     public record TesisIstek(string Code, string Name, bool IsActive, string Note,
         string? Responsible, string? Phone, string? Email, string? District,
