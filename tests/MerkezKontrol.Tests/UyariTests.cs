@@ -166,12 +166,13 @@ public class UyariTests(SunucuFabrikasi sunucu) : IAsyncLifetime
     {
         var f = sunucu.Lisansli;
         await Posta.AyarlaAsync(f.Services);
-        var alici = Alici("j113");
-        await Web.AyarlarPanelTests.AyarAsync(f.Services, (YonetimRaporuServisi.AnahtarAlicilar, alici), ("ItNotificationEmails", alici));
+        var (alici, bt) = (Alici("j113"), Alici("j113-bt"));
+        await Web.AyarlarPanelTests.AyarAsync(f.Services, (YonetimRaporuServisi.AnahtarAlicilar, alici), ("ItNotificationEmails", bt));
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(f);
         var yanit = await panel.PostAsync("api/Settings/yonetim-raporu/gonder", null);
         Assert.True((await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("basarili").GetBoolean());
         Assert.NotEmpty(await PostalarAsync(alici, "Yönetim raporu"));
+        Assert.DoesNotContain(Posta.Oku(bt).Select(Metin), m => m.Contains("Yönetim raporu"));
     }
 
     [Fact]

@@ -140,11 +140,12 @@ public sealed class YonetimRaporuServisi : BackgroundService
         // empty list falls back to the stored ones.
         if (adresler == null || adresler.Count == 0)
         {
-            // If both keys exist, whichever row the database returns first is used. Unlike the
-            // scheduled path, report recipients are not guaranteed precedence here.
-            var kayit = await db.AppSettings.AsNoTracking()
-                .FirstOrDefaultAsync(s => s.Key == AnahtarAlicilar || s.Key == "ItNotificationEmails", ct);
-            adresler = TesisBildirimServisi.Ayikla(kayit?.Value);
+            var ayarlar = await db.AppSettings.AsNoTracking()
+                .Where(s => s.Key == AnahtarAlicilar || s.Key == "ItNotificationEmails")
+                .ToDictionaryAsync(s => s.Key, s => s.Value, ct);
+            adresler = TesisBildirimServisi.Ayikla(
+                ayarlar.GetValueOrDefault(AnahtarAlicilar, "") is { Length: > 0 } a
+                    ? a : ayarlar.GetValueOrDefault("ItNotificationEmails", ""));
         }
         if (adresler.Count == 0) return (false, "Alıcı adresi tanımlı değil.");
 
