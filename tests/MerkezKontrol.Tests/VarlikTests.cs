@@ -250,6 +250,7 @@ public class VarlikTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         var http = await Admin();
         var t = await PolitikaOrtami.TesisAsync(http, Ek());
         await PolitikaOrtami.AjanAsync(L, t, ayar: a => { a.AgentVersion = "0.0.1"; a.LastSeen = DateTimeOffset.UtcNow.AddDays(-20); });
+        await PolitikaOrtami.AjanAsync(L, null, ayar: a => a.AgentVersion = "1.0.0");
         await PolitikaOrtami.AjanAsync(L, t, ayar: a => { a.AgentVersion = ""; a.DiskTotalBytes = 100; a.DiskFreeBytes = 5; });
         var ozet = await (await http.GetAsync("api/Facility/summary")).Json();
         Assert.NotEqual("0.0.1", ozet.GetProperty("enYeniAjanSurumu").GetString());
