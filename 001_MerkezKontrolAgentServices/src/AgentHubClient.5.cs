@@ -111,9 +111,9 @@ public sealed partial class AgentHubClient
             try { using var g = new EventLog(log); g.Clear(); await Cevap("ClearEventLogResult", _agentId, true, $"{log} günlüğü temizlendi.", istek); }
             catch (Exception ex) { await Cevap("ClearEventLogResult", _agentId, false, HataCevirici.Turkce(ex), istek); }
         }));
-        hub.On<string, string>("OpenChat", (yonetici, yoneticiBaglanti) => SohbetAc(yonetici, yoneticiBaglanti));
-        hub.On("CloseChat", () => _sohbet?.Kapat());
-        hub.On<string>("ChatMessageToAgent", mesaj => _sohbet?.MesajGeldi(mesaj));
+        hub.On<string, string>("OpenChat", (yonetici, yoneticiBaglanti) => Arka(() => { SohbetAc(yonetici, yoneticiBaglanti); return Task.CompletedTask; }));
+        hub.On("CloseChat", () => Arka(() => { _sohbet?.Kapat(); return Task.CompletedTask; }));
+        hub.On<string>("ChatMessageToAgent", mesaj => Arka(() => { _sohbet?.MesajGeldi(mesaj); return Task.CompletedTask; }));
         hub.On<List<string>, string>("CleanChrome", (hedefler, istek) => Arka(async () =>
         {
             var (ok, mesaj) = ChromeTemizle(hedefler);
@@ -321,11 +321,12 @@ public sealed partial class AgentHubClient
         var hazir = new ManualResetEventSlim();
         PencereAc(() =>
         {
-            _sohbet = new SohbetPenceresi(yonetici,
+            var pencere = new SohbetPenceresi(yonetici,
                 mesaj => _ = Cevap("ChatMessageToAdmin", yoneticiBaglanti, _agentId, mesaj),
                 () => _ = Cevap("ChatClosed", yoneticiBaglanti, _agentId));
-            hazir.Set();
-            return _sohbet;
+            // Pencere, tanıtıcısı oluşunca kullanılır: çağrıları (UiDe) hep kendi iş parçacığında koşar.
+            pencere.HandleCreated += (_, _) => { _sohbet = pencere; hazir.Set(); };
+            return pencere;
         });
         hazir.Wait(TimeSpan.FromSeconds(10));
         _ = Cevap("ChatOpened", yoneticiBaglanti, _agentId);

@@ -57,7 +57,7 @@ public sealed class SohbetPenceresi : Form
     private void UiDe(Action is_)
     {
         if (IsDisposed) return;
-        try { if (InvokeRequired) BeginInvoke(is_); else is_(); } catch (ObjectDisposedException) { }
+        try { BeginInvoke(is_); } catch (ObjectDisposedException) { }
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)

@@ -104,12 +104,19 @@ public sealed class AjanUzakTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J38_SohbetAcilincaAjanChatOpenedBildirir()
+    public async Task J38_SohbetAcilincaAjanChatOpenedBildirir_IkiMesajdanSonraDaYanitVerir()
     {
         var acildi = new TaskCompletionSource<string>();
+        var envanter = new TaskCompletionSource<string>();
         using var abone = _panel.On<string>("ChatOpened", a => acildi.TrySetResult(a));
+        using var abone2 = _panel.On<string, HardwareInventory>("InventoryResponse", (a, _) => envanter.TrySetResult(a));
         await _panel.InvokeAsync("OpenChat", _f.Ajan.AgentId, "Yönetici");
         Assert.Equal(_f.Ajan.AgentId, await acildi.Task.WithResult(Sure));
+        // Mesajlar ajanın hub alım döngüsünü kilitlememeli: aynı ajana sonraki istek ("Envanteri yenile") yanıtlanır.
+        await _panel.InvokeAsync("ChatMessageToAgent", _f.Ajan.AgentId, "merhaba");
+        await _panel.InvokeAsync("ChatMessageToAgent", _f.Ajan.AgentId, "ikinci mesaj");
+        await _panel.InvokeAsync("RequestInventory", _f.Ajan.AgentId, true);
+        Assert.Equal(_f.Ajan.AgentId, await envanter.Task.WithResult(TimeSpan.FromSeconds(60)));
         await _panel.InvokeAsync("CloseChat", _f.Ajan.AgentId);
     }
 }
