@@ -48,7 +48,8 @@ public sealed class SohbetPenceresi : Form
         _gonder(m);
     }
 
-    private void Satir(string s) => _gecmis.AppendText($"[{DateTime.Now:HH:mm}] {s}{Environment.NewLine}");
+    // En yeni satır üstte: metin kaydırılmaz (Mono'da kaydırma, tepsinin de UI iş parçacığı varken X olayını bekleyip donar).
+    private void Satir(string s) => _gecmis.Text = $"[{DateTime.Now:HH:mm}] {s}{Environment.NewLine}" + _gecmis.Text;
 
     public void MesajGeldi(string mesaj) => UiDe(() => { Satir($"{_yonetici}: {mesaj}"); Activate(); });
 
