@@ -73,6 +73,9 @@ public class SunucuFixture : IAsyncLifetime
         if (!Lisansli) return; // güç olayları süreçte bir kez bildirilir: fikstür ajanı yalnız lisanslı sunucuya bağlanır
         try { File.Delete(Path.Combine(AppContext.BaseDirectory, "son_acilis.txt")); } catch { }
         Ajan = AjanOlustur();
+        // Worker gibi: tepsi simgesi kendi UI iş parçacığında, hub bağlantısından önce başlar.
+        new SelfServiceTrayService(NullLogger<SelfServiceTrayService>.Instance,
+            new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Agent:ServerUrl"] = Url }).Build()).Start();
         await Ajan.ConnectAsync(_durdur.Token).WithTimeout(TimeSpan.FromSeconds(60));
     }
 
