@@ -48,8 +48,12 @@ public sealed class SohbetPenceresi : Form
         _gonder(m);
     }
 
-    // En yeni satır üstte: metin kaydırılmaz (Mono'da kaydırma, tepsinin de UI iş parçacığı varken X olayını bekleyip donar).
-    private void Satir(string s) => _gecmis.Text = $"[{DateTime.Now:HH:mm}] {s}{Environment.NewLine}" + _gecmis.Text;
+    // Windows dışında (Mono) kaydırma, tepsinin de UI iş parçacığı varken X olayını bekleyip donar: orada en yeni satır üste yazılır, metin kaydırılmaz.
+    private void Satir(string s)
+    {
+        var satir = $"[{DateTime.Now:HH:mm}] {s}{Environment.NewLine}";
+        if (OperatingSystem.IsWindows()) _gecmis.AppendText(satir); else _gecmis.Text = satir + _gecmis.Text;
+    }
 
     public void MesajGeldi(string mesaj) => UiDe(() => { Satir($"{_yonetici}: {mesaj}"); Activate(); });
 
