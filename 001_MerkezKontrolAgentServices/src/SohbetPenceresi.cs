@@ -48,7 +48,12 @@ public sealed class SohbetPenceresi : Form
         _gonder(m);
     }
 
-    private void Satir(string s) => _gecmis.AppendText($"[{DateTime.Now:HH:mm}] {s}{Environment.NewLine}");
+    // Windows dışında (Mono) kaydırma, tepsinin de UI iş parçacığı varken X olayını bekleyip donar: orada en yeni satır üste yazılır, metin kaydırılmaz.
+    private void Satir(string s)
+    {
+        var satir = $"[{DateTime.Now:HH:mm}] {s}{Environment.NewLine}";
+        if (OperatingSystem.IsWindows()) _gecmis.AppendText(satir); else _gecmis.Text = satir + _gecmis.Text;
+    }
 
     public void MesajGeldi(string mesaj) => UiDe(() => { Satir($"{_yonetici}: {mesaj}"); Activate(); });
 
@@ -57,7 +62,7 @@ public sealed class SohbetPenceresi : Form
     private void UiDe(Action is_)
     {
         if (IsDisposed) return;
-        try { if (InvokeRequired) BeginInvoke(is_); else is_(); } catch (ObjectDisposedException) { }
+        try { BeginInvoke(is_); } catch (ObjectDisposedException) { }
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)
