@@ -1,11 +1,11 @@
 using System.Diagnostics;
-using AsmResolver.PE;
-using AsmResolver.PE.Win32Resources.Version;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using AsmResolver.PE;
+using AsmResolver.PE.Win32Resources.Version;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using MerkezKontrol.Server.Data;

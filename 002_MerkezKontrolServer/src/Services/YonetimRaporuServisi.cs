@@ -109,11 +109,7 @@ public sealed class YonetimRaporuServisi : BackgroundService
         var damga = simdi.ToString("yyyy-MM");
         if (ayarlar.TryGetValue(AnahtarSonCalisma, out var son) && son == damga) return;
 
-        // The report's own recipient list wins when it is non-empty. Otherwise the general IT
-        // notification addresses are used.
-        var adresler = TesisBildirimServisi.Ayikla(
-            ayarlar.GetValueOrDefault(AnahtarAlicilar, "") is { Length: > 0 } a
-                ? a : ayarlar.GetValueOrDefault("ItNotificationEmails", ""));
+        var adresler = Alicilar(ayarlar);
         if (adresler.Count == 0)
         {
             _logger.LogInformation("[YONETIMRAPORU] Alıcı tanımlı değil, gönderilmedi.");
@@ -132,6 +128,12 @@ public sealed class YonetimRaporuServisi : BackgroundService
         await db.SaveChangesAsync(ct);
     }
 
+    // The report's own recipient list wins when it is non-empty. Otherwise the general IT
+    // notification addresses are used.
+    private static List<string> Alicilar(Dictionary<string, string> ayarlar) => TesisBildirimServisi.Ayikla(
+            ayarlar.GetValueOrDefault(AnahtarAlicilar, "") is { Length: > 0 } a
+                ? a : ayarlar.GetValueOrDefault("ItNotificationEmails", ""));
+
     /// <summary>Yönetici panelindeki "Hemen Gönder" — zamanlamadan bağımsız.</summary>
     public async Task<(bool ok, string mesaj)> SimdiGonderAsync(List<string>? adresler = null, CancellationToken ct = default)
     {
@@ -140,12 +142,9 @@ public sealed class YonetimRaporuServisi : BackgroundService
         // empty list falls back to the stored ones.
         if (adresler == null || adresler.Count == 0)
         {
-            var ayarlar = await db.AppSettings.AsNoTracking()
+            adresler = Alicilar(await db.AppSettings.AsNoTracking()
                 .Where(s => s.Key == AnahtarAlicilar || s.Key == "ItNotificationEmails")
-                .ToDictionaryAsync(s => s.Key, s => s.Value, ct);
-            adresler = TesisBildirimServisi.Ayikla(
-                ayarlar.GetValueOrDefault(AnahtarAlicilar, "") is { Length: > 0 } a
-                    ? a : ayarlar.GetValueOrDefault("ItNotificationEmails", ""));
+                .ToDictionaryAsync(s => s.Key, s => s.Value, ct));
         }
         if (adresler.Count == 0) return (false, "Alıcı adresi tanımlı değil.");
 
