@@ -90,6 +90,8 @@ public sealed partial class AgentHubClient : IAsyncDisposable
             // This source was never handed to a capture loop, so it is disposed here. It stays
             // assigned in _screenCts, which is why cancel calls catch ObjectDisposedException.
             cts.Dispose();
+            _ekranAkisiCalisiyor = false;
+            EkranUyandirma.SeansBitti();
             return;
         }
 
@@ -114,10 +116,14 @@ public sealed partial class AgentHubClient : IAsyncDisposable
             }
             finally
             {
-                // Runs on every exit of the loop, whether cancelled, failed or completed, so the
-                // running flag and the keep-awake session always end together.
-                _ekranAkisiCalisiyor = false;
-                EkranUyandirma.SeansBitti();
+                // Runs on every exit of the loop, whether cancelled, failed or completed. The
+                // running flag and the keep-awake session end together, unless a newer stream has
+                // already replaced this one.
+                if (ReferenceEquals(_screenCts, cts))
+                {
+                    _ekranAkisiCalisiyor = false;
+                    EkranUyandirma.SeansBitti();
+                }
             }
         });
     }
