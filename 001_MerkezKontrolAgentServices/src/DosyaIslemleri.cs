@@ -1,4 +1,6 @@
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 using MerkezKontrol.Shared;
 
@@ -207,10 +209,44 @@ internal static class DosyaIslemleri
             throw new KorumaReddi( "Yol üst klasöre çıkamaz." );
 
         // Sondaki ayırıcı atılır; yalnız sürücü kökünde "C:\" biçimi korunur.
-        var tam = Path.GetFullPath( tamam ).TrimEnd( '\\' );
+        var tam = GercekYol( Path.GetFullPath( tamam ) ).TrimEnd( '\\' );
         // Trimming "C:\\" leaves "C:", which would mean the current folder on that drive. For that
         // reason the root keeps its trailing separator.
         return tam.Length <= 2 ? Path.GetFullPath( tamam ) : tam;
+    }
+
+    [DllImport( "kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true )]
+    private static extern uint GetLongPathName( string kisaYol, StringBuilder uzunYol, uint boy );
+
+    /// <summary>
+    /// Var olan her parçayı uzun adına çevirir; son parça dışındaki bağlantı noktalarını
+    /// hedeflerine çözer. Son parça bağlantıysa olduğu gibi bırakılır.
+    /// </summary>
+    private static string GercekYol( string tam )
+    {
+        var yol = tam.Substring( 0, 3 );
+        var parcalar = tam.Substring( 3 ).Split( '\\', StringSplitOptions.RemoveEmptyEntries );
+        for ( var n = 0; n < parcalar.Length; n++ )
+        {
+            var sonraki = Path.Combine( yol, parcalar[ n ] );
+            if ( !File.Exists( sonraki ) && !Directory.Exists( sonraki ) )
+                return Path.Combine( yol, string.Join( '\\', parcalar.Skip( n ) ) );
+            var uzun = new StringBuilder( 1024 );
+            var boy = GetLongPathName( sonraki, uzun, (uint)uzun.Capacity );
+            if ( boy > 0 && boy < uzun.Capacity )
+                sonraki = uzun.ToString();
+#if NET
+            // ResolveLinkTarget net48'de yok; Windows'a dağıtılan ajan net10.0-windows'tur.
+            if ( n < parcalar.Length - 1 && Directory.Exists( sonraki ) )
+            {
+                var hedef = new DirectoryInfo( sonraki ).ResolveLinkTarget( true );
+                if ( hedef != null )
+                    sonraki = hedef.FullName.TrimEnd( '\\' );
+            }
+#endif
+            yol = sonraki;
+        }
+        return yol;
     }
 
     /// <summary>
