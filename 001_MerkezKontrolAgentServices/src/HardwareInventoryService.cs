@@ -709,8 +709,8 @@ public sealed class HardwareInventoryService
                     // Oturum türlerini ayırt et: Type 2=Interactive, 10=RemoteInteractive(RDP), 7=Unlock
                     if (loginType != "2" && loginType != "10" && loginType != "7") continue;
 
-                    var accountMatch = System.Text.RegularExpressions.Regex.Match(desc, @"Hesap Adı:\s*(.+)|Account Name:\s*(.+)");
-                    var domainMatch = System.Text.RegularExpressions.Regex.Match(desc, @"Hesap Etki Alanı:\s*(.+)|Account Domain:\s*(.+)");
+                    var accountMatch = System.Text.RegularExpressions.Regex.Matches(desc, @"(?m)^\s*(?:Hesap Adı:\s*(.+)|Account Name:\s*(.+))").Cast<System.Text.RegularExpressions.Match>().LastOrDefault() ?? System.Text.RegularExpressions.Match.Empty;
+                    var domainMatch = System.Text.RegularExpressions.Regex.Matches(desc, @"(?m)^\s*(?:Hesap Etki Alanı:\s*(.+)|Account Domain:\s*(.+))").Cast<System.Text.RegularExpressions.Match>().LastOrDefault() ?? System.Text.RegularExpressions.Match.Empty;
                     if (!accountMatch.Success) continue;
                     var username = (accountMatch.Groups[1].Success ? accountMatch.Groups[1].Value : accountMatch.Groups[2].Value).Trim();
                     var domainName = domainMatch.Success ? (domainMatch.Groups[1].Success ? domainMatch.Groups[1].Value : domainMatch.Groups[2].Value).Trim() : "";
@@ -1083,8 +1083,9 @@ public sealed class HardwareInventoryService
             var ntSid = new System.Security.Principal.SecurityIdentifier(sid);
             var adminSid = new System.Security.Principal.SecurityIdentifier(
                 System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null);
+            var adminGroupName = adminSid.Translate(typeof(System.Security.Principal.NTAccount)).Value.Split('\\').Last();
             using var groupSearcher = new ManagementObjectSearcher(
-                $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{Environment.MachineName}',Name='Administrators'\"");
+                $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{Environment.MachineName}',Name='{adminGroupName}'\"");
             using var groupLogs = groupSearcher.Get();
             foreach (ManagementObject mo in groupLogs)
             {
