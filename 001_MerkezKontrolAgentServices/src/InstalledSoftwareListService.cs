@@ -204,7 +204,7 @@ public sealed class InstalledSoftwareListService
         // 2. Icinde gecme (ilk eslesen)
         var contains = apps.FirstOrDefault(a =>
             a.Name.Contains(searchName, StringComparison.OrdinalIgnoreCase)
-            || searchName.Contains(a.Name, StringComparison.OrdinalIgnoreCase));
+            || StartsWithWholeName(searchName, a.Name));
         if (contains != null) return contains;
 
         // 3. Keyword eslesme - kisa, sayisal ve anlamsiz kelimeler atilir, en fazla eslesen secilir
@@ -230,6 +230,11 @@ public sealed class InstalledSoftwareListService
 
         return bestScore > 0 ? bestMatch : null;
     }
+
+    private static bool StartsWithWholeName(string text, string name) =>
+        name.Length > 0
+        && text.StartsWith(name, StringComparison.OrdinalIgnoreCase)
+        && (text.Length == name.Length || !char.IsLetterOrDigit(text[name.Length]));
 
     private static bool CheckRegistry(string path)
     {
