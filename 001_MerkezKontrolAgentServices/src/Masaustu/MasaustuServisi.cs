@@ -56,6 +56,8 @@ public sealed class MasaustuServisi
     private string _sonUygulanan = "";
     private string _sonHata = "";
     private bool _sonCekmeBasarili;
+    private bool _arkaPlanIndirilemedi;
+    private bool _kilitAyarlandi;
 
     // Sunucu kurulumlarında (Exchange/RDS) masaüstü politikası UYGULANMAZ.
     // Neden: Windows Server'da HKLM duvar kâğıdı oturum açan herkese uygulanıyor —
@@ -182,6 +184,7 @@ public sealed class MasaustuServisi
         }
 
         // Arka plan yalnız imza değiştiğinde iner
+        _arkaPlanIndirilemedi = false;
         if (politika.Imza != _uygulananImza)
         {
             if (politika.ArkaPlanVar)
@@ -195,16 +198,18 @@ public sealed class MasaustuServisi
             }
         }
 
+        _sonHata = "";
         if (politika.KilitEkraniAcik) KilitEkraniniAyarla(politika);
         else KilidiGeriAl();
+        var kilitHata = _sonHata;
 
         YerelPolitikayiYaz(politika);
         OnbellegeYaz(politika);
 
-        _uygulananImza = politika.Imza;
+        if (!_arkaPlanIndirilemedi) _uygulananImza = politika.Imza;
         // Sonucu Merkez de bilsin; sonraki politika isteğinde bildirilir.
         var uygulananlar = new List<string>();
-        if (politika.KilitEkraniAcik) uygulananlar.Add("kilit");
+        if (politika.KilitEkraniAcik && _kilitAyarlandi) uygulananlar.Add("kilit");
         // "kilit", "kilit+duvar"; duvar kâğıdı başarısızsa nedeni _sonHata'da.
         if (politika.DuvarKagidiAcik)
         {
@@ -213,9 +218,9 @@ public sealed class MasaustuServisi
             // cleared.
             var (tok, hata) = DuvarKagidiSonucu();
             if (tok.Length > 0) uygulananlar.Add(tok);
-            _sonHata = hata;
+            _sonHata = kilitHata.Length > 0 && hata.Length > 0 ? kilitHata + "; " + hata : kilitHata + hata;
         }
-        else _sonHata = "";
+        else _sonHata = kilitHata;
         // Example: lock screen on and wallpaper applied gives "kilit+duvar". Lock screen off with
         // the wallpaper failing gives "yok", and the reason travels separately in _sonHata.
         _sonUygulanan = uygulananlar.Count > 0 ? string.Join('+', uygulananlar) : "yok";
@@ -299,6 +304,7 @@ public sealed class MasaustuServisi
         }
         catch (Exception ex)
         {
+            _arkaPlanIndirilemedi = true;
             _logger.LogWarning("[MASAUSTU] Arka plan indirilemedi: {Hata}", ex.Message);
         }
     }
@@ -366,6 +372,7 @@ public sealed class MasaustuServisi
     {
         try
         {
+            _kilitAyarlandi = false;
             var arka = File.Exists(ArkaPlanDosyasi) ? ArkaPlanDosyasi : null;
             // Rendering comes before any registry write. If the image cannot be drawn, the lock
             // screen setting stays as it was rather than pointing at a missing or stale file.
@@ -400,6 +407,7 @@ public sealed class MasaustuServisi
             // The state file records that this agent owns the registry values. KilidiGeriAl later
             // deletes them only when this flag is set and the path still matches Gorsel.
             DurumuYaz(new KilitDurumu { BizYazdik = true, Gorsel = KilitGorseli });
+            _kilitAyarlandi = true;
         }
         catch (Exception ex)
         {
