@@ -233,9 +233,9 @@ public sealed class MasaustuUygulayici
                     : "Duvar kâğıdı yazıldı ama Windows geri aldı: başka bir uygulama ya da ilke masaüstü arka planını yönetiyor olabilir.";
                 CakismaBildir(sebep);
                 SonucYaz(false, sebep, imza);
-                // Clearing the signature makes the next cycle count this as a takeover and spend
+                // Keeping the signature makes the next cycle count this as a takeover and spend
                 // one of the hourly retries.
-                _uygulananImza = "";
+                _uygulananImza = imza;
                 return;
             }
 
@@ -537,6 +537,7 @@ public sealed class MasaustuUygulayici
                 EskiDuvarKagidi = mevcut,
                 EskiStil = anahtar?.GetValue("WallpaperStyle") as string ?? "",
                 EskiDoldur = anahtar?.GetValue("TileWallpaper") as string ?? "",
+                SpotlightiBizKapattik = durum.SpotlightiBizKapattik,
             });
         }
         catch { /* geri alma için dayanak alınamadı */ }
