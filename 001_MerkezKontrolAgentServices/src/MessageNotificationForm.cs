@@ -228,15 +228,18 @@ public sealed class MessageNotificationForm : Form
         // Mouse ile sürükleme
         bool dragging = false;
         Point dragStart = Point.Empty;
-        // dragStart is in headerStrip client coordinates. Moving the form by the pointer's offset
+        // dragStart is in the pressed control's client coordinates. Moving the form by the pointer's offset
         // from it keeps the grabbed point under the cursor.
-        headerStrip.MouseDown += (_, e) => { dragging = true; dragStart = e.Location; };
-        headerStrip.MouseMove += (_, e) =>
+        foreach (var dragControl in new Control[] { headerStrip, mailIcon, headerTitle })
         {
-            if (dragging)
-                Location = new Point(Location.X + e.X - dragStart.X, Location.Y + e.Y - dragStart.Y);
-        };
-        headerStrip.MouseUp += (_, _) => dragging = false;
+            dragControl.MouseDown += (_, e) => { dragging = true; dragStart = e.Location; };
+            dragControl.MouseMove += (_, e) =>
+            {
+                if (dragging)
+                    Location = new Point(Location.X + e.X - dragStart.X, Location.Y + e.Y - dragStart.Y);
+            };
+            dragControl.MouseUp += (_, _) => dragging = false;
+        }
 
         // The window handle exists by Load, so the native calls receive a valid window before it
         // first shows.
