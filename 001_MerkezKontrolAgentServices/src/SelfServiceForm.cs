@@ -595,8 +595,8 @@ public sealed class SelfServiceForm : Form
         if (!string.IsNullOrWhiteSpace(pkg.Name))
             candidates.Add(pkg.Name);
 
-        if (!string.IsNullOrWhiteSpace(pkg.Description))
-            candidates.Add(pkg.Description);
+        // Açıklama serbest metindir; yalnızca tam isim eşleşmesi için aşağıda denenir
+        var description = string.IsNullOrWhiteSpace(pkg.Description) ? null : pkg.Description.Trim();
 
         // CamelCase'ten boşluklu varyant
         foreach (var c in candidates.ToList())
@@ -635,6 +635,18 @@ public sealed class SelfServiceForm : Form
                 _logger.LogInformation("[DETECT] Eşleşti: Paket={PkgName}, Aday={Candidate}, Bulunan={AppName}",
                     pkg.Name, candidate, match.Name);
                 return match;
+            }
+        }
+
+        if (description != null)
+        {
+            var byDescription = _installedApps.Values.FirstOrDefault(
+                a => a.Name.Equals(description, StringComparison.OrdinalIgnoreCase));
+            if (byDescription != null)
+            {
+                _logger.LogInformation("[DETECT] Eşleşti: Paket={PkgName}, Aday={Candidate}, Bulunan={AppName}",
+                    pkg.Name, description, byDescription.Name);
+                return byDescription;
             }
         }
 
