@@ -120,6 +120,8 @@ public sealed class ServiceManagerService
 
         try
         {
+            if (name.Length == 0)
+                return name;
             foreach (var sc in ServiceController.GetServices())
             {
                 try
