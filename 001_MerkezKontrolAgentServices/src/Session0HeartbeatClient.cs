@@ -92,7 +92,7 @@ public sealed class Session0HeartbeatClient
                 if (_hub.State == HubConnectionState.Connected)
                     await _hub.InvokeAsync("AgentHeartbeat", BuildHeartbeat(), ct);
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "[S0-HB] Heartbeat gönderilemedi, tekrar denenecek");
