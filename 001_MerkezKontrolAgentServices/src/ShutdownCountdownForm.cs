@@ -114,11 +114,13 @@ public sealed class ShutdownCountdownForm : Form
 
     private void Postpone()
     {
-        // The deadline becomes now plus the postpone time and is not added to what remains. For
+        // The deadline becomes now plus the postpone time, unless that is earlier than the current
+        // deadline, and is not added to what remains. For
         // example, 3 min left with a 10 min postpone gives 10 min from the click.
         if (_remainingPostpones <= 0) return;
         _remainingPostpones--;
-        _deadline = DateTime.Now.AddMinutes(_postponeMinutes);
+        var postponed = DateTime.Now.AddMinutes(_postponeMinutes);
+        if (postponed > _deadline) _deadline = postponed;
         UpdatePostponeButton();
         UpdateCountdown();
         ForceForeground();
