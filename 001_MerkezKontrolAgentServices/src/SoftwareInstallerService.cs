@@ -333,7 +333,10 @@ public sealed class SoftwareInstallerService
                 uninstallString.Contains("msiexec", StringComparison.OrdinalIgnoreCase))
             {
                 fileName = "msiexec.exe";
-                args = uninstallString
+                var msiIdx = uninstallString.IndexOf("msiexec.exe", StringComparison.OrdinalIgnoreCase);
+                var kalan = msiIdx >= 0 ? uninstallString[(msiIdx + 11)..] : uninstallString;
+                if (msiIdx >= 0 && kalan.StartsWith('"')) kalan = kalan[1..];
+                args = kalan
                     .Replace("MsiExec.exe", "", StringComparison.OrdinalIgnoreCase)
                     .Replace("msiexec.exe", "", StringComparison.OrdinalIgnoreCase)
                     .Trim();
@@ -1451,6 +1454,17 @@ public sealed class SoftwareInstallerService
             }
 
             if (string.IsNullOrEmpty(appDir)) return;
+
+            // Windows sistem dizinlerinden çalışan araçlar (msiexec, rundll32) için süreç durdurma yapılmaz
+            var sistemDizinleri = new[]
+            {
+                Environment.SystemDirectory,
+                Environment.GetFolderPath(Environment.SpecialFolder.SystemX86),
+                Environment.GetFolderPath(Environment.SpecialFolder.Windows)
+            };
+            if (sistemDizinleri.Any(d => !string.IsNullOrEmpty(d) &&
+                    string.Equals(d.TrimEnd('\\'), appDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))
+                return;
 
             Console.WriteLine($"[UNINSTALL] Uygulama dizini: {appDir}");
 
