@@ -94,7 +94,7 @@ public sealed class UsbPolitikaServisi
                     Uygula(p);
                 }
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
             catch (Exception ex)
             {
                 // The error text is kept and sent with the next request in the query string, then
@@ -154,7 +154,7 @@ public sealed class UsbPolitikaServisi
         var durum = DurumOku();
         // An empty version is never treated as already applied, so a policy without a version is
         // written again on every call.
-        if (durum.Surum == politika.Surum && politika.Surum.Length > 0) return;
+        if (durum.Surum == politika.Surum && politika.Surum.Length > 0) { _uygulananSurum = politika.Surum; _hata = ""; return; }
 
         try
         {
