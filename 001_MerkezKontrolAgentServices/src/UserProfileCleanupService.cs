@@ -23,14 +23,22 @@ public sealed class UserProfileCleanupService
 
             // Aktif kullanıcının profilini silmeyi engelle
             var currentUser = Environment.UserName;
-            // The active-user and signed-in checks compare only the folder's last path segment
-            // against account names.
+            // The active-user and signed-in checks compare the folder's last path segment and the
+            // account name resolved from the SID against account names.
             var profileFolderName = Path.GetFileName(profilePath);
-            if (string.Equals(currentUser, profileFolderName, StringComparison.OrdinalIgnoreCase))
+            var accountName = profileFolderName;
+            try
+            {
+                accountName = new System.Security.Principal.SecurityIdentifier(sid)
+                    .Translate(typeof(System.Security.Principal.NTAccount)).Value.Split('\\').Last();
+            }
+            catch { }
+            if (string.Equals(currentUser, profileFolderName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(currentUser, accountName, StringComparison.OrdinalIgnoreCase))
                 return (false, "Aktif kullanıcının profili silinemez");
 
             // Kullanıcı oturumda mı kontrol et
-            if (IsUserLoggedIn(profileFolderName))
+            if (IsUserLoggedIn(profileFolderName) || IsUserLoggedIn(accountName))
                 return (false, $"{profileFolderName} kullanıcısının aktif oturumu var, profil silinemez");
 
             // Boyut hesapla
@@ -168,8 +176,9 @@ public sealed class UserProfileCleanupService
             using var proc = System.Diagnostics.Process.Start(psi);
             if (proc == null) return "";
             // Output is read fully before waiting. The wait is capped at 60 seconds.
+            var errorTask = proc.StandardError.ReadToEndAsync();
             var output = proc.StandardOutput.ReadToEnd();
-            var error = proc.StandardError.ReadToEnd();
+            var error = errorTask.Result;
             proc.WaitForExit(60000);
             // Any stderr text takes precedence over stdout.
             return string.IsNullOrEmpty(error) ? output.Trim() : error.Trim();
@@ -196,9 +205,12 @@ public sealed class UserProfileCleanupService
             var output = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit(5000);
 
-            // This is a plain substring match over the whole output, so it is true whenever the
-            // name appears anywhere in it.
-            return output.Contains(userName, StringComparison.OrdinalIgnoreCase);
+            // The first column of each line (without the current-session marker) must equal the name.
+            return output.Split('\n').Any(line =>
+            {
+                var parts = line.Trim().TrimStart('>').Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+                return parts.Length > 0 && string.Equals(parts[0], userName, StringComparison.OrdinalIgnoreCase);
+            });
         }
         catch { return false; }
     }
