@@ -123,9 +123,12 @@ public sealed class UygulamaEngelServisi
   {
     // Cancel first so the loop cannot apply a policy again after the rollback below.
     try { _durdurCts.Cancel(); } catch { }
-    IzleyiciyiDurdur();
-    try { GeriAl(); }
-    catch (Exception ex) { _logger.LogWarning(ex, "[UYGENGEL] Geri alma başarısız"); }
+    lock (_kilit)
+    {
+      IzleyiciyiDurdur();
+      try { GeriAl(); }
+      catch (Exception ex) { _logger.LogWarning(ex, "[UYGENGEL] Geri alma başarısız"); }
+    }
   }
 
   // ---- Sunucu iletişimi -----------------------------------------------
@@ -209,10 +212,16 @@ public sealed class UygulamaEngelServisi
 
     lock (_kilit)
     {
+      if (_durdurCts.IsCancellationRequested) return;
       var durum = DurumOku();
       // A matching non-empty version skips the registry work. An empty version is always
       // reapplied.
-      if (durum.Surum == politika.Surum && politika.Surum.Length > 0) return; // zaten aynı
+      if (durum.Surum == politika.Surum && politika.Surum.Length > 0)
+      {
+        _uygulananSurum = politika.Surum;
+        _hata = "";
+        return; // zaten aynı
+      }
 
       try
       {
@@ -364,7 +373,7 @@ public sealed class UygulamaEngelServisi
   {
     lock (_kilit)
     {
-      if (_izleyici != null) return;
+      if (_izleyici != null || _durdurCts.IsCancellationRequested) return;
       try
       {
         var izleyici = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_ProcessStartTrace"));
