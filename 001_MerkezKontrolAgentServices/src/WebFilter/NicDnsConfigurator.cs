@@ -219,6 +219,10 @@ public sealed class NicDnsConfigurator
             if (allOk && _state.Count == 0)
                 try { File.Delete(_markerPath); } catch { /* ignore */ }
         }
+        // On servers orphans are not repaired, but the marker is still cleared once nothing is
+        // tracked.
+        else if (_isServerOs && _state.Count == 0)
+            try { File.Delete(_markerPath); } catch { /* ignore */ }
         return changed;
     }
 
