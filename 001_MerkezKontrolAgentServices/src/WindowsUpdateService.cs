@@ -32,7 +32,7 @@ public sealed class WindowsUpdateService
 # gorulsun.
 function Hata-Acikla($h) {
     $kod = ''
-    try { $kod = ('0x{0:X8}' -f $h.Exception.HResult) } catch { }
+    try { $ic = $h.Exception; while ($ic.InnerException) { $ic = $ic.InnerException }; $kod = ('0x{0:X8}' -f $ic.HResult) } catch { }
     $ozet = switch ($kod) {
         '0x80072EFE' { 'guncelleme sunucusuyla baglanti koptu (ag/vekil/guvenlik duvari)' }
         '0x80072EFD' { 'guncelleme sunucusuna baglanilamadi (ag/vekil/guvenlik duvari)' }
@@ -123,7 +123,7 @@ $sonuc | ConvertTo-Json -Compress -Depth 3";
 # gorulsun.
 function Hata-Acikla($h) {
     $kod = ''
-    try { $kod = ('0x{0:X8}' -f $h.Exception.HResult) } catch { }
+    try { $ic = $h.Exception; while ($ic.InnerException) { $ic = $ic.InnerException }; $kod = ('0x{0:X8}' -f $ic.HResult) } catch { }
     $ozet = switch ($kod) {
         '0x80072EFE' { 'guncelleme sunucusuyla baglanti koptu (ag/vekil/guvenlik duvari)' }
         '0x80072EFD' { 'guncelleme sunucusuna baglanilamadi (ag/vekil/guvenlik duvari)' }
