@@ -184,6 +184,12 @@ public sealed class AgentTagController : ControllerBase
             .Where(a => userTagIds.Contains(a.TagId))
             .Select(a => new { a.AgentId, a.TagId })
             .ToListAsync();
+
+        var kapsam = HttpContext.RequestServices.GetRequiredService<KapsamServisi>();
+        var izinli = await kapsam.IzinliAjanlarAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        // Same convention as GetAgentsByTag: null means every agent is in scope.
+        if (izinli != null)
+            assignments = assignments.Where(a => izinli.Contains(a.AgentId)).ToList();
         return Ok(assignments);
     }
 
