@@ -247,6 +247,7 @@ pause";
 
         // Kapsamı sınırlı kullanıcı: izinli tesislerinden biri seçilmeli ve
         // o tesisin kayıt anahtarı bulunmalı; ortak anahtar verilmez.
+        var kapsamli = false;
         if (kapsam is not null)
         {
             var izinliTesisler = await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
@@ -254,6 +255,7 @@ pause";
             // the facility rules; otherwise the shared-key fallback below applies.
             if (izinliTesisler is not null)
             {
+                kapsamli = true;
                 // An empty or rejected code gives a null selection here. A scoped user is
                 // therefore refused rather than silently handed the shared key.
                 if (secilen is null || !izinliTesisler.Contains(secilen.Id))
@@ -270,11 +272,15 @@ pause";
         {
             // When no protector is configured, the stored value is embedded as it stands.
             var acik = SecretProtector.Current?.Unprotect(secilen.EnrollmentKey) ?? secilen.EnrollmentKey;
-            // If decryption yields a blank key, control falls through to the shared key. A scoped
-            // user who got this far only reaches that fallback in this case.
+            // If decryption yields a blank key, a scoped user is refused; anyone else falls
+            // through to the shared key.
             if (!string.IsNullOrWhiteSpace(acik))
             {
                 return (acik, null);
+            }
+            if (kapsamli)
+            {
+                return ("", $"'{secilen.Name}' için kayıt anahtarı çözülemedi. Merkeze başvurun; ortak ajan anahtarı tesis yetkililerine verilmez.");
             }
         }
         return (ortakAnahtar, null);
