@@ -152,6 +152,11 @@ public sealed partial class AgentsController : ControllerBase
                 // eslesirse kabul: CA parmak izi yazilirsa sunucu sertifikasi
                 // yenilendiginde makinelerde degisiklik gerekmez.
                 if (zincir != null) {
+                    bool imzaSaglam = true;
+                    foreach (X509ChainElement oge in zincir.ChainElements)
+                        foreach (X509ChainStatus d in oge.ChainElementStatus)
+                            if ((d.Status & X509ChainStatusFlags.NotSignatureValid) != 0) imzaSaglam = false;
+                    if (imzaSaglam)
                     foreach (X509ChainElement oge in zincir.ChainElements)
                         foreach (string b in Beklenen)
                             if (string.Equals(oge.Certificate.GetCertHashString(), b,
@@ -516,11 +521,13 @@ public sealed partial class AgentsController : ControllerBase
                 [void](AgHatasiniAnlat $_)
             }
             Remove-Item $Tmp -Force -ErrorAction SilentlyContinue
+            if ($Svc) { & sc.exe config $SvcName start= auto | Out-Null; Start-Service -Name $SvcName -ErrorAction SilentlyContinue }
             Bitir 1
         }
         # Yarim/hatali indirme mevcut calisan ajani bozmasin
         if ((Get-Item $Tmp).Length -lt 1048576) {
             Remove-Item $Tmp -Force -ErrorAction SilentlyContinue
+            if ($Svc) { & sc.exe config $SvcName start= auto | Out-Null; Start-Service -Name $SvcName -ErrorAction SilentlyContinue }
             throw 'Indirilen ajan dosyasi gecersiz (beklenenden kucuk). Kurulum iptal edildi.'
         }
         Move-Item -Path $Tmp -Destination $ExePath -Force
