@@ -462,6 +462,8 @@ public sealed class AuthController : ControllerBase
             // stay quiet.
             if (eklenen.Count == 0 && geriAlinan.Count == 0 && !kapsamDegisti) return;
             await _db.SaveChangesAsync();
+            foreach (var ur in kullanici.UserRoles)
+                await _db.Entry(ur).Reference(x => x.Role).LoadAsync();
             // Cleared after the save so cached scope is not rebuilt from rows that are not yet
             // stored.
             _kapsam.Temizle();  // kapsam değiştiyse önbellek taze olsun
