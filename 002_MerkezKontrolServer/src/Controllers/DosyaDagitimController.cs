@@ -198,6 +198,7 @@ public sealed class DosyaDagitimController : ControllerBase
         var indirmeUrl = $"{sunucu}/api/DosyaDagitim/indir/{dagitim.Id}";
 
         var cevrimdisi = 0;
+        var gonderilecek = new List<string>();
         foreach (var m in makineler)
         {
             var hedefSatir = new DosyaDagitimHedefEntity
@@ -220,10 +221,8 @@ public sealed class DosyaDagitimController : ControllerBase
                 hedefSatir.Status = "Gönderildi";
                 hedefSatir.UpdatedAt = DateTimeOffset.UtcNow;
                 // The target row is marked "Gönderildi" before the push. All rows are saved
-                // together after the loop.
-                await hub.Clients.Client(connectionId).SendAsync("PushFile",
-                    dagitim.Id, indirmeUrl, dagitim.FileName, hedef, overwrite,
-                    HttpContext.RequestAborted);
+                // together after the loop, and the pushes are sent only after that save.
+                gonderilecek.Add(connectionId);
             }
             // Each target row is added whether the machine is online or offline, so offline
             // machines can be found later by the retry.
@@ -234,6 +233,10 @@ public sealed class DosyaDagitimController : ControllerBase
         // target rows on each report.
         dagitim.FailCount = cevrimdisi;
         await db.SaveChangesAsync(HttpContext.RequestAborted);
+        foreach (var c in gonderilecek)
+            await hub.Clients.Client(c).SendAsync("PushFile",
+                dagitim.Id, indirmeUrl, dagitim.FileName, hedef, overwrite,
+                HttpContext.RequestAborted);
 
         await islemLog.TopluYazAsync("dosya.dagit", "Bilgisayar", makineler.Select(m => m.AgentId).ToList(),
             $"{dagitim.FileName} → {hedef} ({VeritabaniYedekService.Boyut(file.Length)})",
