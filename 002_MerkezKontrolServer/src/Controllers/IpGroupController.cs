@@ -20,6 +20,7 @@ namespace MerkezKontrol.Server.Controllers;
 public sealed class IpGroupController : ControllerBase
 {
     private readonly MerkezKontrolDbContext _db;
+    private const int EsZamanliPingSiniri = 64;
     public IpGroupController(MerkezKontrolDbContext db) { _db = db; }
 
     [HttpGet]
@@ -178,6 +179,7 @@ public sealed class IpGroupController : ControllerBase
     }
 
     [HttpGet("{id}/discover-computers")]
+    [RequirePermission("groups.manage", "credentials.manage")]
     public async Task<IActionResult> DiscoverGroupComputers(
         int id, [FromServices] KapsamServisi kapsam)
     {
@@ -198,9 +200,11 @@ public sealed class IpGroupController : ControllerBase
         var agents = await _db.Agents.ToListAsync();
         var existingComputers = await _db.DiscoveredComputers.ToListAsync();
 
+        using var esZamanli = new SemaphoreSlim(EsZamanliPingSiniri);
         var tasks = allIps.Select(async ip =>
         {
             var ipStr = ip.ToString();
+            await esZamanli.WaitAsync();
             try
             {
                 using var ping = new Ping();
@@ -235,14 +239,13 @@ public sealed class IpGroupController : ControllerBase
                 {
                     existing.DnsHostName = hostname;
                     existing.IpAddress = ipStr;
-                    // The group name is stored in Domain, which later feeds site resolution for
-                    // agentless computers.
-                    existing.Domain = group.Name;
+                    // For rows already owned by a group, the group name is stored in Domain, which
+                    // later feeds site resolution for agentless computers.
+                    if (existing.SourceType == "IpGroup") existing.Domain = group.Name;
                     existing.HasAgent = hasAgent;
                     existing.AgentId = agent?.AgentId ?? existing.AgentId;
                     existing.LastSeenInDirectory = DateTimeOffset.UtcNow;
                     existing.IsEnabled = true;
-                    existing.SourceType = "IpGroup";
                 }
                 else
                 {
@@ -284,10 +287,11 @@ public sealed class IpGroupController : ControllerBase
                 return computer;
             }
             catch { return null; }
+            finally { esZamanli.Release(); }
         });
 
-        // All probes run at once, one Ping per address in every subnet, so a /16 starts about
-        // 65,000 concurrent pings; nothing throttles them.
+        // One Ping per address in every subnet, with the number of concurrent probes capped by
+        // the semaphore.
         var allResults = await Task.WhenAll(tasks);
         // One save after every probe has finished persists both the new rows added under the lock
         // and the changes made to already tracked existing rows.
