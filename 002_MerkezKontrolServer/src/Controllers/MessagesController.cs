@@ -184,9 +184,20 @@ public sealed class MessagesController : ControllerBase
     [HttpGet("schedules")]
     public async Task<IActionResult> GetSchedules()
     {
+        var kapsam = HttpContext.RequestServices.GetService(typeof(KapsamServisi)) as KapsamServisi;
+        var tesisler = kapsam == null ? null : await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
         var items = await _db.AdminMessageSchedules
             .OrderByDescending(s => s.IsEnabled).ThenBy(s => s.NextRunAt)
             .ToListAsync();
+        if (tesisler != null)
+        {
+            var izinliAjanlar = (await _db.Agents
+                .Where(a => a.FacilityId != null && tesisler.Contains(a.FacilityId.Value))
+                .Select(a => a.AgentId)
+                .ToListAsync()).ToHashSet();
+            items = items.Where(s => s.TargetAgents.Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Any(t => izinliAjanlar.Contains(t))).ToList();
+        }
         return Ok(items.Select(ToDto));
     }
 
