@@ -184,6 +184,7 @@ public sealed class SoftwarePackageController : ControllerBase
 
     /// <summary>Ağ paylaşımı gezini - kök erişim noktalarını VEYA belirtilen yoldaki alt klasörleri/dosyaları döndürür</summary>
     [HttpGet("browse-network")]
+    [MerkezKontrol.Server.Security.RequirePermission("software.manage")]
     public IActionResult BrowseNetwork([FromQuery] string? path)
     {
         var results = new List<object>();
@@ -638,6 +639,9 @@ public sealed class SoftwarePackageController : ControllerBase
             var sinir = DateTimeOffset.UtcNow.AddDays(-days.Value);
             sorgu = sorgu.Where(d => d.CreatedAt >= sinir);
         }
+        var tesisler = await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
+        if (tesisler != null)
+            sorgu = sorgu.Where(d => _db.Agents.Any(a => a.AgentId == d.AgentId && a.FacilityId != null && tesisler!.Contains(a.FacilityId.Value)));
         var toplam = await sorgu.CountAsync();
         var list = await sorgu.OrderByDescending(d => d.CreatedAt).Take(count).ToListAsync();
         // Kapsam: izinli tesis dışı ajanların kayıtları atlanır
