@@ -22,9 +22,6 @@ public sealed partial class TalepController : ControllerBase
     public async Task<IActionResult> Ekle([FromBody] TalepIstek istek)
     {
         if (string.IsNullOrWhiteSpace(istek.Title)) return BadRequest(new { Hata = "Talep başlığı boş olamaz." });
-        // A non-null result is the refusal message for a facility not accepting tickets.
-        var kapaliDurum = await TalepKapaliMiAsync(istek.FacilityId);
-        if (kapaliDurum != null) return BadRequest(new { Hata = kapaliDurum });
         if (!TelefonGecerliMi(istek.RequesterPhone))
             return BadRequest(new { Hata = "Cep telefonu zorunludur (en az 10 rakam)." });
         var talep = new TalepEntity
@@ -70,6 +67,9 @@ public sealed partial class TalepController : ControllerBase
             if (talep.FacilityId is not int fid || !izinli.Contains(fid))
                 return StatusCode(403, new { Hata = "Yalnızca kendi tesisinize talep açabilirsiniz." });
         }
+        // A non-null result is the refusal message for a facility not accepting tickets.
+        var kapaliDurum = await TalepKapaliMiAsync(talep.FacilityId);
+        if (kapaliDurum != null) return BadRequest(new { Hata = kapaliDurum });
         // The number is assigned only after every check passes, so rejected requests never consume
         // one.
         talep.No = await YeniNoAsync();
