@@ -22,7 +22,8 @@ public sealed partial class TalepController : ControllerBase
         string[] acikDurumlar = ["Yeni", "İşlemde", "Beklemede"];
         // Open tickets older than the period are kept on purpose, so the open count and the
         // overdue list include every ticket still waiting, however old.
-        q = q.Where(t => t.CreatedAt >= donemBasi || acikDurumlar.Contains(t.Status));
+        q = q.Where(t => t.CreatedAt >= donemBasi || acikDurumlar.Contains(t.Status)
+            || (t.ClosedAt != null && t.ClosedAt >= donemBasi));
 
         var list = await q.Select(t => new
         {
