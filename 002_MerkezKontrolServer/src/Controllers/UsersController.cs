@@ -721,6 +721,16 @@ public sealed class UsersController(
             if (eksikYetki.Count > 0)
                 return "Bu rol sizde olmayan yetkiler iceriyor: " + string.Join(", ", eksikYetki.Take(5));
         }
+
+        var kendiKapsam = await KendiTesisleriAsync();
+        if (kendiKapsam != null)
+        {
+            var istenenTesisler = istek.FacilityIds ?? new List<int>();
+            if (istenenTesisler.Count == 0)
+                return "Sınırsız kapsam (tesis seçmeden) veremezsiniz. En az bir tesis seçin.";
+            if (istenenTesisler.Except(kendiKapsam).Any())
+                return "Yalnızca kendi tesislerinize kapsam verebilirsiniz.";
+        }
         return null;
     }
 
