@@ -594,7 +594,8 @@ public sealed class WebFilterController : ControllerBase
         var entity = await _db.WebFilterRules.FindAsync(id);
         if (entity is null) return NotFound();
 
-        var engel = await KuralTesisEngeliAsync(req.FacilityId, entity.FacilityId);
+        var engel = await KuralTesisEngeliAsync(entity.FacilityId, entity.FacilityId)
+            ?? await KuralTesisEngeliAsync(req.FacilityId, entity.FacilityId);
         if (engel != null)
             return StatusCode(403, new { error = engel });
 
@@ -703,6 +704,7 @@ public sealed class WebFilterController : ControllerBase
         // that never reported is not listed.
         foreach (var st in _policy.GetStatuses())
         {
+            if (izinli != null && !izinli.Contains(st.AgentId)) continue;
             // Each agent's policy is rebuilt here, so UpToDate compares the version the agent
             // applied with the version of its current policy.
             var policy = WebFilterPolicyService.BuildPolicy(
