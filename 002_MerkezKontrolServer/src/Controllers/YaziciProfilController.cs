@@ -148,6 +148,9 @@ public sealed class YaziciProfilController : ControllerBase
         // back to kayit.Surucu above.
         if (string.IsNullOrEmpty(kayit.DevMode) && surucu != "*" && string.IsNullOrWhiteSpace(surucu))
             return BadRequest(new { hata = "Sürücü seçilmeli (ya da \"bütün yazıcılar\")." });
+        // Makineden alınan ayar tek bir sürücüye aittir; sürücüsü değiştirilemez.
+        if (!string.IsNullOrEmpty(kayit.DevMode) && !string.Equals(surucu, kayit.Surucu, StringComparison.OrdinalIgnoreCase))
+            return BadRequest(new { hata = "Makineden alınan ayarın sürücüsü değiştirilemez; yeni profil oluşturun." });
         // The record's own id is excluded, so saving without changing ad or surucu does not clash
         // with itself.
         if (await _db.YaziciProfilleri.AnyAsync(x => x.Id != id && x.Ad == ad && x.Surucu == surucu, HttpContext.RequestAborted))
@@ -184,6 +187,9 @@ public sealed class YaziciProfilController : ControllerBase
         if (string.IsNullOrWhiteSpace(dto.DevMode)) return BadRequest(new { hata = "Ayar verisi boş. Önce bir makineden ayarı alın." });
 
         var hedefSurucu = (dto.Surucu ?? "").Trim();
+        // Makineden alınan ayar bütün yazıcılara yazılamaz; "*" profilde hedef sürücü gerekli.
+        if (kayit.Surucu == "*" && (hedefSurucu.Length == 0 || hedefSurucu == "*"))
+            return BadRequest(new { hata = "Makineden alınan ayar bütün yazıcılara uygulanamaz; sürücü seçin." });
         // An empty target surucu skips the check and keeps the stored surucu, so a refresh without
         // a surucu never changes the profile's target.
         if (hedefSurucu.Length > 0 && !string.Equals(hedefSurucu, kayit.Surucu, StringComparison.OrdinalIgnoreCase))
