@@ -410,7 +410,6 @@ public partial class Program
             `migration_id` VARCHAR(128) NOT NULL PRIMARY KEY,
             `applied_at` DATETIME(6) NOT NULL DEFAULT CURRENT_TIMESTAMP(6)
         ) CHARACTER SET utf8mb4");
-            if (!created)
             {
             var manualTableMigrations = new Dictionary<string, string>
             {
@@ -1873,6 +1872,11 @@ public partial class Program
                     var exists = await db.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS `Value` FROM `__schema_migrations` WHERE `migration_id` = {0}", migrationId).FirstOrDefaultAsync();
                     if (exists <= 0)
                     {
+                        if (created)
+                        {
+                            await db.Database.ExecuteSqlRawAsync("INSERT IGNORE INTO `__schema_migrations` (`migration_id`) VALUES ({0})", migrationId);
+                            continue;
+                        }
                         try
                         {
                             await db.Database.ExecuteSqlRawAsync(sql);
@@ -1903,7 +1907,7 @@ public partial class Program
                         }
                     }
                 }
-            } // end if (!created)
+            } // end migrations
 
             // Tek seferlik sir sifreleme gecisi
             try
