@@ -260,11 +260,16 @@ public sealed class AgHaritaServisi(MerkezKontrol.Server.Data.MerkezKontrolDbCon
         // Agents are read here without the facility filter that the printers and devices carry.
         var ajanlar = await db.Agents.AsNoTracking()
             .Where(a => a.IsActive && a.MacAddress != "")
-            .Select(a => new { a.AgentId, a.MachineName, a.IpAddress, a.MacAddress, a.ActiveUser })
+            .Select(a => new { a.AgentId, a.MachineName, a.IpAddress, a.MacAddress, a.ActiveUser, a.FacilityId })
             .ToListAsync(ct);
         foreach (var a in ajanlar)
-            if (Eslesir(a.MachineName, a.IpAddress, a.MacAddress, a.ActiveUser))
+        {
+            // The active user is matched only for agents inside the user's facilities, as in the resolver.
+            var izinliMi = veri.Izinli == null
+                || (a.FacilityId is { } t && veri.Izinli.Contains(t));
+            if (Eslesir(a.MachineName, a.IpAddress, a.MacAddress, izinliMi ? a.ActiveUser : null))
                 Bul(new AgBulDto { Ad = a.MachineName, Ip = a.IpAddress, Mac = a.MacAddress, Tur = "bilgisayar" }, a.MacAddress);
+        }
 
         // Aranan metin de portların MAC'leri de ayraçlarından arındırılıp karşılaştırılır:
         // "a4:c1" portun MAC'i "a4c1.0012.3456" ile ancak böyle eşleşir.
