@@ -519,8 +519,12 @@ public sealed class HazirlikServisi(
         int usbPolitikasi = await db.UsbPolitikalari.AsNoTracking().CountAsync(ct);
         if (usbPolitikasi > 0)
         {
-            var bayatAjan = await db.Agents.AsNoTracking()
-                .CountAsync(a => a.IsActive && string.Compare(a.AgentVersion, "2.19.0") < 0 && a.AgentVersion != "", ct);
+            var usbAjanSurumleri = await db.Agents.AsNoTracking()
+                .Where(a => a.IsActive && a.AgentVersion != "")
+                .Select(a => a.AgentVersion)
+                .ToListAsync(ct);
+            var usbEsikSurum = new Version(2, 19, 0);
+            var bayatAjan = usbAjanSurumleri.Count(sv => Version.TryParse(sv, out var av) && av < usbEsikSurum);
             if (bayatAjan > 0)
                 sonuc.Add(new Kontrol("USB politikası", "uyari",
                     $"{bayatAjan} bilgisayardaki ajan 2.19 öncesi — USB kuralı o makinelerde "
