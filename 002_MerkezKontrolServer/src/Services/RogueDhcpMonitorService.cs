@@ -136,6 +136,7 @@ public sealed class RogueDhcpMonitorService : BackgroundService
         // null and the next pass tries again.
         _captureCts = CancellationTokenSource.CreateLinkedTokenSource(appToken);
         var ct = _captureCts.Token;
+        var cts = _captureCts;
 
         var thread = new Thread(() =>
         {
@@ -173,6 +174,8 @@ public sealed class RogueDhcpMonitorService : BackgroundService
             catch (Exception ex)
             {
                 SafeLog(LogLevel.Error, "Capture thread hatasi: {Msg}", MerkezKontrol.Shared.HataCevirici.Turkce(ex));
+                if (Interlocked.CompareExchange(ref _captureCts, null, cts) == cts)
+                    cts.Dispose();
             }
             finally
             {
@@ -221,10 +224,10 @@ public sealed class RogueDhcpMonitorService : BackgroundService
     private void StopCapture()
     {
         // Safe to call repeatedly and when nothing was started.
-        if (_captureCts is null) return;
-        try { _captureCts.Cancel(); } catch { }
-        _captureCts.Dispose();
-        _captureCts = null;
+        var cts = Interlocked.Exchange(ref _captureCts, null);
+        if (cts is null) return;
+        try { cts.Cancel(); } catch { }
+        cts.Dispose();
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
