@@ -130,7 +130,7 @@ public sealed class ServerCertificateResolver
             // expiry check.
             if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                 return new X509Certificate2(path, password,
-                    X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                    X509KeyStorageFlags.MachineKeySet);
         }
         catch (Exception ex)
         {
