@@ -181,7 +181,7 @@ public sealed class SnmpScanService : ISnmpScanService
             var ifNumberRaw = await GetScalarAsync(endpoint, communityStr, OID_IF_NUMBER);
             // TryParse failures leave 0; UpdateSwitchDeviceInfoAsync only stores PortCount when it
             // is above 0, but SysUpTime is stored even as 0.
-            long.TryParse(sysUpTimeRaw, out var sysUpTime);
+            var sysUpTime = ParseTimeTicks(sysUpTimeRaw);
             int.TryParse(ifNumberRaw, out var ifNumber);
             bool isCisco = sysDescr.Contains("Cisco", StringComparison.OrdinalIgnoreCase);
             _logger.LogInformation("Switch: {Name} | Cisco: {IsCisco} | Ports: {Ports} | {Descr}", switchName, isCisco, ifNumber,
@@ -223,7 +223,8 @@ public sealed class SnmpScanService : ISnmpScanService
             var ifSpeed = await WalkAsync(endpoint, communityStr, OID_IF_SPEED);
             var ifHighSpeed = await WalkAsync(endpoint, communityStr, OID_IF_HIGH_SPEED);
             var ifType = await WalkAsync(endpoint, communityStr, OID_IF_TYPE);
-            var ifPhysAddr = await WalkAsync(endpoint, communityStr, OID_IF_PHYS_ADDRESS);
+            var ifPhysAddr = (await WalkHamAsync(endpoint, communityStr, OID_IF_PHYS_ADDRESS))
+                .ToDictionary(kv => kv.Key, kv => Convert.ToHexString(kv.Value));
             var ifMtu = await WalkAsync(endpoint, communityStr, OID_IF_MTU);
             var ifLastChange = await WalkAsync(endpoint, communityStr, OID_IF_LAST_CHANGE);
 
@@ -415,7 +416,7 @@ public sealed class SnmpScanService : ISnmpScanService
                     InDiscards = long.TryParse(ifInDiscards.GetValueOrDefault(ifIdxStr, ""), out var inDisc) ? inDisc : 0,
                     OutDiscards = long.TryParse(ifOutDiscards.GetValueOrDefault(ifIdxStr, ""), out var outDisc) ? outDisc : 0,
                     IfTypeName = GetIfTypeName(ifType.GetValueOrDefault(ifIdxStr, "")),
-                    IfLastChange = long.TryParse(ifLastChange.GetValueOrDefault(ifIdxStr, ""), out var lc) ? lc : 0,
+                    IfLastChange = ParseTimeTicks(ifLastChange.GetValueOrDefault(ifIdxStr, "")),
                     LastScan = DateTimeOffset.UtcNow
                 });
             }
@@ -463,7 +464,7 @@ public sealed class SnmpScanService : ISnmpScanService
                     InDiscards = long.TryParse(ifInDiscards.GetValueOrDefault(ifIdxStrPhys, ""), out var inDiscP) ? inDiscP : 0,
                     OutDiscards = long.TryParse(ifOutDiscards.GetValueOrDefault(ifIdxStrPhys, ""), out var outDiscP) ? outDiscP : 0,
                     IfTypeName = GetIfTypeName(ifTypeVal),
-                    IfLastChange = long.TryParse(ifLastChange.GetValueOrDefault(ifIdxStrPhys, ""), out var lcP) ? lcP : 0,
+                    IfLastChange = ParseTimeTicks(ifLastChange.GetValueOrDefault(ifIdxStrPhys, "")),
                     LastScan = DateTimeOffset.UtcNow
                 });
             }
@@ -1517,6 +1518,15 @@ public sealed class SnmpScanService : ISnmpScanService
         {
             _logger.LogWarning(ex, "Switch cihaz bilgisi güncelleme hatası: {Ip}", switchIp);
         }
+    }
+
+    private static long ParseTimeTicks(string raw)
+    {
+        // TimeTicks are hundredths of a second; the text form may be a number or a time span.
+        if (long.TryParse(raw, out var ticks)) return ticks;
+        return TimeSpan.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, out var ts)
+            ? ts.Ticks / (TimeSpan.TicksPerMillisecond * 10)
+            : 0;
     }
 
     private static string GetAdminStatus(string val)
