@@ -187,12 +187,12 @@ public sealed class TonerUyariServisi : BackgroundService
         try
         {
             // Devices that cannot measure a supply report -1, so only entries with Percentage
-            // above 0 and MaxLevel above 0 are kept; a supply reading exactly 0 percent is dropped
-            // as well and never listed as low.
+            // of 0 or more and MaxLevel above 0 are kept; a supply reading exactly 0 percent is
+            // kept and listed as low.
             var liste = JsonSerializer.Deserialize<List<SarfKaydi>>(json, JsonAyar) ?? new();
             // Sadece yüzdesi ölçülebilen (MaxLevel>0) sarflar: bilmeyen cihazın -1'i
             // "düşük" sayılmasın.
-            return liste.Where(s => s.Percentage > 0 && s.MaxLevel > 0).ToList();
+            return liste.Where(s => s.Percentage >= 0 && s.MaxLevel > 0).ToList();
         }
         catch { return new List<SarfKaydi>(); }
     }
