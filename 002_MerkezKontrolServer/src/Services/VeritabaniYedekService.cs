@@ -864,15 +864,16 @@ public sealed class VeritabaniYedekService : BackgroundService
         {
             if (Directory.Exists(kok))
             {
-                // Only unencrypted ".sql.gz" files are listed and summed; ".enc" backups do not
-                // appear in this list or total.
-                var dosyalar = new DirectoryInfo(kok).GetFiles("*.sql.gz")
+                // Both plain ".sql.gz" and encrypted ".sql.gz.enc" backups are listed and summed.
+                var tumDosyalar = new DirectoryInfo(kok).GetFiles("*.sql.gz")
+                    .Concat(new DirectoryInfo(kok).GetFiles("*.sql.gz.enc")).ToList();
+                var dosyalar = tumDosyalar
                     .OrderByDescending(f => f.LastWriteTimeUtc).Take(40);
                 foreach (var f in dosyalar)
                 {
                     durum.Yedekler.Add(new YedekKaydi(f.Name, new DateTimeOffset(f.LastWriteTimeUtc, TimeSpan.Zero), f.Length, Boyut(f.Length)));
                 }
-                durum.ToplamBoyut = Boyut(new DirectoryInfo(kok).GetFiles("*.sql.gz").Sum(f => f.Length));
+                durum.ToplamBoyut = Boyut(tumDosyalar.Sum(f => f.Length));
             }
         }
         catch (Exception ex)
