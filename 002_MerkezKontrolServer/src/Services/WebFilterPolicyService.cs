@@ -33,6 +33,9 @@ public sealed class WebFilterPolicyService
     private volatile Snapshot? _snapshot;
     private readonly SemaphoreSlim _snapshotLock = new(1, 1);
 
+    /// <summary>Her <see cref="Invalidate"/> çağrısında artar; yükleme sırasında değişirse snapshot saklanmaz.</summary>
+    private int _generation;
+
     /// <summary>ajan id → efektif politika.</summary>
     private readonly ConcurrentDictionary<string, WebFilterPolicy> _policyCache =
         new(StringComparer.OrdinalIgnoreCase);
@@ -55,6 +58,7 @@ public sealed class WebFilterPolicyService
     /// </summary>
     public void Invalidate()
     {
+        Interlocked.Increment(ref _generation);
         _snapshot = null;
         _policyCache.Clear();
     }
@@ -81,6 +85,7 @@ public sealed class WebFilterPolicyService
                 return cur;
             }
 
+            var gen = Volatile.Read(ref _generation);
             var rules = await db.WebFilterRules.AsNoTracking()
                 .Where(r => r.IsEnabled)
                 .ToListAsync();
@@ -93,6 +98,11 @@ public sealed class WebFilterPolicyService
             // taze snapshot'tan build alır.
             _policyCache.Clear();
             _snapshot = fresh;
+            if (Volatile.Read(ref _generation) != gen)
+            {
+                _snapshot = null;
+                _policyCache.Clear();
+            }
             return fresh;
         }
         finally
