@@ -126,7 +126,7 @@ public sealed class WingetDizinServisi
                 _logger.LogWarning("[YAMA] {Hata}", Hata);
                 if (!File.Exists(db))
                 {
-                    return _dizin!;
+                    return _dizin ?? new Dizin();
                 }
             }
             _dizin = Oku(db);
