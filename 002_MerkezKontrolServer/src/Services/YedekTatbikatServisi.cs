@@ -165,13 +165,19 @@ public sealed class YedekTatbikatServisi : BackgroundService
                 YedekSifreleme.Coz(kaynak, sifSonra, sif);
                 kaynak = sifSonra;
             }
-            await using (var akis = File.OpenRead(kaynak))
-            await using (var gz = new GZipStream(akis, CompressionMode.Decompress))
-            await using (var cikis = File.Create(gecici))
-                await gz.CopyToAsync(cikis, ct);
-            // The decrypted gzip is only needed until it is unpacked, so it is removed right away.
-            // A failed delete is ignored.
-            if (sifSonra.Length > 0) { try { File.Delete(sifSonra); } catch { } sifSonra = ""; }
+            try
+            {
+                await using (var akis = File.OpenRead(kaynak))
+                await using (var gz = new GZipStream(akis, CompressionMode.Decompress))
+                await using (var cikis = File.Create(gecici))
+                    await gz.CopyToAsync(cikis, ct);
+            }
+            finally
+            {
+                // The decrypted gzip is only needed until it is unpacked, so it is removed right away.
+                // A failed delete is ignored.
+                if (sifSonra.Length > 0) { try { File.Delete(sifSonra); } catch { } sifSonra = ""; }
+            }
 
             await using (var conn = new MySqlConnection(csb.ConnectionString))
             {
