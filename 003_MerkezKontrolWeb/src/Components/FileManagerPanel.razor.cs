@@ -32,6 +32,7 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
     private int _beklenenSonuc;
     private int _yazilan;
     private readonly List<string> _hatalar = new();
+    private int _hataSayisi;
     private DateTime? _sonSonucAni;
     private int _gonderilenToplam;
     private string _sonAd = "";
@@ -321,11 +322,14 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
         _sonSonucAni = DateTime.UtcNow;
         InvokeAsync(async () =>
         {
+            if (!basarili)
+            {
+                _hataSayisi++;
+            }
             if (basarili)
             {
-                // Only five error lines are kept, and the fifth is replaced with '…'. The counters
-                // stop growing after that point, so _yazilan + _hatalar.Count may never reach
-                // _beklenenSonuc when more than five files fail.
+                // Only five error lines are kept, and the fifth is replaced with '…'. Every
+                // failure is still counted in _hataSayisi, so the totals reach _beklenenSonuc.
                 _yazilan++;
             }
             else if (_hatalar.Count < 5)
@@ -348,7 +352,7 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
     // özet (ya da tek dosyada o dosyanın sonucu) yazılır.
     private async Task SonuclariYansitAsync()
     {
-        var sonuc = _yazilan + _hatalar.Count;
+        var sonuc = _yazilan + _hataSayisi;
 
         // While _beklenenSonuc is 0 (still sending) or results are short, only a running count is
         // shown, and only for more than one file. A single file waits silently for its result.
@@ -373,7 +377,7 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
 
         _uploadCompleteMsg = (_beklenenSonuc > 1
             ? (hatali
-                ? $"{_yazilan} dosya yazıldı, {_hatalar.Count} tanesi yazılamadı: {string.Join("; ", _hatalar)}"
+                ? $"{_yazilan} dosya yazıldı, {_hataSayisi} tanesi yazılamadı: {string.Join("; ", _hatalar)}"
                 : $"{_yazilan} dosya yazıldı.")
             : (hatali ? $"\"{_sonAd}\" yazılamadı: {_sonMesaj}" : $"\"{_sonAd}\" yazıldı.")) + _klasorNotu;
 
@@ -801,6 +805,7 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
         _beklenenSonuc = 0;
         _yazilan = 0;
         _hatalar.Clear();
+        _hataSayisi = 0;
         _sonSonucAni = null;
         _sonAd = "";
         _sonMesaj = "";
@@ -912,8 +917,17 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
             var chunkIndex = 0;
             long totalSent = 0;
 
-            // The 524288000-byte (500 MiB) read limit applies per file. OpenReadStream throws once
-            // a file exceeds it.
+            // The 524288000-byte (500 MiB) read limit applies per file. Larger files are skipped
+            // here, since OpenReadStream would throw for them.
+            if (file.Size > 524288000L)
+            {
+                _uploadProgress = 0;
+                _uploadComplete = true;
+                _uploadBasarisiz = true;
+                _uploadCompleteMsg = $"\"{file.Name}\" gönderilmedi: dosya 500 MB sınırını aşıyor.";
+                StateHasChanged();
+                continue;
+            }
             await using (var stream = file.OpenReadStream(524288000L))
             {
                 // A zero-byte file still needs one empty last chunk so the agent creates it. It
@@ -1018,9 +1032,8 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
 
             _sonucBekleniyor = false;
             _uploadBasarisiz = true;
-            // The number of missing results is expected minus written minus listed errors. Errors
-            // beyond five are not counted individually, so this can be higher than the true count.
-            var eksik = _beklenenSonuc - _yazilan - _hatalar.Count;
+            // The number of missing results is expected minus written minus failed files.
+            var eksik = _beklenenSonuc - _yazilan - _hataSayisi;
             _uploadCompleteMsg = _yazilan + _hatalar.Count > 0
                 ? $"{eksik} dosyanın yazma sonucu alınamadı; listeden kontrol edin."
                 : "Yazma sonucu alınamadı. Ajan ya da sunucu sürümü eski olabilir (sonuç bildirimi 2.28.4 ile geldi); dosyayı listeden kontrol edin.";
