@@ -206,12 +206,16 @@ public partial class AgentDetail
 
     async Task SaveComponentKunye(string type, string identifier)
     {
-        var client = ApiClient.Create();
-        // Dogrula is awaited before the local map is updated, so a failed save leaves the shown
-        // tag unchanged and the editor open.
-        await ApiYanit.Dogrula(client.PostAsJsonAsync("api/ComponentKunye", new { agentId = AgentId, componentType = type, componentIdentifier = identifier, kunyeNo = _editingComponentKunye?.Trim() ?? "" }));
-        _componentKunyes[$"{type}:{identifier}"] = _editingComponentKunye?.Trim() ?? "";
-        _editingComponentKey = "";
+        try
+        {
+            var client = ApiClient.Create();
+            // Dogrula is awaited before the local map is updated, so a failed save leaves the shown
+            // tag unchanged and the editor open.
+            await ApiYanit.Dogrula(client.PostAsJsonAsync("api/ComponentKunye", new { agentId = AgentId, componentType = type, componentIdentifier = identifier, kunyeNo = _editingComponentKunye?.Trim() ?? "" }));
+            _componentKunyes[$"{type}:{identifier}"] = _editingComponentKunye?.Trim() ?? "";
+            _editingComponentKey = "";
+        }
+        catch (Exception ex) { Bildirim.Hata(MerkezKontrol.Shared.HataCevirici.Turkce(ex)); }
         StateHasChanged();
     }
 
