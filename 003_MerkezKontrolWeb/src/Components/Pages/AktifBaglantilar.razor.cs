@@ -31,6 +31,7 @@ public class AktifBaglantilar : ComponentBase, IDisposable
     private string? _kesiliyor;
     private BaglantiDto? _kesilecek;
     private System.Threading.Timer? _zamanlayici;
+    private bool _kapatildi;
 
     public sealed record BaglantiDto(string AgentId, string MakineAdi, string BaglantiId,
         string Tur, string Kullanici, string GorunenAd, bool Misafir, string Ip,
@@ -328,6 +329,7 @@ public class AktifBaglantilar : ComponentBase, IDisposable
         // timer catches it later.
         HubService.OnRemoteSessionChanged += OturumDegisti;
         await YukleAsync();
+        if (_kapatildi) return;
         // Süre sütunu akıcı dursun diye hafif periyodik yenileme.
         _zamanlayici = new System.Threading.Timer(_ => _ = InvokeAsync(YukleAsync),
             null, TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(15));
@@ -443,6 +445,7 @@ public class AktifBaglantilar : ComponentBase, IDisposable
         // Unsubscribing is needed because the service holds a reference to this component.
         // Otherwise a disposed page would keep reloading and calling StateHasChanged.
         HubService.OnRemoteSessionChanged -= OturumDegisti;
+        _kapatildi = true;
         // Stops the 15-second reloads once the page is left.
         _zamanlayici?.Dispose();
     }
