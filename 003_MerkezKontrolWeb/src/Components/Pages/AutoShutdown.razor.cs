@@ -28,6 +28,7 @@ public class AutoShutdown : ComponentBase
     private List<ReportItem> _report = new();
     private List<LogDto> _logs = new();
     private ConfigDto _cfg = new();
+    private bool _cfgLoaded;
     /// <summary>
     /// Agent ids are compared without regard to case, so the same agent reported with different
     /// casing is selected only once.
@@ -1237,8 +1238,8 @@ public class AutoShutdown : ComponentBase
     }
 
     /// <summary>
-    /// A failure leaves the defaults of ConfigDto in the form. Saving them would then overwrite the
-    /// server's settings.
+    /// A failure leaves the defaults of ConfigDto in the form. Saving is refused until the settings
+    /// have been read from the server.
     /// </summary>
     private async Task LoadConfig()
     {
@@ -1250,6 +1251,7 @@ public class AutoShutdown : ComponentBase
             // warning, a 15-minute postpone, 3 postpones, servers excluded and scheduling
             // disabled.
             _cfg = cfg ?? new();
+            _cfgLoaded = true;
         }
         catch { }
     }
@@ -1273,6 +1275,11 @@ public class AutoShutdown : ComponentBase
 
     private async Task SaveConfig()
     {
+        if (!_cfgLoaded)
+        {
+            await ShowStatus("Ayarlar sunucudan alınamadı; kaydedilmedi.", true);
+            return;
+        }
         _saving = true;
         StateHasChanged();
         try
