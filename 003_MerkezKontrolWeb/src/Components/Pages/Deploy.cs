@@ -757,9 +757,8 @@ namespace MerkezKontrol.Web.Components.Pages
 
                 // 2) Sonucu DB'den persisted ucundan oku.
                 var persisted = await http.GetFromJsonAsync<List<AdComputer>>("api/AdDiscovery/persisted");
-                // The list is replaced wholesale from the persisted endpoint. Computers added
-                // earlier from IP groups or from offline agents are dropped until LoadData runs
-                // again; unlike LoadData, this method does not restart the group load.
+                // The list is replaced wholesale from the persisted endpoint. Computers from
+                // offline agents and IP groups are added back afterwards, as in LoadData.
                 _computers = persisted ?? new();
 
                 // Agent status
@@ -780,6 +779,24 @@ namespace MerkezKontrol.Web.Components.Pages
                             c.AgentLastSeen = agent.LastSeen;
                         }
                     }
+
+                    foreach (var oa in agents.Where(a => a.Status == 0 && !string.IsNullOrEmpty(a.MachineName)))
+                    {
+                        if (!_computers.Any(c => c.Name.Equals(oa.MachineName, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            _computers.Add(new MerkezKontrol.Shared.Models.AdComputer
+                            {
+                                Name = oa.MachineName,
+                                IpAddress = oa.IpAddress ?? "",
+                                Domain = oa.DomainName ?? "",
+                                HasAgent = true,
+                                AgentId = oa.AgentId,
+                                AgentStatus = AgentInstallStatus.Installed,
+                                AgentVersion = oa.AgentVersion ?? "",
+                                AgentLastSeen = oa.LastSeen
+                            });
+                        }
+                    }
                 }
                 catch { _onlineAgentIds = new(); }
 
@@ -797,6 +814,7 @@ namespace MerkezKontrol.Web.Components.Pages
             // Pinging is restarted even when the refresh failed, and it runs against whatever
             // _computers holds at that point.
             _ = RunPingInBackground();
+            _ = LoadAllGroupComputersInBackground();
         }
 
         private async Task PingComputersAsync(HttpClient client, CancellationToken ct = default)
