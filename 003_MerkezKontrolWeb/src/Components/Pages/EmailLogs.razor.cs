@@ -40,6 +40,7 @@ public partial class EmailLogs
         {
             await LoadLogs();
             await LoadMailTypes();
+            StateHasChanged();
         }
     }
 
