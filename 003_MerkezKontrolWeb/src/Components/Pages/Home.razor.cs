@@ -1812,15 +1812,18 @@ public class Home : ComponentBase, IAsyncDisposable
     /// </summary>
     private void OnAgentList(List<AgentHeartbeat> agents)
     {
-        _agents = new List<AgentHeartbeat>(agents ?? new List<AgentHeartbeat>());
-        // Receiving a list proves a connection, including when it comes from the cache before the
-        // hub connects.
-        _connected = true;
+        _ = InvokeAsync(() =>
+        {
+            _agents = new List<AgentHeartbeat>(agents ?? new List<AgentHeartbeat>());
+            // Receiving a list proves a connection, including when it comes from the cache before the
+            // hub connects.
+            _connected = true;
 
-        foreach (var a in _agents)
-            if (!string.IsNullOrEmpty(a.TesisAdi)) _tesisHarita[a.AgentId] = a.TesisAdi!;
-        TesisleriTazele();
-        InvokeAsync(StateHasChanged);
+            foreach (var a in _agents)
+                if (!string.IsNullOrEmpty(a.TesisAdi)) _tesisHarita[a.AgentId] = a.TesisAdi!;
+            TesisleriTazele();
+            StateHasChanged();
+        });
     }
 
     /// <summary>
@@ -2150,20 +2153,33 @@ public class Home : ComponentBase, IAsyncDisposable
                 if (queuedCount == 0)
                 {
                     _updatingAll = false;
+                    HedefleriSerbestBirak(targetAgents);
                 }
             }
             else
             {
                 _updatingAll = false;
+                HedefleriSerbestBirak(targetAgents);
                 _ = ShowToast("Toplu güncelleme başlatılamadı.", "error");
             }
         }
         catch (Exception ex)
         {
             _updatingAll = false;
+            HedefleriSerbestBirak(targetAgents);
             _ = ShowToast($"Hata: {HataCevirici.Turkce(ex)}", "error");
         }
         StateHasChanged();
+    }
+
+    private void HedefleriSerbestBirak(List<AgentHeartbeat> hedefler)
+    {
+        foreach (var a in hedefler)
+        {
+            _updatingAgents.Remove(a.AgentId);
+            if (_updateStatus.TryGetValue(a.AgentId, out var durum) && durum == "queued")
+                _updateStatus.Remove(a.AgentId);
+        }
     }
 
     /// <summary>
