@@ -419,8 +419,8 @@ public class ManualDeploy : ComponentBase
     /// <summary>
     /// Both startup scripts are shown and copied exactly as written. The share path inside them is
     /// a placeholder the admin edits by hand. Each script leaves early only when the agent is
-    /// already current: the BAT version needs the service RUNNING and a byte-identical
-    /// appsettings.json; the PowerShell version needs the same file version and the same config
+    /// already current: the BAT version needs the service RUNNING, a byte-identical exe and a
+    /// byte-identical appsettings.json; the PowerShell version needs the same file version and the same config
     /// hash. Anything else stops the agent, narrows folder rights, copies the exe for the detected
     /// architecture, creates the service if it is missing, and starts it.
     /// </summary>
@@ -441,8 +441,8 @@ if /I ""%PROCESSOR_ARCHITECTURE%""==""ARM64"" set ""SrcExe=MerkezKontrol.Agent.e
 rem Kok sertifika: paket ""kok sertifikayi da kur"" ile indirildiyse paylasimda durur
 if exist ""%SharePath%\kok-sertifika.cer"" certutil -addstore -f Root ""%SharePath%\kok-sertifika.cer"" >nul
 
-rem Zaten calisiyorsa VE yapilandirma ayniysa cik (parmak izi gibi bir ayar degistiyse yenilenir)
-sc query ""%SvcName%"" 2>nul | find ""RUNNING"" >nul && fc /b ""%SharePath%\appsettings.json"" ""%InstallDir%\appsettings.json"" >nul 2>&1 && goto :eof
+rem Zaten calisiyorsa, exe VE yapilandirma ayniysa cik (yeni surum ya da parmak izi gibi bir ayar degistiyse yenilenir)
+sc query ""%SvcName%"" 2>nul | find ""RUNNING"" >nul && fc /b ""%SharePath%\%SrcExe%"" ""%InstallDir%\%ExeName%"" >nul 2>&1 && fc /b ""%SharePath%\appsettings.json"" ""%InstallDir%\appsettings.json"" >nul 2>&1 && goto :eof
 
 rem Kuruluysa once durdur/oldur (timeout konsolsuz calismaz: GPO betiginin konsolu yok)
 sc query ""%SvcName%"" >nul 2>&1 && (
