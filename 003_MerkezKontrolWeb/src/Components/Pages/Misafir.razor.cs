@@ -36,6 +36,7 @@ public class Misafir : ComponentBase, IDisposable
     private string _onayHatasi = "";
     private bool _kapandi;
     private string _tekKullanim = "";
+    private bool _atildi;
 
     private const string SeritStili = """
         <style>
@@ -245,7 +246,7 @@ public class Misafir : ComponentBase, IDisposable
         if (_durum?.Gecerli == true) await OnayIste();
 
         // Süre sayacı onay adımından sonra başlar.
-        if (_durum?.Gecerli == true)
+        if (_durum?.Gecerli == true && !_atildi)
             _sayac = new System.Threading.Timer(_ => InvokeAsync(() =>
             {
                 Kalani();
@@ -352,7 +353,11 @@ public class Misafir : ComponentBase, IDisposable
     /// This stops the timer when the user leaves the page, so no tick runs against a disposed
     /// component.
     /// </summary>
-    public void Dispose() => _sayac?.Dispose();
+    public void Dispose()
+    {
+        _atildi = true;
+        _sayac?.Dispose();
+    }
 
     private sealed class EtkilesimliSunucuModuAttribute : RenderModeAttribute
     {
