@@ -1700,9 +1700,8 @@ namespace MerkezKontrol.Web.Components.Pages
                 if (_selectedGroupId > 0)
                 {
                     // Grup secildiyse tarama grubun subnet'lerine gonderilir.
-                    await http.PostAsync($"api/NetworkScan/scan-group/{_selectedGroupId}", null);
-                    // Group scans skip the subnet check and do not save the subnet setting. The
-                    // response status is not checked on this path.
+                    await ApiYanit.Dogrula(http.PostAsync($"api/NetworkScan/scan-group/{_selectedGroupId}", null));
+                    // Group scans skip the subnet check and do not save the subnet setting.
                     return;
                 }
 
