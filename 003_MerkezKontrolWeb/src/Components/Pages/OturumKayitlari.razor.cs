@@ -585,6 +585,7 @@ public class OturumKayitlari : ComponentBase
         // Manual stepping pauses playback so the loop and the user don't move the index at the
         // same time.
         _oynuyor = false;
+        _oynatmaCts?.Cancel();
         // Clamping keeps the index inside the frame list; with an empty list Max(0, -1) keeps the
         // upper bound at 0 instead of an invalid -1.
         _kareIndex = Math.Clamp(_kareIndex + yon, 0, Math.Max(0, _kareler.Count - 1));
@@ -596,6 +597,7 @@ public class OturumKayitlari : ComponentBase
         // Scrubbing also pauses playback; if the slider value can't be parsed, the current frame
         // is simply reloaded.
         _oynuyor = false;
+        _oynatmaCts?.Cancel();
         if (int.TryParse(e.Value?.ToString(), out var idx))
             _kareIndex = Math.Clamp(idx, 0, Math.Max(0, _kareler.Count - 1));
         await KareYukleAsync();
