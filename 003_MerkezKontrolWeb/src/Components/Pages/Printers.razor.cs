@@ -978,9 +978,9 @@ public class Printers : ComponentBase, IDisposable
         HubService.OnScanCompleted += OnScanCompleted;
         await HubService.ConnectAsync();
 
-        // The three loads run in parallel and each swallows its own errors, so one failing
+        // The four loads run in parallel and each handles its own errors, so one failing
         // endpoint does not block the others from filling in.
-        await Task.WhenAll(LoadPrinters(), LoadIpGroups(), LoadKunyeEnabled());
+        await Task.WhenAll(LoadPrinters(), LoadIpGroups(), LoadKunyeEnabled(), TonerleriYukle());
         StateHasChanged();
     }
 
