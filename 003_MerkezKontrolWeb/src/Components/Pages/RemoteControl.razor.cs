@@ -179,6 +179,7 @@ public class RemoteControl : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
+        if (!Auth.HasPermission("agents.remote")) return;
         var anahtar = $"{AgentId}|{FileOnly}|{Izle}";
         if (anahtar == _islenen) return;
         _islenen = anahtar;
