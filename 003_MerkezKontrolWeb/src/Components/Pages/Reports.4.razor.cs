@@ -112,12 +112,12 @@ public partial class Reports
             sb.AppendLine($"<Cell><Data ss:Type=\"String\">{Esc(d.Inventory.Windows?.ComputerManufacturer ?? "")}</Data></Cell>");
             sb.AppendLine($"<Cell><Data ss:Type=\"String\">{Esc(d.Inventory.Windows?.ComputerModel ?? "")}</Data></Cell>");
             sb.AppendLine($"<Cell><Data ss:Type=\"String\">{Esc(d.Inventory.Processors.FirstOrDefault()?.Name ?? "")}</Data></Cell>");
-            // Numeric cells are formatted with the current culture. A comma decimal separator
+            // Numeric cells are formatted with the invariant culture. A comma decimal separator
             // would not parse as a Number in the sheet.
-            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{ramGb:F1}</Data></Cell>");
-            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{diskGb:F1}</Data></Cell>");
-            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{freeCGb:F1}</Data></Cell>");
-            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{netSpeed:F0}</Data></Cell>");
+            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{ramGb.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}</Data></Cell>");
+            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{diskGb.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}</Data></Cell>");
+            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{freeCGb.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}</Data></Cell>");
+            sb.AppendLine($"<Cell><Data ss:Type=\"Number\">{netSpeed.ToString("F0", System.Globalization.CultureInfo.InvariantCulture)}</Data></Cell>");
             sb.AppendLine($"<Cell><Data ss:Type=\"String\">{Esc(monitorNames)}</Data></Cell>");
             sb.AppendLine($"<Cell><Data ss:Type=\"String\">{Esc(monitorSerials)}</Data></Cell>");
             sb.AppendLine($"<Cell><Data ss:Type=\"String\">{Esc(d.Inventory.Bios?.SerialNumber ?? "")}</Data></Cell>");
