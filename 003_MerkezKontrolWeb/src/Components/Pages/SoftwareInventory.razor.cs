@@ -117,10 +117,10 @@ namespace MerkezKontrol.Web.Components.Pages
             // Bound to onchange, not oninput, so filtering runs when the field is committed, not
             // on every keystroke.
             builder.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this,
-                new Action<string>(deger =>
+                new Func<string, Task>(async deger =>
                 {
                     _search = deger;
-                    ApplyFilter();
+                    await GorunumDegisti();
                 }), _search));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
