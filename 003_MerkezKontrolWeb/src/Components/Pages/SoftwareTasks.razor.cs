@@ -540,12 +540,13 @@ public class SoftwareTasks : ComponentBase, IAsyncDisposable
         if (_selectedTask != null)
         {
             var dep = _taskDeployments.FirstOrDefault(d => d.AgentId == agentId && d.PackageId == packageId);
+            var wasFinished = dep != null && (dep.Status == "Completed" || dep.Status == "Failed");
             if (dep != null) { dep.Status = status; dep.Progress = progress; dep.ResultMessage = message; }
 
             var task = _tasks.FirstOrDefault(t => t.Id == _selectedTask.Id);
             // Only the terminal statuses "Completed" and "Failed" change the list counters.
             // Intermediate progress changes only the detail row.
-            if (task != null && (status == "Completed" || status == "Failed"))
+            if (task != null && dep != null && !wasFinished && (status == "Completed" || status == "Failed"))
             {
                 if (status == "Completed") task.CompletedCount++; else task.FailedCount++;
             }
