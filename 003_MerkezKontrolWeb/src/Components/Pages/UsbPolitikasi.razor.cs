@@ -246,13 +246,15 @@ public partial class UsbPolitikasi
             var hedefler = new List<(int TesisId, string AgentId)>();
             // When editing, the target is rebuilt from the existing rule, not from the form's
             // scope fields. A site rule's id is looked up by name and becomes 0 when no facility
-            // with that name is loaded, which makes it the same shape as a centre target.
+            // with that name is loaded, in which case the save stops with an error.
             if (_duzenlenen != null)
             {
                 // Düzenleme: kapsam değişmez.
                 hedefler.Add(_duzenlenen.Tur == "makine"
                     ? (0, _duzenlenen.AgentId)
                     : (_duzenlenen.Tur == "merkez" ? 0 : TesisIdBul(_duzenlenen.TesisAdi), ""));
+                if (_duzenlenen.Tur != "makine" && _duzenlenen.Tur != "merkez" && hedefler[0].TesisId == 0)
+                { Bildirim.Hata("Tesis bulunamadı; sayfayı yenileyin."); return; }
             }
             else if (_yeniKapsam == "merkez")
             {
