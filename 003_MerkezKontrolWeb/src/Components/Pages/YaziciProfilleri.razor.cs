@@ -86,7 +86,7 @@ public class YaziciProfilleri : ComponentBase, IDisposable
         {
             // Dil seçilmediyse boş komut döner.
             if (string.IsNullOrEmpty(Dil))
-                return new YaziciKomutu { Dil = "zpl" };
+                return new YaziciKomutu();
 
             // Sensor is turned into null when empty, so "— değiştirme —" from the select box means
             // no sensor change rather than an empty sensor value. Dpi is always sent because
@@ -466,11 +466,14 @@ public class YaziciProfilleri : ComponentBase, IDisposable
     /// </summary>
     private async void SonucGeldi(string agentId, string surucu, bool basarili, string mesaj)
     {
-        var ad = _makineAdlari.GetValueOrDefault(agentId, agentId);
-        // A failed reply gets the "Hata: " prefix. SonuclariCiz uses that prefix to show the row
-        // in red.
-        _sonuclar[ad] = basarili ? mesaj : "Hata: " + mesaj;
-        await InvokeAsync(StateHasChanged);
+        await InvokeAsync(() =>
+        {
+            var ad = _makineAdlari.GetValueOrDefault(agentId, agentId);
+            // A failed reply gets the "Hata: " prefix. SonuclariCiz uses that prefix to show the row
+            // in red.
+            _sonuclar[ad] = basarili ? mesaj : "Hata: " + mesaj;
+            StateHasChanged();
+        });
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
