@@ -160,6 +160,7 @@ namespace MerkezKontrol.Web.Components
             if (Noktalar == null) yield break;
             foreach (var (Id, Hazir) in Noktalar.Take(EnCokNokta))
             {
+                if (Id == null) continue;
                 // FNV-1a over the UTF-16 chars. Overflow wraps in uint, which the hash relies on,
                 // so this must not run in a checked context.
                 uint hash = 2166136261;
