@@ -61,7 +61,12 @@ public sealed class ServerCertificateResolver
 
                 // When nothing is found, the last good certificate is kept rather than cleared, so
                 // a failed or empty lookup doesn't leave HTTPS with no certificate.
-                if (bulunan != null)
+                if (bulunan != null && _gecerli != null && bulunan.Thumbprint == _gecerli.Thumbprint)
+                {
+                    // Same certificate as the one already served; the fresh copy is released.
+                    bulunan.Dispose();
+                }
+                else if (bulunan != null)
                 {
                     _gecerli = bulunan;
                 }
@@ -133,7 +138,7 @@ public sealed class ServerCertificateResolver
                 // A new X509Certificate2 is loaded from the file on each poll, so the returned
                 // instance is not the same object as the one held by _gecerli.
                 return new X509Certificate2(path, password,
-                    X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                    X509KeyStorageFlags.MachineKeySet);
             }
         }
         catch (Exception ex)
