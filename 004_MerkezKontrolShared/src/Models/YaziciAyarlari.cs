@@ -32,8 +32,7 @@ public sealed class YaziciAyarAlanlari
     {
         string Say(double? deger) => deger is double d ? d.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) : "?";
         var parcalar = new List<string>();
-        // A custom size takes precedence over the paper code, matching how Coz fills only one of
-        // the two.
+        // A custom size takes precedence over the paper code when Coz fills both.
         if (GenislikMm != null || YukseklikMm != null) parcalar.Add($"ölçü {Say(GenislikMm)}×{Say(YukseklikMm)} mm");
         else if (KagitBoyu != null) parcalar.Add("kağıt " + KagitBoyuAdi(KagitBoyu.Value));
         if (Yon != null) parcalar.Add(Yon == 2 ? "yatay" : "dikey");
@@ -103,14 +102,14 @@ public static class DevModeAraci
         var alanlar = BitConverter.ToUInt32(v, K_ALANLAR);
         var a = new YaziciAyarAlanlari();
         if ((alanlar & B_YON) != 0) a.Yon = Oku16(v, K_YON);
-        // If either size flag is set, both sizes are read and the paper code is skipped. The units
-        // are 0.1 mm, so 2100 becomes 210.0.
+        // If either size flag is set, both sizes are read; the paper code is read whenever its flag
+        // is set. The units are 0.1 mm, so 2100 becomes 210.0.
         if ((alanlar & (B_UZUNLUK | B_GENISLIK)) != 0)
         {
             a.GenislikMm = Oku16(v, K_GENISLIK) / 10.0;
             a.YukseklikMm = Oku16(v, K_UZUNLUK) / 10.0;
         }
-        else if ((alanlar & B_KAGIT) != 0)
+        if ((alanlar & B_KAGIT) != 0)
         {
             a.KagitBoyu = Oku16(v, K_KAGIT);
         }
