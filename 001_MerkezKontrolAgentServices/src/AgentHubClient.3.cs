@@ -121,7 +121,7 @@ public sealed partial class AgentHubClient : IAsyncDisposable
 
                 _lastKnownUsbDeviceIds = currentIds;
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "USB izleme hatası");
