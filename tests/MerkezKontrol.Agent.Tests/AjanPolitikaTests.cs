@@ -218,6 +218,26 @@ public sealed class AjanPolitikaTests
     }
 
     [Fact]
+    public void J68_KapatmaGeriSayimi_ErtelemeSureyiKisaltmaz()
+    {
+        ShutdownCountdownForm? form = null;
+        var t = new Thread(() => { form = new ShutdownCountdownForm(20, 10, 2, () => { }); Application.Run(form); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        var son = DateTime.UtcNow.AddSeconds(30);
+        while ((form is null || !form.IsHandleCreated) && DateTime.UtcNow < son) Thread.Sleep(100);
+        Assert.NotNull(form);
+        var kalan = (string)form!.Invoke(new Func<string>(() =>
+        {
+            Tum(form).OfType<Button>().Single().PerformClick();
+            return Tum(form).OfType<Label>().Single(l => System.Text.RegularExpressions.Regex.IsMatch(l.Text, @"^\d\d:\d\d$")).Text;
+        }));
+        Assert.StartsWith("19:", kalan);
+        form.Invoke(new Action(form.Close));
+        Assert.True(t.Join(10000));
+    }
+
+    [Fact]
     public async Task J69_GrupIlkesiAyari_AjanOkurVeGpupdateDener()
     {
         await Post("api/Settings", new Dictionary<string, string> { ["GpupdateEnabled"] = "true", ["GpupdateIntervalHours"] = "1" });
