@@ -66,6 +66,21 @@ public sealed class AjanYazilimTests
     }
 
     [Fact]
+    public void J52_KuruluDenetimi_AdIcindekiKisaUygulamaAdiyaEslesmez()
+    {
+        var ad = "Mkz" + Ek();
+        var yol = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ad;
+        using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(yol)) k.SetValue("DisplayName", ad);
+        try
+        {
+            var servis = new InstalledSoftwareListService();
+            Assert.True(servis.IsAlreadyInstalled("Name", ad, null));
+            Assert.False(servis.IsAlreadyInstalled("Name", ad + "pad Qxeditor", null));
+        }
+        finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(yol, false); }
+    }
+
+    [Fact]
     public async Task J57_TopluKaldirmaGoreviHedefBasinaSonuclanir()
     {
         var anahtar = "YokBoyleProgram" + Ek();
