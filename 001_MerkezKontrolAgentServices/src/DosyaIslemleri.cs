@@ -222,7 +222,7 @@ internal static class DosyaIslemleri
     /// Var olan her parçayı uzun adına çevirir; son parça dışındaki bağlantı noktalarını
     /// hedeflerine çözer. Son parça bağlantıysa olduğu gibi bırakılır.
     /// </summary>
-    private static string GercekYol( string tam )
+    internal static string GercekYol( string tam )
     {
         var yol = tam.Substring( 0, 3 );
         var parcalar = tam.Substring( 3 ).Split( '\\', StringSplitOptions.RemoveEmptyEntries );

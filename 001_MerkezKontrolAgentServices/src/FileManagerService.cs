@@ -35,7 +35,8 @@ public sealed class FileManagerService
             if (parca == "..") return "Hedef yol ust klasore cikamaz.";
 
         string tam;
-        try { tam = Path.GetFullPath(path); }
+        // Windows'ta kisa (8.3) adlar ve baglanti noktalari da cozulur; korunan klasor baska adla gecemez.
+        try { tam = Path.GetFullPath(path); if (OperatingSystem.IsWindows() && tam.Length > 2 && tam[1] == ':') tam = DosyaIslemleri.GercekYol(tam); }
         catch { return "Hedef yol gecersiz."; }
 
         // Entries can come back empty when a special folder is not defined for the running
