@@ -277,6 +277,7 @@ public sealed class DosyaDagitimController : ControllerBase
         var indirmeUrl = $"{sunucu}/api/DosyaDagitim/indir/{d.Id}";
 
         var gonderilen = 0;
+        var gonderilecek = new List<string>();
         foreach (var x in hedefler)
         {
             var h = x.Hedef;
@@ -288,11 +289,13 @@ public sealed class DosyaDagitimController : ControllerBase
             h.Message = "";
             h.UpdatedAt = DateTimeOffset.UtcNow;
             gonderilen++;
-            await hub.Clients.Client(connectionId).SendAsync("PushFile",
-                d.Id, indirmeUrl, d.FileName, d.TargetPath, d.Overwrite,
-                HttpContext.RequestAborted);
+            gonderilecek.Add(connectionId);
         }
         await db.SaveChangesAsync(HttpContext.RequestAborted);
+        foreach (var c in gonderilecek)
+            await hub.Clients.Client(c).SendAsync("PushFile",
+                d.Id, indirmeUrl, d.FileName, d.TargetPath, d.Overwrite,
+                HttpContext.RequestAborted);
         // The counters are rebuilt only after the status changes above are saved, because
         // SayaclariGuncelleAsync reads statuses with a separate untracked query.
         await SayaclariGuncelleAsync(d.Id, HttpContext.RequestAborted);
