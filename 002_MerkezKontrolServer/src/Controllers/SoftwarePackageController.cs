@@ -717,16 +717,11 @@ public sealed class SoftwarePackageController : ControllerBase
         // en az bir kaydı bulunan görevler gösterilir. Tam kapsam kullanıcısı için
         // filtre yok; böylece diğer tesislerin görevleri hedef-ajan üzerinden gizlenir.
         var tesisler = await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
-        var tum = await _db.DeploymentTasks.OrderByDescending(t => t.CreatedAt).Take(100).ToListAsync();
+        var gorevler = _db.DeploymentTasks.AsQueryable();
         if (tesisler != null)
-        {
-            var gorevIdler = tum.Select(t => t.Id).ToList();
-            var kapsamliGorevler = await _db.SoftwareDeployments.AsNoTracking()
-                .Where(d => d.TaskId != null && gorevIdler.Contains(d.TaskId.Value))
-                .Where(d => _db.Agents.Any(a => a.AgentId == d.AgentId && a.FacilityId != null && tesisler!.Contains(a.FacilityId.Value)))
-                .Select(d => d.TaskId!.Value).Distinct().ToListAsync(HttpContext.RequestAborted);
-            tum = tum.Where(t => kapsamliGorevler.Contains(t.Id)).ToList();
-        }
+            gorevler = gorevler.Where(t => _db.SoftwareDeployments.Any(d => d.TaskId == t.Id
+                && _db.Agents.Any(a => a.AgentId == d.AgentId && a.FacilityId != null && tesisler!.Contains(a.FacilityId.Value))));
+        var tum = await gorevler.OrderByDescending(t => t.CreatedAt).Take(100).ToListAsync();
         foreach (var t in tum.Where(t => t.Status == "Active"))
         {
             var deployments = await _db.SoftwareDeployments.Where(d => d.TaskId == t.Id).ToListAsync();
