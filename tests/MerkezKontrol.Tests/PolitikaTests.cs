@@ -226,6 +226,25 @@ public class PolitikaTests(SunucuFabrikasi sunucu) : IAsyncLifetime
                          new { name = "x", action = "block", patterns = "ht!tp://", applyToAll = true },
                      })
                 Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/WebFilter/rules", kotu)).StatusCode);
+
+            // Tesise kapsamlı yönetici, bütün tesislere uygulanan kuralı kendi tesisine çekemez; tesis dışı durumu görmez.
+            var ek = PolitikaOrtami.Ek();
+            var tesis = await PolitikaOrtami.TesisAsync(http, ek);
+            await PolitikaOrtami.VtAsync(L, async db =>
+            {
+                var admin = await db.AppUsers.AsNoTracking().FirstAsync(u => u.Username == "admin");
+                var u = new AppUserEntity { Username = "wf" + ek, PasswordHash = admin.PasswordHash, IsAdUser = false, ParolaDegisme = DateTime.UtcNow };
+                u.UserRoles.Add(new AppUserRoleEntity { Role = new AppRoleEntity { Name = "wf-" + ek, RolePermissions =
+                    [new AppRolePermissionEntity { Permission = "webfilter.view" }, new AppRolePermissionEntity { Permission = "webfilter.manage" }] } });
+                db.AppUsers.Add(u);
+                await db.SaveChangesAsync();
+                db.UserFacilities.Add(new UserFacilityEntity { UserId = u.Id, FacilityId = tesis });
+                return await db.SaveChangesAsync();
+            });
+            var kapsamli = await SunucuFabrikasi.GirisYapmisIstemciAsync(L, "wf" + ek);
+            var cekme = await kapsamli.PutAsJsonAsync($"api/WebFilter/rules/{id}", new { name = "Örnek", action = "block", isEnabled = true, patterns = "*.example.com", applyToAll = true, facilityId = tesis });
+            Assert.Equal(HttpStatusCode.Forbidden, cekme.StatusCode);
+            Assert.DoesNotContain(ajan, await kapsamli.GetStringAsync("api/WebFilter/status"));
         }
         finally { await http.DeleteAsync($"api/WebFilter/rules/{id}"); }
     }
