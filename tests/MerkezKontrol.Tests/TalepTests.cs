@@ -93,6 +93,13 @@ public class TalepTests(SunucuFabrikasi sunucu)
 
         (await admin.DeleteAsync($"api/Talep/{id}")).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"api/Talep/{id}")).StatusCode);
+
+        // Talep, istekteki tesise değil ajanın tesisine düşer: orada talep kapalıysa açılmaz.
+        var kapali = await TesisAsync(talepAcik: false);
+        await DbAsync(db => Task.FromResult(db.Agents.Add(new AgentEntity { AgentId = "j81k-" + ek, MachineName = "J81K-" + ek, FacilityId = kapali.Id })));
+        var red = await admin.PostAsJsonAsync("api/Talep", new { title = "Kapalı " + ek, requesterPhone = "05551112233", agentId = "j81k-" + ek, facilityId = tesis.Id });
+        Assert.Equal(HttpStatusCode.BadRequest, red.StatusCode);
+        Assert.Equal("Bu tesiste destek talebi kapalıdır.", (await red.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("hata").GetString());
     }
 
     [Fact]
