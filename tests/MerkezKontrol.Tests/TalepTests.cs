@@ -281,6 +281,13 @@ public class TalepTests(SunucuFabrikasi sunucu)
             Assert.Equal(once.GetProperty(alan).GetInt32() + 1, sonra.GetProperty(alan).GetInt32());
         Assert.NotEqual(JsonValueKind.Null, sonra.GetProperty("zamanindaOran").ValueKind);
         Assert.Contains(sonra.GetProperty("durumDagilimi").EnumerateArray(), d => d.GetProperty("ad").GetString() == "Çözüldü");
+
+        // Dönemden önce açılıp dönemde kapanan talep de dönemde kapananlara sayılır.
+        var eski = (await TalepAcAsync(admin, new { title = "Eski " + Ek(), requesterPhone = "05551112233" })).GetProperty("id").GetInt32();
+        await DbAsync(async db => (await db.Talepler.FirstAsync(t => t.Id == eski)).CreatedAt = DateTimeOffset.UtcNow.AddDays(-40));
+        (await admin.PutAsJsonAsync($"api/Talep/{eski}", new { status = "Çözüldü", resolution = "tamam" })).EnsureSuccessStatusCode();
+        var son = await admin.GetFromJsonAsync<JsonElement>("api/Talep/istatistik?gun=30");
+        Assert.Equal(sonra.GetProperty("donemdeKapanan").GetInt32() + 1, son.GetProperty("donemdeKapanan").GetInt32());
     }
 
     [Fact]
