@@ -113,6 +113,28 @@ public class VarlikTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         Assert.Empty((await (await http.GetAsync($"api/ComponentKunye/search/{no}")).Json()).EnumerateArray());
     }
 
+    [Fact]
+    public async Task J91_BilesenKunyesi_IlkKurulumdanSonraYenidenAcilistaKalir()
+    {
+        // Boş veritabanında ilk açılış şemayı kurar; ikinci açılış göçleri (künye sıfırlama dahil) yeniden koşmamalı.
+        var vt = new MySqlConnector.MySqlConnectionStringBuilder(sunucu.BaglantiDizesi);
+        vt.Database += "_yeniden";
+        await using (var b = new MySqlConnector.MySqlConnection(new MySqlConnector.MySqlConnectionStringBuilder(vt.ConnectionString) { Database = "" }.ConnectionString))
+        {
+            await b.OpenAsync();
+            await new MySqlConnector.MySqlCommand($"DROP DATABASE IF EXISTS `{vt.Database}`", b).ExecuteNonQueryAsync();
+        }
+        WebApplicationFactory<Program> Ac() => sunucu.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", vt.ConnectionString));
+        await using (var ilk = Ac())
+            await PolitikaOrtami.VtAsync(ilk, db =>
+            {
+                db.ComponentKunyes.Add(new ComponentKunyeEntity { AgentId = "j91", ComponentType = "Monitor", ComponentIdentifier = "SERI91", KunyeNo = "M-91" });
+                return db.SaveChangesAsync();
+            });
+        await using var ikinci = Ac();
+        Assert.Equal("M-91", await PolitikaOrtami.VtAsync(ikinci, db => db.ComponentKunyes.Select(k => k.KunyeNo).SingleAsync()));
+    }
+
     private async Task EnvanterAsync(string ajan, string uretici, string seri) => await PolitikaOrtami.VtAsync(L, async db =>
     {
         var env = new HardwareInventory { AgentId = ajan, Windows = new WindowsInfo { ComputerManufacturer = uretici }, Bios = new BiosInfo { SerialNumber = seri } };
