@@ -204,6 +204,7 @@ public class AyarlarTests(SunucuFabrikasi sunucu)
             Assert.Contains("CREATE TABLE `app_settings`", await new StreamReader(gz).ReadToEndAsync());
         var durum = await istemci.GetFromJsonAsync<JsonElement>("api/Settings/db-backup/status");
         Assert.EndsWith("mysqldump", durum.GetProperty("aracYolu").GetString());
+        Assert.Contains(durum.GetProperty("yedekler").EnumerateArray(), y => y.GetProperty("dosya").GetString() == Path.GetFileName(dosya));
 
         // WebDAV paylaşımındaki kopya (apache2 + mod_dav).
         using var dav = new HttpClient();
