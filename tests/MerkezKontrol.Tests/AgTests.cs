@@ -139,6 +139,9 @@ public class AgTests(SunucuFabrikasi sunucu)
         Assert.Equal(2, esleme.GetProperty("portIndex").GetInt32());
         Assert.Equal(10, esleme.GetProperty("vlanId").GetInt32());
         Assert.Equal("Ofis", esleme.GetProperty("vlanName").GetString());
+        // Port MAC'i, 0x7F üstü baytlarıyla birlikte, arayüzün kendi adresi olarak saklanır.
+        var portAdi = esleme.GetProperty("portName").GetString();
+        Assert.Equal(File.ReadAllText($"/sys/class/net/{portAdi}/address").Trim().Replace(":", "").ToUpperInvariant(), esleme.GetProperty("portMac").GetString());
 
         var ajanId = "j72-" + Guid.NewGuid().ToString("N")[..8];
         using (var kapsam = sunucu.Lisansli.Services.CreateScope())
