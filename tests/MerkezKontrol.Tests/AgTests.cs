@@ -199,6 +199,23 @@ public class AgTests(SunucuFabrikasi sunucu)
         var dusuk = (await http.GetFromJsonAsync<JsonElement>("api/NetworkScan/printers/toner-dusuk")).EnumerateArray()
             .Where(d => d.GetProperty("yaziciId").GetInt32() == id).ToList();
         Assert.Equal("Siyah Toner CF259A", Assert.Single(dusuk).GetProperty("sarfAdi").GetString());
+
+        // Boşalmış sarf (yüzde 0) düşük listesine girer; ölçülemeyen (-1) girmez.
+        var bos = await PolitikaOrtami.VtAsync(sunucu.Lisansli, async db =>
+        {
+            var y = new PrinterEntity { Name = "J75 Bos", IpAddress = "10.75.0.9", TonerInfoJson =
+                """[{"Name":"Bos Toner","Type":"toner","MaxLevel":100,"CurrentLevel":0,"Percentage":0},{"Name":"Bilinmez","Type":"toner","MaxLevel":100,"CurrentLevel":-2,"Percentage":-1}]""" };
+            db.Printers.Add(y);
+            await db.SaveChangesAsync();
+            return y.Id;
+        });
+        try
+        {
+            var bosSarf = (await http.GetFromJsonAsync<JsonElement>("api/NetworkScan/printers/toner-dusuk")).EnumerateArray()
+                .Where(d => d.GetProperty("yaziciId").GetInt32() == bos).ToList();
+            Assert.Equal("Bos Toner", Assert.Single(bosSarf).GetProperty("sarfAdi").GetString());
+        }
+        finally { await PolitikaOrtami.VtAsync(sunucu.Lisansli, db => db.Printers.Where(p => p.Id == bos).ExecuteDeleteAsync()); }
     }
 
     [Fact]
