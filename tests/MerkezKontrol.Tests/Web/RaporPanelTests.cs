@@ -69,12 +69,17 @@ public class RaporPanelTests(SunucuFabrikasi sunucu) : IAsyncLifetime
         }, Bekleme);
         Assert.DoesNotContain("BUYUK-" + ek, cut.Markup);
         var gorunen = cut.FindAll("tbody tr").Count;
-        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent == "Excel").Click());
+        // Türkçe kültürde de sayılar noktalı yazılır (virgüllü Number hücresini Excel açamaz).
+        var kultur = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+        try { await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent == "Excel").Click()); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = kultur; }
         var indirme = ctx.JSInterop.Invocations["remoteControl.downloadFile"].Last();
         var xml = Encoding.UTF8.GetString(Convert.FromBase64String((string)indirme.Arguments[1]!));
         Assert.Contains("KUCUK-" + ek, xml);
         Assert.DoesNotContain("BUYUK-" + ek, xml);
         Assert.Equal(gorunen + 1, xml.Split("<Row").Length - 1);
+        Assert.Contains("<Data ss:Type=\"Number\">3.0</Data>", xml);
 
         // Sorgu Oluşturucu: RAM (GB) < 8.
         await cut.InvokeAsync(() => cut.FindAll(".me-tab").First(t => t.TextContent.Contains("Sorgu")).Click());
