@@ -186,6 +186,7 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
             db.SessionLogs.Add(new SessionLogEntity { AgentId = "j130-" + ek, MachineName = "OTURUM-" + ek, Username = "ayse", EventType = "Login" });
             db.ScanLogs.Add(new ScanLogEntity { ScanType = "Ping", GroupName = "TARAMA-" + ek, Status = "ok", Message = "", StartedAt = DateTimeOffset.UtcNow });
             db.EmailLogs.Add(new EmailLogEntity { Recipient = $"posta-{ek}@x.test", Subject = "Konu", MailType = "Test", IsSuccess = true, ErrorMessage = "", SentAt = DateTime.UtcNow });
+            db.EmailLogs.Add(new EmailLogEntity { Recipient = $"toner-{ek}@x.test", Subject = "Toner", MailType = "toner", IsSuccess = true, ErrorMessage = "", SentAt = DateTime.UtcNow });
             db.AgentUpdateLogs.Add(new AgentUpdateLogEntity { AgentId = "j133-" + ek, MachineName = "GUNCEL-" + ek, OldVersion = "1.0.0", NewVersion = "1.1.0", Status = "Success", Message = "" });
             await db.SaveChangesAsync();
         }
@@ -207,6 +208,8 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
         tarama.WaitForAssertion(() => Assert.Contains("TARAMA-" + ek, tarama.Markup), Bekleme);
         var posta = ctx.Render<EmailLogs>();
         posta.WaitForAssertion(() => Assert.Contains($"posta-{ek}@x.test", posta.Markup), Bekleme);
+        // Türler açılışta yüklenir; seçim listesi sonradan tıklama beklemeden dolar.
+        posta.WaitForAssertion(() => Assert.Contains(posta.FindAll("option"), o => o.GetAttribute("value") == "toner"), Bekleme);
         var guncelleme = ctx.Render<UpdateLogs>();
         guncelleme.WaitForAssertion(() => Assert.Contains("GUNCEL-" + ek, guncelleme.Markup), Bekleme);
     }
