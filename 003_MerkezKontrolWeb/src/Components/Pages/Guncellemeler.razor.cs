@@ -35,6 +35,7 @@ namespace MerkezKontrol.Web.Components.Pages
         private bool _aktariliyor;
         private bool _bekleyenAktarim;            // dosya bitince tarayıcıya otomatik aktarılsın
         private Timer? _izleme;
+        private bool _kapatildi;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -426,7 +427,7 @@ namespace MerkezKontrol.Web.Components.Pages
                 // Only users allowed to manage settings see the download controls, so only they
                 // restore the server-side download state.
                 await IndirDurumuOkuAsync();
-                if (_indir?.Asama == "indiriliyor") IzlemeyiBaslat();
+                if (_indir?.Asama == "indiriliyor" && !_kapatildi) IzlemeyiBaslat();
             }
         }
 
@@ -603,7 +604,11 @@ namespace MerkezKontrol.Web.Components.Pages
         /// Stops polling when the page closes, so timer callbacks do not keep calling into a
         /// component that is gone.
         /// </summary>
-        public void Dispose() => _izleme?.Dispose();
+        public void Dispose()
+        {
+            _kapatildi = true;
+            _izleme?.Dispose();
+        }
 
         private async Task DenetleAsync()
         {
