@@ -52,6 +52,7 @@ public partial class YamaKatalogSekmesi : ComponentBase, IDisposable
     private YamaKatalogDurum? _durum;
     private bool _islemde;
     private Timer? _yokla;
+    private bool _kapatildi;
     private bool _bekleyenVardi;
 
     // Bilgisayarlarda bulunan, katalogda olmayan uygulamalar. Keşif winget dizinini
@@ -140,7 +141,7 @@ public partial class YamaKatalogSekmesi : ComponentBase, IDisposable
         }
         _bekleyenVardi = bekleyen;
 
-        if (bekleyen && _yokla is null)
+        if (bekleyen && _yokla is null && !_kapatildi)
         {
             // The timer callback runs off the render context, so the reload is marshalled through
             // InvokeAsync, and StateHasChanged is needed because a timer tick is not a UI event.
@@ -375,5 +376,9 @@ public partial class YamaKatalogSekmesi : ComponentBase, IDisposable
     /// The poll timer must be disposed. Otherwise it keeps calling YukleAsync on a component that
     /// has left the page.
     /// </summary>
-    public void Dispose() => _yokla?.Dispose();
+    public void Dispose()
+    {
+        _kapatildi = true;
+        _yokla?.Dispose();
+    }
 }
