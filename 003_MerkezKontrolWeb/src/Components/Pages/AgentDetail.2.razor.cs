@@ -308,9 +308,12 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
     /// </summary>
     private async void YaziciUygulamaSonucuGeldi(string agentId, string yazici, bool basarili, string mesaj)
     {
-        var ad = _yaziciMakineAdlari.GetValueOrDefault(agentId, agentId);
-        _yaziciSonuclar[ad] = basarili ? mesaj : "Hata: " + mesaj;
-        await InvokeAsync(StateHasChanged);
+        await InvokeAsync(() =>
+        {
+            var ad = _yaziciMakineAdlari.GetValueOrDefault(agentId, agentId);
+            _yaziciSonuclar[ad] = basarili ? mesaj : "Hata: " + mesaj;
+            StateHasChanged();
+        });
     }
 
     private IEnumerable<ScheduledTaskItem> FilteredScheduledTasks =>
