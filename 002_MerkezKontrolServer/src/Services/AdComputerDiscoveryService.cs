@@ -168,12 +168,12 @@ public sealed class AdComputerDiscoveryService : IAdComputerDiscoveryService
 
         var mevcutlar = await db.DiscoveredComputers.ToListAsync();
         // Kanonik etki alanı bazlı gruplama
-        var gruplar = mevcutlar.GroupBy(c => eyo(c.Name, KanonikEtkiAlani(c.DistinguishedName, c.Domain))).ToDictionary(g => g.Key, g => g.ToList());
+        var gruplar = mevcutlar.GroupBy(c => BilgisayarAnahtari(c.Name, KanonikEtkiAlani(c.DistinguishedName, c.Domain))).ToDictionary(g => g.Key, g => g.ToList());
 
         // Counts as a first sync only when no incoming computer matches an existing group; on a
         // first sync nothing is queued for auto-deploy, so a whole directory is not deployed to at
         // once. An empty list also counts as a first sync.
-        var ilkSenkron = !computers.Any(c => gruplar.ContainsKey(eyo(c.Name, c.Domain)));
+        var ilkSenkron = !computers.Any(c => gruplar.ContainsKey(BilgisayarAnahtari(c.Name, c.Domain)));
         var newComputers = new List<AdComputer>();
         var islenen = new HashSet<string>();
         int birlesen = 0;
@@ -182,7 +182,7 @@ public sealed class AdComputerDiscoveryService : IAdComputerDiscoveryService
         {
             // The incoming Domain was already made canonical during the query, so this key lines
             // up with the group keys above. Names are upper-cased, domains are compared as stored.
-            var key = eyo(comp.Name, comp.Domain);
+            var key = BilgisayarAnahtari(comp.Name, comp.Domain);
             if (!islenen.Add(key)) continue; // aynı senkronizasyonda çift isimleri atla
 
             DiscoveredComputerEntity? entity = null;
@@ -359,5 +359,5 @@ public sealed class AdComputerDiscoveryService : IAdComputerDiscoveryService
     /// <summary>
     /// Bilgisayarlar için etki alanı bağımlı tam anahtar - aynı isim, farklı domain = birbirine karışmaz
     /// </summary>
-    internal static string eyo(string ad, string etkiAlani) => ad.ToUpperInvariant() + "|" + etkiAlani;
+    internal static string BilgisayarAnahtari(string ad, string etkiAlani) => ad.ToUpperInvariant() + "|" + etkiAlani;
 }
