@@ -405,8 +405,8 @@ public sealed class SurumDenetimServisi : BackgroundService
     /// </summary>
     internal static int Karsilastir(string a, string b)
     {
-        var x = ezu(a);
-        var y = ezu(b);
+        var x = SurumParcalari(a);
+        var y = SurumParcalari(b);
         for (var i = 0; i < Math.Max(x.Length, y.Length); i++)
         {
             var p = i < x.Length ? x[i] : 0L;
@@ -421,7 +421,7 @@ public sealed class SurumDenetimServisi : BackgroundService
     /// <summary>
     /// A segment that does not parse as a long counts as 0, so "2.x" equals "2.0".
     /// </summary>
-    internal static long[] ezu(string s) => (s ?? "").Split('.').Select(p => long.TryParse(p, out var n) ? n : 0L).ToArray();
+    internal static long[] SurumParcalari(string s) => (s ?? "").Split('.').Select(p => long.TryParse(p, out var n) ? n : 0L).ToArray();
 
     private static string UcParca(string surum) => string.Join('.', surum.Split('.').Take(3));
 }
