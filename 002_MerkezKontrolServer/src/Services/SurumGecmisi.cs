@@ -92,7 +92,7 @@ public static class SurumGecmisi
 
         // Closes the open version: it is added only when it has at least one bullet and its
         // version string is not already in the list, so the first occurrence of a duplicate wins.
-        void kup()
+        void AcikSurumuKapat()
         {
             if (acik != null && maddeler.Count > 0
                 && !sonuc.Any(x => x.Surum == acik.Surum))
@@ -117,7 +117,7 @@ public static class SurumGecmisi
             if (eslesti.Success)
             {
                 // The previous version must be closed before the new header replaces it.
-                kup();
+                AcikSurumuKapat();
                 bool kritik = false;
                 string ajan = "";
                 // Text after the date splits on '|'; for "| kritik | ajan 2.29.0" this gives
@@ -159,7 +159,7 @@ public static class SurumGecmisi
                 maddeler.Add(madde);
         }
         // The last version has no following header, so it is closed here.
-        kup();
+        AcikSurumuKapat();
         return sonuc;
     }
 }
