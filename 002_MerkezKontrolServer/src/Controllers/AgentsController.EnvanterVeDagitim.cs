@@ -114,9 +114,9 @@ public sealed partial class AgentsController : ControllerBase
         if (tesisler != null) q = q.Where(d => d.DeployedBy == kullanici || _db.Agents.Any(a => a.MachineName == d.TargetHost && a.FacilityId != null && tesisler!.Contains(a.FacilityId.Value)));
         // Clamped so count=0 still returns one row and huge values cap at 1000.
         count = Math.Clamp(count, 1, 1000);
-        var saglik = await q.OrderByDescending(d => d.DeployedAt)
+        var kayitlar = await q.OrderByDescending(d => d.DeployedAt)
             .Take(count)
             .ToListAsync();
-        return Ok(saglik);
+        return Ok(kayitlar);
     }
 }

@@ -42,8 +42,8 @@ public sealed partial class AgentsController : ControllerBase
 
         // A null result means nothing was deleted, so the session, removal and broadcast steps
         // below are skipped.
-        var silindiMi = await DeleteAgentRecordInternalAsync(agentId);
-        if (silindiMi == null) return NotFound(new { error = "Agent bulunamadı." });
+        var silinenAd = await DeleteAgentRecordInternalAsync(agentId);
+        if (silinenAd == null) return NotFound(new { error = "Agent bulunamadı." });
         // Canlı oturum kaydını da unut.
         sessions.KaydiUnut(agentId);
 
@@ -74,6 +74,6 @@ public sealed partial class AgentsController : ControllerBase
             sonuc: "ok",
             ct: HttpContext.RequestAborted);
 
-        return Ok(new { message = $"{silindiMi} başarıyla silindi." });
+        return Ok(new { message = $"{silinenAd} başarıyla silindi." });
     }
 }

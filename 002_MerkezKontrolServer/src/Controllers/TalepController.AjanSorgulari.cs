@@ -26,16 +26,16 @@ public sealed partial class TalepController : ControllerBase
     [HttpGet("kapaliMi/{agentId}")]
     public async Task<IActionResult> KapaliMi(string agentId)
     {
-        var musteri = await _db.Agents.AsNoTracking()
+        var ajan = await _db.Agents.AsNoTracking()
             .Where(a => a.AgentId == agentId)
             .Select(a => new { a.FacilityId })
             .FirstOrDefaultAsync(HttpContext.RequestAborted);
         // An agent with no matching row is answered as allowed to open tickets, with an empty
         // reason.
-        if (musteri is null)
+        if (ajan is null)
             return Ok(new { talepAcilabilir = true, sebep = "" });
 
-        var sebep = await TalepKapaliMiAsync(musteri.FacilityId);
+        var sebep = await TalepKapaliMiAsync(ajan.FacilityId);
         // A null reason means tickets may be opened, and the reason goes out as an empty string
         // rather than null.
         return Ok(new { talepAcilabilir = sebep == null, sebep = sebep ?? "" });
