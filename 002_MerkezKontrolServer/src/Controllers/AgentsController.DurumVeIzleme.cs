@@ -40,7 +40,7 @@ public sealed partial class AgentsController : ControllerBase
         // change.
         if (onceki != null)
             events.Add(new { onceki.IsOnline, Timestamp = since, onceki.Reason });
-        events.AddRange(kayitlar.Select(l => (object)new { l.IsOnline, l.Timestamp, l.Reason }));
+        events.AddRange(kayitlar.Select(l => new { l.IsOnline, l.Timestamp, l.Reason }));
         return Ok(new { agentId, since, events });
     }
 

@@ -115,7 +115,7 @@ public sealed partial class AgentsController : ControllerBase
             .Take(pageSize)
             .Select(l => new
             {
-                id = (long)l.Id,
+                id = l.Id,
                 agentId = l.AgentId,
                 // DB'deki snake/camel karışık kolon adlarını UI'ın bilfiili
                 // beklediği camelCase'e kanalla.
