@@ -297,7 +297,7 @@ public sealed class LogRetentionService : BackgroundService
         {
             // This applies the same 7-day floor as MutlakEnAzGun. AyarSayi already enforces it, so
             // this Max only matters if AyarSayi's rules change.
-            var surec = Math.Max(AyarSayi(ayarlar, AnahtarDosya, VarsayilanDosyaGun), 7);
+            var surec = Math.Max(AyarSayi(ayarlar, AnahtarDosya, VarsayilanDosyaGun), MutlakEnAzGun);
             var (adet, yer) = LogDosyalariniTemizle(surec);
             if (adet > 0)
             {

@@ -182,7 +182,7 @@ public sealed class DagitimTakipServisi : BackgroundService
         // over between rounds.
         await using MerkezKontrolDbContext db = await _dbFactory.CreateDbContextAsync(ct);
         // 3 saatten eski aktif kayıtlar
-        DateTimeOffset sinir = DateTimeOffset.UtcNow.AddHours(-3);
+        DateTimeOffset sinir = DateTimeOffset.UtcNow.AddHours(-SaatSiniri);
 
         // Age is measured from CreatedAt, not from the last status change. A deployment that is
         // still progressing is therefore marked failed once it is more than three hours old.
@@ -191,7 +191,7 @@ public sealed class DagitimTakipServisi : BackgroundService
             .Where(d => AsiliDurumlar.Contains(d.Status) && d.CreatedAt < sinir)
             .ToListAsync(ct);
         LoggerExtensions.LogInformation(_logger, "[DAGITIM] Asili dagitim taramasi: {Sayi} kayit ({Saat} saatten eski)",
-            asilikalanlar.Count, 3);
+            asilikalanlar.Count, SaatSiniri);
 
         if (asilikalanlar.Count == 0) return;
 
@@ -209,7 +209,7 @@ public sealed class DagitimTakipServisi : BackgroundService
             d.Status = "Failed";
             // Progress is set to 100 so the row reads as finished.
             d.Progress = 100;
-            d.ResultMessage = $"Makine {3} saattir yanıt vermedi (son durum: {asamaTurkce}). " +
+            d.ResultMessage = $"Makine {SaatSiniri} saattir yanıt vermedi (son durum: {asamaTurkce}). " +
                               "Ajan günlüğüne bakın; dağıtımı yeniden başlatabilirsiniz.";
             d.CompletedAt = DateTimeOffset.UtcNow;
         }
@@ -243,7 +243,7 @@ public sealed class DagitimTakipServisi : BackgroundService
 
         await db.SaveChangesAsync(ct);
         LoggerExtensions.LogWarning(_logger, "[DAGITIM] {Sayi} dagitim {Saat} saattir yanitsiz kaldi, basarisiz isaretlendi",
-            asilikalanlar.Count, 3);
+            asilikalanlar.Count, SaatSiniri);
     }
 }
 

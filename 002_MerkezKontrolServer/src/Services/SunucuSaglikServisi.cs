@@ -103,7 +103,7 @@ public sealed class SunucuSaglikServisi : BackgroundService
         // when the database is down or the narrowest disk is under 5 percent free. It is "uyari"
         // when that disk is under 10 percent, the backup is over 48 hours old, or the certificate
         // has 14 or fewer days left.
-        ozet.Durum = ozet.VeritabaniTamam && enDarBos >= 5 ? (enDarBos < VarsayilanUyari ? "uyari"
+        ozet.Durum = ozet.VeritabaniTamam && enDarBos >= VarsayilanKritik ? (enDarBos < VarsayilanUyari ? "uyari"
             : ozet.YedekYasiSaat is > 48 || ozet.SertifikaKalanGun is <= 14 ? "uyari" : "ok") : "kritik";
         return ozet;
     }
