@@ -498,9 +498,9 @@ public sealed partial class MeshBridgeHub : Hub
 
     public static void KareHiziSinirla(int fps)
     {
-        // Values outside 1..60 fall back to PanoEnFazlaDosya instead of being clamped, so 0 and 61
+        // Values outside 1..60 fall back to the default of 25 instead of being clamped, so 0 and 61
         // both use that value rather than the nearest bound.
-        _maxFps = fps < 1 || fps > 60 ? PanoEnFazlaDosya : fps;
+        _maxFps = fps < 1 || fps > 60 ? 25 : fps;
     }
 
     private static bool KareGecsinMi(string agentId)
