@@ -35,7 +35,7 @@ public sealed partial class MeshBridgeHub : Hub
         DateTimeOffset Ilk, DateTimeOffset Son);
     private static readonly ConcurrentDictionary<string, DosyaErisimi> _dosyaErisimleri = new();
     internal static readonly TimeSpan DosyaErisimiOmru = TimeSpan.FromMinutes(15);
-    internal static string far(string m) => m.Replace(":", "").Replace("-", "").Replace(" ", "").ToUpperInvariant();
+    internal static string MacSadelestir(string m) => m.Replace(":", "").Replace("-", "").Replace(" ", "").ToUpperInvariant();
     private static readonly SemaphoreSlim _heartbeatDbSemaphore = new(10, 10);
 
     private static readonly ConcurrentDictionary<string, string> _adresUyarisi = new();
