@@ -116,10 +116,10 @@ public sealed class YazilimKaldirmaController : ControllerBase
             HttpContext.RequestAborted);
 
         await _servis.DagitAsync(HttpContext.RequestAborted);
-        var bekleyen = await _db.YazilimKaldirmaHedefleri.AsNoTracking()
+        var gonderilen = await _db.YazilimKaldirmaHedefleri.AsNoTracking()
             .CountAsync(h => h.GorevId == gorev.Id && h.Durum != "bekliyor", HttpContext.RequestAborted);
         // The last field is the count computed just above, after dispatch.
-        return Ok(new { id = gorev.Id, hedef = adaylar.Count, gonderilen = bekleyen });
+        return Ok(new { id = gorev.Id, hedef = adaylar.Count, gonderilen });
     }
 
     [HttpGet]
