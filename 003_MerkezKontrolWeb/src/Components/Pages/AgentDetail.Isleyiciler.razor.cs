@@ -7,42 +7,42 @@ namespace MerkezKontrol.Web.Components.Pages;
 
 public partial class AgentDetail
 {
-    void chf(string __value)
+    void SetYeniNot(string __value)
     {
         _yeniNot = __value;
     }
     
-    void chg(bool __value)
+    void SetNotHerkeseAcik(bool __value)
     {
         _notHerkeseAcik = __value;
     }
     
-    void chh(DateTime? __value)
+    void SetAlimTarihi(DateTime? __value)
     {
         _alimTarihi = __value;
     }
     
-    void chi(DateTime? __value)
+    void SetGarantiBitis(DateTime? __value)
     {
         _garantiBitis = __value;
     }
     
-    void chj(string __value)
+    void SetTedarikci(string __value)
     {
         _tedarikci = __value;
     }
     
-    void chk()
+    void GarantiDuzenleKapat()
     {
         _garantiDuzenle = false;
     }
     
-    void chl(string __value)
+    void SetComputerDescriptionText(string __value)
     {
         _computerDescription = __value;
     }
     
-    void chm()
+    void CancelDescriptionEdit()
     {
         _editingDescription = false;
     }
@@ -51,82 +51,82 @@ public partial class AgentDetail
     /// These handlers all write to the same field, so only one component's tag can be edited at a
     /// time, whichever input is bound.
     /// </summary>
-    void chn(string __value)
+    void SetCpuKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void cho(string __value)
+    void SetAnakartKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void chp(string __value)
+    void SetRamKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void chq(string __value)
+    void SetDiskKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void chr(string __value)
+    void SetMonitorKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void chs(string __value)
+    void SetGpuKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void cht(string __value)
+    void SetSoftwareSearch(string __value)
     {
         _softwareSearch = __value;
     }
     
-    void chu(string __value)
+    void SetNicKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
     
-    void chv()
+    void ProfilSeciminiKapat()
     {
         _profilSecim = false;
     }
     
-    void chw(string __value)
+    void SetProfilAd(string __value)
     {
         _profilAd = __value;
     }
     
-    void chx(string __value)
+    void SetProfilAciklama(string __value)
     {
         _profilAciklama = __value;
     }
     
-    void chy(int __value)
+    void SetTazelenecekProfil(int __value)
     {
         _tazelenecekProfil = __value;
     }
     
-    void chz()
+    void YaziciKarariniKapat()
     {
         _yaziciKarar = false;
     }
     
-    void cia()
+    void YaziciSeciciyiKapat()
     {
         _yaziciSecici = false;
     }
     
-    void cib()
+    void YaziciSonuclariniTemizle()
     {
         _yaziciSonuclar.Clear();
     }
     
-    void cic(string __value)
+    void SetEditingComponentKunye(string __value)
     {
         _editingComponentKunye = __value;
     }
@@ -135,7 +135,7 @@ public partial class AgentDetail
     /// Changing the search text resets the app list to the first page, so a page index from the
     /// old, longer result set is not kept past the end of the filtered list.
     /// </summary>
-    Task cid(string __value)
+    Task SetAppSearch(string __value)
     {
         _appSearch = __value;
         _appPage = 0;
@@ -146,7 +146,7 @@ public partial class AgentDetail
     /// Steps back one page with no lower bound here, so callers must keep this from firing on the
     /// first page or the index goes negative.
     /// </summary>
-    void cif()
+    void PrevAppPage()
     {
         _appPage--;
     }
@@ -155,7 +155,7 @@ public partial class AgentDetail
     /// Steps forward one page with no upper bound here, so callers must keep this from firing on
     /// the last page.
     /// </summary>
-    void cig()
+    void NextAppPage()
     {
         _appPage++;
     }
@@ -164,62 +164,62 @@ public partial class AgentDetail
     /// Both handlers only close the uninstall confirmation; two controls in the markup, such as a
     /// close button and a cancel button, use the same close path.
     /// </summary>
-    void cih()
+    void UninstallOverlayClick()
     {
         _showUninstallConfirm = false;
     }
     
-    void cii()
+    void CancelUninstall()
     {
         _showUninstallConfirm = false;
     }
     
-    void cij(string __value)
+    void SetProcessSearch(string __value)
     {
         _processSearch = __value;
     }
     
-    void cik(bool __value)
+    void SetShowOnlyWindowed(bool __value)
     {
         _showOnlyWindowed = __value;
     }
     
-    void cil()
+    void SortProcessesByName()
     {
         SortProcesses("name");
     }
     
-    void cim()
+    void SortProcessesByYuzde()
     {
         SortProcesses("yuzde");
     }
     
-    void cin()
+    void SortProcessesByCpu()
     {
         SortProcesses("cpu");
     }
     
-    void cio()
+    void SortProcessesByMem()
     {
         SortProcesses("mem");
     }
     
-    void cip()
+    void KillOverlayClick()
     {
         _showKillConfirm = false;
     }
     
-    void ciq()
+    void CancelKill()
     {
         _showKillConfirm = false;
     }
     
-    void cir()
+    void RemoteOverlayClick()
     {
         _showRemoteConfirm = false;
     }
     
-    void cis()
+    void CancelRemoteCommand()
     {
         _showRemoteConfirm = false;
     }
@@ -228,37 +228,37 @@ public partial class AgentDetail
     /// Clearing the pending session closes the logoff confirmation, since the dialog is shown while
     /// a session is pending.
     /// </summary>
-    void cit()
+    void LogoffOverlayClick()
     {
         _pendingLogoffSession = null;
     }
     
-    void ciu()
+    void CancelSessionLogoff()
     {
         _pendingLogoffSession = null;
     }
     
-    void civ(string __value)
+    void SetServiceStatusFilter(string __value)
     {
         _serviceStatusFilter = __value;
     }
     
-    void ciw(string __value)
+    void SetServiceSearch(string __value)
     {
         _serviceSearch = __value;
     }
     
-    void cix(string __value)
+    void SetStartupSearch(string __value)
     {
         _startupSearch = __value;
     }
     
-    void ciy(string __value)
+    void SetEventLogName(string __value)
     {
         _eventLogName = __value;
     }
     
-    void ciz(string __value)
+    void SetEventLogLevel(string __value)
     {
         _eventLogLevel = __value;
     }
@@ -267,22 +267,22 @@ public partial class AgentDetail
     /// Steps the event log page back with no bounds check, so the markup must stop it on the first
     /// page.
     /// </summary>
-    void cja()
+    void PrevEventPage()
     {
         _eventPage--;
     }
     
-    void cjb()
+    void NextEventPage()
     {
         _eventPage++;
     }
     
-    void cjc()
+    void OpenCreateTask()
     {
         _showCreateTask = true;
     }
     
-    void cjd(string __value)
+    void SetSchtaskSearch(string __value)
     {
         _schtaskSearch = __value;
     }
@@ -291,84 +291,84 @@ public partial class AgentDetail
     /// Clearing the selection calls StateHasChanged explicitly, so the checkbox state redraws even
     /// when this is called outside a normal UI event.
     /// </summary>
-    void cje()
+    void ClearTaskSelection()
     {
         _selectedTasks.Clear();
         StateHasChanged();
     }
     
-    void cjf()
+    void CancelCreateTask()
     {
         _showCreateTask = false;
     }
     
-    void cjg(string __value)
+    void SetNewTaskName(string __value)
     {
         _newTaskName = __value;
     }
     
-    void cjh(string __value)
+    void SetNewTaskCommand(string __value)
     {
         _newTaskCommand = __value;
     }
     
-    void cji(string __value)
+    void SetNewTaskSchedule(string __value)
     {
         _newTaskSchedule = __value;
     }
     
-    void cjj(string __value)
+    void SetNewTaskTime(string __value)
     {
         _newTaskTime = __value;
     }
     
-    void cjk(string __value)
+    void SetNewTaskDate(string __value)
     {
         _newTaskDate = __value;
     }
     
-    void cjl(string __value)
+    void SetNewTaskDays(string __value)
     {
         _newTaskDays = __value;
     }
     
-    void cjm(int __value)
+    void SetNewTaskInterval(int __value)
     {
         _newTaskInterval = __value;
     }
     
-    void cjn(bool __value)
+    void SetNewTaskRunAsSystem(bool __value)
     {
         _newTaskRunAsSystem = __value;
     }
     
-    void cjo()
+    void CloseCreateTask()
     {
         _showCreateTask = false;
     }
     
     // Remote commands
-    void cjp()
+    void ConfirmRestart()
     {
         ConfirmRemoteCommand(RestartCmd);
     }
     
-    void cjq()
+    void ConfirmShutdown()
     {
         ConfirmRemoteCommand("shutdown");
     }
     
-    void cjr()
+    void ConfirmLock()
     {
         ConfirmRemoteCommand("lock");
     }
     
-    void cjs()
+    void ConfirmLogoff()
     {
         ConfirmRemoteCommand("logoff");
     }
     
-    void cjt()
+    void ConfirmCancelShutdown()
     {
         ConfirmRemoteCommand("cancel-shutdown");
     }
@@ -377,21 +377,21 @@ public partial class AgentDetail
     /// Both of these handlers set the mode to "none", so two controls in the markup can clear
     /// auto-shutdown with the same effect.
     /// </summary>
-    Task cju() => SetAutoShutdownMode("none");
-    Task cjv() => SetAutoShutdownMode("none");
-    Task cjw() => SetAutoShutdownMode("include");
-    Task cjx() => SetAutoShutdownMode("exclude");
-    void cjy(string __value)
+    Task AutoShutdownGenelKural() => SetAutoShutdownMode("none");
+    Task AutoShutdownNone() => SetAutoShutdownMode("none");
+    Task AutoShutdownInclude() => SetAutoShutdownMode("include");
+    Task AutoShutdownExclude() => SetAutoShutdownMode("exclude");
+    void SetCmdType(string __value)
     {
         _cmdType = __value;
     }
     
-    void cjz(string __value)
+    void SetCmdText(string __value)
     {
         _cmdText = __value;
     }
     
-    void cka()
+    void ClearRemoteResult()
     {
         _remoteResult = "";
     }
@@ -400,23 +400,23 @@ public partial class AgentDetail
     /// Changing the uptime window to a new number of days refetches the data instead of filtering
     /// what is already loaded.
     /// </summary>
-    Task ckb(int __value)
+    Task SetUptimeDays(int __value)
     {
         _uptimeDays = __value;
         return LoadUptimeData();
     }
     
-    void ckc(DateTime? __value)
+    void SetSessionFilterStart(DateTime? __value)
     {
         _sessionFilterStart = __value;
     }
     
-    void ckd(DateTime? __value)
+    void SetSessionFilterEnd(DateTime? __value)
     {
         _sessionFilterEnd = __value;
     }
     
-    void cke(string __value)
+    void SetSessionFilterUser(string __value)
     {
         _sessionFilterUser = __value;
     }
@@ -425,7 +425,7 @@ public partial class AgentDetail
     /// Jumps to the first USB page and reloads at once, because the USB logs are fetched one page
     /// at a time rather than paged on the client.
     /// </summary>
-    void ckf()
+    void FirstUsbPage()
     {
         _usbPage = 1;
         LoadUsbLogs();
@@ -436,13 +436,13 @@ public partial class AgentDetail
     /// reload reads the new page; it does no range check, so callers must keep it inside 1 through
     /// the total page count.
     /// </summary>
-    void ckg()
+    void PrevUsbPage()
     {
         _usbPage--;
         LoadUsbLogs();
     }
     
-    void ckh()
+    void NextUsbPage()
     {
         _usbPage++;
         LoadUsbLogs();
@@ -452,48 +452,48 @@ public partial class AgentDetail
     /// Jumps to the last page using the page count from the latest load, so the count must already
     /// be loaded before this runs.
     /// </summary>
-    void cki()
+    void LastUsbPage()
     {
         _usbPage = _usbTotalPages;
         LoadUsbLogs();
     }
     
-    void ckj()
+    void GroupModalOverlayClick()
     {
         _showGroupModal = false;
     }
     
-    void ckk(int __value)
+    void SetSelectedGroupIdForAdd(int __value)
     {
         _selectedGroupIdForAdd = __value;
     }
     
-    void ckl()
+    void CloseGroupModal()
     {
         _showGroupModal = false;
     }
     
-    void ckm(string __value)
+    void SetKunyeEditValue(string __value)
     {
         _kunyeEditValue = __value;
     }
     
-    void cko()
+    void CloseKunyeEdit()
     {
         _showKunyeEditModal = false;
     }
     
-    void ckp()
+    void CloseKunyePopup()
     {
         _showKunyePopup = false;
     }
     
-    void ckq()
+    void CloseAdUserPopup()
     {
         _showAdUserPopup = false;
     }
     
-    void ckr(string __value)
+    void SetDeleteConfirmText(string __value)
     {
         _deleteConfirmText = __value;
     }
@@ -502,14 +502,14 @@ public partial class AgentDetail
     /// Closing the delete dialog also clears the typed confirmation text and the error message, so
     /// reopening it starts empty and does not show an old failure.
     /// </summary>
-    void cks()
+    void CloseDeleteConfirm()
     {
         _showDeleteConfirm = false;
         _deleteConfirmText = string.Empty;
         _deleteError = string.Empty;
     }
     
-    void ckt(bool __value)
+    void SetMisafirAcik(bool __value)
     {
         _misafirAcik = __value;
     }
