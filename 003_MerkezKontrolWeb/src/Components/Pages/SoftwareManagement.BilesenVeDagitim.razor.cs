@@ -383,12 +383,12 @@ namespace MerkezKontrol.Web.Components.Pages
             var satirlar = new List<string> { "Paket;Bilgisayar;Dagitan;Durum;Ilerleme;Mesaj;Gonderildi;Tamamlandi" };
             foreach (var d in FilteredDeployments)
             {
-                // Fields go through djd because values may contain ';'. Progress and the
+                // Fields go through CsvSafe because values may contain ';'. Progress and the
                 // timestamps are written as-is.
                 satirlar.Add(string.Join(';',
-                    djd(GetPackageName(d.PackageId)), djd(d.MachineName), djd(d.DeployedBy),
-                    djd(GetStatusLabel(d.Status, d.ResultMessage)), d.Progress + "%",
-                    djd(d.ResultMessage.StartsWith("QUEUED|") ? "Bilgisayar kapali - acilinca kurulacak" : d.ResultMessage),
+                    CsvSafe(GetPackageName(d.PackageId)), CsvSafe(d.MachineName), CsvSafe(d.DeployedBy),
+                    CsvSafe(GetStatusLabel(d.Status, d.ResultMessage)), d.Progress + "%",
+                    CsvSafe(d.ResultMessage.StartsWith("QUEUED|") ? "Bilgisayar kapali - acilinca kurulacak" : d.ResultMessage),
                     d.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
                     d.CompletedAt.HasValue ? d.CompletedAt.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm") : ""));
             }

@@ -389,11 +389,11 @@ public partial class SoftwareManagement : IAsyncDisposable
     };
 
     /// <summary>
-    /// djd returns "" for null, turns every ';' into ',' and every CR or LF into a space. For
+    /// CsvSafe returns "" for null, turns every ';' into ',' and every CR or LF into a space. For
     /// example, "a;b\r\nc" becomes "a,b  c", with two spaces. Separators and line breaks therefore
     /// cannot remain in the result.
     /// </summary>
-    internal static string djd(string m) => (m ?? "").Replace(';', ',').Replace("\r", " ").Replace("\n", " ");
+    internal static string CsvSafe(string m) => (m ?? "").Replace(';', ',').Replace("\r", " ").Replace("\n", " ");
 
     /// <summary>
     /// Blank facility names are dropped. Duplicates that differ only in letter case are merged,
