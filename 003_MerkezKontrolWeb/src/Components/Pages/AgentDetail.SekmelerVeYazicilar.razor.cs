@@ -353,7 +353,7 @@ public partial class AgentDetail : ComponentBase, IAsyncDisposable
     /// The page size is 50, and an empty log still reports one page. For example, 101 events give 3
     /// pages.
     /// </summary>
-    private int EventTotalPages => Math.Max(1, (int)Math.Ceiling(_eventLogs.Count / 50.0));
+    private int EventTotalPages => Math.Max(1, (int)Math.Ceiling(_eventLogs.Count / (double)EventPageSize));
 
     private IEnumerable<ServiceInfoItem> FilteredServices
     {
