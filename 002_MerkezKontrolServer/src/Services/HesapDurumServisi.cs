@@ -4,7 +4,7 @@ using MerkezKontrol.Server.Data;
 namespace MerkezKontrol.Server.Services;
 
 /// <summary>
-/// Pasif hesaplarý periyodik (30 sn) okuyup tutar.
+/// Pasif hesapları periyodik (30 sn) okuyup tutar.
 /// </summary>
 public sealed class HesapDurumServisi : BackgroundService
 {

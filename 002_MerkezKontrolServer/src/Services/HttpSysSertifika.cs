@@ -5,11 +5,11 @@ using System.Text.RegularExpressions;
 namespace MerkezKontrol.Server.Services;
 
 /// <summary>
-/// Panelin HTTPS sertifikasýný netsh ile http.sys'e baðlar.
+/// Panelin HTTPS sertifikasını netsh ile http.sys'e bağlar.
 /// </summary>
 public static class HttpSysSertifika
 {
-    /// <summary>Panel uygulamasýnýn KÝMLÝÐÝ (GUID, SABÝT — deðiþirse eski baðlama sahipsiz kalýr)</summary>
+    /// <summary>Panel uygulamasının KİMLİĞİ (GUID, SABİT — değişirse eski bağlama sahipsiz kalır)</summary>
     public const string PanelKimligi = "{B7F3C2A1-9E44-4D58-8C06-2F5A1D7E3B90}";
 
     public const string SunucuKimligi = "{C4D2E8B6-1A77-4F93-B5E0-9D3814A6C275}";
@@ -35,10 +35,10 @@ public static class HttpSysSertifika
             // repeated calls are cheap.
             if (string.Equals(digerParmak, sertifika.Thumbprint, StringComparison.OrdinalIgnoreCase))
             {
-                return; // sertifika zaten doðru baðlý
+                return; // sertifika zaten doğru bağlı
             }
 
-            // Baþka uygulamaya aitse BOZMA.
+            // Başka uygulamaya aitse BOZMA.
             var digerKimlik = KimlikDeseni.Match(mevcut).Value;
             // A binding owned by a different application id is left untouched; only an empty owner
             // or this one may be replaced.

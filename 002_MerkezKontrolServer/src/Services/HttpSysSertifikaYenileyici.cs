@@ -4,7 +4,7 @@ using Microsoft.Extensions.Hosting;
 namespace MerkezKontrol.Server.Services;
 
 /// <summary>
-/// http.sys HTTPS sertifika baðlamasýný periyodik olarak yeniler.
+/// http.sys HTTPS sertifika bağlamasını periyodik olarak yeniler.
 /// </summary>
 public sealed class HttpSysSertifikaYenileyici(YayinAyari ayar, ServerCertificateResolver sertifika)
     : BackgroundService

@@ -9,8 +9,8 @@ using MerkezKontrol.Server.Data.Entities;
 namespace MerkezKontrol.Server.Services;
 
 /// <summary>
-/// Ýki adýmlý doðrulama: gizli anahtar, TOTP kodu doðrulama, kurtarma kodlarý,
-/// geçici giriþ bileti ve "herkes/yönetici/yok" politikasý.
+/// İki adımlı doğrulama: gizli anahtar, TOTP kodu doğrulama, kurtarma kodları,
+/// geçici giriş bileti ve "herkes/yönetici/yok" politikası.
 /// </summary>
 public sealed class IkiAdimliServisi
 {
@@ -27,7 +27,7 @@ public sealed class IkiAdimliServisi
     const int HaneSayisi = 6;
     const int PencereSaniye = 30;
 
-    /// <summary>Kabul edilen adým toleransý (saat sapmalarý için)</summary>
+    /// <summary>Kabul edilen adım toleransı (saat sapmaları için)</summary>
     const int KabulEdilenPencere = 1;
 
     const string Base32Alfabe = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
@@ -45,7 +45,7 @@ public sealed class IkiAdimliServisi
         return Base32Kodla(veri);
     }
 
-    /// <summary>Kullanýcýnýn programa girdiði / QR'da tarattýðý standart adres.</summary>
+    /// <summary>Kullanıcının programa girdiği / QR'da tarattığı standart adres.</summary>
     public static string OtpAuthAdresi(string kullanici, string anahtar, string kurum) =>
         $"otpauth://totp/{Uri.EscapeDataString(kurum + ":" + kullanici)}" +
         $"?secret={anahtar}&issuer={Uri.EscapeDataString(kurum)}&algorithm=SHA1&digits={HaneSayisi}&period={PencereSaniye}";
@@ -60,12 +60,12 @@ public sealed class IkiAdimliServisi
                Convert.ToBase64String(png.GetGraphic(6));
     }
 
-    /// <summary>Anahtarý 4'lü gruplar halinde okunaklý yazar: "ABCD EFGH ...".</summary>
+    /// <summary>Anahtarı 4'lü gruplar halinde okunaklı yazar: "ABCD EFGH ...".</summary>
     public static string Okunakli(string anahtar) =>
         string.Join(" ", Enumerable.Range(0, (anahtar.Length + 3) / 4)
             .Select(i => anahtar.Substring(i * 4, Math.Min(4, anahtar.Length - i * 4))));
 
-    /// <summary>Her biri tek kullanýmlýk 8 kurtarma kodu üretir.</summary>
+    /// <summary>Her biri tek kullanımlık 8 kurtarma kodu üretir.</summary>
     public static List<string> KurtarmaKodlariUret()
     {
         var kodlar = new List<string>();
@@ -92,7 +92,7 @@ public sealed class IkiAdimliServisi
         var temiz = new string(kod.Where(char.IsDigit).ToArray());
         if (temiz.Length != HaneSayisi) return false;
 
-        // Ayný kod ayný hesap için ikinci kez kabul edilmez (tekrar oynatma engeli).
+        // Aynı kod aynı hesap için ikinci kez kabul edilmez (tekrar oynatma engeli).
         var anahtarKod = kullanici + ":" + temiz;
         TemizleEskiKodlar();
         // Checked before computing, so a code that already succeeded for this account fails even
@@ -170,7 +170,7 @@ public sealed class IkiAdimliServisi
         return bilet;
     }
 
-    /// <summary>Bileti tüketir ve hesap adýný döndürür (süresi bittiyse null).</summary>
+    /// <summary>Bileti tüketir ve hesap adını döndürür (süresi bittiyse null).</summary>
     public string? BiletiCoz(string? bilet)
     {
         if (string.IsNullOrWhiteSpace(bilet)) return null;
@@ -181,7 +181,7 @@ public sealed class IkiAdimliServisi
         return kayit.kullanici;
     }
 
-    /// <summary>Bileti TÜKETMEDEN "yaþýyor" diye damgalar — yeniden kurma yok.</summary>
+    /// <summary>Bileti TÜKETMEDEN "yaşıyor" diye damgalar — yeniden kurma yok.</summary>
     public void BiletiYenile(string bilet, string kullanici, bool uzun = false)
     {
         // Overwrites the creation time, restarting the 5-minute life of the ticket.
@@ -204,7 +204,7 @@ public sealed class IkiAdimliServisi
     }
 
 
-    /// <summary>Hesap için iki adým zorunlu mu? Politika: herkes / yonetici / yok.</summary>
+    /// <summary>Hesap için iki adım zorunlu mu? Politika: herkes / yonetici / yok.</summary>
     public async Task<bool> ZorunluMuAsync(string kullanici, HashSet<string> yetkiler, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Configuration;
 namespace MerkezKontrol.Server.Services;
 
 /// <summary>
-/// "Yayýn" ayarýnýn azaltýlmýþ hali — yalnýzca adresleri kurmak için.
+/// "Yayın" ayarının azaltılmış hali — yalnızca adresleri kurmak için.
 /// </summary>
 public sealed class YayinAyari
 {
