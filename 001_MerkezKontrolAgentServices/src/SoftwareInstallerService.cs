@@ -334,7 +334,7 @@ public sealed class SoftwareInstallerService
             {
                 fileName = "msiexec.exe";
                 var msiIdx = uninstallString.IndexOf("msiexec.exe", StringComparison.OrdinalIgnoreCase);
-                var kalan = msiIdx >= 0 ? uninstallString[(msiIdx + 11)..] : uninstallString;
+                var kalan = msiIdx >= 0 ? uninstallString[(msiIdx + "msiexec.exe".Length)..] : uninstallString;
                 if (msiIdx >= 0 && kalan.StartsWith('"')) kalan = kalan[1..];
                 args = kalan
                     .Replace("MsiExec.exe", "", StringComparison.OrdinalIgnoreCase)

@@ -182,9 +182,8 @@ public sealed class MessagesController : ControllerBase
     }
 
     [HttpGet("schedules")]
-    public async Task<IActionResult> GetSchedules()
+    public async Task<IActionResult> GetSchedules([FromServices] KapsamServisi? kapsam = null)
     {
-        var kapsam = HttpContext.RequestServices.GetService(typeof(KapsamServisi)) as KapsamServisi;
         var tesisler = kapsam == null ? null : await kapsam.IzinliTesislerAsync(User.Identity?.Name, HttpContext.RequestAborted);
         var items = await _db.AdminMessageSchedules
             .OrderByDescending(s => s.IsEnabled).ThenBy(s => s.NextRunAt)

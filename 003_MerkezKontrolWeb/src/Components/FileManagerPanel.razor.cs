@@ -322,10 +322,7 @@ public class FileManagerPanel : ComponentBase, IAsyncDisposable
         _sonSonucAni = DateTime.UtcNow;
         InvokeAsync(async () =>
         {
-            if (!basarili)
-            {
-                _hataSayisi++;
-            }
+            if (!basarili) _hataSayisi++;
             if (basarili)
             {
                 // Only five error lines are kept, and the fifth is replaced with '…'. Every

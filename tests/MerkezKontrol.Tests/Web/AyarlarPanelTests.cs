@@ -153,11 +153,12 @@ public class AyarlarPanelTests(SunucuFabrikasi sunucu)
         cut.WaitForAssertion(() => Assert.Contains("tablo geri yüklendi", cut.Find(".alert-success").TextContent), Bekleme);
 
         // Yarım kalmış bir döküm (daha yeni) geri yüklenemez: bir CREATE TABLE'ın ortasında biter.
+        const string kesik = "CREATE TABLE `agents` (";
         string sql;
         await using (var gz = new System.IO.Compression.GZipStream(File.OpenRead(dosya), System.IO.Compression.CompressionMode.Decompress))
             sql = await new StreamReader(gz).ReadToEndAsync();
         await using (var gz = new System.IO.Compression.GZipStream(File.Create(Path.Combine(klasor, "yarim.sql.gz")), System.IO.Compression.CompressionLevel.Fastest))
-            await gz.WriteAsync(System.Text.Encoding.UTF8.GetBytes(sql[..(sql.IndexOf("CREATE TABLE `agents` (") + 23)]));
+            await gz.WriteAsync(System.Text.Encoding.UTF8.GetBytes(sql[..(sql.IndexOf(kesik) + kesik.Length)]));
         await Tikla(cut, "Tatbikatı şimdi çalıştır");
         cut.WaitForAssertion(() => Assert.Contains("Geri yükleme hata verdi", cut.Find(".alert-danger").TextContent), Bekleme);
     }
