@@ -208,8 +208,12 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
         {
             var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
             db.AdUserCache.Add(new AdUserCacheEntity { Username = kullanici, DisplayName = "Ad Kullanıcı", IsEnabled = false, LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-3) });
+            db.AdUserCache.Add(new AdUserCacheEntity { Username = "e" + kullanici[2..], LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-400) });
             await db.SaveChangesAsync();
         }
+        // "Bir Yıldan Fazla": parolası 400 gün önce değişen hesap listelenir.
+        var eski = await admin.GetFromJsonAsync<JsonElement>($"api/AdUser/cache?q=e{kullanici[2..]}&loginFilter={Uri.EscapeDataString("Bir Yıldan Fazla")}");
+        Assert.Equal(1, eski.GetProperty("totalCount").GetInt32());
         var sayfa = await admin.GetFromJsonAsync<JsonElement>("api/AdUser/cache?q=" + kullanici);
         Assert.Equal(1, sayfa.GetProperty("totalCount").GetInt32());
         var satir = sayfa.GetProperty("users")[0];

@@ -156,11 +156,10 @@ public sealed class AdUserController : ControllerBase
             };
             if (maxDays >= 0)
             {
-                // For "Bir Yıldan Fazla" the threshold is DateTimeOffset.MinValue, so the
-                // timestamp clause can never match. Only rows without a password-set time remain
-                // for that label.
+                // For "Bir Yıldan Fazla" the threshold is one calendar year back, so a password
+                // set 400 days ago passes and one set 300 days ago does not.
                 var expiryThreshold = loginFilter == "Bir Yıldan Fazla"
-                    ? DateTimeOffset.MinValue
+                    ? DateTimeOffset.UtcNow.AddYears(-1)
                     : DateTimeOffset.UtcNow.AddDays(-maxDays);
                 // The filter works on the password-set time, not on LastLogon. A row passes if it
                 // has no password-set time or one older than the threshold. For "Haftalık", a
