@@ -174,6 +174,31 @@ public class DagitimTests(SunucuFabrikasi sunucu)
     }
 
     [Fact]
+    public async Task J12_AjanIndirme_GovdeGonderilirkenUcIndirmeYerTutar()
+    {
+        var exe = Path.Combine(AppContext.BaseDirectory, "AgentInstaller", "MerkezKontrol.Agent.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.WriteAllBytes(exe, new byte[4 << 20]);
+        var ajan = await PolitikaOrtami.AjanIstemcisiAsync(Lisansli);
+        var surenler = new List<HttpResponseMessage>();
+        try
+        {
+            // Gövdesi okunmayan üç indirme, gönderim sürdükçe üç yeri tutar; dördüncüsü bekler.
+            for (var i = 0; i < 3; i++)
+                surenler.Add(await ajan.GetAsync("api/Agents/agent-download", HttpCompletionOption.ResponseHeadersRead));
+            using (var kisa = new CancellationTokenSource(TimeSpan.FromSeconds(3)))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ajan.GetAsync("api/Agents/agent-download", kisa.Token));
+            surenler.ForEach(y => y.Dispose());
+            Assert.Equal(4 << 20, (await ajan.GetByteArrayAsync("api/Agents/agent-download")).Length);
+        }
+        finally
+        {
+            surenler.ForEach(y => y.Dispose());
+            File.Delete(exe);
+        }
+    }
+
+    [Fact]
     public async Task J48_TesisKayitAnahtari_BetikteYerAlirAjaniTesiseKoyarSilinenAnahtarReddedilir()
     {
         using var panel = await SunucuFabrikasi.GirisYapmisIstemciAsync(Lisansli);

@@ -420,11 +420,14 @@ public sealed partial class AgentsController : ControllerBase
                 return NotFound();
 
             var stream = new FileStream(exePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
+            // The slot is held until the body has been sent, not only until the result is built.
+            Response.OnCompleted(() => { _downloadThrottle.Release(); return Task.CompletedTask; });
+            acquired = false;
             return File(stream, "application/octet-stream", "MerkezKontrol.Agent.exe", enableRangeProcessing: true);
         }
         finally
         {
-            _downloadThrottle.Release();
+            if (acquired) _downloadThrottle.Release();
         }
     }
 
