@@ -117,23 +117,41 @@ public sealed class FileManagerService
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
 
+            // An earlier transfer to the same file whose last chunk never came is closed first, so
+            // its lock does not refuse this one.
+            foreach (var eski in _activeTransfers.Where(t => string.Equals(Path.GetFullPath(t.Value.Name), Path.GetFullPath(chunk.RemotePath), StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                eski.Value.Dispose();
+                _activeTransfers.Remove(eski.Key);
+            }
+
             // FileShare.None keeps the file locked for the whole transfer, and the stream stays
-            // open until a chunk with IsLastChunk arrives.
+            // open until a chunk with IsLastChunk arrives or a write fails.
             var fs = new FileStream(chunk.RemotePath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true);
             _activeTransfers[key] = fs;
         }
 
-        // A chunk whose transfer was never opened, or was already closed by its last chunk, is
-        // dropped without any error.
+        // A chunk whose transfer was never opened, or was already closed by its last chunk or a
+        // failure, is dropped without any error.
         if (_activeTransfers.TryGetValue(key, out var stream))
         {
-            await stream.WriteAsync(chunk.Data);
-            if (chunk.IsLastChunk)
+            try
             {
-                await stream.FlushAsync();
-                await stream.DisposeAsync();
+                await stream.WriteAsync(chunk.Data);
+                if (chunk.IsLastChunk)
+                {
+                    await stream.FlushAsync();
+                    await stream.DisposeAsync();
+                    _activeTransfers.Remove(key);
+                    _logger.LogInformation("Dosya transferi tamamlandı: {Path}", chunk.RemotePath);
+                }
+            }
+            catch
+            {
+                // A failed write (a full disk) ends the transfer and releases the file.
                 _activeTransfers.Remove(key);
-                _logger.LogInformation("Dosya transferi tamamlandı: {Path}", chunk.RemotePath);
+                await stream.DisposeAsync();
+                throw;
             }
         }
     }

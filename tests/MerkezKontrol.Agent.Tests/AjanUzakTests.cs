@@ -69,6 +69,8 @@ public sealed class AjanUzakTests : IAsyncLifetime
         {
             lock (sonuclar) { sonuclar.Add((t, ok, m)); if (sonuclar.Count == 2) sonuc.TrySetResult(true); }
         });
+        // Son parçası hiç gelmeyen önceki yükleme dosyayı kilitli bırakmaz.
+        await Yukle("t0", yol, veri.Take(10).ToArray(), sonParcaYok: true);
         await Yukle("t1", yol, veri);
         await Yukle("t2", klasor + "/../disari.bin", veri.Take(10).ToArray());
         await sonuc.Task.WithResult(Sure);
@@ -91,14 +93,14 @@ public sealed class AjanUzakTests : IAsyncLifetime
         Directory.Delete(klasor, true);
     }
 
-    private async Task Yukle(string transfer, string yol, byte[] veri)
+    private async Task Yukle(string transfer, string yol, byte[] veri, bool sonParcaYok = false)
     {
         var parcalar = veri.Select((b, i) => (b, i)).GroupBy(x => x.i / 65536).Select(g => g.Select(x => x.b).ToArray()).ToList();
         for (var i = 0; i < parcalar.Count; i++)
             await _panel.InvokeAsync("UploadFileChunk", _f.Ajan.AgentId, new FileChunkPayload
             {
                 TransferId = transfer, FileName = Path.GetFileName(yol), RemotePath = yol, TotalSize = veri.Length,
-                ChunkIndex = i, TotalChunks = parcalar.Count, Data = parcalar[i], IsLastChunk = i == parcalar.Count - 1,
+                ChunkIndex = i, TotalChunks = parcalar.Count, Data = parcalar[i], IsLastChunk = !sonParcaYok && i == parcalar.Count - 1,
                 Direction = FileTransferDirection.Upload
             });
     }
