@@ -1380,13 +1380,23 @@ public class UserManagement : ComponentBase
         // while the directory query runs.
         StateHasChanged();
 
-        var client = ApiClient.Create();
-        var results = await client.GetFromJsonAsync<List<AdUserDto>>(
-            $"api/Users/search-ad?query={Uri.EscapeDataString(_adQuery)}");
-        // A null result takes the "no search yet" branch of the modal, not the "no results"
-        // branch.
-        _adResults = results;
-        _adSearching = false;
+        try
+        {
+            var client = ApiClient.Create();
+            var results = await client.GetFromJsonAsync<List<AdUserDto>>(
+                $"api/Users/search-ad?query={Uri.EscapeDataString(_adQuery)}");
+            // A null result takes the "no search yet" branch of the modal, not the "no results"
+            // branch.
+            _adResults = results;
+        }
+        catch (Exception ex)
+        {
+            _pageMessage = MerkezKontrol.Shared.HataCevirici.Turkce(ex);
+        }
+        finally
+        {
+            _adSearching = false;
+        }
     }
 
     private async Task AddAdUser(AdUserDto u)
