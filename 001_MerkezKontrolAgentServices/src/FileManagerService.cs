@@ -118,8 +118,9 @@ public sealed class FileManagerService
                 Directory.CreateDirectory(dir);
 
             // An earlier transfer to the same file whose last chunk never came is closed first, so
-            // its lock does not refuse this one.
-            foreach (var eski in _activeTransfers.Where(t => string.Equals(Path.GetFullPath(t.Value.Name), Path.GetFullPath(chunk.RemotePath), StringComparison.OrdinalIgnoreCase)).ToList())
+            // its lock does not refuse this one. FileStream.Name is the absolute path.
+            var tamYol = Path.GetFullPath(chunk.RemotePath);
+            foreach (var eski in _activeTransfers.Where(t => string.Equals(t.Value.Name, tamYol, StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 eski.Value.Dispose();
                 _activeTransfers.Remove(eski.Key);

@@ -204,15 +204,16 @@ public class KullaniciTests(SunucuFabrikasi sunucu)
         Assert.Empty(eslesme.GetProperty("tesisAdlari").EnumerateArray());
 
         var kullanici = "ad" + Guid.NewGuid().ToString("N")[..8];
+        var eskiHesap = "eski" + Guid.NewGuid().ToString("N")[..8];
         using (var kapsam = sunucu.Services.CreateScope())
         {
             var db = kapsam.ServiceProvider.GetRequiredService<MerkezKontrolDbContext>();
             db.AdUserCache.Add(new AdUserCacheEntity { Username = kullanici, DisplayName = "Ad Kullanıcı", IsEnabled = false, LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-3) });
-            db.AdUserCache.Add(new AdUserCacheEntity { Username = "e" + kullanici[2..], LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-400) });
+            db.AdUserCache.Add(new AdUserCacheEntity { Username = eskiHesap, LastSyncedAt = DateTime.UtcNow, PasswordLastSet = DateTimeOffset.UtcNow.AddDays(-400) });
             await db.SaveChangesAsync();
         }
         // "Bir Yıldan Fazla": parolası 400 gün önce değişen hesap listelenir.
-        var eski = await admin.GetFromJsonAsync<JsonElement>($"api/AdUser/cache?q=e{kullanici[2..]}&loginFilter={Uri.EscapeDataString("Bir Yıldan Fazla")}");
+        var eski = await admin.GetFromJsonAsync<JsonElement>($"api/AdUser/cache?q={eskiHesap}&loginFilter={Uri.EscapeDataString("Bir Yıldan Fazla")}");
         Assert.Equal(1, eski.GetProperty("totalCount").GetInt32());
         var sayfa = await admin.GetFromJsonAsync<JsonElement>("api/AdUser/cache?q=" + kullanici);
         Assert.Equal(1, sayfa.GetProperty("totalCount").GetInt32());

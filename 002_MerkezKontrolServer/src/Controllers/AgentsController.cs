@@ -420,7 +420,8 @@ public sealed partial class AgentsController : ControllerBase
                 return NotFound();
 
             var stream = new FileStream(exePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
-            // The slot is held until the body has been sent, not only until the result is built.
+            // The slot is held until the body has been sent, not only until the result is built:
+            // OnCompleted releases it, so the finally below no longer does.
             Response.OnCompleted(() => { _downloadThrottle.Release(); return Task.CompletedTask; });
             acquired = false;
             return File(stream, "application/octet-stream", "MerkezKontrol.Agent.exe", enableRangeProcessing: true);
